@@ -1,0 +1,55 @@
+namespace CRUD.CRUDModel
+{
+    using System;
+    using System.Threading.Tasks;
+    using Autofac;
+    using Newtonsoft.Json.Linq;
+    using Newtonsoft.Json.Schema;
+    using SAL.API;
+    using SAL.CRUD.Core.Definitions;
+    using SAL.CRUD.Core.Implementations.Validation;
+    using SAL.CRUD.Core.Syntax.Common;
+    using SAL.Infrastructure;
+
+    [SalCommandNameAttribute("CRUDModels.Add")]
+    public class CRUDModelAddCommandHandler : BaseModelValidation, ICommonCommandHandler2, ICommandSchemeCreator
+    {
+        private readonly ICRUDServiceManager _manager;
+        private readonly ISalClient _salClient;
+
+        public CRUDModelAddCommandHandler(ICRUDServiceManager manager, ISalClient salClient)
+            : base(salClient, CRUDModelConfig.Value)
+        {
+            _manager = manager;
+            _salClient = salClient;
+        }
+
+        public async Task Handle(JObject command, CommandContext commandContext, ExecutingContext executingContext)
+        {
+            try
+            {
+                if (await ValidateCommand("Add", command, commandContext))
+                {
+                    var service = _manager.GetService("CRUDModel")
+                        ?? throw SalError.CreateException("ModelNotLoaded", "CRUD-модель 'CRUDModel' не загружена в рантайме");
+                    JObject result = await service.ExecuteAsync("Add", command);
+                    await _salClient.PublishResultAsync(result, "Success", commandContext);
+                }
+            }
+            catch (Exception ex)
+            {
+                await _salClient.PublishResultAsync(SalError.ToDto(ex), commandContext);
+            }
+        }
+
+        public JSchema GetCommandSchema(string commandName)
+        {
+            return SyntaxHelper.GetJSchema(_config);
+        }
+
+        public JSchema GetResultSchema(string commandName)
+        {
+            return new JSchema();
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using SAL.Abstractions;
+using CRUD.Core.Syntax.Common;
+using CRUD.Core.Implementations.Validation;
+using Newtonsoft.Json.Linq;
+using SAL.Schema;
+using CRUD.Core.Definitions;
+
+namespace CRUD.Models.ProjectRepository
+{
+    /// <summary>Класс команды 'ProjectRepositories.AddList'</summary>
+    [Command("ProjectRepositories.AddList")]
+    public class ProjectRepositoryAddListCommandHandler: BaseModelValidation, IRawCommandHandler, ICommandSchemaProvider
+    {
+        private readonly ICRUDServiceManager _manager;
+        
+        public ProjectRepositoryAddListCommandHandler(ICRUDServiceManager manager) : base(ProjectRepositoryConfig.Value) 
+		{
+            _manager = manager;
+        }
+
+        public async Task<JObject> Handle(string commandName, JObject command, SALContext context) 
+		{
+            return await (_manager.GetService("ProjectRepository") ?? throw new SALCommandException("ModelNotLoaded", "CRUD-модель 'ProjectRepository' не загружена в рантайме")).ExecuteAsync("AddList", command);
+        }
+
+        public PropertyConfig[] GetCommandSchema(string commandName)
+        {
+            return CommandSchemas.Of(_config, "AddList");
+        }
+
+        public PropertyConfig[] GetResultSchema(string commandName)
+        {
+            return null;
+        }
+    }
+}

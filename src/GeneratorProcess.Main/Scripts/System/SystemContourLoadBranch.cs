@@ -1,0 +1,30 @@
+using Newtonsoft.Json.Linq;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Generators;
+using ELTATIX.Common.Definitions.Values;
+using ELTATIX.Common.Definitions.Values.Types;
+using ELTATIX.Script.Helpers;
+
+namespace ELTATIX.Sources.PROCESS;
+
+#region Context
+
+public class SystemContourLoadBranchInitObject
+{
+    public string Branch { get; set; }
+
+    public bool Force { get; set; }
+}
+
+public class SystemContourLoadBranchContext
+{
+    public Newtonsoft.Json.Linq.JObject Sync { get; set; }
+
+    public long SyncId { get; set; }
+}
+
+public class SystemContourLoadBranchProcessResult
+{
+}
+
+#endregion

@@ -1,0 +1,7 @@
+namespace ELTATIX.Sources.PROCESS
+{
+    public class HubCommonTasksStatusFollowProcessResult
+    {
+        public long[] Parts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ELTATIX.Sources.PROCESS
+{
+    public class HubLayersAddContext
+    {
+        public long LayerId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ELTATIX.Sources.PROCESS
+{
+    public class HubLayersAddProcessResult
+    {
+        public long LayerId { get; set; }
+    }
+}

@@ -1,0 +1,61 @@
+namespace CRUD.Server;
+
+using CRUD.ProcessHandler.Implementations;
+using SAL.API;
+using SAL.CRUD.Core.Definitions;
+using SAL.CRUD.Core.Implementations.Validation;
+using SAL.Infrastructure;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Schema;
+
+[SalCommandName("Servers.Get")]
+public class ServerGetCommandHandler : BaseModelValidation, ICommonCommandHandler2, ICommandSchemeCreator
+{
+    private readonly ICRUDServiceManager _manager;
+    private readonly ISalClient _salClient;
+
+    public ServerGetCommandHandler(
+        ICRUDServiceManager manager,
+        ISalClient salClient) : base(salClient, ServerConfig.Value)
+    {
+        _manager = manager;
+        _salClient = salClient;
+    }
+
+    public async Task Handle(JObject command, CommandContext commandContext, ExecutingContext executingContext)
+    {
+        try
+        {
+            if (await ValidateCommand("Get", command, commandContext))
+            {
+                var queryFilter = await (_manager.GetService("Server")
+                    ?? throw SalError.CreateException("ModelNotLoaded", "CRUD-модель 'Server' не загружена в рантайме"))
+                    .ExecuteAsync("Get", command);
+                await _salClient.PublishResultAsync(queryFilter, "Success", commandContext);
+            }
+        }
+        catch (Exception ex)
+        {
+            await _salClient.PublishResultAsync(SalError.ToDto(ex, "Fatal"), commandContext);
+        }
+    }
+
+    public JSchema GetCommandSchema(string commandName)
+    {
+        return new JSchema
+        {
+            Type = JSchemaType.Object,
+            Properties =
+            {
+                ["Id"] = new JSchema { Type = JSchemaType.Integer },
+            },
+        };
+    }
+
+    public JSchema GetResultSchema(string commandName)
+    {
+        return new JSchema
+        {
+        };
+    }
+}

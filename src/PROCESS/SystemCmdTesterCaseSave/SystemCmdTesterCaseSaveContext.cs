@@ -1,0 +1,11 @@
+namespace ELTATIX.Sources.PROCESS
+{
+	public class SystemCmdTesterCaseSaveContext
+    {
+        public long? CaseId { get; set; }
+        
+        public bool Created { get; set; }
+        
+        public string AdapterType { get; set; }
+    }
+}

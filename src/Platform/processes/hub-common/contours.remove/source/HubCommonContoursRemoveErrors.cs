@@ -1,0 +1,9 @@
+using System.ComponentModel;
+
+namespace ELTATIX.Sources.PROCESS;
+
+public class HubCommonContoursRemoveErrors
+{
+    [Description("Контура нет — снесён или ссылка устарела")]
+    public const string ContourNotFound = nameof(ContourNotFound);
+}

@@ -1,0 +1,6 @@
+namespace ELTATIX.Sources.PROCESS;
+
+public class HubCommonContoursRemoveInitObject
+{
+    public long ContourId { get; set; }
+}

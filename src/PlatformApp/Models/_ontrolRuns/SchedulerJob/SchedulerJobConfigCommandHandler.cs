@@ -1,0 +1,35 @@
+using System.Threading.Tasks;
+using CRUD.Core.Definitions;
+using CRUD.Core.Implementations.Validation;
+using CRUD.Core.Syntax.Common;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SAL.Abstractions;
+using SAL.Schema;
+
+namespace CRUD.Models.SchedulerJob;
+
+/// <summary>
+/// Обработчик SAL-команды SchedulerJobs.Config — диспатч через CRUD-слой модели
+/// CRUD-команда Config — конфигурация модели.
+/// </summary>
+[Command("SchedulerJobs.Config")]
+public class SchedulerJobConfigCommandHandler : BaseModelValidation, IRawCommandHandler, ICommandSchemaProvider
+{
+    private readonly ICRUDServiceManager _manager;
+	
+	public SchedulerJobConfigCommandHandler(ICRUDServiceManager manager) : base(SchedulerJobConfig.Value)
+    {
+    _manager = manager;
+    }
+	
+	public async Task<JObject> Handle(string commandName, JObject command, SALContext context)
+	{
+	return await (_manager.GetService("SchedulerJob") 
+			?? throw new SALCommandException("ModelNotLoaded",
+			   $"CRUD-модель 'SchedulerJob' не загружена в рантайме")).ExecuteAsync("Config", command);
+	}
+	
+	public PropertyConfig[] GetCommandSchema(string commandName) => CommandSchemas.Of(_config, "Config");
+	public PropertyConfig[] GetResultSchema(string commandName) => null;
+}

@@ -1,0 +1,57 @@
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Schema;
+using SAL.API;
+using SAL.CRUD.Core.Definitions;
+using SAL.CRUD.Core.Implementations.Validation;
+using SAL.CRUD.Core.Syntax.Common;
+using SAL.Infrastructure;
+
+#pragma warning disable CS0162
+namespace CRUD.ServerProject
+{
+	[SalCommandName("ServerProjects.UpdateList")]
+	public class ServerProjectUpdateListCommandHandler : BaseModelValidation, ICommonCommandHandler2
+	{
+		private readonly ICRUDServiceManager _manager;
+		private readonly ISalClient _salClient;
+
+		public ServerProjectUpdateListCommandHandler(ICRUDServiceManager manager, ISalClient salClient) : base(salClient, ServerProjectConfig.Value)
+		{
+			_manager = manager;
+			_salClient = salClient;
+		}
+		public async Task Handle(JObject command, CommandContext commandContext, ExecutingContext executingContext)
+		{
+			try
+			{
+				if (!await ValidateCommand("UpdateList", command, commandContext))
+					return;
+				var service = await _manager.GetService("ServerProject") ?? throw SalError.CreateException("ModelNotLoaded", "CRUD-модель 'ServerProject' не загружена в рантайме");
+				var result = await service.ExecuteAsync("UpdateList", command);
+				await _salClient.PublishResultAsync(result, "Success", commandContext);
+			}
+			catch (Exception ex)
+			{
+				await _salClient.PublishResultAsync(SalError.ToDto(ex, "Fatal"), commandContext);
+			}
+		}
+
+		public JSchema GetCommandSchema(string commandName)
+		{
+			return new JSchema()
+			{
+				Type = JSchemaType.Object,
+				Properties = {
+					{ nameof(CommandSyntax.Models),  new JSchema { Type = JSchemaType.Array, Items = { SyntaxHelper.GetJSchema(_config, true) } } }
+
+				}
+			};
+		}
+
+		public JSchema GetResultSchema(string commandName)
+		{
+			return new JSchema() { };
+		}
+	}
+}
+#pragma warning restore CS0162

@@ -1,0 +1,27 @@
+using ProcessHandler.Abstractions;
+
+namespace ELTATIX.Sources.PROCESS
+{
+    public class HubServersProjectsContoursStartInitObject
+    {
+        public long ContourId { get; set; }
+    }
+
+    public class HubServersProjectsContoursStartContext
+    {
+        public CRUD.Models.Contour.ContourEntity Contour { get; set; }
+        public CRUD.Models.Server.ServerEntity Server { get; set; }
+        public CRUD.Models.Project.ProjectEntity Project { get; set; }
+
+        public long OperationId { get; set; }
+
+        public string LogFile { get; set; }
+        public string LogTail { get; set; }
+    }
+
+    public class HubServersProjectsContoursStartProcessResult
+    {
+        public long OperationId { get; set; }
+        public string LogTail { get; set; }
+    }
+}

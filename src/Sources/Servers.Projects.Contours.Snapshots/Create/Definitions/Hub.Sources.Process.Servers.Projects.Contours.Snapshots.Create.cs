@@ -1,0 +1,98 @@
+using System.Net.Sockets;
+using CRUD.Core.Services;
+using CRUD.Models.Company;
+using CRUD.Models.Contour;
+using CRUD.Models.Node;
+using CRUD.Models.Operation;
+using CRUD.Models.Project;
+using CRUD.Models.Role;
+using CRUD.Core.Contract;
+using CRUD.Core.Services.Contract;
+using CRUD.Models.Server;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ProcessHandler.Core.Contract;
+using ProcessHandler.Core.Services;
+using SAL.Abstractions;
+using SAL.Schema;
+using ELTATIX.Common.Definitions.Access;
+using ELTATIX.Common.Definitions.Authentication;
+using ELTATIX.Common.Definitions.Commands;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using IProcessContext = ELTATIX.Common.Definitions.Process.IProcessContext;
+using IProcessInitObject = ELTATIX.Common.Definitions.Process.IProcessInitObject;
+
+namespace ELTATIX.Sources.PROCESS
+{
+    [Process("Hub.Servers.Projects.Contours.Snapshots.Create")]
+	public class HubServersProjectsContoursSnapshotsCreate : BaseTypedProcess<HubServersProjectsContoursSnapshotsCreateInitObject, HubServersProjectsContoursSnapshotsCreateContext, HubServersProjectsContoursSnapshotsCreateProcessResult>
+#line hidden
+,IProcessScript
+	{
+	    public HubServersProjectsContoursSnapshotsCreate(JToken initObject, JObject session) : base(initObject, session)
+		{
+		}
+	public override string Layer => "platform";
+	    
+        public StartDefinition Start() // Стадия подготовки
+        {
+            var stage = new StartDefinition("Start")
+            {
+                GetNextStage = () => CommonCall
+            };
+            return stage;
+        }
+        
+		public EndDefinition Failed ()  // Стадия с ошибкой
+		{
+            var stage = new EndDefinition("Failed")
+            {
+                GetData = stage => FailedResult(Error)
+            };
+            return stage;
+		}
+		public EndDefinition Success ()  // Стадия с успешным завершением
+		{
+            var stage = new EndDefinition("Success")
+            {
+                GetData = stage => SuccessResult(new HubServersProjectsContoursSnapshotsCreateProcessResult
+				{
+					SnapshotId = Context.SnapshotId,
+					SnapshotName = Context.SnapshotName,
+					SizeBytes = Context.SizeBytes,
+					OperationId = Context.OperationId
+				})
+            };
+            return stage;
+		}
+        
+		public SubDefinition<HubCommonContoursSnapshotsCreateInitObject,HubCommonContoursSnapshotsCreateProcessResult> CommonCall() // Вызов метода
+		{
+    		var stage = new SubDefinition<HubCommonContoursSnapshotsCreateInitObject, HubCommonContoursSnapshotsCreateProcessResult>("Снимаем снапшот")
+    		{                
+				GetData = stage =>
+				{					
+					var data = new HubCommonContoursSnapshotsCreateInitObject
+					{
+						ContourId = InitObject.ContourId,
+						Databases = InitObject.Databases,
+						Kind = InitObject.Kind,
+					};
+					return data;
+				},                
+				GetNextStage = result =>
+				{					
+					Context.SnapshotId = result.SnapshotId;
+                    Context.SnapshotName = result.SnapshotName;
+                    Context.SizeBytes = result.SizeBytes;
+                    Context.OperationId = result.OperationId;
+					return Success;
+				}
+            };
+            stage.GetNextErrorStage = () => Failed;
+            
+			return stage;
+		}
+    }
+}

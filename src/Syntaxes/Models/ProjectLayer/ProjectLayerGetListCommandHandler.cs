@@ -1,0 +1,22 @@
+namespace CRUD.Models.ProjectLayer
+{
+    [SAL.Abstractions.Command("ProjectLayers.GetList", SAL.Abstractions.Exposure.CMD_EXPOSURE_ALL)]
+    public class ProjectLayerGetListCommandHandler : CRUD.Core.Implementations.Validation.BaseModelValidation, SAL.Abstractions.IRawCommandHandler, SAL.Schema.ICommandSchemaProvider
+    {
+        private readonly CRUD.Core.Definitions.ICRUDServiceManager _manager;
+
+        public ProjectLayerGetListCommandHandler(CRUD.Core.Definitions.ICRUDServiceManager manager) : base(ProjectLayerConfig.Value)
+        {
+            _manager = manager;
+        }
+
+        public async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Handle(string commandName, Newtonsoft.Json.Linq.JObject command, SAL.Abstractions.SALContext context)
+            => await (_manager.GetService("ProjectLayer") ?? throw new SAL.Abstractions.SALCommandException("ModelNotLoaded", "CRUD-модель 'ProjectLayer' не загружена в рантайме", null, null)).ExecuteAsync("GetList", command);
+
+        public SAL.Schema.PropertyConfig[] GetCommandSchema(string commandName)
+            => CRUD.Core.Syntax.Common.CommandSchemas.Of(_config, "GetList");
+
+        public SAL.Schema.PropertyConfig[] GetResultSchema(string commandName)
+            => null;
+    }
+}

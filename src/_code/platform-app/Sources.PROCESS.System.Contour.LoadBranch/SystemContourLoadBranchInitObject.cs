@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+
+namespace ELTATIX.Sources.PROCESS
+{
+    public class SystemContourSeedInitObject
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using CRUD.Core.Implementations;
+
+namespace CRUD.Models.AdapterImage;
+
+public class AdapterImageProvider : ModelService
+{
+}

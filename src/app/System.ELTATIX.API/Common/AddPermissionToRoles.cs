@@ -1,0 +1,149 @@
+using System.Collections.Generic;
+using WFM.Common.Definitions.Process;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using WFM.Common.Definitions.Stages.Definitions;
+using CRUD.Core.Models;
+
+namespace ELTATIX.Sources.PROCESS
+{
+    public class SystemWFMAPICommonAddPermissionToRolesInitObject
+    {
+        public JArray Roles { get; set; }
+
+        public JObject Permission { get; set; }
+    }
+
+    public class SystemWFMAPICommonAddPermissionToRolesContext
+    {
+        public JArray Roles { get; set; }
+
+        public JToken CurrentRole { get; set; }
+    }
+
+    public class SystemWFMAPICommonAddPermissionToRolesProcessResult
+    { }
+
+    [Process("System.WFM.API.Common.AddPermissionToRoles")]
+    public class SystemWFMAPICommonAddPermissionToRoles : BaseTypedProcess
+    <
+        SystemWFMAPICommonAddPermissionToRolesInitObject,
+        SystemWFMAPICommonAddPermissionToRolesContext,
+        SystemWFMAPICommonAddPermissionToRolesProcessResult >, IProcessScript
+    {
+        public SystemWFMAPICommonAddPermissionToRoles(JToken initObject, JObject session) : base(initObject, session)
+        {
+        }
+
+        public override string Layer => "system";
+
+        public TransformDefinition Next()
+        {
+            var e = new TransformDefinition("Следующая Роля")
+            {
+                GetNextStage = () =>
+                {
+                    Context.CurrentRole = Context.Roles.First;
+                    Context.Roles.First?.Remove();
+
+                    if (Context.CurrentRole == null)
+                    {
+                        return Success;
+                    }
+                    else
+                    {
+                        return AssingPermissionToRole;
+                    }
+                }
+            };
+
+            return e;
+        }
+
+        public StartDefinition Start()
+        {
+            var e = new StartDefinition("Start")
+            {
+                GetNextStage = () => PrepareData
+            };
+
+            return e;
+        }
+        public EndDefinition Failed()
+        {
+            var e = new EndDefinition("Failed")
+            {
+                GetData = stage => FailedResult(Error)
+            };
+
+            return e;
+        }
+
+        public EndDefinition Success()
+        {
+            var e = new EndDefinition("Success")
+            {
+                GetData = stage => SuccessResult(new
+                {
+                })
+            };
+
+            return e;
+        }
+        public TransformDefinition PrepareData()
+        {
+            var e = new TransformDefinition("Подготовка Данных")
+            {
+                GetNextStage = () =>
+                {
+                    Context.Roles = InitObject.Roles;
+
+                    return Next;
+                }
+            };
+
+            return e;
+        }
+
+        public CommandDefinition AssingPermissionToRole()
+        {
+            var e = new CommandDefinition("Добавляем к роли Permission", "Auth.Permission.AssignToRole")
+            {
+                GetData = stage => new
+                {
+                    RoleId = Context.CurrentRole["RoleId"],
+                    Permissions = new[] { InitObject.Permission["PermissionId"] }
+                },
+                GetNextStage = () => Next,
+                GetNextErrorStage = () => Failed
+            };
+
+            return e;
+        }
+
+        Newtonsoft.Json.Linq.JObject IProcessScript.GetContext()
+        {
+            return GetContext();
+        }
+        Newtonsoft.Json.Linq.JObject IProcessScript.GetSession()
+        {
+            return GetSession();
+        }
+        void IProcessScript.Clear()
+        {
+            Clear();
+        }
+        void IProcessScript.SetResult(SAL.API.CommonCommandResult result)
+        {
+            SetResult(result);
+        }
+        void IProcessScript.SetContext(Newtonsoft.Json.Linq.JObject context)
+        {
+            SetContext(context);
+        }
+        void IProcessScript.SetSession(Newtonsoft.Json.Linq.JObject session)
+        {
+            SetSession(session);
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using CRUD.Core.Definitions;
+using CRUD.Core.Implementations.Validation;
+using CRUD.Core.Syntax.Common;
+using Newtonsoft.Json.Linq;
+using SAL.Abstractions;
+using SAL.Schema;
+using System;
+using System.Threading.Tasks;
+
+namespace CRUD.Models.CRUDModel
+{
+    [Command("CRUDModels.AddList", Exposure.Application)]
+    public class CRUDModelAddListCommandHandler : BaseModelValidation, IRawCommandHandler, ICommandSchemaProvider
+    {
+        private readonly ICRUDServiceManager _manager;
+        public CRUDModelAddListCommandHandler(ICRUDServiceManager manager) : base(CRUDModelConfig.Value) { _manager = manager; }
+
+        public async Task<JObject> Handle(string commandName, JObject command, SALContext context)
+        {
+            var executor = (_manager.GetService("CRUDModel")) ?? throw new SALCommandException("ModelNotLoaded", "CRUD-модель '" + "CRUDModel" + "' не загружена в рантайме");
+            return await executor.ExecuteAsync("AddList", command);
+        }
+
+        public PropertyConfig[] GetCommandSchema(string commandName) => CommandSchemas.Of(_config, "AddList");
+
+        public PropertyConfig[] GetResultSchema(string commandName) => null;
+    }
+}

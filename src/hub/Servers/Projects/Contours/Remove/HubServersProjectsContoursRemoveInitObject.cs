@@ -1,0 +1,10 @@
+namespace ELTATIX.Sources.PROCESS
+{
+    public class HubServersProjectsContoursRemoveInitObject
+    {
+        /// <summary>
+        /// Идентификатор контура.
+        /// </summary>
+        public long ContourId { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+using CRUD.Core.Definitions;
+using CRUD.Core.Implementations.Validation;
+using CRUD.Core.Syntax.Common;
+using Newtonsoft.Json.Linq;
+using SAL.Abstractions;
+using SAL.Schema;
+
+namespace CRUD.Models.Issue;
+
+/// <summary>
+/// Raw-обработчик команды AddList (CRUD).
+/// </summary>
+[Command("Issues.AddList", Exposure.Global)]
+public class IssueAddListCommandHandler(ICRUDServiceManager manager) : BaseModelValidation(IssueConfig.Value), IRawCommandHandler, ICommandSchemaProvider
+{
+    /// <inheritdoc/>
+    public async Task<JObject> Handle(string commandName, JObject command, SALContext context) => await (manager.GetService("Issue") ?? throw new SALCommandException("ModelNotLoaded", "CRUD-модель 'Issue' не загружена в рантайме")).ExecuteAsync("AddList", command);
+
+    /// <inheritdoc/>
+    public PropertyConfig[] GetCommandSchema(string commandName) => CommandSchemas.Of(_config, "AddList");
+
+    /// <inheritdoc/>
+    public PropertyConfig[]? GetResultSchema(string commandName) => null;
+}

@@ -1,0 +1,36 @@
+using CRUD.Core;
+using CRUD.Core.Definitions;
+using CRUD.Core.Implementations.Validation;
+using CRUD.Core.EventBus;
+using CRUD.Core.Syntax.Common;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Threading.Tasks;
+using SAL.Abstractions;
+using SAL.Schema;
+using SAL.Schema.Filters;
+
+namespace CRUD.Models.Layer
+{
+    [Command("Layers.Delete")]
+    public class LayerDeleteCommandHandler : BaseModelValidation, IRawCommandHandler, ICommandSchemaProvider
+
+    {
+        private readonly ICRUDServiceManager _manager;
+
+        public LayerDeleteCommandHandler(ICRUDServiceManager manager) : base(LayerConfig.Value) => _manager = manager;
+
+        public async Task<JObject> Handle(string commandName, JObject command, SALContext context)
+        {
+            return await (_manager.GetService(@"Layer")
+                ?? throw new SALCommandException("ModelNotLoaded",
+                    "CRUD-модель 'Layer' не загружена в рантайме"))
+                .ExecuteAsync("Delete", command);
+        }
+
+        public PropertyConfig[] GetCommandSchema(string commandName) => CommandSchemas.Of(_config, "Delete");
+
+        public PropertyConfig[]? GetResultSchema(string commandName) => null;
+    }
+}

@@ -1,0 +1,61 @@
+namespace CRUD.Project
+{
+    using Newtonsoft.Json.Linq;
+    using Newtonsoft.Json.Schema;
+    using SAL.API;
+    using SAL.CRUD.Core.Definitions;
+    using SAL.CRUD.Core.Implementations.Validation;
+    using SAL.Infrastructure;
+    using System.Threading.Tasks;
+
+    [SalCommandName("Projects.GetList")]
+    public class ProjectGetListCommandHandler : BaseModelValidation, ICommonCommandHandler2, ICommandSchemeCreator
+    {
+        private readonly ICRUDServiceManager _manager;
+        private readonly ISalClient _salClient;
+
+        public ProjectGetListCommandHandler(ICRUDServiceManager manager, ISalClient salClient)
+            : base(salClient, ProjectConfig.Value)
+        {
+            _manager = manager;
+            _salClient = salClient;
+        }
+
+        public async Task Handle(JObject command, CommandContext commandContext, ExecutingContext executingContext)
+        {
+            try
+            {
+                if (!await ValidateCommand("GetList", command, commandContext))
+                    return;
+
+                var service = _manager.GetService("Project")
+                    ?? throw SalError.CreateException("ModelNotLoaded", "CRUD-модель 'Project' не загружена в рантайме");
+
+                var commandResult = await service.ExecuteAsync("GetList", command);
+                await _salClient.PublishResultAsync(commandResult, "Success", commandContext);
+            }
+            catch (System.Exception ex)
+            {
+                var dto = SalError.ToDto(ex, "Fatal");
+                await _salClient.PublishResultAsync(dto, commandContext);
+            }
+        }
+
+        public JSchema GetCommandSchema(string commandName)
+        {
+            return new JSchema
+            {
+                Type = JSchemaType.Object,
+                Properties =
+                {
+                    ["Ids"] = new JSchema { Type = JSchemaType.Array, Items = { new JSchema { Type = JSchemaType.Integer } } }
+                }
+            };
+        }
+
+        public JSchema GetResultSchema(string commandName)
+        {
+            return new JSchema();
+        }
+    }
+}

@@ -1,0 +1,114 @@
+namespace CRUD.Project
+{
+    using Newtonsoft.Json.Linq;
+    using Newtonsoft.Json.Schema;
+    using SAL.API;
+    using SAL.CRUD.Core.Definitions;
+    using SAL.CRUD.Core.Implementations.Validation;
+    using SAL.Infrastructure;
+    using System.Threading.Tasks;
+
+    [SalCommandName("Projects.QueryFilter")]
+    public class ProjectQueryFilterCommandHandler : BaseModelValidation, ICommonCommandHandler2, ICommandSchemeCreator
+    {
+        private readonly ICRUDServiceManager _manager;
+        private readonly ISalClient _salClient;
+
+        public ProjectQueryFilterCommandHandler(ICRUDServiceManager manager, ISalClient salClient)
+            : base(salClient, ProjectConfig.Value)
+        {
+            _manager = manager;
+            _salClient = salClient;
+        }
+
+        public async Task Handle(JObject command, CommandContext commandContext, ExecutingContext executingContext)
+        {
+            try
+            {
+                if (!await ValidateCommand("QueryFilter", command, commandContext))
+                    return;
+
+                var service = _manager.GetService("Project")
+                    ?? throw SalError.CreateException("ModelNotLoaded", "CRUD-модель 'Project' не загружена в рантайме");
+
+                var commandResult = await service.ExecuteAsync("QueryFilter", command);
+                await _salClient.PublishResultAsync(commandResult, "Success", commandContext);
+            }
+            catch (System.Exception ex)
+            {
+                var dto = SalError.ToDto(ex, "Fatal");
+                await _salClient.PublishResultAsync(dto, commandContext);
+            }
+        }
+
+        public JSchema GetCommandSchema(string commandName)
+        {
+            return new JSchema
+            {
+                Type = JSchemaType.Object,
+                Properties =
+                {
+                    ["Filter"] = new JSchema
+                    {
+                        Type = JSchemaType.Object | JSchemaType.Null,
+                        Properties =
+                        {
+                            ["Operator"] = new JSchema { Type = JSchemaType.String, Default = "And", Enum = { "And", "Or" } },
+                            ["Conditions"] = new JSchema
+                            {
+                                Type = JSchemaType.Array,
+                                Items =
+                                {
+                                    new JSchema
+                                    {
+                                        Type = JSchemaType.Object,
+                                        AnyOf =
+                                        {
+                                            new JSchema
+                                            {
+                                                Type = JSchemaType.Object,
+                                                Properties =
+                                                {
+                                                    ["Name"] = new JSchema { Type = JSchemaType.String, Default = "Id" },
+                                                    ["Type"] = new JSchema { Type = JSchemaType.String, Default = "long" },
+                                                    ["Compare"] = new JSchema { Type = JSchemaType.String, Default = "Equal", Enum = { "Equal", "NotEqual", "LessThan", "LessThanOrEqual", "GreaterThan", "GreaterThanOrEqual", "StartsWith", "Contains", "EndsWith", "NotStartsWith", "NotContains", "NotEndsWith", "Regex", "NotRegex", "RegexCase", "NotRegexCase", "In", "NotIn", "IsNull", "IsNotNull", "Between", "NotBetween", "JsonIn", "JsonNotIn", "JsonPath", "JsonArrayIn", "JsonArrayNotIn" } },
+                                                    ["Value"] = new JSchema { Type = JSchemaType.String | JSchemaType.Array | JSchemaType.Object | JSchemaType.Integer | JSchemaType.Number | JSchemaType.Boolean | JSchemaType.Null, Default = 1 }
+                                                }
+                                            },
+                                            new JSchema
+                                            {
+                                                Type = JSchemaType.Object,
+                                                Properties =
+                                                {
+                                                    ["Operator"] = new JSchema { Type = JSchemaType.String, Default = "And", Enum = { "And", "Or" } },
+                                                    ["Conditions"] = new JSchema { Type = JSchemaType.Array }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    },
+                    ["Limit"] = new JSchema { Type = JSchemaType.Integer | JSchemaType.Null, Default = 10 },
+                    ["Offset"] = new JSchema { Type = JSchemaType.Integer | JSchemaType.Null, Default = 0 },
+                    ["OrderBy"] = new JSchema
+                    {
+                        Type = JSchemaType.Object | JSchemaType.Null,
+                        Required = { "Name", "Desc" },
+                        Properties =
+                        {
+                            ["Name"] = new JSchema { Type = JSchemaType.String, Default = "Id" },
+                            ["Desc"] = new JSchema { Type = JSchemaType.Boolean, Default = true }
+                        }
+                    }
+                }
+            };
+        }
+
+        public JSchema GetResultSchema(string commandName)
+        {
+            return new JSchema();
+        }
+    }
+}

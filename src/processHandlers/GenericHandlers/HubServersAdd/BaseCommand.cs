@@ -1,0 +1,14 @@
+using Autofac;
+using ProcessHandler.Core.Definitions;
+using ProcessHandler.Core.Implementations.Front;
+using SAL.Abstractions;
+
+namespace GenericHandlers.HubServersAdd;
+
+[Command("Hub.Servers.Add", Exposure.Public)]
+public class HubServersAddFrontHandlerExecute : BaseFrontHandlerExecute
+{
+    public HubServersAddFrontHandlerExecute(ILifetimeScope scope)
+        : base(scope, HubServersAddProcessConfig.Value)
+    { }
+}

@@ -1,0 +1,14 @@
+using Autofac;
+using ProcessHandler.Core.Definitions;
+using ProcessHandler.Core.Implementations.Front;
+using SAL.Abstractions;
+
+namespace GenericHandlers.HubServersGet;
+
+[Command("Hub.Servers.Get", Exposure.Public)]
+public class HubServersGetFrontHandlerExecute : BaseFrontHandlerExecute
+{
+    public HubServersGetFrontHandlerExecute(ILifetimeScope scope)
+        : base(scope, HubServersGetProcessConfig.Value)
+    { }
+}

@@ -1,0 +1,14 @@
+using Autofac;
+using ProcessHandler.Core.Definitions;
+using ProcessHandler.Core.Implementations.Front;
+using SAL.Abstractions;
+
+namespace GenericHandlers.HubServersProjectsContoursQuery;
+
+[Command("Hub.Servers.Projects.Contours.Query", Exposure.Public)]
+public class HubServersProjectsContoursQueryFrontHandlerExecute : BaseFrontHandlerExecute
+{
+    public HubServersProjectsContoursQueryFrontHandlerExecute(ILifetimeScope scope)
+        : base(scope, HubServersProjectsContoursQueryProcessConfig.Value)
+    { }
+}

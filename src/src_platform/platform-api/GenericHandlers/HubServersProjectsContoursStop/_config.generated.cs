@@ -1,0 +1,40 @@
+using SAL.Abstractions;
+using SAL.Schema;
+using Autofac;
+using ProcessHandler.Core.Settings;
+using ProcessHandler.Core.Definitions;
+using ProcessHandler.Core.Implementations.Front;
+
+namespace GenericHandlers.HubServersProjectsContoursStop;
+
+public static class HubServersProjectsContoursStopProcessConfig
+{
+    public static readonly FrontProcessConfig Value = new FrontProcessConfig
+    {
+        Method = "Hub.Servers.Projects.Contours.Stop",
+        HandlerType = "Execute",
+        ProcessName = "Hub.Servers.Projects.Contours.Stop",
+        SaveManual = true,
+        SaveCompleted = true,
+        CommandDto = new[]
+        {
+            new PropertyConfig { Name = "ContourId", Type = "long" }
+        },
+        ResultDto = new[]
+        {
+            new PropertyConfig { Name = "OperationId", Type = "long" },
+            new PropertyConfig { Name = "LogTail", Type = "string" }
+        },
+        ErrorsDto = new[]
+        {
+            new ErrorConfig { Code = "ContourNotFound", Description = "Контура нет — снесён или ссылка устарела" },
+        },
+    };
+}
+
+[Command("Hub.Servers.Projects.Contours.Stop", Exposure.ClientExternalAndClientInternal)]
+public class HubServersProjectsContoursStopFrontHandlerExecute : BaseFrontHandlerExecute
+{
+    public HubServersProjectsContoursStopFrontHandlerExecute(ILifetimeScope scope)
+        : base(scope, HubServersProjectsContoursStopProcessConfig.Value) { }
+}
