@@ -1,0 +1,115 @@
+// Platform host stand-in: the program's start. Loads the CRUD models, registers every handler class by its
+// command attribute (Autofac), and serves typed commands: one a line, "<command name> <JSON>", each result
+// printed as one line of JSON, an error as {"Error":{"Code":...,"Message":...}}.
+using System.Reflection;
+using Autofac;
+using CRUD.Core.Definitions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SAL.Abstractions;
+
+namespace Hub.Host
+{
+    public class HubHost : IDisposable
+    {
+        private readonly Dictionary<string, Type> _handlers = new();
+        private readonly object _outputLock = new();
+
+        public HubHost(HubSettings settings, TextWriter output = null)
+        {
+            Settings = settings;
+            Output = output ?? Console.Out;
+            var assembly = typeof(HubHost).Assembly;
+            Models = CrudServiceManager.Load(assembly, settings.Database);
+            Models.CreateTables(settings.Database);
+
+            var builder = new ContainerBuilder();
+            builder.RegisterInstance(this);
+            builder.RegisterInstance(settings);
+            builder.RegisterInstance(Models).As<ICRUDServiceManager>().AsSelf();
+            foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract))
+                foreach (var attribute in type.GetCustomAttributes<CommandAttribute>())
+                {
+                    _handlers[attribute.Name] = type;
+                    builder.RegisterType(type).AsSelf();
+                }
+            Container = builder.Build();
+        }
+
+        public HubSettings Settings { get; }
+        public TextWriter Output { get; }
+        public CrudServiceManager Models { get; }
+        public IContainer Container { get; }
+        public IReadOnlyDictionary<string, Type> Handlers => _handlers;
+
+        /// <summary>Sends a command to the handler registered under its name and answers its result.</summary>
+        public async Task<JObject> Send(string commandName, JObject command, SALContext context = null)
+        {
+            if (!_handlers.TryGetValue(commandName, out var type))
+                throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не зарегистрирована");
+            await using var scope = Container.BeginLifetimeScope();
+            var handler = scope.Resolve(type);
+            return handler switch
+            {
+                IRawCommandHandler raw => await raw.Handle(commandName, command ?? new JObject(), context ?? new SALContext()),
+                _ => throw new SALCommandException("HandlerNotConfigured", $"Класс '{type.Name}' команды '{commandName}' не обрабатывает команды")
+            };
+        }
+
+        /// <summary>Runs one typed line, "<command name> <JSON>", and answers what is printed for it.</summary>
+        public async Task<string> Run(string line)
+        {
+            line = line?.Trim();
+            if (string.IsNullOrEmpty(line) || line.StartsWith('#')) return null;
+            var space = line.IndexOfAny([' ', '\t']);
+            var name = space < 0 ? line : line[..space];
+            var json = space < 0 ? "" : line[(space + 1)..].Trim();
+            JToken result;
+            try
+            {
+                var command = json.Length == 0 ? new JObject() : JObject.Parse(json);
+                result = await Send(name, command);
+            }
+            catch (Exception e)
+            {
+                result = ErrorOf(e);
+            }
+            var text = (result ?? new JObject()).ToString(Formatting.None);
+            Print(text);
+            return text;
+        }
+
+        public void Print(string text)
+        {
+            lock (_outputLock) Output.WriteLine(text);
+        }
+
+        public static JObject ErrorOf(Exception e)
+        {
+            while (e is AggregateException or TargetInvocationException && e.InnerException != null) e = e.InnerException;
+            var (code, message) = e switch
+            {
+                SALCommandException c => (c.Code, c.Message),
+                JsonException j => ("InvalidJson", j.Message),
+                _ => ("InternalError", e.Message)
+            };
+            return new JObject { ["Error"] = new JObject { ["Code"] = code, ["Message"] = message } };
+        }
+
+        public void Dispose() => Container.Dispose();
+
+        public static async Task<int> Main(string[] args)
+        {
+            using var host = new HubHost(HubSettings.Load());
+            if (args.Length > 0)
+            {
+                var text = await host.Run(string.Join(' ', args));
+                return text != null && text.StartsWith("{\"Error\"") ? 1 : 0;
+            }
+            string line;
+            while ((line = Console.ReadLine()) != null)
+                await host.Run(line);
+            return 0;
+        }
+    }
+}
