@@ -30,9 +30,6 @@ namespace CRUD.Core.Implementations
     /// <summary>What both repository kinds share: the mapping hooks and every CRUD action.</summary>
     public abstract class CrudRepositoryBase<TEntity, TKey> : ICrudTableOwner where TEntity : class, IEntity<TKey>
     {
-        /// <summary>The key under which a model read with its version carries it.</summary>
-        public const string VersionKey = "RowVersion";
-
         private CrudStore<TEntity, TKey> _store;
 
         protected CrudRepositoryBase(ModelConfig config)
@@ -107,7 +104,7 @@ namespace CRUD.Core.Implementations
         private JObject Out((TEntity Entity, long Version) row, bool withVersion, string[] returnProperties)
         {
             var model = ToModel(row.Entity, returnProperties);
-            if (withVersion) model[VersionKey] = row.Version;
+            if (withVersion) model[CRUD.Core.Contract.CRUDReply.VersionKey] = row.Version;
             return model;
         }
 

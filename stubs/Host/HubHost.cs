@@ -27,6 +27,9 @@ namespace Hub.Host
             builder.RegisterInstance(this);
             builder.RegisterInstance(settings);
             builder.RegisterInstance(Models).As<ICRUDServiceManager>().AsSelf();
+            Engine = new ProcessEngine(this, assembly.GetTypes(), new UnavailableAgents());
+            Engine.Ended += Announce;
+            builder.RegisterInstance(Engine);
             foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract))
                 foreach (var attribute in type.GetCustomAttributes<CommandAttribute>())
                 {
@@ -39,11 +42,12 @@ namespace Hub.Host
         public HubSettings Settings { get; }
         public TextWriter Output { get; }
         public CrudServiceManager Models { get; }
+        public ProcessEngine Engine { get; }
         public IContainer Container { get; }
         public IReadOnlyDictionary<string, Type> Handlers => _handlers;
 
         /// <summary>Sends a command to the handler registered under its name and answers its result.</summary>
-        public async Task<JObject> Send(string commandName, JObject command, SALContext context = null)
+        public async Task<JObject> Send(string commandName, JObject command, SALContext context = null, ProcessRun caller = null)
         {
             if (!_handlers.TryGetValue(commandName, out var type))
                 throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не зарегистрирована");
@@ -79,6 +83,16 @@ namespace Hub.Host
             return text;
         }
 
+        /// <summary>Prints the end of a run that an Async front handler started.</summary>
+        private void Announce(ProcessRun run, ELTATIX.Common.Definitions.Process.ProcessOutcome outcome)
+        {
+            if (!run.Announce) return;
+            var end = new JObject { ["ProcessId"] = run.Id };
+            if (outcome.Success) end["Result"] = outcome.Result;
+            else end["Error"] = new JObject { ["Code"] = outcome.Error?.Code, ["Message"] = outcome.Error?.Message };
+            Print(end.ToString(Formatting.None));
+        }
+
         public void Print(string text)
         {
             lock (_outputLock) Output.WriteLine(text);
@@ -104,11 +118,13 @@ namespace Hub.Host
             if (args.Length > 0)
             {
                 var text = await host.Run(string.Join(' ', args));
+                await host.Engine.Idle();
                 return text != null && text.StartsWith("{\"Error\"") ? 1 : 0;
             }
             string line;
             while ((line = Console.ReadLine()) != null)
                 await host.Run(line);
+            await host.Engine.Idle();
             return 0;
         }
     }

@@ -17,6 +17,16 @@ namespace Hub.Host
 
         public Dictionary<string, ICrudTableOwner> Repositories { get; } = new();
 
+        /// <summary>The model a repository's entity type belongs to.</summary>
+        public string ModelOf(Type entityType) => Repositories.Values.FirstOrDefault(r => EntityOf(r.GetType()) == entityType)?.Config.Name;
+
+        private static Type EntityOf(Type repository)
+        {
+            for (var t = repository; t != null; t = t.BaseType)
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(CrudRepositoryBase<,>)) return t.GetGenericArguments()[0];
+            return null;
+        }
+
         public ICRUDCommandExecutor? GetService(string modelName) => modelName != null && _executors.TryGetValue(modelName, out var e) ? e : null;
 
         public void Add(string modelName, ICRUDCommandExecutor executor) => _executors[modelName] = executor;

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using SAL.Schema;
 using System.ComponentModel;
-using ELTATIX.Common.CommandHandler;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 

@@ -10,11 +10,6 @@ using static ELTATIX.Script.Helpers.QB;
 
 namespace ELTATIX.Sources.PROCESS
 {
-    public class HubProjectsAddErrors
-    {
-        public const string NameAlreadyExists = "NameAlreadyExists";
-    }
-
     [Process("Hub.Projects.Add")]
     public class HubProjectsAdd : BaseTypedProcess<HubProjectsAddInitObject, HubProjectsAddContext, HubProjectsAddProcessResult>, IProcessScript
     {
