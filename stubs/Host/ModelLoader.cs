@@ -17,8 +17,10 @@ namespace Hub.Host
 
         public Dictionary<string, ICrudTableOwner> Repositories { get; } = new();
 
-        /// <summary>The model a repository's entity type belongs to.</summary>
-        public string ModelOf(Type entityType) => Repositories.Values.FirstOrDefault(r => EntityOf(r.GetType()) == entityType)?.Config.Name;
+        /// <summary>The model an entity type belongs to: its repository's, else that of a repository of an entity of the same name (another version's class).</summary>
+        public string ModelOf(Type entityType) =>
+            (Repositories.Values.FirstOrDefault(r => EntityOf(r.GetType()) == entityType)
+             ?? Repositories.Values.FirstOrDefault(r => EntityOf(r.GetType())?.Name == entityType.Name))?.Config.Name;
 
         private static Type EntityOf(Type repository)
         {
