@@ -10,6 +10,11 @@ using SAL.Abstractions;
 
 namespace Hub.Host
 {
+    /// <summary>A stand-in service that lives as long as the host: one instance, made when the host starts, disposed with it.</summary>
+    public interface IHostService
+    {
+    }
+
     public class HubHost : IDisposable
     {
         private readonly Dictionary<string, Type> _handlers = new();
@@ -36,7 +41,12 @@ namespace Hub.Host
                     _handlers[attribute.Name] = type;
                     builder.RegisterType(type).AsSelf();
                 }
+            var services = assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(IHostService).IsAssignableFrom(t)).ToList();
+            foreach (var type in services)
+                builder.RegisterType(type).AsSelf().SingleInstance();
             Container = builder.Build();
+            foreach (var type in services)
+                Container.Resolve(type);
         }
 
         public HubSettings Settings { get; }
