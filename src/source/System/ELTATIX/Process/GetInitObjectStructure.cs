@@ -3,10 +3,9 @@ using Newtonsoft.Json.Linq;
 namespace ELTATIX.Sources.PROCESS
 {
     using System.Linq;
-    using CRUD.Models.ProcessType;
     using Newtonsoft.Json;
-    using WFM.Common.Definitions.Process;
-    using WFM.Common.Definitions.Stages.Definitions;
+    using ELTATIX.Common.Definitions.Process;
+    using ELTATIX.Common.Definitions.Stages.Definitions;
 
     public class SystemWFMProcessGetInitObjectStructureInitObject
     {
