@@ -27,7 +27,7 @@ namespace Hub.Host
             builder.RegisterInstance(this);
             builder.RegisterInstance(settings);
             builder.RegisterInstance(Models).As<ICRUDServiceManager>().AsSelf();
-            Engine = new ProcessEngine(this, assembly.GetTypes(), new UnavailableAgents());
+            Engine = new ProcessEngine(this, assembly.GetTypes(), new LocalAgents(this));
             Engine.Ended += Announce;
             builder.RegisterInstance(Engine);
             foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract))
