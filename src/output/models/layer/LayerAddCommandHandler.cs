@@ -1,7 +1,6 @@
 using CRUD.Core;
 using CRUD.Core.Definitions;
 using CRUD.Core.Implementations.Validation;
-using CRUD.Core.EventBus;
 using CRUD.Core.Syntax.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -2,7 +2,6 @@ using Autofac;
 using CRUD.Core;
 using CRUD.Core.Definitions;
 using CRUD.Core.Implementations.Validation;
-using CRUD.Core.EventBus;
 using CRUD.Core.Syntax.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -3,7 +3,6 @@ using SAL.Abstractions;
 using SAL.Schema;
 using Newtonsoft.Json.Linq;
 using CRUD.Core.Definitions;
-using CRUD.Core.Components.Base;
 using CRUD.Core.Implementations.Validation;
 using CRUD.Core.Syntax.Common;
 

@@ -1,0 +1,36 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Hub.Tests
+{
+    /// <summary>Each model's commands through the host's dispatch: add, read, filter, update, delete.</summary>
+    [Collection("hub")]
+    public class HubModelsTests
+    {
+        private readonly HubFixture _hub;
+
+        public HubModelsTests(HubFixture hub)
+        {
+            _hub = hub;
+        }
+
+        private static object Is(string name, object value, string compare = "Equal") => new { Name = name, Compare = compare, Value = value };
+
+        [Fact]
+        public async Task LayerCommandsAddReadFilterUpdateDelete()
+        {
+            (await _hub.Run("Layers.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("Layers.Add {\"Name\":\"core\",\"Type\":\"unique\",\"Repo\":\"/srv/core.git\"}")).Ok()["Model"]["Id"];
+            (await _hub.Run("Layers.AddList", new { Models = new[] { new { Name = "ui", Type = "multiple", Repo = "ui.git" } } })).Ok();
+            (await _hub.Run("Layers.Add {\"Name\":\"bad\",\"Type\":\"other\",\"Repo\":\"x\"}")).IsError("ValidationFailed");
+
+            var found = (await _hub.Run("Layers.QueryFilter", new { Filter = Is("Type", "unique") })).Ok();
+            Assert.Equal(id, (long)found["Models"].Single()["Id"]);
+            (await _hub.Run("Layers.Update", new { Model = new { Id = id, Kind = "dynamic" } })).Ok();
+            Assert.Equal("dynamic", (string)(await _hub.Run("Layers.Get", new { Id = id })).Ok()["Model"]["Kind"]);
+
+            (await _hub.Run("Layers.Delete", new { Id = id })).Ok();
+            Assert.Equal(new[] { "ui" }, (await _hub.Run("Layers.GetAll {}")).Ok()["Models"].Select(m => (string)m["Name"]));
+        }
+    }
+}
