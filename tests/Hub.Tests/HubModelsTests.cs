@@ -32,5 +32,21 @@ namespace Hub.Tests
             (await _hub.Run("Layers.Delete", new { Id = id })).Ok();
             Assert.Equal(new[] { "ui" }, (await _hub.Run("Layers.GetAll {}")).Ok()["Models"].Select(m => (string)m["Name"]));
         }
+
+        [Fact]
+        public async Task ProjectLayerCommandsAddReadFilterUpdateDelete()
+        {
+            (await _hub.Run("ProjectLayers.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("ProjectLayers.Add {\"ProjectId\":1,\"LayerId\":2}")).Ok()["Model"]["Id"];
+            (await _hub.Run("ProjectLayers.AddList", new { Models = new[] { new { ProjectId = 1, LayerId = 3 }, new { ProjectId = 2, LayerId = 3 } } })).Ok();
+
+            var first = (await _hub.Run("ProjectLayers.QueryFilterFirst", new { Filter = Is("ProjectId", 1), OrderBy = new { Name = "LayerId", Desc = true } })).Ok();
+            Assert.Equal(3, (long)first["Model"]["LayerId"]);
+            (await _hub.Run("ProjectLayers.Update", new { Model = new { Id = id, LayerId = 5 } })).Ok();
+            Assert.Equal(5, (long)(await _hub.Run("ProjectLayers.Get", new { Id = id })).Ok()["Model"]["LayerId"]);
+
+            (await _hub.Run("ProjectLayers.Delete", new { Id = id })).Ok();
+            Assert.Equal(2, (int)(await _hub.Run("ProjectLayers.QueryFilter {}")).Ok()["Total"]);
+        }
     }
 }
