@@ -48,5 +48,22 @@ namespace Hub.Tests
             (await _hub.Run("ProjectLayers.Delete", new { Id = id })).Ok();
             Assert.Equal(2, (int)(await _hub.Run("ProjectLayers.QueryFilter {}")).Ok()["Total"]);
         }
+
+        [Fact]
+        public async Task ProjectRepositoryCommandsKeepOneLinkOfAPair()
+        {
+            (await _hub.Run("ProjectRepositories.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("ProjectRepositories.Add {\"ProjectId\":1,\"RepositoryId\":2}")).Ok()["result"]["Id"];
+            (await _hub.Run("ProjectRepositories.Add {\"ProjectId\":1,\"RepositoryId\":2}")).IsError("UniqueViolation");
+            (await _hub.Run("ProjectRepositories.AddList", new { Models = new[] { new { ProjectId = 2, RepositoryId = 2 } } })).Ok();
+
+            var found = (await _hub.Run("ProjectRepositories.QueryFilterSingle", new { Filter = Is("ProjectId", 1) })).Ok();
+            Assert.Equal(id, (long)found["result"]["Id"]);
+            (await _hub.Run("ProjectRepositories.Update", new { Model = new { Id = id, RepositoryId = 3 } })).Ok();
+            Assert.Equal(3, (long)(await _hub.Run("ProjectRepositories.Get", new { Id = id })).Ok()["result"]["RepositoryId"]);
+
+            (await _hub.Run("ProjectRepositories.DeleteList", new { Ids = new[] { id } })).Ok();
+            Assert.Equal(1, (int)(await _hub.Run("ProjectRepositories.QueryFilter {}")).Ok()["total"]);
+        }
     }
 }
