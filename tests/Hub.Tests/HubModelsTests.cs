@@ -65,5 +65,22 @@ namespace Hub.Tests
             (await _hub.Run("ProjectRepositories.DeleteList", new { Ids = new[] { id } })).Ok();
             Assert.Equal(1, (int)(await _hub.Run("ProjectRepositories.QueryFilter {}")).Ok()["total"]);
         }
+
+        [Fact]
+        public async Task IssueCommandsAddReadFilterUpdateDelete()
+        {
+            (await _hub.Run("Issues.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("Issues.Add {\"ProjectId\":1,\"Title\":\"crash\",\"Kind\":\"bug\",\"Status\":\"open\"}")).Ok()["result"]["Id"];
+            (await _hub.Run("Issues.AddList", new { Models = new[] { new { ProjectId = 1, Title = "login", Kind = "feature", Status = "done" } } })).Ok();
+            (await _hub.Run("Issues.Add {\"ProjectId\":1,\"Title\":\"x\",\"Kind\":\"bug\",\"Status\":\"lost\"}")).IsError("ValidationFailed");
+
+            Assert.Equal(id, (long)(await _hub.Run("Issues.QueryFilterSingle", new { Filter = Is("Status", "open") })).Ok()["result"]["Id"]);
+            (await _hub.Run("Issues.Update", new { Model = new { Id = id, Status = "in_progress", Branch = "task-1" } })).Ok();
+            var issue = (await _hub.Run("Issues.Get", new { Id = id })).Ok()["result"];
+            Assert.Equal(("in_progress", "crash"), ((string)issue["Status"], (string)issue["Title"]));
+
+            (await _hub.Run("Issues.Delete", new { Id = id })).Ok();
+            Assert.Equal(1, (int)(await _hub.Run("Issues.QueryFilter {}")).Ok()["total"]);
+        }
     }
 }

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using SAL.Abstractions;
-using SAL.Abstractions.Domains;
 
 namespace CRUD.Models.Issue
 {
