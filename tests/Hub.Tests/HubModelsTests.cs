@@ -82,5 +82,18 @@ namespace Hub.Tests
             (await _hub.Run("Issues.Delete", new { Id = id })).Ok();
             Assert.Equal(1, (int)(await _hub.Run("Issues.QueryFilter {}")).Ok()["total"]);
         }
+
+        [Fact]
+        public async Task IssueHistoryCommandsAddReadFilterOnly()
+        {
+            var issue = Environment.TickCount64;
+            var id = (long)(await _hub.Run("IssueHistory.Add", new { IssueId = issue, At = "2025-01-02T03:04:05Z", GroupId = "g1", Kind = "state", NewValue = "done" })).Ok()["Value"]["Id"];
+            (await _hub.Run("IssueHistory.AddList", new { Models = new[] { new { IssueId = issue, At = "2025-01-03T00:00:00Z", GroupId = "g2", Kind = "comment" } } })).Ok();
+
+            var found = (await _hub.Run("IssueHistory.QueryFilter", new { Filter = Is("IssueId", issue), OrderBy = new { Name = "At", Desc = true } })).Ok();
+            Assert.Equal(new[] { "comment", "state" }, found["Models"].Select(m => (string)m["Kind"]));
+            Assert.Equal("done", (string)(await _hub.Run("IssueHistory.Get", new { Id = id })).Ok()["Value"]["NewValue"]);
+            Assert.Equal("IssueHistory", (string)(await _hub.Run("IssueHistory.Config {}")).Ok()["ServiceType"]);
+        }
     }
 }
