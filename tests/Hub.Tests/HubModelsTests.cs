@@ -95,5 +95,20 @@ namespace Hub.Tests
             Assert.Equal("done", (string)(await _hub.Run("IssueHistory.Get", new { Id = id })).Ok()["Value"]["NewValue"]);
             Assert.Equal("IssueHistory", (string)(await _hub.Run("IssueHistory.Config {}")).Ok()["ServiceType"]);
         }
+
+        [Fact]
+        public async Task IssueLinkCommandsLinkTwoIssuesOnce()
+        {
+            var from = Environment.TickCount64;
+            var id = (long)(await _hub.Run("IssueLink.Add", new { FromId = from, ToId = from + 1, Kind = "depends_on" })).Ok()["model"]["Id"];
+            (await _hub.Run("IssueLink.Add", new { FromId = from, ToId = from + 1, Kind = "relates" })).IsError("UniqueViolation");
+
+            var found = (await _hub.Run("IssueLink.QueryFilterSingle", new { Filter = Is("FromId", from) })).Ok();
+            Assert.Equal("depends_on", (string)found["model"]["Kind"]);
+            Assert.Equal(from + 1, (long)(await _hub.Run("IssueLink.Get", new { Id = id })).Ok()["model"]["ToId"]);
+
+            (await _hub.Run("IssueLink.Delete", new { Id = id })).Ok();
+            Assert.Equal(0, (int)(await _hub.Run("IssueLink.QueryFilter", new { Filter = Is("FromId", from) })).Ok()["count"]);
+        }
     }
 }
