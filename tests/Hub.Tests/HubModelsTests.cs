@@ -110,5 +110,21 @@ namespace Hub.Tests
             (await _hub.Run("IssueLink.Delete", new { Id = id })).Ok();
             Assert.Equal(0, (int)(await _hub.Run("IssueLink.QueryFilter", new { Filter = Is("FromId", from) })).Ok()["count"]);
         }
+
+        [Fact]
+        public async Task ReleaseCommandsAddReadFilterUpdateDelete()
+        {
+            (await _hub.Run("Releases.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("Releases.Add", new { ProjectId = 1, Version = "1.0.0", Branch = "release/1.0.0", Status = "building" })).Ok()["Model"]["Id"];
+            (await _hub.Run("Releases.AddList", new { Models = new[] { new { ProjectId = 2, Version = "2.0.0", Branch = "release/2.0.0", Status = "built" } } })).Ok();
+
+            var found = (await _hub.Run("Releases.QueryFilter", new { Filter = Is("ProjectId", 1) })).Ok();
+            Assert.Equal((id, 1), ((long)found["Models"].Single()["Id"], (int)found["TotalCount"]));
+            (await _hub.Run("Releases.Update", new { Model = new { Id = id, Status = "failed", Failure = "build broke" } })).Ok();
+            Assert.Equal("build broke", (string)(await _hub.Run("Releases.QueryFilterFirst", new { Filter = Is("Status", "failed") })).Ok()["Model"]["Failure"]);
+
+            (await _hub.Run("Releases.Delete", new { Id = id })).Ok();
+            Assert.Equal(new[] { "2.0.0" }, (await _hub.Run("Releases.GetAll {}")).Ok()["Models"].Select(m => (string)m["Version"]));
+        }
     }
 }

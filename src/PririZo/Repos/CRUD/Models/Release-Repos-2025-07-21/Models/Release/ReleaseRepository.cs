@@ -1,7 +1,5 @@
-using Dapper;
 using Npgsql;
 using CRUD.Core.Definitions;
-using CRUD.Core.Extensions;
 using CRUD.Core.Implementations;
 using CRUD.Core.Settings;
 using Microsoft.EntityFrameworkCore;
