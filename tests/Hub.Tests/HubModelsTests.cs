@@ -126,5 +126,21 @@ namespace Hub.Tests
             (await _hub.Run("Releases.Delete", new { Id = id })).Ok();
             Assert.Equal(new[] { "2.0.0" }, (await _hub.Run("Releases.GetAll {}")).Ok()["Models"].Select(m => (string)m["Version"]));
         }
+
+        [Fact]
+        public async Task ReleaseInstallCommandsAddReadFilterUpdateDelete()
+        {
+            (await _hub.Run("ReleaseInstalls.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("ReleaseInstalls.Add", new { ReleaseId = 1, ContourId = 2, Status = "installing", ConfirmMode = "manual" })).Ok()["Model"]["Id"];
+            (await _hub.Run("ReleaseInstalls.AddList", new { Models = new[] { new { ReleaseId = 1, ContourId = 3, Status = "installed" } } })).Ok();
+
+            var found = (await _hub.Run("ReleaseInstalls.QueryFilter", new { Filter = Is("ContourId", 2) })).Ok();
+            Assert.Equal((id, 1), ((long)found["Items"].Single()["Id"], (int)found["TotalCount"]));
+            (await _hub.Run("ReleaseInstalls.Update", new { Model = new { Id = id, Status = "phase1_done", Phase = 1 } })).Ok();
+            Assert.Equal("phase1_done", (string)(await _hub.Run("ReleaseInstalls.Get", new { Id = id })).Ok()["Model"]["Status"]);
+
+            (await _hub.Run("ReleaseInstalls.Delete", new { Id = id })).Ok();
+            Assert.Equal(new[] { 3L }, (await _hub.Run("ReleaseInstalls.GetAll {}")).Ok()["Models"].Select(m => (long)m["ContourId"]));
+        }
     }
 }
