@@ -142,5 +142,21 @@ namespace Hub.Tests
             (await _hub.Run("ReleaseInstalls.Delete", new { Id = id })).Ok();
             Assert.Equal(new[] { 3L }, (await _hub.Run("ReleaseInstalls.GetAll {}")).Ok()["Models"].Select(m => (long)m["ContourId"]));
         }
+
+        [Fact]
+        public async Task SnapshotCommandsAddReadFilterUpdateDelete()
+        {
+            (await _hub.Run("Snapshots.DeleteAll {}")).Ok();
+            var id = (long)(await _hub.Run("Snapshots.Add", new { ServerId = 1, ProjectId = 2, ContourId = 3, Name = "snap-1", Status = "creating" })).Ok()["Result"]["Id"];
+            (await _hub.Run("Snapshots.AddList", new { Models = new[] { new { ServerId = 1, ProjectId = 2, ContourId = 4, Name = "snap-2", Status = "ready" } } })).Ok();
+
+            var found = (await _hub.Run("Snapshots.QueryFilter", new { Filter = Is("ContourId", 3) })).Ok();
+            Assert.Equal((id, 1), ((long)found["Result"].Single()["Id"], (int)found["Total"]));
+            (await _hub.Run("Snapshots.Update", new { Model = new { Id = id, Status = "ready", SizeBytes = 4096 } })).Ok();
+            Assert.Equal(4096, (long)(await _hub.Run("Snapshots.Get", new { Id = id })).Ok()["Result"]["SizeBytes"]);
+
+            (await _hub.Run("Snapshots.Delete", new { Id = id })).Ok();
+            Assert.Equal(new[] { "snap-2" }, (await _hub.Run("Snapshots.GetAll {}")).Ok()["Result"].Select(m => (string)m["Name"]));
+        }
     }
 }
