@@ -250,15 +250,16 @@ namespace CRUD.Core.Implementations
 
         public string KeyIn(IEnumerable<TKey> ids, List<NpgsqlParameter> parameters)
         {
-            parameters.Add(new NpgsqlParameter("k" + parameters.Count, Typed(ids.Select(id => Table.Key.ToDb(id)))));
+            parameters.Add(new NpgsqlParameter("k" + parameters.Count, Typed(ids.Select(id => Table.Key.ToDb(id)), Table.Key)));
             return $"{Table.Key.Quoted} = ANY(@k{parameters.Count - 1})";
         }
 
-        /// <summary>A typed array of database values, as PostgreSQL takes it for = ANY(...).</summary>
-        private Array Typed(IEnumerable<object> values)
+        /// <summary>A typed array of database values, as PostgreSQL takes it for = ANY(...); an empty one typed as the column.</summary>
+        private Array Typed(IEnumerable<object> values, EntityColumn column)
         {
             var list = values.Where(v => v != null && v is not DBNull).ToList();
-            var array = Array.CreateInstance(list.FirstOrDefault()?.GetType() ?? typeof(string), list.Count);
+            var type = list.FirstOrDefault()?.GetType() ?? Nullable.GetUnderlyingType(column.Converter?.ProviderClrType ?? column.ValueType) ?? column.Converter?.ProviderClrType ?? column.ValueType;
+            var array = Array.CreateInstance(type, list.Count);
             for (var i = 0; i < list.Count; i++) array.SetValue(list[i], i);
             return array;
         }
@@ -287,7 +288,7 @@ namespace CRUD.Core.Implementations
                 return "@" + p.ParameterName;
             }
             object Single(JToken value) => column.ToDb(column.FromJson(value));
-            Array Many(JToken value) => Typed((value is JArray a ? a : new JArray(value)).Select(v => Single(v)));
+            Array Many(JToken value) => Typed((value is JArray a ? a : new JArray(value)).Select(v => Single(v)), column);
             string Text(JToken value) => value?.Type == JTokenType.Null || value == null ? null : value.Type == JTokenType.String ? (string)value : value.ToString(Newtonsoft.Json.Formatting.None);
             var c = column.Quoted;
             var text = column.IsJson || column.IsArray ? $"{c}::text" : c;
@@ -317,7 +318,7 @@ namespace CRUD.Core.Implementations
                 CompareOperator.RegexCase => $"{text} ~* {P(Text(value), NpgsqlDbType.Text)}",
                 CompareOperator.NotRegexCase => $"{text} !~* {P(Text(value), NpgsqlDbType.Text)}",
                 CompareOperator.In => $"{c} = ANY({P(Many(value), null, true)})",
-                CompareOperator.NotIn => $"NOT ({c} = ANY({P(Many(value), null, true)}))",
+                CompareOperator.NotIn => $"({c} IS NULL OR NOT ({c} = ANY({P(Many(value), null, true)})))",
                 CompareOperator.IsNull => $"{c} IS NULL",
                 CompareOperator.IsNotNull => $"{c} IS NOT NULL",
                 CompareOperator.Between => $"{c} BETWEEN {P(Single(value[0]))} AND {P(Single(value[1]))}",
