@@ -1,7 +1,5 @@
 using CRUD.Core.Syntax.Common;
 using CRUD.Core.Implementations;
-using CRUD.Core.Implementations.Raw;
-using CRUD.Core.Implementations.Raw.Abstract;
 using CRUD.Core.Implementations.Validation;
 
 using CRUD.Core.Definitions;
