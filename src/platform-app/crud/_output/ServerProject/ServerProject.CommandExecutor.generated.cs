@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using CRUD.Core.Definitions;
 using CRUD.Core.Implementations.Validation;
-using CRUD.Core.Implementations.Versioning;
 using CRUD.Core.Syntax.Common;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;

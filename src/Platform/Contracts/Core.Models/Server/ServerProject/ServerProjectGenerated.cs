@@ -5,13 +5,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using CRUD.Core;
 using CRUD.Core.Definitions;
-using CRUD.Core.Definitions.Filter;
 using CRUD.Core.Implementations;
 using CRUD.Core.Settings;
 using SAL.Abstractions;
-using SAL.Abstractions.Contracts;
-using SAL.Abstractions.Extensions;
-using ELTATIX.Common.Implementations;
 using ProcessHandler.Core;
 
 
