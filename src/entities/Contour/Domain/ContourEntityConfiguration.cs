@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Npgsql;
 using SAL.Abstractions;
-using SAL.Abstractions.Domains;
 
 namespace CRUD.Models.Contour
 {
