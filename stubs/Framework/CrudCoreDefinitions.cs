@@ -66,6 +66,8 @@ namespace CRUD.Core.Definitions
         public IEnumerable<T> Models => Items;
         public int Count => Total;
         public int TotalCount => Total;
+        public IEnumerable<T> items => Items;
+        public int total => Total;
 
         public void Deconstruct(out IEnumerable<T> items, out int total)
         {
