@@ -2,7 +2,6 @@ using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using SAL.Abstractions;
-using SAL.Abstractions.Domains;
 
 namespace CRUD.Models.AdapterRepository;
 
