@@ -165,7 +165,7 @@ namespace CRUD.Models.Artifact
         {
             return JObject.FromObject(new
             {
-                Model = await repository.QueryFilterFirstAsync(FilterNode.From(command["Filter"]), orderBy:command["OrderBy"]?.ToObject<OrderBy?>(), defaults: command.Value<bool?>("Default") ?? false, withVersion:command.Value<bool?>("WithVersion") ?? false, command["ReturnProperties"]?.Select(x => x.Value<string>()).ToArray())
+                Model = await repository.QueryFilterFirstAsync(FilterNode.From(command["Filter"]), orderBy:command["OrderBy"]?.ToObject<OrderBy?>(), @default: command.Value<bool?>("Default") ?? false, withVersion:command.Value<bool?>("WithVersion") ?? false, command["ReturnProperties"]?.Select(x => x.Value<string>()).ToArray())
             });
         }
         public async Task<JObject> QueryFilterSingleAsync(JObject command)
