@@ -1,7 +1,6 @@
 using CRUD.Core.Implementations.Validation;
 using CRUD.Models.EventProcessHandler;
 using CRUD.Core.Definitions;
-using CRUD.Core.Helpers;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using SAL.Schema;

@@ -1,5 +1,4 @@
 using CRUD.Core.Definitions;
-using CRUD.Core.Exceptions;
 using CRUD.Core.Implementations;
 using Microsoft.EntityFrameworkCore;
 using SAL.Schema;

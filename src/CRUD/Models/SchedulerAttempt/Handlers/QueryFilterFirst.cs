@@ -4,7 +4,6 @@ using CRUD.Core.Syntax.Common;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using SAL.Schema;
-using SAL.Schema.Definitions;
 
 namespace CRUD.Models.SchedulerAttempt;
 

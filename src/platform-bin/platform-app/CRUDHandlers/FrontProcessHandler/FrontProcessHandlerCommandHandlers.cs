@@ -1,6 +1,4 @@
 using CRUD.Core.Definitions;
-using CRUD.Core.Implementations.Commands;
-using CRUD.Core.Implementations.ControllerFilter;
 using CRUD.Core.Implementations.Validation;
 using CRUD.Core.Syntax.Common;
 
@@ -12,7 +10,6 @@ using SAL.Schema;
 using System;
 using System.Threading.Tasks;
 
-using Command = SAL.Abstractions.CommandAttribute;
 
 
 

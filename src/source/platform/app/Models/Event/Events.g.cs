@@ -5,7 +5,6 @@ using SAL.Abstractions;
 using SAL.Schema;
 using CRUD.Core.Definitions;
 using CRUD.Core.Implementations.Validation;
-using CRUD.Core.Keywords;
 
 namespace CRUD.Models.Event;
 
