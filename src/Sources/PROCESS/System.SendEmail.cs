@@ -102,7 +102,7 @@ namespace ELTATIX.Sources.PROCESS
         
         public CRUDDefinition EmailTemplatesQueryFilter()
         {
-            return new CRUDDefinition("EmailTemplatesQueryFilter", "EmailTemplate", "QueryFilter")
+            return new CRUDDefinition("EmailTemplatesQueryFilter", "MailTemplate", "QueryFilter")
             {
                 GetData = (stage) => new
                 {
