@@ -26,14 +26,15 @@ namespace Hub.Host
             var builder = new ContainerBuilder();
             builder.RegisterInstance(this);
             builder.RegisterInstance(settings);
-            builder.RegisterInstance(Models).As<ICRUDServiceManager>().AsSelf();
+            builder.RegisterInstance(Models).As<ICRUDServiceManager>().As<SAL.CRUD.Core.Definitions.ICRUDServiceManager>().AsSelf();
             Engine = new ProcessEngine(this, assembly.GetTypes(), new UnavailableAgents());
             Engine.Ended += Announce;
             builder.RegisterInstance(Engine);
             foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract))
-                foreach (var attribute in type.GetCustomAttributes<CommandAttribute>())
+                foreach (var name in type.GetCustomAttributes<CommandAttribute>().Select(a => a.Name)
+                             .Concat(type.GetCustomAttributes<SAL.Infrastructure.SalCommandNameAttribute>().Select(a => a.CommandName)))
                 {
-                    _handlers[attribute.Name] = type;
+                    _handlers[name] = type;
                     builder.RegisterType(type).AsSelf();
                 }
             Container = builder.Build();
@@ -51,11 +52,13 @@ namespace Hub.Host
         {
             if (!_handlers.TryGetValue(commandName, out var type))
                 throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не зарегистрирована");
-            await using var scope = Container.BeginLifetimeScope();
+            var client = new PublishedAnswer();
+            await using var scope = Container.BeginLifetimeScope(b => b.RegisterInstance(client).As<SAL.API.ISalClient>());
             var handler = scope.Resolve(type);
             return handler switch
             {
                 IRawCommandHandler raw => await raw.Handle(commandName, command ?? new JObject(), context ?? new SALContext()),
+                SAL.API.ICommonCommandHandler2 older => await client.Of(older.Handle(command ?? new JObject(), new SAL.API.CommandContext(), new SAL.API.ExecutingContext())),
                 _ => throw new SALCommandException("HandlerNotConfigured", $"Класс '{type.Name}' команды '{commandName}' не обрабатывает команды")
             };
         }

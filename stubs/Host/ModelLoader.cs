@@ -1,7 +1,8 @@
 // Platform host stand-in: loads every CRUD model of the build. Each repository class is built with the
 // connection string, each executor with the repository its constructor asks for; executors are served by
 // model name (ICRUDServiceManager), and a model's table is created when missing (the platform's runtime
-// migrates models; the repository holds no DDL).
+// migrates models; the repository holds no DDL). Executors of the older generation (SAL.CRUD.Core) are loaded
+// alike; each generation's manager serves the executors of both, the other generation's adapted.
 using System.Reflection;
 using CRUD.Core.Definitions;
 using CRUD.Core.Implementations;
@@ -9,9 +10,10 @@ using Npgsql;
 
 namespace Hub.Host
 {
-    public class CrudServiceManager : ICRUDServiceManager
+    public class CrudServiceManager : ICRUDServiceManager, SAL.CRUD.Core.Definitions.ICRUDServiceManager
     {
         private readonly Dictionary<string, ICRUDCommandExecutor> _executors = new();
+        private readonly Dictionary<string, SAL.CRUD.Core.Definitions.ICRUDCommandExecutor> _older = new();
 
         public IReadOnlyDictionary<string, ICRUDCommandExecutor> Executors => _executors;
 
@@ -31,7 +33,29 @@ namespace Hub.Host
 
         public ICRUDCommandExecutor? GetService(string modelName) => modelName != null && _executors.TryGetValue(modelName, out var e) ? e : null;
 
+        SAL.CRUD.Core.Definitions.ICRUDCommandExecutor? SAL.CRUD.Core.Definitions.ICRUDServiceManager.GetService(string modelName) =>
+            modelName != null && _older.TryGetValue(modelName, out var e) ? e : GetService(modelName) is { } current ? new OlderExecutor(current) : null;
+
         public void Add(string modelName, ICRUDCommandExecutor executor) => _executors[modelName] = executor;
+
+        public void Add(string modelName, SAL.CRUD.Core.Definitions.ICRUDCommandExecutor executor)
+        {
+            _older[modelName] = executor;
+            _executors[modelName] = new CurrentExecutor(executor);
+        }
+
+        /// <summary>An executor of the current generation, as the older one calls it.</summary>
+        private sealed class OlderExecutor(ICRUDCommandExecutor executor) : SAL.CRUD.Core.Definitions.ICRUDCommandExecutor
+        {
+            public Task<Newtonsoft.Json.Linq.JObject> ExecuteAsync(string commandName, Newtonsoft.Json.Linq.JObject command) => executor.ExecuteAsync(commandName, command);
+        }
+
+        /// <summary>An executor of the older generation, as the current one calls it.</summary>
+        private sealed class CurrentExecutor(SAL.CRUD.Core.Definitions.ICRUDCommandExecutor executor) : ICRUDCommandExecutor
+        {
+            public Task<Newtonsoft.Json.Linq.JObject> ExecuteAsync(string commandName, Newtonsoft.Json.Linq.JObject? command) =>
+                executor.ExecuteAsync(commandName, command ?? new Newtonsoft.Json.Linq.JObject());
+        }
 
         /// <summary>Builds the repository and executor of each model found in the assembly.</summary>
         public static CrudServiceManager Load(Assembly assembly, string connection)
@@ -43,13 +67,15 @@ namespace Hub.Host
                 .Select(t => (ICrudTableOwner)Activator.CreateInstance(t, connection))
                 .ToList();
             foreach (var repository in repositories) manager.Repositories[repository.Config.Name] = repository;
-            foreach (var executor in types.Where(t => typeof(ICRUDCommandExecutor).IsAssignableFrom(t)))
+            foreach (var executor in types.Where(t => typeof(ICRUDCommandExecutor).IsAssignableFrom(t) || typeof(SAL.CRUD.Core.Definitions.ICRUDCommandExecutor).IsAssignableFrom(t)))
             {
                 var constructor = executor.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1);
                 var wanted = constructor?.GetParameters()[0].ParameterType;
                 var repository = repositories.FirstOrDefault(r => wanted != null && wanted.IsInstanceOfType(r));
                 if (repository == null) continue;
-                manager.Add(repository.Config.Name, (ICRUDCommandExecutor)constructor.Invoke([repository]));
+                var built = constructor.Invoke([repository]);
+                if (built is ICRUDCommandExecutor current) manager.Add(repository.Config.Name, current);
+                else manager.Add(repository.Config.Name, (SAL.CRUD.Core.Definitions.ICRUDCommandExecutor)built);
             }
             return manager;
         }
