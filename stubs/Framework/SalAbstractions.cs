@@ -31,6 +31,8 @@ namespace SAL.Abstractions
     public class SALContext
     {
         public long? AuthId { get; set; }
+        /// <summary>The process whose stage sends the command; null when a user types it.</summary>
+        public long? ProcessId { get; set; }
     }
 
     public interface IRawCommandHandler

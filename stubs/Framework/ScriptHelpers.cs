@@ -43,6 +43,17 @@ namespace ELTATIX.Script.Helpers
 
     public static class JTokenExtensions
     {
-        public static T As<T>(this JToken token) => token == null || token.Type == JTokenType.Null ? default : token.ToObject<T>();
+        public static T As<T>(this JToken token)
+        {
+            if (token == null || token.Type == JTokenType.Null) return default;
+            if (typeof(T) != typeof(JObject) && typeof(JObject).IsAssignableFrom(typeof(T)) && token is JObject source)
+            {
+                // A result class that is itself a JObject: the same properties, in an object of that class.
+                var copy = (JObject)Activator.CreateInstance(typeof(T));
+                foreach (var property in source.Properties()) copy.Add(property.Name, property.Value.DeepClone());
+                return (T)(object)copy;
+            }
+            return token.ToObject<T>();
+        }
     }
 }

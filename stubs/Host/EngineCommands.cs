@@ -4,7 +4,8 @@ using SAL.Abstractions;
 
 namespace Hub.Host
 {
-    /// <summary>ELTATIX.Start: starts a process by name and answers its id at once ({command, initObject} or {Process, InitObject}).</summary>
+    /// <summary>ELTATIX.Start: starts a process by name and answers its id at once ({command, initObject} or {Process, InitObject});
+    /// typed by a user, the host prints the process's end result when it ends.</summary>
     [Command("ELTATIX.Start", Exposure.Internal)]
     public class StartProcessCommand : IRawCommandHandler
     {
@@ -16,7 +17,7 @@ namespace Hub.Host
         {
             var name = (string)(command.GetValue("Process", StringComparison.OrdinalIgnoreCase) ?? command.GetValue("command", StringComparison.OrdinalIgnoreCase));
             var init = command.GetValue("InitObject", StringComparison.OrdinalIgnoreCase) ?? new JObject();
-            var run = _engine.Start(name, init, context?.AuthId);
+            var run = _engine.Start(name, init, context?.AuthId, context?.ProcessId == null);
             return Task.FromResult(new JObject { ["ProcessId"] = run.Id });
         }
     }

@@ -303,7 +303,7 @@ namespace Hub.Host
             }
 
             private async Task<JToken> Send(string command, JToken payload) =>
-                await _host.Send(command, payload as JObject ?? new JObject { ["Value"] = payload }, new SALContext { AuthId = (long?)_run.Process.Session["AuthId"] }, _run);
+                await _host.Send(command, payload as JObject ?? new JObject { ["Value"] = payload }, new SALContext { AuthId = (long?)_run.Process.Session["AuthId"], ProcessId = _run.Id }, _run);
 
             public Task<JToken> Script(CommandData data, string script, JToken payload) =>
                 _engine.Agents.Script(data?.CommandHandlerName, script, payload);
