@@ -43,6 +43,28 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task BenchFlowWritesItsRecordAndItsChildReadsItBack()
+        {
+            var flow = (await _hub.Run("System.Bench.Flow {\"Tag\":\"bench\",\"Seq\":7,\"Payload\":\"p\"}")).Ok();
+            Assert.Equal(1, (int)flow["Touched"]);
+
+            var record = (await _hub.Run("System.CRUD.Models.Action", new { Model = "BenchRecord", Action = "Get", Data = new { Id = (long)flow["Id"] } })).Ok();
+            Assert.Equal(1, (int)record["Model"]["Touched"]);
+            Assert.Equal("bench", (string)record["Model"]["Tag"]);
+        }
+
+        [Fact]
+        public async Task BenchCleanupDeletesEveryRecord()
+        {
+            (await _hub.Run("System.Bench.Flow {\"Tag\":\"old\",\"Seq\":1,\"Payload\":\"p\"}")).Ok();
+
+            (await _hub.RunToEnd("ELTATIX.Start {\"Process\":\"System.Bench.Cleanup\"}")).Ok();
+
+            var left = (await _hub.Run("System.CRUD.Models.Action {\"Model\":\"BenchRecord\",\"Action\":\"QueryFilter\",\"Data\":{}}")).Ok();
+            Assert.Equal(0, (int)left["TotalCount"]);
+        }
+
+        [Fact]
         public async Task ConflictProbeStartedByNameEndsWithItsVariant()
         {
             var end = (await _hub.RunToEnd("ELTATIX.Start {\"Process\":\"Test.Conflict.Probe\"}")).Ok();

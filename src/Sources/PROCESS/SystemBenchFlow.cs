@@ -8,17 +8,10 @@ using Newtonsoft.Json.Linq;
 
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Exceptions;
 
 using ELTATIX.Script;
-using ELTATIX.Script.Exceptions;
-using ELTATIX.Script.Extensions;
-using ELTATIX.Script.Extensions.ServicesReferences;
-using ELTATIX.Script.Extensions.Linq;
-using ELTATIX.Script.Extensions.Newtonsoft;
 using ELTATIX.Script.Helpers;
 
-using SAL.Schema.Extensions;
 
 namespace ELTATIX.Sources.PROCESS
 {
