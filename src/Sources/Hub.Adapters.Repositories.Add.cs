@@ -13,7 +13,6 @@ using ELTATIX.Script.Helpers;
 using ELTATIX.Common;
 using ELTATIX.Common.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using SAL.Abstractions.Query;
 
 namespace ELTATIX.Sources.PROCESS
 {
@@ -141,54 +140,5 @@ namespace ELTATIX.Sources.PROCESS
         }
 
         #endregion
-    }
-
-    /// <summary>
-    /// Входные данные
-    /// </summary>
-    public class HubAdaptersRepositoriesAddInitObject
-    {
-        /// <summary>
-        /// Название репозитория
-        /// </summary>
-        public string Name { get; set; }
-        /// <summary>
-        /// Репозиторий
-        /// </summary>
-        public string Repo { get; set; }
-        /// <summary>
-        /// Основная ветка
-        /// </summary>
-        public string MainBranch { get; set; }
-        /// <summary>
-        /// Путь к репозиторию
-        /// </summary>
-        public string Path { get; set; }
-        /// <summary>
-        /// Описание
-        /// </summary>
-        public string Description { get; set; }
-    }
-
-    /// <summary>
-    /// Процессный контекст
-    /// </summary>
-    public class HubAdaptersRepositoriesAddContext
-    {
-        /// <summary>
-        /// Добавленный репозиторий
-        /// </summary>
-        public AdapterRepositoryEntity Repository { get; set; }
-    }
-
-    /// <summary>
-    /// Выходные данные
-    /// </summary>
-    public class HubAdaptersRepositoriesAddProcessResult
-    {
-        /// <summary>
-        /// Добавленный репозиторий
-        /// </summary>
-        public AdapterRepositoryEntity Repository { get; set; }
     }
 }

@@ -11,7 +11,6 @@ using ELTATIX.Script.Helpers;
 using ELTATIX.Common;
 using ELTATIX.Common.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using SAL.Abstractions.Query;
 
 namespace ELTATIX.Sources.PROCESS
 {

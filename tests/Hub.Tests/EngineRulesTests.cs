@@ -1,3 +1,4 @@
+using Hub.Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -14,6 +15,52 @@ namespace Hub.Tests
             _hub = hub;
             _hub.Run("ELTATIX.Start {\"Process\":\"System.Bench.Cleanup\"}").Wait();
             _hub.Host.Engine.Idle().Wait();
+        }
+
+        [Fact]
+        public async Task ErrorStageTurnsTheStageErrorIntoTheProcessOwnCode()
+        {
+            var server = (await _hub.Run("Servers.Add {\"Name\":\"lone\",\"Address\":\"10.0.0.9\"}")).Ok().Properties().First().Value["Id"];
+
+            // the project's CRUDGet fails with EntityNotFound; its error stage answers ProjectNotFound
+            (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = (long)server, ProjectId = 987654 })).IsError("ProjectNotFound");
+        }
+
+        [Fact]
+        public async Task SubStageRunsTheChildFoundByItsTypesAndPassesItsErrorUp()
+        {
+            var project = (long)(await _hub.Run("Projects.Add {\"Name\":\"shop\"}")).Ok()["Result"]["Id"];
+            var server = (long)(await _hub.Run("Servers.Add {\"Name\":\"edge\",\"Address\":\"10.0.0.3\"}")).Ok().Properties().First().Value["Id"];
+            var contour = new { ServerId = server, ProjectId = project, Name = "dev", Domain = "dev.shop.local", Mode = "dynamic", Branch = "main" };
+
+            // Hub.Common.Contours.Add, the child, refuses a project not deployed on the server
+            (await _hub.Run("Hub.Servers.Projects.Contours.Add", contour)).IsError("ServerProjectMissing");
+
+            (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = server, ProjectId = project })).Ok();
+            var added = (await _hub.Run("Hub.Servers.Projects.Contours.Add", contour)).Ok();
+
+            var row = (await _hub.Run("Contours.Get", new { Id = (long)added["ContourId"] })).Ok().Properties().First().Value;
+            Assert.Equal("creating", (string)row["Status"]);
+        }
+
+        [Fact]
+        public async Task AsyncFrontHandlerAnswersTheProcessIdAndTheHostPrintsTheEnd()
+        {
+            _hub.Run("AdapterRepositories.DeleteAll").Wait();
+            var printed = new StringWriter();
+            using var host = new HubHost(HubSettings.Load(), printed);
+
+            var answer = JObject.Parse(await host.Run("Hub.Adapters.Repositories.Add {\"Name\":\"core\",\"Repo\":\"/srv/git/core.git\"}"));
+            Assert.Equal(new[] { "ProcessId" }, answer.Properties().Select(p => p.Name));
+            await host.Engine.Idle();
+            await host.Run("Hub.Adapters.Repositories.Add {\"Name\":\"core\",\"Repo\":\"/srv/git/core.git\"}");
+            await host.Engine.Idle();
+
+            var lines = printed.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToArray();
+            Assert.Equal(4, lines.Length);
+            Assert.Equal((long)answer["ProcessId"], (long)lines[1]["ProcessId"]);
+            Assert.Equal("core", (string)lines[1]["Result"]["Repository"]["Name"]);
+            Assert.Equal("NameAlreadyExists", (string)lines[3]["Error"]["Code"]);
         }
 
         [Fact]

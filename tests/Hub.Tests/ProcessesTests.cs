@@ -15,7 +15,76 @@ namespace Hub.Tests
         public ProcessesTests(HubFixture hub)
         {
             _hub = hub;
-            _hub.Run("Projects.DeleteAll").Wait();
+            foreach (var clear in new[] { "Projects.DeleteAll", "AdapterRepositories.DeleteAll", "Servers.DeleteAll", "ServerProjects.DeleteAll", "Contours.DeleteAll",
+                         "System.CRUD.Models.Action {\"Model\":\"AdapterImage\",\"Action\":\"DeleteAll\"}" })
+                _hub.Run(clear).Wait();
+        }
+
+        private async Task<long> RepositoryAdd(string name) =>
+            (long)(await _hub.RunToEnd("Hub.Adapters.Repositories.Add", new { Name = name, Repo = $"/srv/git/{name}.git" })).Ok()["Result"]["Repository"]["Id"];
+
+        [Fact]
+        public async Task AddedRepositoryIsListedAndItsNameTakenOnce()
+        {
+            await RepositoryAdd("web");
+            var core = (await _hub.RunToEnd("Hub.Adapters.Repositories.Add {\"Name\":\"core\",\"Repo\":\"/srv/git/core.git\"}")).Ok();
+            Assert.Equal("main", (string)core["Result"]["Repository"]["MainBranch"]);
+
+            (await _hub.RunToEnd("Hub.Adapters.Repositories.Add {\"Name\":\"core\",\"Repo\":\"/elsewhere.git\"}")).IsError("NameAlreadyExists");
+
+            var all = (await _hub.Run("Hub.Adapters.Repositories.GetAll {}")).Ok();
+            Assert.Equal(new[] { "core", "web" }, all["Repositories"].Select(r => (string)r["Name"]));
+        }
+
+        [Fact]
+        public async Task RepositoryUpdateWritesOnlyTheFieldsGiven()
+        {
+            var id = await RepositoryAdd("core");
+
+            var updated = (await _hub.RunToEnd("Hub.Adapters.Repositories.Update", new { Id = id, Path = "src" })).Ok();
+            Assert.Equal("src", (string)updated["Result"]["Repository"]["Path"]);
+            Assert.Equal("/srv/git/core.git", (string)updated["Result"]["Repository"]["Repo"]);
+
+            (await _hub.RunToEnd("Hub.Adapters.Repositories.Update {\"Id\":987654,\"Path\":\"x\"}")).IsError("RepositoryNotFound");
+        }
+
+        [Fact]
+        public async Task AddedImageIsListedOnlyWhenItsRepositoriesAreRegistered()
+        {
+            await RepositoryAdd("core");
+
+            (await _hub.RunToEnd("Hub.Adapters.Images.Add {\"Name\":\"api\",\"Project\":\"hub\",\"Repositories\":[\"core\",\"nope\"]}")).IsError("RepositoryNotFound");
+            var added = (await _hub.RunToEnd("Hub.Adapters.Images.Add {\"Name\":\"api\",\"Project\":\"hub\",\"Repositories\":[\"core\"]}")).Ok();
+            Assert.Equal("docker", (string)added["Result"]["Image"]["Kind"]);
+
+            var all = (await _hub.Run("Hub.Adapters.Images.GetAll {}")).Ok();
+            Assert.Equal("api", (string)all["Images"].Single()["Name"]);
+        }
+
+        [Fact]
+        public async Task ImageUpdateRechecksTheRepositoriesGiven()
+        {
+            await RepositoryAdd("core");
+            await RepositoryAdd("web");
+            var id = (long)(await _hub.RunToEnd("Hub.Adapters.Images.Add {\"Name\":\"api\",\"Project\":\"hub\",\"Repositories\":[\"core\"]}")).Ok()["Result"]["Image"]["Id"];
+
+            (await _hub.RunToEnd("Hub.Adapters.Images.Update", new { Id = id, Repositories = new string[0] })).IsError("RepositoriesRequired");
+            var updated = (await _hub.RunToEnd("Hub.Adapters.Images.Update", new { Id = id, Repositories = new[] { "web" } })).Ok();
+
+            Assert.Equal(new[] { "web" }, updated["Result"]["Image"]["Repositories"].Select(r => (string)r));
+        }
+
+        [Fact]
+        public async Task ProjectDeployedOnAServerIsCountedInTheServersList()
+        {
+            var project = (long)(await _hub.Run("Projects.Add {\"Name\":\"hub\"}")).Ok()["Result"]["Id"];
+            var server = (long)(await _hub.Run("Servers.Add {\"Name\":\"node1\",\"Address\":\"10.0.0.1\"}")).Ok().Properties().First().Value["Id"];
+
+            (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = server, ProjectId = project })).Ok();
+            (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = server, ProjectId = project })).IsError("LinkAlreadyExists");
+
+            var servers = (await _hub.Run("Hub.Servers.GetAll {}")).Ok();
+            Assert.Equal(1, (int)servers["Servers"].Single()["Projects"]);
         }
 
         [Fact]
@@ -75,6 +144,9 @@ namespace Hub.Tests
 
     public static class ProcessEnds
     {
+        public static Task<JObject> RunToEnd(this HubFixture hub, string command, object body) =>
+            hub.RunToEnd(command + " " + JObject.FromObject(body).ToString(Newtonsoft.Json.Formatting.None));
+
         /// <summary>Types a command that starts a process and answers at once with its id, then waits for the end the host prints.</summary>
         public static async Task<JObject> RunToEnd(this HubFixture hub, string line)
         {

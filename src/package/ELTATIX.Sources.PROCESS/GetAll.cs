@@ -1,5 +1,4 @@
 using CRUD.Core.Contract;
-using CRUD.Models.Schema;
 using CRUD.Models;
 using SAL.Abstractions;
 using SAL.Schema;
@@ -8,7 +7,6 @@ using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using Newtonsoft;
 using Newtonsoft.Json.Linq;
-using ProcessHandler.Interfaces;
 using ProcessHandler.Core;
 using CRUD.Models.AdapterImage;
 

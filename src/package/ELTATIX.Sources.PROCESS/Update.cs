@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using CRUD.Core.Contract;
-using CRUD.Models.Schema;
 using CRUD.Models;
 using SAL.Abstractions;
 using SAL.Schema;
@@ -8,7 +7,6 @@ using SAL.Schema.Filters;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using Newtonsoft;
-using ProcessHandler.Interfaces;
 using ProcessHandler.Core;
 using CRUD.Models.AdapterImage;
 using CRUD.Models.AdapterRepository;

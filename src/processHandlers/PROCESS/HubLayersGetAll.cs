@@ -6,10 +6,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Schema;
 using System.Linq;
-using ELTATIX.Common.CommandHandler;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Response;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using ELTATIX.CRUD.Models.Layer;
+using CRUD.Models.Layer;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,21 +1,11 @@
 using CRUD.Core.Contract;
-using CRUD.Core.Models;
-using CRUD.Core.Script.Services;
 using CRUD.Models.IssueHistory;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
-using ELTATIX.Common.Contracts.Repositories;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Definitions.Stages.Factory;
-using ELTATIX.Common.Notifications;
-using ELTATIX.Common.Quartzs;
-using ELTATIX.Common.Repositories;
-using ELTATIX.Common.Storage;
-using ELTATIX.DefinitionService.Models.Links.Users;
 using ELTATIX.Script.Helpers;
-using ELTATIX.Script.Models;
 
 namespace ELTATIX.Sources.PROCESS
 {

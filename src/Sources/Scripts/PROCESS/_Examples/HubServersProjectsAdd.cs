@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
+using ELTATIX.Sources.PROCESS;
 using QB = ELTATIX.Script.Helpers.QB;
 
 /// <summary> Развернуть проект на сервере — создать связь server-project </summary>

@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using CRUD.Core.Shared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
+using ELTATIX.Sources.PROCESS;
 using QB = ELTATIX.Script.Helpers.QB;
 
 /// <summary> Контекст: id созданного контура — для UI и навигации наружу </summary>

@@ -1,8 +1,6 @@
 using Newtonsoft.Json.Linq;
-using ELTATIX.Common.Constructs.Abstracts;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Utils.Extensions.Core;
 using System.ComponentModel.DataAnnotations;
 using ELTATIX.Script.Helpers;
 using CRUD.Models.Project;
@@ -13,7 +11,6 @@ using CRUD.Models.AdapterRepository;
 using CRUD.Models.Server;
 using CRUD.Models.ServerProject;
 using CRUD.Core.Contract;
-using CRUD.Core.Caller;
 using Newtonsoft.Json;
 
 namespace ELTATIX.Sources.PROCESS

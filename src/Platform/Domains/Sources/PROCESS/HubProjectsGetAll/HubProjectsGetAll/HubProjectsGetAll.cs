@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Definitions.Stages.Results;
 using CRUD.Models.Project;
 using CRUD.Models.Layer;
 using CRUD.Models.ProjectLayer;

@@ -4,7 +4,6 @@ using CRUD.Models.Layer;
 using CRUD.Models.Project;
 using CRUD.Models.ProjectLayer;
 using Newtonsoft.Json.Linq;
-using ProcessHandler.Core.Process;
 using SAL.Abstractions;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;

@@ -6,9 +6,8 @@ using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
+using Definitions = ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
-using ELTATIX.Script.Helpers.Groups;
-using ELTATIX.Script.Helpers.Process;
 
 namespace ELTATIX.Sources.PROCESS
 {

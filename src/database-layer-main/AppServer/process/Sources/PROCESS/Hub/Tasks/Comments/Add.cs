@@ -3,11 +3,9 @@ using System.ComponentModel;
 using CRUD.Core.Contract;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using CRUD.Core.Managers;
 using CRUD.Models.Issue;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.Core.Abstractions;
 
 namespace ELTATIX.Sources.PROCESS
 {

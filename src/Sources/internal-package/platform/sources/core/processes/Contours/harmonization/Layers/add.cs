@@ -1,10 +1,8 @@
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using CRUD.Core.Contract;
 using CRUD.Models.Layer;
-using ProcessHandler.Core.Service.Definitions.Process;
 using SAL.Schema.Filters;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Exceptions;
 using static ELTATIX.Script.Helpers.QB;
 namespace ELTATIX.Sources.PROCESS
 {
@@ -19,7 +17,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new StartDefinition(nameof(this.Start))
             {
-                GetNextStage = _ => this.LayerGetByName,
+                GetNextStage = () => this.LayerGetByName,
             };
         }
 
