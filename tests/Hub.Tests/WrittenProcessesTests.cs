@@ -62,5 +62,21 @@ namespace Hub.Tests
             var operations = (await _hub.Run("Hub.Servers.Projects.Contours.Operations.Query", new { ContourId = contour })).Ok()["Operations"];
             Assert.Equal(new[] { "second", "first" }, operations.Select(o => (string)o["Type"]));
         }
+
+        [Fact]
+        public async Task MailTemplatesSeedRewritesAChangedTemplateOnlyWhenAskedTo()
+        {
+            (await _hub.Run("System.Mail.Templates.Seed {}")).Ok();
+            var byName = "{\"Filter\":{\"Operator\":\"And\",\"Conditions\":[{\"Name\":\"Name\",\"Type\":\"string\",\"Compare\":\"Equal\",\"Value\":\"auth.invite\"}]}}";
+            var seeded = (await _hub.Run("MailTemplates.QueryFilterSingle " + byName)).Ok()["Model"];
+            (await _hub.Run("MailTemplates.Update", new { Model = new { Id = (long)seeded["Id"], Subject = "changed" } })).Ok();
+
+            var kept = (await _hub.Run("System.Mail.Templates.Seed {}")).Ok();
+            Assert.Equal((1, 0), ((int)kept["Skipped"], (int)kept["Updated"]));
+            var rewritten = (await _hub.Run("System.Mail.Templates.Seed {\"Overwrite\":true}")).Ok();
+            Assert.Equal(1, (int)rewritten["Updated"]);
+
+            Assert.Equal((string)seeded["Subject"], (string)(await _hub.Run("MailTemplates.QueryFilterSingle " + byName)).Ok()["Model"]["Subject"]);
+        }
     }
 }
