@@ -92,6 +92,7 @@ namespace CRUD.Core.Definitions
         Task<QueryPage<TModel>> QueryFilterAsync(FilterNode filter, OrderBy orderBy, int limit, int offset, bool withVersion, string[] returnProperties);
         Task<TModel?> QueryFilterFirstAsync(FilterNode filter, OrderBy orderBy, bool @default, bool withVersion, string[] returnProperties);
         Task<TModel?> QueryFilterSingleAsync(FilterNode filter, bool @default, bool withVersion, string[] returnProperties);
+        Task<QueryPage<TModel>> QueryPropertiesAsync(FilterNode filter, OrderBy orderBy, int limit, int offset, string[] properties);
     }
 
     public interface ICRUDSimpleRepository<TModel, TEntity, TKey>
@@ -112,6 +113,7 @@ namespace CRUD.Core.Definitions
         Task<QueryPage<TModel>> QueryFilterAsync(FilterNode filter, OrderBy orderBy, int limit, int offset, bool withVersion, string[] returnProperties);
         Task<TModel?> QueryFilterFirstAsync(FilterNode filter, OrderBy orderBy, bool defaultOnEmpty, bool withVersion, string[] returnProperties);
         Task<TModel?> QueryFilterSingleAsync(FilterNode filter, bool defaultOnEmpty, bool withVersion, string[] returnProperties);
+        Task<QueryPage<TModel>> QueryPropertiesAsync(FilterNode filter, OrderBy orderBy, int limit, int offset, string[] properties);
     }
 }
 

@@ -277,6 +277,11 @@ namespace CRUD.Core.Implementations
                     return @default ? null : throw new SALCommandException("EntityNotFound", $"Ни одна запись модели '{ModelName}' не отвечает фильтру");
                 return Out(rows[0], withVersion, returnProperties);
             });
+
+        /// <summary>A query that answers, of each row, its key and the properties named (an unknown name is refused).</summary>
+        public Task<QueryPage<JObject>> QueryPropertiesAsync(FilterNode filter, OrderBy orderBy, int limit, int offset, string[] properties) =>
+            QueryFilterAsync(filter, orderBy, limit, offset, false,
+                new[] { PropertyName(Store.Table.Key) }.Concat((properties ?? []).Select(p => PropertyName(Store.ColumnOf(p)))).Distinct().ToArray());
     }
 
     /// <summary>The "DapperSimple" repository kind: its own Npgsql connection beside the EF context.</summary>
