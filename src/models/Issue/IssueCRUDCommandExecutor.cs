@@ -36,6 +36,7 @@ public class IssueCRUDCommandExecutor(ICRUDDapperSimpleRepository<JObject, Issue
             "Update" => UpdateAsync(command),
             "UpdateList" => UpdateListAsync(command),
             "Config" => ConfigAsync(command),
+            "QueryProperties" => QueryPropertiesAsync(command),
             _ => throw new SALCommandException("HandlerNotConfigured", $"Действие '{commandName}' не входит в Handlers модели 'Issue'"),
         };
     }
@@ -212,6 +213,20 @@ public class IssueCRUDCommandExecutor(ICRUDDapperSimpleRepository<JObject, Issue
     {
         string?[]? returnProperties = command["ReturnProperties"]?.Select(x => x.Value<string>())?.ToArray();
         var (items, total) = await repository.QueryFilterAsync(FilterNode.From(command["Filter"]), command["OrderBy"]?.ToObject<OrderBy>(), command.Value<int?>("Limit") ?? 100, command.Value<int?>("Offset") ?? 0, command.Value<bool?>("WithVersion") ?? false, returnProperties!);
+        return JObject.FromObject(new
+        {
+            items,
+            total,
+        });
+    }
+
+    /// <summary>
+    /// Выполняет выборку выбранных свойств по фильтру на языке SAL.Schema.
+    /// </summary>
+    public async Task<JObject> QueryPropertiesAsync(JObject command)
+    {
+        string?[]? properties = command["Properties"]?.Select(x => x.Value<string>())?.ToArray();
+        var (items, total) = await repository.QueryPropertiesAsync(FilterNode.From(command["Filter"]), command["OrderBy"]?.ToObject<OrderBy>(), command.Value<int?>("Limit") ?? 100, command.Value<int?>("Offset") ?? 0, properties!);
         return JObject.FromObject(new
         {
             items,

@@ -23,6 +23,7 @@ namespace CRUD.Models.Artifact
                 "QueryFilterFirst" => QueryFilterFirstAsync(command),
                 "QueryFilterSingle" => QueryFilterSingleAsync(command),
 				"Config" => ConfigAsync(command),
+				"QueryProperties" => QueryPropertiesAsync(command),
                 _ => throw new SALCommandException("HandlerNotConfigured", $"Действие '{commandName}' не входит в Handlers модели 'Artifact'")
             };
         }
@@ -154,6 +155,16 @@ namespace CRUD.Models.Artifact
         public async Task<JObject> QueryFilterAsync(JObject command)
         {
             var (query, count) = await repository.QueryFilterAsync(FilterNode.From(command["Filter"]),orderBy:command["OrderBy"]?.ToObject<OrderBy?>(), limit:command.Value<int?>("Limit") ?? 100, offset:command.Value<int?>("Offset") ?? 0, withVersion:command.Value<bool?>("WithVersion") ?? false, command["ReturnProperties"]?.Select(x => x.Value<string>()).ToArray());
+            
+            return JObject.FromObject(new
+            {
+                Models = query,
+                Count = count
+            });
+        }
+        public async Task<JObject> QueryPropertiesAsync(JObject command)
+        {
+            var (query, count) = await repository.QueryPropertiesAsync(FilterNode.From(command["Filter"]),orderBy:command["OrderBy"]?.ToObject<OrderBy?>(), limit:command.Value<int?>("Limit") ?? 100, offset:command.Value<int?>("Offset") ?? 0, command["Properties"]?.Select(x => x.Value<string>()).ToArray());
             
             return JObject.FromObject(new
             {
