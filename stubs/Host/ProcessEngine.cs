@@ -280,8 +280,10 @@ namespace Hub.Host
                 var reply = await Crud(model, action, command);
                 if (key != "Id")
                 {
-                    RenameKey(reply["Model"], key, "Id");
-                    foreach (var item in (reply["Models"] as JArray ?? new JArray()).OfType<JObject>()) RenameKey(item, key, "Id");
+                    // the entity's own JSON name of its key: "Id", or the name its JsonProperty gives (ArtifactEntity: type_name)
+                    var entityKey = entityType.GetProperty("Id")?.GetCustomAttribute<JsonPropertyAttribute>()?.PropertyName ?? "Id";
+                    RenameKey(reply["Model"], key, entityKey);
+                    foreach (var item in (reply["Models"] as JArray ?? new JArray()).OfType<JObject>()) RenameKey(item, key, entityKey);
                 }
                 return reply;
             }
