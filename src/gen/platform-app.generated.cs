@@ -9,10 +9,7 @@ using ELTATIX.Common;
 
 using SAL.API;
 using SAL.CRUD.Core.Definitions;
-using SAL.CRUD.Core.Implementations.BaseService;
-using SAL.CRUD.Core.Implementations.CommandHandlers;
 using SAL.CRUD.Core.Implementations.Validation;
-using SAL.CRUD.Core.Query;
 using SAL.CRUD.Core.Settings;
 using SAL.CRUD.Core.Syntax.Common;
 using SAL.Infrastructure;

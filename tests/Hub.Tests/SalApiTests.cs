@@ -37,6 +37,23 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task CrudModelUpdateOfTheOlderFormReachesTheMainModel()
+        {
+            var id = (long)(await _hub.Run("CRUDModels.Add", new
+            {
+                Layer = "hub", Name = "Gadget", Table = "hub.gadgets", ServiceType = "Gadgets", Type = "Simple", KeyName = "Id", KeyType = "long",
+                Identity = true, Properties = new[] { new { Name = "Name", Type = "string" } }, Handlers = new[] { "Add" }
+            })).Ok()["Model"]["Id"];
+
+            (await _hub.Run("CRUDModels.Update", new { Model = new { Id = id, Table = "hub.gadget", Handlers = new[] { "Add", "Get" } } })).Ok();
+
+            var read = (await _hub.Run("CRUDModels.Get", new { Id = id })).Ok()["Model"];
+            Assert.Equal("hub.gadget", (string)read["Table"]);
+            Assert.Equal(new[] { "Add", "Get" }, read["Handlers"].Select(h => (string)h));
+            (await _hub.Run("CRUDModels.Delete", new { Id = id })).Ok();
+        }
+
+        [Fact]
         public async Task FailedCommandAnswersThePublishedErrorCode()
         {
             (await _hub.Run("EnvironmentValues.Get {\"Id\":987654}")).IsError("EntityNotFound");

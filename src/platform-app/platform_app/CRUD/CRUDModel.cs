@@ -1,18 +1,10 @@
 namespace CRUD.CRUDModel
 {
     using SAL.API;
-    using SAL.API.Binding;
-    using SAL.API.Encryption;
     using SAL.API.Schema;
     using SAL.CRUD.Core.Definitions;
-    using SAL.CRUD.Core.Implementations.InterpretationSql;
-    using SAL.CRUD.Core.Models;
     using SAL.CRUD.Core.Settings;
     using SAL.CRUD.Core.Syntax.Common;
-    using SAL.CRUD.Core.Syntax.Identifiers;
-    using SAL.CRUD.Core.Syntax.Queries.BaseQueries;
-    using SAL.CRUD.Core.Syntax.Queries.Interfaces;
-    using SAL.CRUD.Core.Syntax.Queries.StringQueries;
     using SAL.Infrastructure;
     using Newtonsoft.Json.Schema;
     using Newtonsoft.Json.Linq;
