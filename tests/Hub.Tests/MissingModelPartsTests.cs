@@ -94,6 +94,30 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task CaseSaveAddsACaseThenUpdatesIt()
+        {
+            var added = (await _hub.Run("System.CmdTester.CaseSave", new { CommandName = "Projects.Add", Name = "saved", Case = new { Name = "x" } })).Ok();
+            Assert.True((bool)added["Created"]);
+            Assert.Equal("crud", (string)added["AdapterType"]);
+
+            var updated = (await _hub.Run("System.CmdTester.CaseSave", new { CommandName = "Projects.Add", Name = "saved", Description = "again", Case = new { Name = "y" } })).Ok();
+            Assert.False((bool)updated["Created"]);
+            Assert.Equal((long)added["CaseId"], (long)updated["CaseId"]);
+            var saved = (await _hub.Run("CmdTesterCases.Get", new { Id = (long)added["CaseId"] })).Ok()["Result"];
+            Assert.Equal("again", (string)saved["Description"]);
+            Assert.Equal("{\"Name\":\"y\"}", (string)saved["Case"]);
+        }
+
+        [Fact]
+        public async Task CaseSaveRefusesACaseOutsideItsCommand()
+        {
+            (await _hub.Run("System.CmdTester.CaseSave", new { CommandName = "Projects.Add", Name = "no name", Case = new { Description = "d" } })).IsError("CaseInvalid");
+            (await _hub.Run("System.CmdTester.CaseSave", new { CommandName = "Nothing.Such", Name = "x", Case = new { } })).IsError("CommandNotFound");
+            var saved = new { Operator = "Or", Conditions = new[] { Is("Name", "no name"), Is("CommandName", "Nothing.Such") } };
+            Assert.Equal(0, (int)(await _hub.Run("CmdTesterCases.QueryFilter", new { Filter = saved })).Ok()["Total"]);
+        }
+
+        [Fact]
         public async Task MailTemplateIsFoundByNameUpdatedAndDeleted()
         {
             var id = await Add("MailTemplate", new { Name = "welcome", Subject = "Hi {{name}}", Html = "<b>{{name}}</b>", Text = "{{name}}" });
