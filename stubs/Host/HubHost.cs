@@ -10,6 +10,11 @@ using SAL.Abstractions;
 
 namespace Hub.Host
 {
+    /// <summary>A stand-in service that lives as long as the host: one instance, made when the host starts, disposed with it.</summary>
+    public interface IHostService
+    {
+    }
+
     public class HubHost : IDisposable
     {
         private readonly Dictionary<string, Type> _handlers = new();
@@ -26,17 +31,23 @@ namespace Hub.Host
             var builder = new ContainerBuilder();
             builder.RegisterInstance(this);
             builder.RegisterInstance(settings);
-            builder.RegisterInstance(Models).As<ICRUDServiceManager>().AsSelf();
-            Engine = new ProcessEngine(this, assembly.GetTypes(), new UnavailableAgents());
+            builder.RegisterInstance(Models).As<ICRUDServiceManager>().As<SAL.CRUD.Core.Definitions.ICRUDServiceManager>().AsSelf();
+            Engine = new ProcessEngine(this, assembly.GetTypes(), new LocalAgents(this));
             Engine.Ended += Announce;
             builder.RegisterInstance(Engine);
             foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract))
-                foreach (var attribute in type.GetCustomAttributes<CommandAttribute>())
+                foreach (var name in type.GetCustomAttributes<CommandAttribute>().Select(a => a.Name)
+                             .Concat(type.GetCustomAttributes<SAL.Infrastructure.SalCommandNameAttribute>().Select(a => a.CommandName)))
                 {
-                    _handlers[attribute.Name] = type;
+                    _handlers[name] = type;
                     builder.RegisterType(type).AsSelf();
                 }
+            var services = assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(IHostService).IsAssignableFrom(t)).ToList();
+            foreach (var type in services)
+                builder.RegisterType(type).AsSelf().SingleInstance();
             Container = builder.Build();
+            foreach (var type in services)
+                Container.Resolve(type);
         }
 
         public HubSettings Settings { get; }
@@ -51,11 +62,13 @@ namespace Hub.Host
         {
             if (!_handlers.TryGetValue(commandName, out var type))
                 throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не зарегистрирована");
-            await using var scope = Container.BeginLifetimeScope();
+            var client = new PublishedAnswer();
+            await using var scope = Container.BeginLifetimeScope(b => b.RegisterInstance(client).As<SAL.API.ISalClient>());
             var handler = scope.Resolve(type);
             return handler switch
             {
                 IRawCommandHandler raw => await raw.Handle(commandName, command ?? new JObject(), context ?? new SALContext()),
+                SAL.API.ICommonCommandHandler2 older => await client.Of(older.Handle(command ?? new JObject(), new SAL.API.CommandContext(), new SAL.API.ExecutingContext())),
                 _ => throw new SALCommandException("HandlerNotConfigured", $"Класс '{type.Name}' команды '{commandName}' не обрабатывает команды")
             };
         }
