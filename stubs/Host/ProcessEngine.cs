@@ -121,7 +121,8 @@ namespace Hub.Host
 
         private async Task<ProcessOutcome> Run(ProcessRun run, Type type, JToken initObject, long? authId)
         {
-            var session = new JObject { ["ProcessId"] = run.Id, ["AuthId"] = authId };
+            var session = new JObject { ["ProcessId"] = run.Id };
+            if (authId != null) session["AuthId"] = authId; // no caller: no AuthId (processes read a missing one as "system")
             if (run.Parent != null) session["ParentProcessId"] = run.Parent.Id;
             ProcessBase process;
             try
