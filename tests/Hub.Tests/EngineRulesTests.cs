@@ -20,10 +20,25 @@ namespace Hub.Tests
         [Fact]
         public async Task ErrorStageTurnsTheStageErrorIntoTheProcessOwnCode()
         {
-            var server = (await _hub.Run("Servers.Add {\"Name\":\"lone\",\"Address\":\"10.0.0.9\"}")).Ok().Properties().First().Value["Id"];
+            var layer = (await _hub.Run("Hub.Layers.Add {\"Name\":\"lonely\",\"Type\":\"multiple\",\"Repo\":\"/srv/git/lonely.git\"}")).Ok()["LayerId"];
 
             // the project's CRUDGet fails with EntityNotFound; its error stage answers ProjectNotFound
-            (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = (long)server, ProjectId = 987654 })).IsError("ProjectNotFound");
+            (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = 987654, LayerId = (long)layer })).IsError("ProjectNotFound");
+        }
+
+        [Fact]
+        public async Task UpdateExpectingAVersionTheRowNoLongerHasWritesNothing()
+        {
+            var project = (long)(await _hub.Run("Projects.Add {\"Name\":\"tasks\"}")).Ok()["Result"]["Id"];
+            var issue = (long)(await _hub.Run("Issues.Add", new { ProjectId = project, Title = "first", Kind = "feature", Status = "open" })).Ok().Properties().First().Value["Id"];
+            var version = (long)(await _hub.Run("Issues.Get", new { Id = issue, WithVersion = true })).Ok().Properties().First().Value["RowVersion"];
+            (await _hub.RunToEnd("Hub.Tasks.Update", new { Id = issue, ExpectedVersion = version, Title = "second" })).Ok();
+
+            (await _hub.RunToEnd("Hub.Tasks.Update", new { Id = issue, ExpectedVersion = version, Title = "third" })).IsError("VersionConflict");
+
+            Assert.Equal("second", (string)(await _hub.Run("Issues.Get", new { Id = issue })).Ok().Properties().First().Value["Title"]);
+            var history = (await _hub.RunToEnd("Hub.Tasks.History.Get", new { IssueId = issue })).Ok()["Result"]["Rows"];
+            Assert.Equal("second", (string)history.Single()["NewValue"]);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace Hub.Tests
         public ProcessesTests(HubFixture hub)
         {
             _hub = hub;
-            foreach (var clear in new[] { "Projects.DeleteAll", "AdapterRepositories.DeleteAll", "Servers.DeleteAll", "ServerProjects.DeleteAll", "Contours.DeleteAll",
+            foreach (var clear in new[] { "Projects.DeleteAll", "Layers.DeleteAll", "ProjectLayers.DeleteAll", "ProjectRepositories.DeleteAll", "AdapterRepositories.DeleteAll", "Servers.DeleteAll", "ServerProjects.DeleteAll", "Contours.DeleteAll",
                          "System.CRUD.Models.Action {\"Model\":\"AdapterImage\",\"Action\":\"DeleteAll\"}" })
                 _hub.Run(clear).Wait();
         }
@@ -85,6 +85,135 @@ namespace Hub.Tests
 
             var servers = (await _hub.Run("Hub.Servers.GetAll {}")).Ok();
             Assert.Equal(1, (int)servers["Servers"].Single()["Projects"]);
+        }
+
+        private async Task<long> ProjectAdd(string name) => (long)(await _hub.Run("Projects.Add", new { Name = name })).Ok()["Result"]["Id"];
+
+        private async Task<long> LayerAdd(string name, string type) =>
+            (long)(await _hub.Run("Hub.Layers.Add", new { Name = name, Type = type, Repo = $"/srv/git/{name}.git" })).Ok()["LayerId"];
+
+        private async Task<long> IssueAdd(long project, string title, string status = "open") =>
+            (long)(await _hub.Run("Issues.Add", new { ProjectId = project, Title = title, Kind = "feature", Status = status })).Ok().Properties().First().Value["Id"];
+
+        private async Task<JToken[]> History(long issue) =>
+            (await _hub.RunToEnd("Hub.Tasks.History.Get", new { IssueId = issue })).Ok()["Result"]["Rows"].ToArray();
+
+        [Fact]
+        public async Task AddedLayerIsListedWithTheProjectsUsingIt()
+        {
+            var project = await ProjectAdd("hub");
+            var layer = await LayerAdd("base", "multiple");
+            (await _hub.Run("Hub.Layers.Add {\"Name\":\"base\",\"Type\":\"multiple\",\"Repo\":\"/other.git\"}")).IsError("NameAlreadyExists");
+
+            var link = (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = project, LayerId = layer })).Ok();
+            Assert.True((long)link["ProjectLayerId"] > 0);
+
+            var layers = (await _hub.Run("Hub.Layers.GetAll {}")).Ok();
+            Assert.Equal(new[] { "hub" }, layers["Layers"].Single()["UsedBy"].Select(p => (string)p));
+        }
+
+        [Fact]
+        public async Task UniqueLayerBelongsToOneProjectAndAProjectHasOneUniqueLayer()
+        {
+            var hub = await ProjectAdd("hub");
+            var shop = await ProjectAdd("shop");
+            var core = await LayerAdd("core", "unique");
+            var other = await LayerAdd("other", "unique");
+            (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = hub, LayerId = core })).Ok();
+
+            (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = shop, LayerId = core })).IsError("UniqueLayerAttached");
+            (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = hub, LayerId = other })).IsError("SecondUniqueLayer");
+            (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = hub, LayerId = core })).IsError("LinkAlreadyExists");
+        }
+
+        [Fact]
+        public async Task ProjectsListShowTheirLayersRepositoriesAndServers()
+        {
+            var project = await ProjectAdd("hub");
+            (await _hub.Run("Hub.Projects.Layers.Add", new { ProjectId = project, LayerId = await LayerAdd("base", "multiple") })).Ok();
+            var repository = await RepositoryAdd("core");
+            var server = (long)(await _hub.Run("Servers.Add {\"Name\":\"node1\",\"Address\":\"10.0.0.1\"}")).Ok().Properties().First().Value["Id"];
+            (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = server, ProjectId = project })).Ok();
+
+            (await _hub.RunToEnd("Hub.Projects.Repositories.Add", new { ProjectId = project, RepositoryId = repository })).Ok();
+            (await _hub.RunToEnd("Hub.Projects.Repositories.Add", new { ProjectId = project, RepositoryId = repository })).IsError("LinkAlreadyExists");
+
+            var listed = (await _hub.Run("Hub.Projects.GetAll {}")).Ok()["Projects"].Single();
+            Assert.Equal(new[] { "base" }, listed["Layers"].Select(l => (string)l));
+            Assert.Equal(new[] { "core" }, listed["Repositories"].Select(r => (string)r));
+            Assert.Equal(new[] { "node1" }, listed["Servers"].Select(n => (string)n));
+        }
+
+        [Fact]
+        public async Task RepositoryRemovedFromAProjectLeavesTheRegistry()
+        {
+            var project = await ProjectAdd("hub");
+            var repository = await RepositoryAdd("core");
+            (await _hub.RunToEnd("Hub.Projects.Repositories.Add", new { ProjectId = project, RepositoryId = repository })).Ok();
+
+            (await _hub.RunToEnd("Hub.Projects.Repositories.Remove", new { ProjectId = project, RepositoryId = repository })).Ok();
+            (await _hub.RunToEnd("Hub.Projects.Repositories.Remove", new { ProjectId = project, RepositoryId = repository })).IsError("LinkNotFound");
+
+            Assert.Empty((await _hub.Run("Hub.Projects.GetAll {}")).Ok()["Projects"].Single()["Repositories"]);
+            Assert.Equal("core", (string)(await _hub.Run("Hub.Adapters.Repositories.GetAll {}")).Ok()["Repositories"].Single()["Name"]);
+        }
+
+        [Fact]
+        public async Task InstallAbortMarksTheInstallAndItsOperationAborted()
+        {
+            var operation = (long)(await _hub.Run("ServerOperations.Add {\"ServerId\":1,\"Type\":\"release.install\",\"Status\":\"running\"}")).Ok()["Model"]["Id"];
+            var install = (long)(await _hub.Run("ReleaseInstalls.Add", new { ReleaseId = 1, ContourId = 1, Status = "installing", OperationId = operation })).Ok()["Model"]["Id"];
+
+            (await _hub.RunToEnd("Hub.Releases.Install.Abort", new { InstallId = install, Comment = "stuck" })).Ok();
+            (await _hub.RunToEnd("Hub.Releases.Install.Abort", new { InstallId = install })).IsError("InstallNotInstalling");
+
+            Assert.Equal("aborted", (string)(await _hub.Run("ReleaseInstalls.Get", new { Id = install })).Ok()["Model"]["Status"]);
+            var logged = (await _hub.Run("ServerOperations.Get", new { Id = operation })).Ok()["Model"];
+            Assert.Equal("aborted", (string)logged["Status"]);
+            Assert.Equal("установка прервана (system): stuck", (string)logged["Summary"]);
+        }
+
+        [Fact]
+        public async Task CommentIsWrittenToTheTaskHistory()
+        {
+            var issue = await IssueAdd(await ProjectAdd("hub"), "first");
+
+            (await _hub.RunToEnd("Hub.Tasks.Comments.Add", new { IssueId = issue, Text = "  looks good  " })).Ok();
+            (await _hub.RunToEnd("Hub.Tasks.Comments.Add", new { IssueId = issue, Text = " " })).IsError("EmptyComment");
+
+            var row = (await History(issue)).Single();
+            Assert.Equal("comment", (string)row["Kind"]);
+            Assert.Equal("looks good", (string)row["Comment"]);
+        }
+
+        [Fact]
+        public async Task LinkedTasksRecordBothSidesAndRefuseACycle()
+        {
+            var project = await ProjectAdd("hub");
+            var (a, b, c) = (await IssueAdd(project, "a"), await IssueAdd(project, "b"), await IssueAdd(project, "c"));
+            var link = (long)(await _hub.RunToEnd("Hub.Tasks.Links.Add", new { FromId = a, ToId = b, Kind = "depends_on" })).Ok()["Result"]["Link"]["Id"];
+            (await _hub.RunToEnd("Hub.Tasks.Links.Add", new { FromId = b, ToId = c, Kind = "depends_on" })).Ok();
+
+            (await _hub.RunToEnd("Hub.Tasks.Links.Add", new { FromId = c, ToId = a, Kind = "part_of" })).IsError("LinkCycle");
+            Assert.Equal("blocks #" + a, (string)(await History(b)).Last()["NewValue"]);
+
+            (await _hub.RunToEnd("Hub.Tasks.Links.Remove", new { Id = link })).Ok();
+            (await _hub.RunToEnd("Hub.Tasks.Links.Remove", new { Id = link })).IsError("LinkNotFound");
+            Assert.Equal("depends_on #" + b, (string)(await History(a)).First()["OldValue"]);
+        }
+
+        [Fact]
+        public async Task TaskUpdateWritesTheChangedFieldsAndTheirHistory()
+        {
+            var issue = await IssueAdd(await ProjectAdd("hub"), "first");
+            var version = (long)(await _hub.Run("Issues.Get", new { Id = issue, WithVersion = true })).Ok().Properties().First().Value["RowVersion"];
+
+            var updated = (await _hub.RunToEnd("Hub.Tasks.Update", new { Id = issue, ExpectedVersion = version, Title = "first", Kind = "bug" })).Ok()["Result"];
+
+            Assert.Equal("bug", (string)updated["Issue"]["Kind"]);
+            Assert.True((bool)updated["Changed"]);
+            var row = (await History(issue)).Single();
+            Assert.Equal(("Kind", "feature", "bug"), ((string)row["Field"], (string)row["OldValue"], (string)row["NewValue"]));
         }
 
         [Fact]
