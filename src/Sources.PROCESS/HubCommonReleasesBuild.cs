@@ -222,8 +222,8 @@ public partial class HubCommonReleasesBuild : BaseProcess
 		{
 			ProjectId = Context.ProjectId,
 			Name = Context.BuildBranch,
-			Layers = Context.CreatedBranches.Where(b => (string?)b["Kind"] == "layer").Select(b => (string)b["Name"]!).ToArray(),
-			CodeRepositories = Context.CreatedBranches.Where(b => (string?)b["Kind"] == "code").Select(b => (string)b["Name"]!).ToArray()
+			Layers = Context.CreatedBranches.Where(b => (string?)b["Kind"] == "layer").Select(b => (string)b["Layer"]!).ToArray(),
+			CodeRepositories = Context.CreatedBranches.Where(b => (string?)b["Kind"] == "code").Select(b => (string)b["Layer"]!).ToArray()
 		};
 	}
 

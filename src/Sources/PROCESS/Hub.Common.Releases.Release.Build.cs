@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using SAL.Abstractions;
-using static ELTATIX.Script.Helpers;
+using ELTATIX.Script.Helpers;
 
 namespace ELTATIX.Sources.PROCESS
 {

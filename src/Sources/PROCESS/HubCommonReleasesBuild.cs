@@ -5,7 +5,6 @@ using System.Linq;
 using SAL.Abstractions;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Services;
 using ELTATIX.Script.Helpers;
 using CRUD.Core.Contract;
 using CRUD.Models.AdapterImage;
@@ -109,7 +108,7 @@ namespace ELTATIX.Sources.PROCESS
         }
 
         public SubDefinition<HubCommonTasksStatusFollowInitObject, HubCommonTasksStatusFollowProcessResult> TaskStatusFollow()
-        { return new SubDefinition<HubCommonTasksStatusFollowInitObject, HubCommonTasksStatusFollowProcessResult>("Журнал задачи и её части") { GetData = stage => new HubCommonTasksStatusFollowInitObject { Task = Context.CurrentTask }, GetNextStage = result => TaskReleaseNext }; }
+        { return new SubDefinition<HubCommonTasksStatusFollowInitObject, HubCommonTasksStatusFollowProcessResult>("Журнал задачи и её части") { GetData = TaskStatusFollow, GetNextStage = result => TaskReleaseNext }; }
 
         //граница: зависимые у dynamic.tables не должны пересекать в
         //потребительский или служебный слой — иначе удаление таблицы

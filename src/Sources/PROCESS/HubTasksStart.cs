@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using SAL.Schema;
 using CRUD.Core.Contract;
-using CRUD.Core.Contract.Impl;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;

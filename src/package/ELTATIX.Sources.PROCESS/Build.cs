@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using CRUD.Core.Contract;
-using CRUD.Models.Schema;
 using CRUD.Models;
 using SAL.Abstractions;
 using SAL.Schema;
@@ -12,7 +11,6 @@ using Newtonsoft;
 using Newtonsoft.Json;
 using Formatting = Newtonsoft.Json.Formatting;
 using Newtonsoft.Json.Linq;
-using ProcessHandler.Interfaces;
 using ProcessHandler.Core;
 using File = System.IO.File;
 using CRUD.Models.AdapterImage;

@@ -3,9 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CRUD.Models.Server;
 using CRUD.Models.ServerOperation;
-using CRUD.Models.ServerProperty;
 using CRUD.Models.AdapterRepository;
-using CRUD.Models.Agent;
 
 using CRUD.Core.Contract;
 
@@ -19,18 +17,13 @@ using ELTATIX.Common.Definitions.Stages.Definitions;
 
 using STARTER = ELTATIX.Common.Definitions.Stages.Definitions.StartDefinition;
 using SCRIPTER = ELTATIX.Common.Definitions.Stages.Definitions.ScriptDefinition;
-using DETERMINER = ELTATIX.Common.Definitions.Stages.Definitions.DeterminationDefinition;
-using CALLER = ELTATIX.Common.Definitions.Stages.Definitions.CallDefinition;
-using ASYNCER = ELTATIX.Common.Definitions.Stages.Definitions.AsyncCallDefinition;
 using COMMANDER = ELTATIX.Common.Definitions.Stages.Definitions.CommandDefinition;
-using USERTASKER = ELTATIX.Common.Definitions.Stages.Definitions.UserTaskDefinition;
 using ENDER = ELTATIX.Common.Definitions.Stages.Definitions.EndDefinition;
 
 using ADD = ELTATIX.Common.Definitions.Stages.Definitions.CRUDAdd<CRUD.Models.ServerOperation.ServerOperationEntity>;
 using UPDATE = ELTATIX.Common.Definitions.Stages.Definitions.CRUDUpdate<CRUD.Models.ServerOperation.ServerOperationEntity>;
 using GET = ELTATIX.Common.Definitions.Stages.Definitions.CRUDGet<CRUD.Models.Server.ServerEntity>;
 using QUERY = ELTATIX.Common.Definitions.Stages.Definitions.CRUDQuerySingle<CRUD.Models.AdapterRepository.AdapterRepositoryEntity>;
-using ControlResult = ELTATIX.Common.Definitions.Stages.Definitions.ControlResult;
 using static ELTATIX.Script.Helpers.QB;
 
 using System;

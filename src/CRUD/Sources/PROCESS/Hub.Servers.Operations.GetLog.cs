@@ -1,11 +1,9 @@
 using Newtonsoft.Json.Linq;
-using ELTATIX.Common.Definitions.Chain;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using CRUD.Core.Contract;
 using CRUD.Models.Server;
 using CRUD.Models.ServerOperation;
-using CRUD.Models.ServerTask;
 
 namespace ELTATIX.Sources.PROCESS
 {

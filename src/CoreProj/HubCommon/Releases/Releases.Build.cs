@@ -19,7 +19,6 @@ using System.Security.Cryptography;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using static ELTATIX.Script.Helpers.LogHelper;
 using static ELTATIX.Script.Helpers.QB;
 using Definitions = System.Func<ELTATIX.Common.Definitions.Stages.Definitions.IStageDefinition>;
 

@@ -9,7 +9,6 @@ using System.ComponentModel;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using static ELTATIX.Script.Helpers.LogHelper;
 
 namespace ELTATIX.Sources.PROCESS;
 

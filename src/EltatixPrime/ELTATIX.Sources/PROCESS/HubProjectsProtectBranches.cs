@@ -8,7 +8,7 @@ using SAL.Abstractions;
 using System.ComponentModel;
 using System.Linq;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Script.Abstractions;
+using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
 
 namespace ELTATIX.Sources.PROCESS

@@ -1,5 +1,4 @@
 using CRUD.Core.Contract;
-using CRUD.Core.Extensions;
 using CRUD.Models.Contour;
 using CRUD.Models.Project;
 using CRUD.Models.Server;

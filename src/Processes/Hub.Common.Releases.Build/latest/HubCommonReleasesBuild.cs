@@ -144,10 +144,10 @@ namespace ELTATIX.Sources.PROCESS
                 {
                     // Записываем только ветки, созданные этим запуском
                     Context.CreatedBranches = new JArray(result.Layers
-                        .Where(b => (string)b["State"] == "created")
-                        .Select(b => JObject.FromObject(new { Kind = (string)b["Kind"], Layer = (string)b["Layer"], Branch = Context.BuildBranch })));
+                        .Where(b => (string)b["Status"] == "created")
+                        .Select(b => JObject.FromObject(new { Kind = (string)b["Kind"], Layer = (string)b["Name"], Branch = Context.BuildBranch })));
 
-                    return BranchesRecord;
+                    return (Func<IStageDefinition>)BranchesRecord;
                 },
             };
 
@@ -285,8 +285,8 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new WaitDefinition<HubReleasesConflictResolvedEvent>("Ждём решения конфликта")
             {
-                GetData = stage => $"{Name}_{Context.CurrentTask["Id"]}_{Context.BuildBranch}",
-                GetNextStage = result => ConflictClear,
+                GetData = ReleaseId,
+                GetNextStage = ConflictResolved,
             };
         }
 

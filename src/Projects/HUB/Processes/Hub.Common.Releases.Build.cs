@@ -2,10 +2,8 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.Adapter.Contract.Process.Runtime;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.SAL;
 using ELTATIX.Script.Helpers;
 
 namespace ELTATIX.Sources.PROCESS

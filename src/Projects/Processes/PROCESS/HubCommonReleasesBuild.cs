@@ -153,13 +153,13 @@ namespace ELTATIX.Sources.PROCESS
         {
             GetData = (stage) => new HubCommonAdaptersImagesBuildInitObject()
             {
-                Adapter = Context.CurrentAdapter,
+                Image = Context.CurrentAdapter,
                 Branch = Context.BuildBranch,
                 Version = Context.Version
             },
             GetNextStage = (result) =>
             {
-                Context.AdapterVersions[Context.CurrentAdapter] = result.Version;
+                Context.AdapterVersions[Context.CurrentAdapter] = result.Build.Version;
 
                 return AdapterBuildNext;
             }

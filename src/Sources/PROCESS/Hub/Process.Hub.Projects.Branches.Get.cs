@@ -8,7 +8,6 @@ using CRUD.Models.Layer;
 using SAL.Schema;
 using SAL.Schema.Filters;
 using SAL.Abstractions;
-using ELTATIX.Common.Contract.ProcessHandler;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using CRUD.Core.Contract;

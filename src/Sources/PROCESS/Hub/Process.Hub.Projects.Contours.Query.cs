@@ -78,7 +78,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             GetData = stage => new CRUDQueryRequest
             {
-                Filter = (FilterNode)Filter("And", Condition("long", nameof(ServerEntity.ProjectId), "Equal", InitObject.ProjectId))
+                Filter = (FilterNode)Filter("And", Condition("long[]", nameof(ServerEntity.Id), "In", Context.Contours.Select(x => x.ServerId).ToArray()))
             },
             GetNextStage = result =>
             {

@@ -1,7 +1,6 @@
 using ELTATIX.Script.Helpers;
 using CRUD.Core.Contract;
 using CRUD.Models;
-using CRUD.Models.Process;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
@@ -12,27 +11,10 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
 
-using CRUD.Models.Form;
-using CRUD.Models.Dictionary;
-using CRUD.Models.Person;
-using CRUD.Models.Organization;
-using CRUD.Models.Network;
-using CRUD.Models.IPForwarding;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Server;
 using CRUD.Models.Artifact;
-using CRUD.Models.AccessGroup;
-using CRUD.Models.FileStorage;
-using CRUD.Models.FileNameSchema;
 using CRUD.Models.Event;
-using CRUD.Models.Deployment;
-using CRUD.Models.Attachment;
-using CRUD.Models.Hub;
-using CRUD.Models.ScriptDirection;
-using CRUD.Models.Tree;
-using CRUD.Models.ProcessCall;
-using CRUD.Models.Script;
-using CRUD.Models.FinderTool;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,16 +1,8 @@
 using ELTATIX.Script.Helpers;
 using CRUD.Core.Contract;
-using CRUD.Models.Network;
-using CRUD.Models.IPForwarding;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Server;
-using CRUD.Models.ProcessCall;
-using CRUD.Models.Tree;
-using CRUD.Models.Script;
-using CRUD.Common;
 using CRUD.Models;
-using CRUD.Common.Webhook;
-using CRUD.Core.Contract.Bulk.Token;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;

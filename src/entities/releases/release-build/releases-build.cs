@@ -1,36 +1,16 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PublicOpenAPI.Authors.ProcessContracts;
 using SAL.Abstractions;
-using Script.Helpers;
-using ELTATIX.Accounts.Auth;
-using ELTATIX.Accounts.PROCESS;
-using ELTATIX.Accounts.Models.Accounts;
-using Hub.Common.Auth.RBAC.ProcessOperations;
-using ELTATIX.Common.Auth.RBAC.ProcessOperations;
-using ELTATIX.Common.Auth.RBAC;
-using ELTATIX.Common.Components;
-using ELTATIX.Common.ExpressionSamples;
 using ELTATIX.Common.Definitions;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Definitions.Stages.Definitions.ExpressionData;
-using ELTATIX.Common.Endpoints;
-using ELTATIX.Common.Endpoints.AllAccess;
-using ELTATIX.Common.Tags;
 using CRUD.Core.Contract;
-using Script.Helpers;
-using ELTATIX.Common.Definitions.Script.Helper;
-using CRUD.Core.Contracts.Requests.Filters;
-using CRUD.Core.Contracts.Requests.Patch;
 using SAL.Schema;
 using System.Linq.Expressions;
-using ELTATIX.Accounts.Models.Users;
-using CRUD.Abstractions;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Text.Json;
-using CRUD.Models.AdapterChannelHead; using CRUD.Models.AdapterChannelReference; using CRUD.Models.AdapterChannel; using CRUD.Models.AdapterChannelArchive; using CRUD.Models.AdapterHead; using CRUD.Models.AdapterCategoryImage; using CRUD.Models.AdapterCategory; using CRUD.Models.AdapterExecutor; using CRUD.Models.AdapterNode; using CRUD.Models.AdapterServer; using CRUD.Models.ServerRegion; using CRUD.Models.DesignSubjectChannelImageBase; using CRUD.Models.DesignSubjectChannel; using CRUD.Models.ChannelResourceBase; using CRUD.Models.ChannelResource; using CRUD.Models.ChannelResourceRoutes; using CRUD.Models.Region; using CRUD.Models.RegionCategory; using CRUD.Models.RegionExecutor; using CRUD.Models.Server; using CRUD.Models.Subject; using CRUD.Models.Host; using CRUD.Models.HostServerConfigs; using CRUD.Models.Node; using CRUD.Models.RootServerNodes; using CRUD.Models.Staffer; using CRUD.Models.StafferCronTask; using CRUD.Models.StafferNotice; using CRUD.Models.StafferSession; using CRUD.Models.StafferAccessRead; using CRUD.Models.StafferAccess; using CRUD.Models.StafferDepartment; using CRUD.Models.StafferPosition; using SAL.Abstractions; using SAL.Schema; using SAL.Schema.Expressions; using SAL.Schema.Filters; using SAL.Schema.Modifications; using ELTATIX.Common.Definitions; using ELTATIX.Common.Definitions.Process; using ELTATIX.Common.Definitions.Script.Helper; using ELTATIX.Common.Definitions.Stages.Definitions; using System.ComponentModel.DataAnnotations; using CRUD.Models.Release;
+using CRUD.Models.Server; using SAL.Abstractions; using SAL.Schema; using SAL.Schema.Filters; using ELTATIX.Common.Definitions; using ELTATIX.Common.Definitions.Process; using ELTATIX.Common.Definitions.Stages.Definitions; using System.ComponentModel.DataAnnotations; using CRUD.Models.Release;
 using ELTATIX.Script.Helpers;
 using SAL.Abstractions;
 using SAL.Schema;
@@ -40,9 +20,6 @@ using CRUD.Models.Project;
 using CRUD.Models.ProjectRepository;
 using CRUD.Models.AdapterImage;
 using CRUD.Models.AdapterRepository;
-using CRUD.Models.Link;
-using CRUD.Models.ReleaseProcessState;
-using CRUD.Models.AdapterProcessState;
 
 namespace ELTATIX.Sources.PROCESS
 {
@@ -218,11 +195,7 @@ namespace ELTATIX.Sources.PROCESS
 
         public SubDefinition<HubCommonReleasesBranchesDeleteInitObject, HubCommonReleasesBranchesDeleteProcessResult> BranchesDelete() => new("Удаляем ветки попытки")
         {
-            GetData = (_) => new HubCommonReleasesBranchesDeleteInitObject
-            {
-                ProjectId = Context.ProjectId,
-                Branches = Context.CreatedBranches.ToObject<string[]>()
-            },
+            GetData = BranchesDeleteRequest,
             GetNextStage = (result) => () => RejectEnd()
         };
 

@@ -4,7 +4,6 @@ using CRUD.Models.Server;
 using CRUD.Models.ServerOperation;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using ELTATIX.Common.Definitions.Context;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 

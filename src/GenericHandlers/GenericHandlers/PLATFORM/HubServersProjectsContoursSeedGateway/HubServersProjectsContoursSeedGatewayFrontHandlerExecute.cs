@@ -3,13 +3,8 @@ using SAL.Schema;
 using System;
 using ELTATIX.Sources.PROCESS;
 using ProcessHandler.Core.Implementations.Front;
-using ProcessHandler.Core.Interfaces.Front;
 using Autofac;
-using Basic.Authorization;
-using DapperExtensions;
-using Exception;
-using static ProcessHandler.Core.Settings.GlobalConfig;
-using ProcessHandler.Core.Definitions;
+using ProcessHandler.Core.Settings;
 using Newtonsoft.Json.Linq;
 
 namespace GenericHandlers.HubServersProjectsContoursSeedGateway

@@ -7,10 +7,7 @@ using SAL.Abstractions;
 using System;
 using System.Linq;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Stages.Adapters;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Script.GlobalDefinitions;
-using ELTATIX.Script.GlobalModels;
 using ELTATIX.Script.Helpers;
 
 namespace ELTATIX.Sources.PROCESS;
@@ -178,7 +175,7 @@ public class HubTasksRepositoriesAdd : BaseTypedProcess<
     {
         var stage = new CRUDUpdate<IssueEntity>("Пишем репозитории задачи")
         {
-            GetData = stage => CRUDPatch.Of(Context.Issue.Id)
+            GetData = stage => CRUDPatch.Of<IssueEntity>(Context.Issue.Id)
                 .Set(x => x.Repositories, JArray.FromObject(Context.Repositories))
                 .ExpectedVersion(Context.Version),
             GetNextStage = result => HistoryAdd

@@ -1,12 +1,8 @@
-using CRUD.Interfaces;
 using CRUD.Models.Layer;
 using Newtonsoft.Json;
-using ProcessHandler.Core.Commands;
 using System;
 using System.Linq;
 using System.Text;
-using ELTATIX.Common.BaseParts.ObjectModel;
-using ELTATIX.Common.Definitions.InOut;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using CRUD.Core.Contract;
-using CRUD.Core.Shared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;

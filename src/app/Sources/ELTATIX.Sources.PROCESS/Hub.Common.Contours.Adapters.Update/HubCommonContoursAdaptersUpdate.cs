@@ -4,29 +4,15 @@ using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Definitions.Userspace;
 
 using CRUD.Core.Contract;
 using CRUD.Models.Contour;
-using CRUD.Models.ContourParam;
-using CRUD.Models.Context;
-using CRUD.Models.DynamicMessage;
-using CRUD.Models.Host;
-using CRUD.Models.IP;
-using CRUD.Models.IPAllocation;
 using CRUD.Models.Project;
 using CRUD.Models.Release;
 using CRUD.Models.ReleaseInstall;
 using CRUD.Models.Server;
 using CRUD.Models.ServerOperation;
-using CRUD.Models.ServiceMessage;
-using CRUD.Models.Ssh;
-using CRUD.Models.SystemConfiguration;
-using CRUD.Models.SystemImage;
-using CRUD.Models.SystemJourney;
-using CRUD.Models.Variable;
 
-using ProcessHandler.Core.Contract;
 
 using SAL.Abstractions;
 using SAL.Schema;

@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using SAL.Schema.Filters;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Process.Attributes;
 using ELTATIX.Common.Definitions.Stages;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;

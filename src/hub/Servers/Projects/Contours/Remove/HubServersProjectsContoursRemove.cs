@@ -1,15 +1,10 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ELTATIX.Common.Attributes;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Models;
 using CRUD.Models.Server;
 using CRUD.Models.Project;
 using SAL.Schema;
-using CRUD.Models.User;
-using CRUD.Models.ProjectVersion;
-using CRUD.Models.ProjectRelease;
 using CRUD.Models.Contour;
 
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using CRUD.Core.Contract;
-using CRUD.Core.Extensions;
 using CRUD.Models.Contour;
 using CRUD.Models.Project;
 using CRUD.Models.Server;

@@ -1,7 +1,7 @@
 using System.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Script;
+using Helpers = ELTATIX.Script.Helpers;
 using CRUD.Core.Contract;
 using CRUD.Models.Contour;
 using CRUD.Models.Issue;

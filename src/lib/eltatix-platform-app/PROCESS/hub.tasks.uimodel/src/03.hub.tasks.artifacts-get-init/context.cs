@@ -1,9 +1,7 @@
-using CRUD.Core.Domain;
 using Newtonsoft.Json.Linq;
 using CRUD.Models.Contour;
 using CRUD.Models.Project;
 using CRUD.Models.Server;
-using ELTATIX.Common.Server.ServerObjects;
 
 namespace ELTATIX.Sources.PROCESS
 {

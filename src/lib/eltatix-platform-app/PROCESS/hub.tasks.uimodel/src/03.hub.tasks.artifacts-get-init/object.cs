@@ -2,9 +2,6 @@ using Newtonsoft.Json.Linq;
 using CRUD.Models.Contour;
 using CRUD.Models.Project;
 using CRUD.Models.Server;
-using ELTATIX.Common.Contracts;
-using ELTATIX.Common.Server.Helpers;
-using ELTATIX.Common.Server.ServerObjects;
 
 namespace ELTATIX.Sources.PROCESS
 {

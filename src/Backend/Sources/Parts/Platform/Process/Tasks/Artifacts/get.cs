@@ -7,7 +7,6 @@ using SAL.Abstractions;
 using SAL.Schema.Filters;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Exceptions;
 
 namespace ELTATIX.Sources.PROCESS;
 

@@ -1,18 +1,13 @@
 using System;
 using System.ComponentModel;
-using Vr.Script.DI;
 using CRUD.Core.Contract;
 using CRUD.Models.AdapterImage;
 using CRUD.Models.AdapterImageBuild;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Issue;
-using Logs.Action;
-using Logs.Process;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.Schema.Schema;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Process.Models;
 using Stage = ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;

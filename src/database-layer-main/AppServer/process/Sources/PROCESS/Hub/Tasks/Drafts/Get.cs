@@ -1,14 +1,11 @@
 using System.ComponentModel;
 using CRUD.Core.Contract;
-using CRUD.Core.Managers;
 using CRUD.Models.Contour;
 using CRUD.Models.Issue;
 using CRUD.Models.Project;
 using CRUD.Models.Server;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.Core.Abstractions;
-using SRV.Core.Requests;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 

@@ -1,4 +1,3 @@
-using CRUD.Core.Resource;
 using Newtonsoft.Json.Linq;
 using System.ComponentModel;
 using ELTATIX.Common.Definitions.Process;

@@ -1,5 +1,4 @@
 using System;
-using CRUD.Core.Resource;
 using CRUD.Models.Release;
 using Newtonsoft.Json.Linq;
 using System.ComponentModel.DataAnnotations;

@@ -1,15 +1,8 @@
 using Newtonsoft.Json.Linq;
 using System.Dynamic;
-using CRUD.Core.Entities;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using ProcessHandler.Core.ProcessManagers.Model.Processes;
-using ELTATIX.Sources.SERVICE;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Servers.Tables;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Servers.Tables.Catalog;
-using ELTATIX.Sources.BUSINESS.Entities.ExtraTables.Tables.Platform.Core.Identifications;
-using ELTATIX.Sources.BUSINESS.Entities.ExtraTables.Tables.Platform.Core.Identifications.Object;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,0 +1,162 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using ELTATIX.Common.Definitions.Process;
+using Hub.Host;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Hub.Tests
+{
+    /// <summary>
+    /// The processes that run scripts on the servers' agents, through the host's dispatch, against a bare git repository
+    /// the test makes: what git computes comes back; what needs docker fails here and takes the process's own error path.
+    /// </summary>
+    [Collection("hub")]
+    public class AgentProcessesTests : IDisposable
+    {
+        private readonly HubFixture _hub;
+        private readonly ConcurrentDictionary<long, ProcessOutcome> _ended = new();
+        private readonly string _dir = Directory.CreateTempSubdirectory("hub-git-").FullName;
+        private readonly string _repo;
+
+        public AgentProcessesTests(HubFixture hub)
+        {
+            _hub = hub;
+            _hub.Host.Engine.Ended += OnEnded;
+            // dev: a.txt; task/1 and task/2 change its first line each their own way; task/3 adds b.txt
+            _repo = Path.Combine(_dir, "layer.git");
+            Git(_dir, "init", "--quiet", "--bare", "--initial-branch=dev", _repo);
+            var work = Path.Combine(_dir, "work");
+            Git(_dir, "clone", "--quiet", _repo, work);
+            Commit(work, "a.txt", "base\nline 2\n", "base");
+            Git(work, "push", "--quiet", "origin", "HEAD:refs/heads/dev");
+            foreach (var (branch, file, text) in new[] { ("task/1", "a.txt", "one\nline 2\n"), ("task/2", "a.txt", "two\nline 2\n"), ("task/3", "b.txt", "new\n") })
+            {
+                Git(work, "checkout", "--quiet", "-B", branch, "origin/dev");
+                Commit(work, file, text, branch);
+                Git(work, "push", "--quiet", "origin", $"HEAD:refs/heads/{branch}");
+            }
+        }
+
+        public void Dispose()
+        {
+            _hub.Host.Engine.Ended -= OnEnded;
+            Directory.Delete(_dir, true);
+        }
+
+        private void OnEnded(ProcessRun run, ProcessOutcome outcome) => _ended[run.Id] = outcome;
+
+        private static string Git(string dir, params string[] args)
+        {
+            var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { "-c", "user.name=test", "-c", "user.email=test@hub" }.Concat(args)) start.ArgumentList.Add(arg);
+            using var git = Process.Start(start)!;
+            var output = git.StandardOutput.ReadToEnd();
+            var error = git.StandardError.ReadToEnd();
+            git.WaitForExit();
+            Assert.True(git.ExitCode == 0, $"git {string.Join(' ', args)}: {error}");
+            return output.Trim();
+        }
+
+        private static void Commit(string work, string file, string text, string message)
+        {
+            File.WriteAllText(Path.Combine(work, file), text);
+            Git(work, "add", file);
+            Git(work, "commit", "--quiet", "-m", message);
+        }
+
+        /// <summary>The end of a process an Async front handler started, as the host prints it.</summary>
+        private async Task<JObject> Finish(JObject started)
+        {
+            var id = (long)started.Ok()["ProcessId"];
+            for (var waited = 0; !_ended.ContainsKey(id); waited += 20)
+            {
+                Assert.True(waited < 60000, $"process {id} did not end");
+                await Task.Delay(20);
+            }
+            var outcome = _ended[id];
+            return outcome.Success
+                ? new JObject { ["Result"] = outcome.Result }
+                : new JObject { ["Error"] = new JObject { ["Code"] = outcome.Error?.Code, ["Message"] = outcome.Error?.Message } };
+        }
+
+        /// <summary>The one record a model command answered (each model's own answer names it Result, result or Model).</summary>
+        private static JObject Record(JObject answer) => (JObject)answer.Ok().Properties().First(p => p.Value is JObject).Value;
+
+        private static long Id(JObject added) => (long)Record(added)["Id"];
+
+        /// <summary>A project with one layer whose repository is the test's bare repository, and tasks on its branches.</summary>
+        private async Task<(long Project, string Layer, long[] Tasks)> Project(params string[] taskBranches)
+        {
+            var name = "p" + Guid.NewGuid().ToString("N")[..8];
+            var project = Id(await _hub.Run("Projects.Add", new { Name = name }));
+            var layer = Id(await _hub.Run("Layers.Add", new { Name = name + "-layer", Type = "unique", Kind = "all", Repo = _repo }));
+            (await _hub.Run("ProjectLayers.Add", new { ProjectId = project, LayerId = layer })).Ok();
+            var tasks = new List<long>();
+            foreach (var branch in taskBranches)
+                tasks.Add(Id(await _hub.Run("Issues.Add", new { ProjectId = project, Title = branch, Kind = "feature", Status = "in_progress", Branch = branch })));
+            return (project, name + "-layer", tasks.ToArray());
+        }
+
+        [Fact]
+        public async Task BranchesGetAnswersTheBranchesOfTheLayerRepository()
+        {
+            var (project, _, _) = await Project();
+
+            var end = (await Finish(await _hub.Run("Hub.Projects.Branches.Get", new { ProjectId = project }))).Ok();
+
+            var git = Git(_dir, "--git-dir", _repo, "for-each-ref", "--format=%(refname:short)", "refs/heads").Split('\n').OrderBy(b => b, StringComparer.Ordinal);
+            Assert.Equal(git, end["Result"]["Branches"].Select(b => (string)b));
+            Assert.Equal(_repo, (string)end["Result"]["Repo"]);
+        }
+
+        [Fact]
+        public async Task MergeCheckFindsTheTaskThatConflicts()
+        {
+            var (project, _, tasks) = await Project("task/1", "task/3", "task/2");
+
+            var clean = (await _hub.Run("Hub.Releases.MergeCheck", new { ProjectId = project, Tasks = new[] { tasks[0], tasks[1] } })).Ok();
+            Assert.True((bool)clean["Ok"]);
+            Assert.Equal(new[] { "merged", "merged" }, clean["Rows"].Select(r => (string)r["Status"]));
+
+            var conflicting = (await _hub.Run("Hub.Releases.MergeCheck", new { ProjectId = project, Tasks = tasks })).Ok();
+            Assert.False((bool)conflicting["Ok"]);
+            var row = conflicting["Rows"].Single(r => (string)r["Status"] == "conflict");
+            Assert.Equal(tasks[2], (long)row["IssueId"]);
+            Assert.Equal(new[] { "a.txt" }, row["Files"].Select(f => (string)f));
+        }
+
+        [Fact]
+        public async Task GetDiffAnswersTheFileBeforeAndAfterTheTask()
+        {
+            var (_, layer, tasks) = await Project("task/1");
+
+            var end = (await Finish(await _hub.Run("Hub.Tasks.GetDiff", new { IssueId = tasks[0], Layer = layer, Path = "a.txt" }))).Ok();
+
+            Assert.Equal("base\nline 2\n", (string)end["Result"]["Before"]);
+            Assert.Equal("one\nline 2\n", (string)end["Result"]["After"]);
+            Assert.Equal(Git(_dir, "--git-dir", _repo, "rev-parse", "task/1"), (string)end["Result"]["HeadCommit"]);
+        }
+
+        [Fact]
+        public async Task CertReachesTheServerAgentAndMarksItsOperationFailedWhereTheDeployTemplateIsMissing()
+        {
+            var name = "c" + Guid.NewGuid().ToString("N")[..8];
+            var project = Id(await _hub.Run("Projects.Add", new { Name = name }));
+            var server = Id(await _hub.Run("Servers.Add", new { Name = name + "-srv", Address = "127.0.0.1" }));
+            var contour = Id(await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = server, Name = "dev", Domain = name + ".test", Mode = "dynamic", Branch = "dev", Status = "running" }));
+
+            var end = await Finish(await _hub.Run("Hub.Servers.Projects.Contours.Cert", new { ContourId = contour }));
+
+            end.IsError("CertIssueFailed");
+            var operation = Record(await _hub.Run("ServerOperations.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            Assert.Equal("failed", (string)operation["Status"]);
+            // The server's own agent ran the posted script with the contour's arguments, and keeps its log where the operation says
+            var log = (await _hub.Run("Hub.Servers.Operations.GetLog", new { OperationId = (long)operation["Id"], Offset = 0 })).Ok();
+            Assert.True((bool)log["Exists"]);
+            Assert.Contains($"DnsRecords: bash {Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, name + "-srv")}/scripts/", (string)log["Chunk"]);
+            Assert.Contains($" {name} dev {name}.test 127.0.0.1\n", (string)log["Chunk"]);
+            Assert.Contains("/deploy/scripts/lib.sh", (string)log["Chunk"]);
+        }
+    }
+}
