@@ -115,6 +115,8 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
         {
             var data = new CommandData { Name = Name, CommandHandlerType = CommandHandlerType, CommandHandlerName = CommandHandlerName };
             var payload = GetData?.Invoke(data);
+            data.CommandHandlerType ??= CommandHandlerType;
+            data.CommandHandlerName ??= CommandHandlerName;
             engine.Process.Result = await engine.Command(data, Command, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
             return GetNextStage?.Invoke();
         }
@@ -135,6 +137,8 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
         {
             var data = new CommandData { Name = Name, CommandHandlerType = CommandHandlerType, CommandHandlerName = CommandHandlerName };
             var payload = GetData?.Invoke(data);
+            data.CommandHandlerType ??= CommandHandlerType;
+            data.CommandHandlerName ??= CommandHandlerName;
             engine.Process.Result = await engine.Script(data, Script, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
             return GetNextStage?.Invoke();
         }
