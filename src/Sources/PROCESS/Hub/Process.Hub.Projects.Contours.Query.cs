@@ -109,7 +109,7 @@ jq -nc --argjson contours ""$CONTOURS"" --argjson servers ""$SERVERS"" \
         | $n + {
             FQDN:               .FQDN,
             Abilities:          .Abilities,
-            Address:            (.Address // ""),
+            Address:            (.Address // """"),
             Endpoint:           (if (.Address // null) then ""\(.Address)\(if (.Port // null) then "":\(.Port)"" else """" end)"" else """" end),
             AllowImmutableRepos: (.AllowImmutableRepos // false),
             Status:             .Status,
