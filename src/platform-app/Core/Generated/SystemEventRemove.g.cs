@@ -1,7 +1,6 @@
 #pragma warning disable CS1591
 #pragma warning disable CS8632
 
-using ELTATIX.Common.Attributes;
 
 namespace ELTATIX.Sources.PROCESS;
 

@@ -6,7 +6,6 @@ using SAL.Abstractions;
 using SAL.Schema.Filters;
 using System.Linq;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Stages.Collections;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
 
