@@ -7,9 +7,7 @@ using SAL.Schema.Filters;
 using CRUD.Core;
 using CRUD.Core.Contract;
 using CRUD.Models.EnvironmentValue;
-using ELTATIX.Common.Definitions.Common;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Process.Contexts;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
 

@@ -1,6 +1,3 @@
-using ProcessHandler.Core.Abstract;
-using ProcessHandler.Core.Definitions;
-using ProcessHandler.Core.HandlerConfig;
 using ProcessHandler.Core.Settings;
 using SAL.Abstractions;
 using SAL.Schema;
