@@ -3,18 +3,12 @@ using SAL.Schema.Filters;
 using ELTATIX.Common;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using CRUD.Assets.Requests;
-using ELTATIX.Common.Core.App.Implementation;
-using ELTATIX.Common.Definitions.Stage.Logic;
-using ELTATIX.Script.App;
 using CRUD.Core.Contract;
 using ELTATIX.Script.Helpers;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using CommandType = CRUD.Core.Contract.CommandType;
 using CRUD.Models.FileBinding;
 
-using ELTATIX.Common.Core.User.Implementation;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -3,19 +3,14 @@ using System.ComponentModel;
 using ELTATIX.Common;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Core.App.Implementation;
-using ELTATIX.Common.Definitions.Stage.Logic;
-using ELTATIX.Script.App;
 using CRUD.Core.Contract;
 using ELTATIX.Script.Helpers;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 using System.ComponentModel.DataAnnotations;
-using CommandType = CRUD.Core.Contract.CommandType;
 using SAL.Schema.Filters;
 using CRUD.Models.FileBinding;
 
-using ELTATIX.Common.Core.User.Implementation;
 
 namespace ELTATIX.Sources.PROCESS
 {

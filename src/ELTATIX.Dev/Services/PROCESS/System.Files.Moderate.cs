@@ -2,12 +2,8 @@ using Newtonsoft.Json.Linq;
 using SAL.Schema;
 using SAL.Schema.Filters;
 using SAL.Abstractions;
-using SAL.Abstractions.Providers;
 using CRUD.Core;
-using CRUD.Models.Files;
-using ELTATIX.Common.Definitions.Common;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Process.Contexts;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Script.Helpers;
 

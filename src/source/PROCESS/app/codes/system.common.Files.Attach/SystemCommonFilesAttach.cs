@@ -3,8 +3,6 @@ using System;
 using Newtonsoft.Json;
 using CRUD.Models;
 using Newtonsoft.Json.Linq;
-using ELTATIX.Common.Api.Abstract;
-using ELTATIX.Common.Api.CRUD;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using CRUD.Core.Contract;

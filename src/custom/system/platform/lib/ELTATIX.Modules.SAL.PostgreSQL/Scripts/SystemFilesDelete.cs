@@ -1,5 +1,4 @@
 using CRUD.Models.FileBinding;
-using ELTATIX.Common.Definitions.Process.Results;
 
 namespace ELTATIX.Sources.PROCESS;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using CRUD.Models.FileBinding;
-using ELTATIX.Common.Definitions.Process.Results;
 
 namespace ELTATIX.Sources.PROCESS;
 

@@ -3,8 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using CRUD.Core.Contract;
 using CRUD.Models.FileBinding;
 using Newtonsoft.Json;
-using ELTATIX.Common.Structures.KeyWords.Constants;
-using ELTATIX.Common.Structures.KeyWords.Context;
 namespace ELTATIX.Sources.PROCESS;
 
 public class SystemFilesModerateInitObject

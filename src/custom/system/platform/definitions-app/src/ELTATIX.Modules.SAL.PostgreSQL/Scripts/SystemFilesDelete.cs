@@ -2,10 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using static ELTATIX.Script.Helpers.QB;
-using ELTATIX.Modules.System.ManageFiles.Models;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Modules.System.ManageFiles.Process;
-using ELTATIX.Common.Definitions.Process.Results;
 
 namespace ELTATIX.Sources.PROCESS;
 

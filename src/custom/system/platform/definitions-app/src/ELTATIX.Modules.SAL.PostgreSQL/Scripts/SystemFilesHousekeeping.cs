@@ -3,13 +3,11 @@ using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using CRUD.Core.Contract;
 using CRUD.Models.FileBinding;
-using ELTATIX.Build;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using static ELTATIX.Script.Helpers.QB;
-using ELTATIX.Common.Definitions.Process.Results;
 
 namespace ELTATIX.Sources.PROCESS;
 
