@@ -78,5 +78,16 @@ namespace Hub.Tests
 
             Assert.Equal((string)seeded["Subject"], (string)(await _hub.Run("MailTemplates.QueryFilterSingle " + byName)).Ok()["Model"]["Subject"]);
         }
+
+        [Fact]
+        public async Task SchedulerJobsSeedAddsTheJobsCallersRunByNameOnce()
+        {
+            (await _hub.Run("System.Scheduler.Jobs.Seed {}")).Ok();
+
+            var job = (await _hub.Run("SchedulerJobs.QueryFilterSingle {\"Filter\":{\"Operator\":\"And\",\"Conditions\":[{\"Name\":\"Name\",\"Type\":\"string\",\"Compare\":\"Equal\",\"Value\":\"system/Отправка письма\"}]}}")).Ok();
+            Assert.Equal("System.Mail.Execute", (string)job["Model"]["Process"]);
+            var again = (await _hub.Run("System.Scheduler.Jobs.Seed {}")).Ok();
+            Assert.Equal((0, 3), ((int)again["Added"], (int)again["Skipped"]));
+        }
     }
 }
