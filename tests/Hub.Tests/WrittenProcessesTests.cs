@@ -89,5 +89,16 @@ namespace Hub.Tests
             var again = (await _hub.Run("System.Scheduler.Jobs.Seed {}")).Ok();
             Assert.Equal((0, 3), ((int)again["Added"], (int)again["Skipped"]));
         }
+
+        [Fact]
+        public async Task TaskIsAddedOpenWithItsBranchNamedByNumberAndSlug()
+        {
+            var project = (long)(await _hub.Run("Projects.Add {\"Name\":\"hub\"}")).Ok()["Result"]["Id"];
+
+            var added = (await _hub.RunToEnd("Hub.Tasks.Add", new { ProjectId = project, Title = "Вход", Kind = "feature", Slug = "Login Page!" })).Ok()["Result"];
+            Assert.Equal(($"task/{added["IssueId"]}-login-page", "open"), ((string)added["Branch"], (string)added["Status"]));
+
+            (await _hub.RunToEnd("Hub.Tasks.Add {\"ProjectId\":987654,\"Title\":\"x\",\"Kind\":\"bug\"}")).IsError("ProjectNotFound");
+        }
     }
 }
