@@ -1,11 +1,12 @@
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using Xunit;
 
 namespace Hub.Tests
 {
     /// <summary>The processes that front handlers start and no file of the first commit held, typed at the host's dispatch.</summary>
     [Collection("hub")]
-    public class WrittenProcessesTests
+    public class WrittenProcessesTests : IAsyncLifetime
     {
         private readonly HubFixture _hub;
 
@@ -14,6 +15,23 @@ namespace Hub.Tests
             _hub = hub;
             foreach (var clear in new[] { "Projects.DeleteAll", "Servers.DeleteAll", "ServerProjects.DeleteAll", "Contours.DeleteAll", "ServerOperations.DeleteAll" })
                 _hub.Run(clear).Wait();
+        }
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        /// <summary>Drops the drafts the API method tests leave in the contour, which would hold up a branch load.</summary>
+        public async Task DisposeAsync()
+        {
+            foreach (var (type, name) in new[] { ("CATALOG", "api-hub"), ("ROLE", "api-dev"), ("ROLE", "api-ops"), ("ROLE", "api-admin") })
+                await _hub.Run("Dynamic.DeleteDraft", new { Artifact = new { Module = "AUTH", Type = type, Name = name } });
+        }
+
+        /// <summary>Writes to a table that the platform's other services fill (artifacts, scheduler jobs).</summary>
+        private async Task Sql(string text)
+        {
+            await using var db = new NpgsqlConnection(_hub.Host.Settings.Database);
+            await db.OpenAsync();
+            await new NpgsqlCommand(text, db).ExecuteNonQueryAsync();
         }
 
         private async Task<long> ServerAdd(string name) =>
@@ -82,12 +100,14 @@ namespace Hub.Tests
         [Fact]
         public async Task SchedulerJobsSeedAddsTheJobsCallersRunByNameOnce()
         {
+            await Sql("DELETE FROM crud_job");
             (await _hub.Run("System.Scheduler.Jobs.Seed {}")).Ok();
 
             var job = (await _hub.Run("SchedulerJobs.QueryFilterSingle {\"Filter\":{\"Operator\":\"And\",\"Conditions\":[{\"Name\":\"Name\",\"Type\":\"string\",\"Compare\":\"Equal\",\"Value\":\"system/Отправка письма\"}]}}")).Ok();
             Assert.Equal("System.Mail.Execute", (string)job["Model"]["Process"]);
             var again = (await _hub.Run("System.Scheduler.Jobs.Seed {}")).Ok();
             Assert.Equal((0, 3), ((int)again["Added"], (int)again["Skipped"]));
+            await Sql("DELETE FROM crud_job");
         }
 
         [Fact]
@@ -99,6 +119,52 @@ namespace Hub.Tests
             Assert.Equal(($"task/{added["IssueId"]}-login-page", "open"), ((string)added["Branch"], (string)added["Status"]));
 
             (await _hub.RunToEnd("Hub.Tasks.Add {\"ProjectId\":987654,\"Title\":\"x\",\"Kind\":\"bug\"}")).IsError("ProjectNotFound");
+        }
+
+        /// <summary>An API method as System.WFM.API.Upsert leaves it: its FrontHandler row, its right in a catalog and in roles (one by a mask).</summary>
+        private async Task ApiMethodAdd(string method)
+        {
+            (await _hub.Run("FrontProcessHandlers.Add", new { Layer = "hub", Method = method, ProcessName = method, HandlerType = "Execute", SaveCompleted = true, SaveManual = false, CommandDto = new[] { new { Name = "Id", Type = "long" } } })).Ok();
+            foreach (var (role, allow) in new[] { ("api-dev", new[] { method, "Api.Other" }), ("api-ops", new[] { method }), ("api-admin", new[] { "Api.*" }) })
+            {
+                (await _hub.Run("Auth.Permission.AssignToRole", new { RoleId = role, Permissions = new[] { "Api.Other" } })).Ok();
+                (await _hub.Run("Dynamic.Upsert", new { Artifact = new { Module = "AUTH", Type = "ROLE", Name = role }, SourceData = new { Layer = "hub", Allow = allow } })).Ok();
+            }
+            (await _hub.Run("Dynamic.Upsert", new { Artifact = new { Module = "AUTH", Type = "CATALOG", Name = "api-hub" }, SourceData = new { Layer = "hub", Permissions = new[] { new { StrId = method, Kind = "method" }, new { StrId = "Api.Other", Kind = "method" } } } })).Ok();
+        }
+
+        [Fact]
+        public async Task ApiMethodRelatedDataNamesItsCatalogTheRolesThatGrantItAndTheCatalogs()
+        {
+            await ApiMethodAdd("Api.Related");
+            await Sql("DELETE FROM artifacts WHERE project = 'AUTH'; INSERT INTO artifacts (type_name, project, category, branch, origin, source_code, layer, modify_timestamp) VALUES " +
+                "('api-hub', 'AUTH', 'CATALOG', 'main', 'git', '', 'hub', now())");
+
+            var related = (await _hub.Run("System.WFM.API.GetRelatedData {\"MethodName\":\"Api.Related\"}")).Ok();
+
+            Assert.Equal("api-hub", (string)related["Catalog"]);
+            Assert.Equal(new[] { "api-hub" }, related["Catalogs"].Select(c => (string)c));
+            Assert.Equal(new[] { "api-admin:Api.*", "api-dev:Api.Related", "api-ops:Api.Related" }, related["PermissionRoles"].Select(r => $"{r["Role"]}:{r["Permission"]}"));
+            Assert.Equal("Id", (string)related["CommandDTO"].Single()["Name"]);
+        }
+
+        [Fact]
+        public async Task ApiMethodRemovalTakesItsRightOutOfCatalogAndRoles()
+        {
+            await ApiMethodAdd("Api.Removed");
+
+            var removed = (await _hub.Run("System.WFM.API.Remove {\"MethodName\":\"Api.Removed\"}")).Ok();
+            Assert.True((bool)removed["RecordDeleted"]);
+            Assert.Equal("api-hub", (string)removed["Catalog"]);
+            Assert.Equal(new[] { "AUTH/CATALOG/api-hub", "AUTH/ROLE/api-dev" }, removed["Drafts"].Select(d => (string)d).OrderBy(d => d));
+            Assert.Equal("AUTH/ROLE/api-ops", (string)removed["DraftsDropped"].Single());
+            var catalog = (await _hub.Run("Dynamic.Artifact.Get {\"Artifact\":{\"Module\":\"AUTH\",\"Type\":\"CATALOG\",\"Name\":\"api-hub\"}}")).Ok();
+            Assert.Equal("Api.Other", (string)catalog["SourceData"]["Permissions"].Single()["StrId"]);
+
+            (await _hub.Run("System.WFM.API.Remove {\"MethodName\":\"Api.Removed\"}")).IsError("MethodNotFound");
+            (await _hub.Run("Dynamic.Upsert", new { Artifact = new { Module = "FPH", Type = "FRONT", Name = "Api.Committed" }, SourceData = new { Layer = "hub", Method = "Api.Committed" } })).Ok();
+            (await _hub.Run("Dynamic.Commit", new { Keys = new[] { "FPH/FRONT/Api.Committed" }, Message = "api" })).Ok();
+            (await _hub.Run("System.WFM.API.Remove {\"MethodName\":\"Api.Committed\"}")).IsError("ApiCommitted");
         }
     }
 }

@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
 using ProcessHandler.Core;
-using ProcessHandler.Core.Base;
-using ProcessHandler.Core.Enums;
 using SAL.Abstractions;
 using SAL.Schema;
 using ELTATIX.Sources.PROCESS;
@@ -9,10 +7,8 @@ using Npgsql;
 using System.Data.Common;
 using System.Dynamic;
 using Newtonsoft.Json;
-using ProcessHandler.Core.Converters;
 using CRUD.Core;
 using System.Net.Mail;
-using ELTATIX.Common.ExternalAPIs;
 
 namespace ELTATIX.Sources.PROCESS
 {
