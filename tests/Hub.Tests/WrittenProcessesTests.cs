@@ -19,11 +19,11 @@ namespace Hub.Tests
 
         public Task InitializeAsync() => Task.CompletedTask;
 
-        /// <summary>Drops the drafts the API method tests leave in the contour, which would hold up a branch load.</summary>
+        /// <summary>Drops the drafts the API method and seed tests leave in the contour, which would hold up a branch load.</summary>
         public async Task DisposeAsync()
         {
-            foreach (var (type, name) in new[] { ("CATALOG", "api-hub"), ("ROLE", "api-dev"), ("ROLE", "api-ops"), ("ROLE", "api-admin") })
-                await _hub.Run("Dynamic.DeleteDraft", new { Artifact = new { Module = "AUTH", Type = type, Name = name } });
+            foreach (var (module, type, name) in new[] { ("AUTH", "CATALOG", "api-hub"), ("AUTH", "ROLE", "api-dev"), ("AUTH", "ROLE", "api-ops"), ("AUTH", "ROLE", "api-admin"), ("FPH", "FRONT", "Seed.Method"), ("BPH", "BACK", "Seed.Command") })
+                await _hub.Run("Dynamic.DeleteDraft", new { Artifact = new { Module = module, Type = type, Name = name } });
         }
 
         /// <summary>Writes to a table that the platform's other services fill (artifacts, scheduler jobs).</summary>
@@ -165,6 +165,22 @@ namespace Hub.Tests
             (await _hub.Run("Dynamic.Upsert", new { Artifact = new { Module = "FPH", Type = "FRONT", Name = "Api.Committed" }, SourceData = new { Layer = "hub", Method = "Api.Committed" } })).Ok();
             (await _hub.Run("Dynamic.Commit", new { Keys = new[] { "FPH/FRONT/Api.Committed" }, Message = "api" })).Ok();
             (await _hub.Run("System.WFM.API.Remove {\"MethodName\":\"Api.Committed\"}")).IsError("ApiCommitted");
+        }
+
+        [Fact]
+        public async Task ContourSeedMirrorsTheRegistriesItDoesNotHoldYet()
+        {
+            foreach (var clear in new[] { "FrontProcessHandlers.DeleteAll {}", "System.CRUD.Models.Action {\"Model\":\"BackProcessHandler\",\"Action\":\"DeleteAll\"}", "System.CRUD.Models.Action {\"Model\":\"CRUDModel\",\"Action\":\"DeleteAll\"}" })
+                (await _hub.Run(clear)).Ok();
+            (await _hub.Run("FrontProcessHandlers.Add", new { Layer = "hub", Method = "Seed.Method", ProcessName = "Seed.Method", HandlerType = "Execute", SaveCompleted = true, SaveManual = false })).Ok();
+            (await _hub.Run("System.CRUD.Models.Action", new { Model = "BackProcessHandler", Action = "Add", Data = new { Layer = "hub", ServiceType = "Seed", CommandName = "Seed.Command", ProcessName = "Seed.Method", HandlerType = "Execute", SaveCompleted = true, SaveManual = false } })).Ok();
+
+            var seeded = (await _hub.Run("System.Contour.Seed {}")).Ok();
+            Assert.Equal((1, 1, 0), ((int)seeded["Fph"]["Mirrored"], (int)seeded["Bph"]["Mirrored"], (int)seeded["Crud"]["Mirrored"]));
+            Assert.Equal("draft", (string)(await _hub.Run("Dynamic.Artifact.Get {\"Artifact\":{\"Module\":\"FPH\",\"Type\":\"FRONT\",\"Name\":\"Seed.Method\"}}")).Ok()["Origin"]);
+            var again = (await _hub.Run("System.Contour.Seed {}")).Ok();
+            Assert.Equal((0, 1), ((int)again["Fph"]["Mirrored"], (int)again["Fph"]["Skipped"]));
+
         }
     }
 }
