@@ -1,0 +1,154 @@
+using System.Diagnostics;
+using Hub.Host;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Hub.Tests
+{
+    /// <summary>
+    /// Installing, rolling back, diffing and moving releases, typed at the host's dispatch: git work against a bare
+    /// repository the test makes, the contour work on the server's own agent, whose scripts need docker and so take
+    /// their process's error path here.
+    /// </summary>
+    [Collection("hub")]
+    public class ReleaseProcessesTests : IDisposable
+    {
+        private readonly HubFixture _hub;
+        private readonly string _dir = Directory.CreateTempSubdirectory("hub-rel-").FullName;
+        private readonly string _repo;
+        private readonly string _work;
+
+        public ReleaseProcessesTests(HubFixture hub)
+        {
+            _hub = hub;
+            // master and dev: a.txt; rel/1.1 from dev changes a.txt
+            _repo = Path.Combine(_dir, "layer.git");
+            Git(_dir, "init", "--quiet", "--bare", "--initial-branch=master", _repo);
+            _work = Path.Combine(_dir, "work");
+            Git(_dir, "clone", "--quiet", _repo, _work);
+            Commit("a.txt", "one\n", "1.0");
+            Git(_work, "push", "--quiet", "origin", "HEAD:refs/heads/master", "HEAD:refs/heads/dev");
+            Git(_work, "checkout", "--quiet", "-b", "rel/1.1");
+            Commit("a.txt", "one\ntwo\n", "1.1");
+            Git(_work, "push", "--quiet", "origin", "HEAD:refs/heads/rel/1.1");
+        }
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        private static string Git(string dir, params string[] args)
+        {
+            var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { "-c", "user.name=test", "-c", "user.email=test@hub" }.Concat(args)) start.ArgumentList.Add(arg);
+            using var git = Process.Start(start)!;
+            var output = git.StandardOutput.ReadToEnd();
+            var error = git.StandardError.ReadToEnd();
+            git.WaitForExit();
+            Assert.True(git.ExitCode == 0, $"git {string.Join(' ', args)}: {error}");
+            return output.Trim();
+        }
+
+        private void Commit(string file, string text, string message)
+        {
+            File.WriteAllText(Path.Combine(_work, file), text);
+            Git(_work, "add", file);
+            Git(_work, "commit", "--quiet", "-m", message);
+        }
+
+        private string Sha(string branch) => Git(_dir, "--git-dir", _repo, "rev-parse", branch);
+
+        /// <summary>The one record a model command answered (each model's own answer names it Result, Found or Model).</summary>
+        private static JObject Record(JObject answer) => (JObject)answer.Ok().Properties().First(p => p.Value is JObject).Value;
+
+        private async Task<long> Add(string command, object model) => (long)Record(await _hub.Run(command, model))["Id"];
+
+        private async Task<JObject> Get(string command, long id) => Record(await _hub.Run(command, new { Id = id }));
+
+        /// <summary>A project with its layer on the test's repository, and its release 1.1 as the build records it.</summary>
+        private async Task<(long Project, string Layer, long Release)> Release(string status)
+        {
+            var name = "p" + Guid.NewGuid().ToString("N")[..8];
+            var project = await Add("Projects.Add", new { Name = name });
+            var layer = await Add("Layers.Add", new { Name = name + "-layer", Type = "unique", Kind = "all", Repo = _repo });
+            (await _hub.Run("ProjectLayers.Add", new { ProjectId = project, LayerId = layer })).Ok();
+            var release = await Add("Releases.Add", new
+            {
+                ProjectId = project, Version = "1.1", Branch = "rel/1.1", Status = status,
+                Layers = new[] { new { Name = name + "-layer", Repo = _repo, Commit = Sha("rel/1.1") } },
+                ArtifactChanges = new[] { new { Layer = name + "-layer", FromCommit = Sha("master"), ToCommit = Sha("rel/1.1"), Files = new[] { new { Layer = name + "-layer", Path = "a.txt", Change = "modified" } } } }
+            });
+            return (project, name + "-layer", release);
+        }
+
+        /// <summary>A running sealed contour of the project on a server of its own (so on an agent of its own).</summary>
+        private async Task<(long Contour, string Server)> Contour(long project, string appVersion)
+        {
+            var server = "s" + Guid.NewGuid().ToString("N")[..8];
+            var serverId = await Add("Servers.Add", new { Name = server, Address = "127.0.0.1" });
+            var contour = await Add("Contours.Add", new { ProjectId = project, ServerId = serverId, Name = "prod", Domain = server + ".test", Mode = "sealed", AppVersion = appVersion, Status = "running" });
+            return (contour, server);
+        }
+
+        private LocalAgents Agents => (LocalAgents)_hub.Host.Engine.Agents;
+
+        /// <summary>The log an operation names, as its server's agent keeps it.</summary>
+        private string OperationLog(string server, JObject operation) => File.ReadAllText(Agents.Local(server, (string)operation["LogFile"]));
+
+        [Fact]
+        public async Task GetDiffAnswersTheFileAtTheReleaseBoundsComputedByGit()
+        {
+            var (_, layer, release) = await Release("built");
+
+            var end = (await _hub.RunToEnd("Hub.Releases.GetDiff", new { ReleaseId = release, Layer = layer, Path = "a.txt" })).Ok();
+
+            Assert.Equal("one\n", (string)end["Result"]["Before"]);
+            Assert.Equal("one\ntwo\n", (string)end["Result"]["After"]);
+            Assert.Equal(Sha("rel/1.1"), (string)end["Result"]["HeadCommit"]);
+        }
+
+        [Fact]
+        public async Task GetDiffRefusesWhatTheReleaseDoesNotHold()
+        {
+            var (_, layer, release) = await Release("built");
+
+            (await _hub.RunToEnd("Hub.Releases.GetDiff", new { ReleaseId = 987654321, Layer = layer, Path = "a.txt" })).IsError("ReleaseNotFound");
+            (await _hub.RunToEnd("Hub.Releases.GetDiff", new { ReleaseId = release, Layer = "other", Path = "a.txt" })).IsError("LayerNotChanged");
+            (await _hub.RunToEnd("Hub.Releases.GetDiff", new { ReleaseId = release, Layer = layer, Path = "b.txt" })).IsError("PathNotInRelease");
+        }
+
+        [Fact]
+        public async Task RollbackRunsOnTheServerAgentAndLeavesTheInstallRollbackableWhenItFails()
+        {
+            var (project, _, release) = await Release("testing");
+            var (contour, server) = await Contour(project, "1.1");
+            await Add("Snapshots.Add", new { ServerId = 1, ProjectId = project, ContourId = contour, Name = "20250101-000000", Databases = new[] { "app" }, Status = "ready", Kind = "pre_install" });
+            var install = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", SnapshotName = "20250101-000000", Phase = 1, Status = "phase1_done" });
+
+            var end = await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = install });
+
+            end.IsError("ScriptFailed");
+            var operation = Record(await _hub.Run("ServerOperations.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            Assert.Equal("Release.Rollback", (string)operation["Type"]);
+            Assert.Equal("failed", (string)operation["Status"]);
+            var log = OperationLog(server, operation);
+            Assert.Contains($"RollbackRun: bash {Agents.Home(server)}/scripts/", log);
+            Assert.Contains($" prod 20250101-000000 1.0 app\n", log);
+            Assert.Equal("phase1_done", (string)(await Get("ReleaseInstalls.Get", install))["Status"]);
+            Assert.Equal("1.1", (string)(await Get("Contours.Get", contour))["AppVersion"]);
+        }
+
+        [Fact]
+        public async Task RollbackRefusesAnInstallWithoutAPointToGoBackTo()
+        {
+            var (project, _, release) = await Release("testing");
+            var (contour, _) = await Contour(project, "1.1");
+            var installing = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", SnapshotName = "x", Status = "installing" });
+            var noSnapshot = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", Status = "failed" });
+            var snapshotGone = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", SnapshotName = "gone", Status = "aborted" });
+
+            (await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = 987654321 })).IsError("InstallNotFound");
+            (await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = installing })).IsError("InstallNotRollbackable");
+            (await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = noSnapshot })).IsError("NoRollbackPoint");
+            (await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = snapshotGone })).IsError("SnapshotMissing");
+        }
+    }
+}
