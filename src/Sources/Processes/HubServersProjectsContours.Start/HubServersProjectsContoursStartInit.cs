@@ -1,4 +1,3 @@
-using ProcessHandler.Abstractions;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using ProcessHandler.Abstractions;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -2,7 +2,6 @@ using SAL.Abstractions;
 using SAL.Schema;
 using Autofac;
 using ProcessHandler.Core.Settings;
-using ProcessHandler.Core.Definitions;
 using ProcessHandler.Core.Implementations.Front;
 
 namespace GenericHandlers.HubServersProjectsContoursStart;
