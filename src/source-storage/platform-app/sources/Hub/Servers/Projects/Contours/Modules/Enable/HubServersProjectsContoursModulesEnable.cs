@@ -2,18 +2,12 @@ using System;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ELTATIX.Common.Attributes;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Common.Models;
 using CRUD.Models.Project;
 using CRUD.Models.Server;
 using CRUD.Models.Contour;
-using CRUD.Models.User;
-using CRUD.Models.ContourType;
-using CRUD.Models.ProjectRelease;
 using CRUD.Models.ServerOperation;
-using CRUD.Models.Developer;
 using SAL.Schema;
 
 

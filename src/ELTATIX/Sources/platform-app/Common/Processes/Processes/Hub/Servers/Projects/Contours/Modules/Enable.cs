@@ -1,21 +1,10 @@
 using Newtonsoft.Json.Linq;
 using System.Dynamic;
-using CRUD.Core.Entities;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Process;
-using ProcessHandler.Core.ProcessManagers.Model.Processes;
-using ELTATIX.Sources.SERVICE;
 using ELTATIX.Common.Definitions.Process;
 using System;
 using System.ComponentModel.DataAnnotations;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Clients;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Clients.Constants.Tables;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Clients.Existence.Governing;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Clients.Extensions;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Servers.Tables;
-using ELTATIX.Sources.BUSINESS.Entities.Hub.Servers.Tables.Catalog;
-using ELTATIX.Sources.BUSINESS.Entities.ExtraTables.Tables.Platform.Files;
-using ELTATIX.Sources.BUSINESS.Entities.ExtraTables.Tables.Platform.Files.Constants;
 using Description = System.ComponentModel.DescriptionAttribute;
 
 namespace ELTATIX.Sources.PROCESS
