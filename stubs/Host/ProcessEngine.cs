@@ -121,7 +121,8 @@ namespace Hub.Host
 
         private async Task<ProcessOutcome> Run(ProcessRun run, Type type, JToken initObject, long? authId)
         {
-            var session = new JObject { ["ProcessId"] = run.Id, ["AuthId"] = authId };
+            var session = new JObject { ["ProcessId"] = run.Id };
+            if (authId != null) session["AuthId"] = authId; // no caller: no AuthId (processes read a missing one as "system")
             if (run.Parent != null) session["ParentProcessId"] = run.Parent.Id;
             ProcessBase process;
             try
@@ -280,8 +281,10 @@ namespace Hub.Host
                 var reply = await Crud(model, action, command);
                 if (key != "Id")
                 {
-                    RenameKey(reply["Model"], key, "Id");
-                    foreach (var item in (reply["Models"] as JArray ?? new JArray()).OfType<JObject>()) RenameKey(item, key, "Id");
+                    // the entity's own JSON name of its key: "Id", or the name its JsonProperty gives (ArtifactEntity: type_name)
+                    var entityKey = entityType.GetProperty("Id")?.GetCustomAttribute<JsonPropertyAttribute>()?.PropertyName ?? "Id";
+                    RenameKey(reply["Model"], key, entityKey);
+                    foreach (var item in (reply["Models"] as JArray ?? new JArray()).OfType<JObject>()) RenameKey(item, key, entityKey);
                 }
                 return reply;
             }

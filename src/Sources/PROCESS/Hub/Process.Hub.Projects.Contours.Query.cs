@@ -78,7 +78,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             GetData = stage => new CRUDQueryRequest
             {
-                Filter = (FilterNode)Filter("And", Condition("long", nameof(ServerEntity.ProjectId), "Equal", InitObject.ProjectId))
+                Filter = (FilterNode)Filter("And", Condition("long[]", nameof(ServerEntity.Id), "In", Context.Contours.Select(x => x.ServerId).ToArray()))
             },
             GetNextStage = result =>
             {
@@ -109,7 +109,7 @@ jq -nc --argjson contours ""$CONTOURS"" --argjson servers ""$SERVERS"" \
         | $n + {
             FQDN:               .FQDN,
             Abilities:          .Abilities,
-            Address:            (.Address // ""),
+            Address:            (.Address // """"),
             Endpoint:           (if (.Address // null) then ""\(.Address)\(if (.Port // null) then "":\(.Port)"" else """" end)"" else """" end),
             AllowImmutableRepos: (.AllowImmutableRepos // false),
             Status:             .Status,
