@@ -120,6 +120,14 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
         }
     }
 
+    /// <summary>A command's payload that names one artifact: {"Key": key}.</summary>
+    public class KeyData<T>
+    {
+        public KeyData(T key) => Key = key;
+
+        public T Key { get; set; }
+    }
+
     /// <summary>A bash script for a server's agent.</summary>
     public class ScriptDefinition : StageDefinition
     {
