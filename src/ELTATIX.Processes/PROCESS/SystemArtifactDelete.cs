@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.API;
-using ELTATIX.Common.Definitions.Context;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Extension.Definitions;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 
 namespace ELTATIX.Sources.PROCESS;

@@ -1,11 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.API;
-using SAL.Infrastructure.CRUD.Artifact.Commands.Draft;
 using ELTATIX.Common;
-using ELTATIX.Common.Definitions.Context;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Extension.Definitions;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 
 namespace ELTATIX.Sources.PROCESS;

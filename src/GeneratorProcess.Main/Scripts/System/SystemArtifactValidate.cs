@@ -1,8 +1,5 @@
 using Newtonsoft.Json.Linq;
 using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Stages.Generators;
-using ELTATIX.Common.Definitions.Values;
-using ELTATIX.Common.Definitions.Values.Types;
 using ELTATIX.Script.Helpers;
 
 namespace ELTATIX.Sources.PROCESS;

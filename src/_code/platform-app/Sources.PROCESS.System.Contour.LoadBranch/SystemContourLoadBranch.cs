@@ -103,11 +103,11 @@ namespace ELTATIX.Sources.PROCESS
                                  {
                                      return new
                                             {
-                                                Spec = QB.Filter("And",
+                                                Filter = QB.Filter("And",
                                                             QB.Condition("string",  "Group", "Equal", "Contour"),
                                                             QB.Condition("string",  "Name",  "Equal", "LastSync")
                                                         ),
-                                                Simple = true
+                                                Default = true
                                             };
                                  };
 
