@@ -54,6 +54,9 @@ namespace SAL.API
         public static Exception CreateException(string code, string message, object? a = null, object? b = null) =>
             new SALCommandException(code, message, a, b);
 
+        /// <summary>An error as a process keeps it, to end with.</summary>
+        public static SALError CreateDto(string code, string message) => SALError.Create(code, message);
+
         /// <summary>An exception as the error DTO a handler publishes: {"Code","Message","Stage"}.</summary>
         public static JObject ToDto(this Exception ex, string stage = "Fatal", object? x = null)
         {
@@ -75,6 +78,12 @@ namespace SAL.API
         public static DateTime ToUtc(this DateTime value) => DateTimeExtensions.ToUtc(value);
 
         public static string ToIndentedJson(this JToken value) => JsonExtensions.ToIndentedJson(value);
+    }
+
+    public static class JObjectHelper
+    {
+        /// <summary>A property's value as T; default when the object lacks it.</summary>
+        public static T GetValue<T>(this JObject value, string propertyName) => value.Value<T>(propertyName);
     }
 }
 
