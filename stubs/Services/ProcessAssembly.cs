@@ -41,7 +41,8 @@ namespace Hub.Services
                   ?? throw new SALCommandException("ProcessNotFound", $"Процесс '{name}' не найден");
         }
 
-        private static ProcessBase Instance(Type type) => (ProcessBase)Activator.CreateInstance(type, new JObject(), new JObject());
+        // A null init object: the process is made only to read its types and layer, so its InitObject rules are not checked.
+        private static ProcessBase Instance(Type type) => (ProcessBase)Activator.CreateInstance(type, JValue.CreateNull(), new JObject());
 
         public JObject Dto(JObject request)
         {
