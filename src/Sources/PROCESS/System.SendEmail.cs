@@ -1,10 +1,9 @@
 using Newtonsoft.Json.Linq;
 using System;
 using SAL.API;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using WFM.ProcessTest;
-using static WFM.Script.Helpers.QB;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using static ELTATIX.Script.Helpers.QB;
 
 namespace ELTATIX.Sources.PROCESS
 {

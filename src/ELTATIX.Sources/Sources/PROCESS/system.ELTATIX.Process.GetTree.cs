@@ -5,10 +5,10 @@ using CRUD.Core.Contract;
 using CRUD.Models.Artifact;
 using CRUD.Models.BackProcessHandler;
 using CRUD.Models.FrontProcessHandler;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using WFM.Common.Models;
-using WFM.Script.Helpers;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using ELTATIX.Common.Models;
+using ELTATIX.Script.Helpers;
 using ELTATIX.Sources.MODEL;
 
 namespace ELTATIX.Sources.PROCESS;

@@ -14,7 +14,7 @@ public class SystemSendEmailInitObject
 
 public class SystemSendEmailContext
 {
-    public NodeObject EmailTemplate { get; set; }
+    public dynamic EmailTemplate { get; set; }
     public NodeObject Common { get; set; }
     public string Subject { get; set; }
     public string HtmlMessage { get; set; }

@@ -1,9 +1,8 @@
 using System.Collections.Generic;
-using WFM.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Process;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using WFM.Common.Definitions.Stages.Definitions;
-using CRUD.Core.Models;
+using ELTATIX.Common.Definitions.Stages.Definitions;
 
 namespace ELTATIX.Sources.PROCESS
 {

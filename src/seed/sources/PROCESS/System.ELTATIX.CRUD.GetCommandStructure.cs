@@ -1,37 +1,13 @@
 using System;
 using System.Security.Cryptography;
 using Autofac;
-using CRUD.Abstractions;
-using CRUD.Core.CRUDAttributes;
 using CRUD.Core.Contract;
-using CRUD.Core.Dock.Models.LFE;
-using CRUD.Core.Dock.Models.UIComponents;
-using CRUD.Core.Dock.Models.UIComponents.Buttons;
-using CRUD.Core.Dock.Models.UIComponents.Buttons.Contracts;
-using CRUD.Core.Dock.Models.UIComponents.Events;
-using CRUD.Core.Dock.Models.UIComponents.Requests;
-using CRUD.Core.Dock.Models.UIComponents.Requests.Contracts;
-using CRUD.Core.Models.CRUD.System;
-using CRUD.Core.Models.CRUDComponent;
-using CRUD.Core.Models.CRUDTable;
-using CRUD.Core.Services;
 using CRUD.Core.Settings;
-using CRUD.Environment.PostgreSQL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.NetContextXXI.Factories;
-using SAL.NetContextXXI.Implementation;
-using SAL.NetHttpClientXXI.Factories;
-using SAL.NetHttpClientXXI.Implementation;
-using SAL.Transactions;
-using SAL.Transactions.Models;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using WFM.Data.EventProcessHandlerManager;
-using WFM.Environment.PostgreSQL;
-using WFM.SDK.CRUDStudio.Processes;
-using ELTATIX.Sources.ProcessHandlerXXI.Services;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
 
 namespace ELTATIX.Sources.PROCESS
 {
@@ -52,7 +28,7 @@ namespace ELTATIX.Sources.PROCESS
 		[JsonProperty("config", Required = Required.Default)]
 		public ModelConfig Config { get; set; }
 	}
-	[WFM.Common.Definitions.Process.ProcessAttribute("System.WFM.CRUD.GetCommandStructure")]
+	[ELTATIX.Common.Definitions.Process.ProcessAttribute("System.WFM.CRUD.GetCommandStructure")]
 	public class SystemWFMCRUDGetCommandStructure : BaseTypedProcess<SystemWFMCRUDGetCommandStructureInitObject, SystemWFMCRUDGetCommandStructureContext, SystemWFMCRUDGetCommandStructureProcessResult>, IProcessScript
 	{
 		public SystemWFMCRUDGetCommandStructure(Newtonsoft.Json.Linq.JToken initObject, Newtonsoft.Json.Linq.JObject session)

@@ -2,43 +2,15 @@ using System;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using Autofac;
-using CRUD.Abstractions;
-using CRUD.Core.CRUDAttributes;
 using CRUD.Core.Contract;
-using CRUD.Core.Dock.Models.LFE;
-using CRUD.Core.Dock.Models.UIComponents;
-using CRUD.Core.Dock.Models.UIComponents.Buttons;
-using CRUD.Core.Dock.Models.UIComponents.Buttons.Contracts;
-using CRUD.Core.Dock.Models.UIComponents.Events;
-using CRUD.Core.Dock.Models.UIComponents.Requests;
-using CRUD.Core.Dock.Models.UIComponents.Requests.Contracts;
-using CRUD.Core.Models.CRUD.System;
-using CRUD.Core.Models.CRUDComponent;
-using CRUD.Core.Models.CRUDTable;
-using CRUD.Core.Services;
-using CRUD.Environment.PostgreSQL;
-using CRUD.Models.CRUD.System;
-using CRUD.Models.CRUDComponent;
 using CRUD.Models.CRUDModel;
-using CRUD.Models.CRUDTable;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.NetContextXXI.Factories;
-using SAL.NetContextXXI.Implementation;
-using SAL.NetHttpClientXXI.Factories;
-using SAL.NetHttpClientXXI.Implementation;
 using SAL.Schema.Filters;
-using SAL.Schema.Filters.Conditions.String;
-using SAL.Transactions;
-using SAL.Transactions.Models;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using WFM.Common.Definitions.Stages.Results;
-using WFM.Environment.PostgreSQL;
-using WFM.Environment.PostgreSQL.DataModels;
-using WFM.Script.Helpers;
-using static WFM.Environment.PostgreSQL.StoreFunctions;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using ELTATIX.Script.Helpers;
 
 namespace ELTATIX.Sources.PROCESS
 {
@@ -64,7 +36,7 @@ namespace ELTATIX.Sources.PROCESS
 		[Description("Модели CRUD с таким именем нет")]
 		public const string ModelNotFound = "ModelNotFound";
 	}
-	[WFM.Common.Definitions.Process.ProcessAttribute("System.WFM.CRUD.GetProperties")]
+	[ELTATIX.Common.Definitions.Process.ProcessAttribute("System.WFM.CRUD.GetProperties")]
 	public class SystemWFMCRUDGetProperties : BaseTypedProcess<SystemWFMCRUDGetPropertiesInitObject, SystemWFMCRUDGetPropertiesContext, SystemWFMCRUDGetPropertiesProcessResult>, IProcessScript
 	{
 		public SystemWFMCRUDGetProperties(Newtonsoft.Json.Linq.JToken initObject, Newtonsoft.Json.Linq.JObject session)

@@ -2,24 +2,12 @@ using System;
 using System.Security.Cryptography;
 using Autofac;
 using CRUD.Core.Contract;
-using CRUD.Core.Dock.Models.LFE;
-using CRUD.Core.Dock.Models.UIComponents;
-using CRUD.Core.Dock.Models.UIComponents.Buttons;
-using CRUD.Core.Dock.Models.UIComponents.Buttons.Contracts;
-using CRUD.Core.Dock.Models.UIComponents.Events;
-using CRUD.Core.Dock.Models.UIComponents.Requests;
-using CRUD.Core.Dock.Models.UIComponents.Requests.Contracts;
 using CRUD.Core.Settings;
-using CRUD.Environment.PostgreSQL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using SAL.Transactions;
-using SAL.Transactions.Models;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using WFM.Environment.PostgreSQL;
-using ELTATIX.Sources.ProcessHandlerXXI.Services;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
 
 namespace ELTATIX.Sources.PROCESS
 {
@@ -34,7 +22,7 @@ namespace ELTATIX.Sources.PROCESS
 	public class SystemWFMDockerContainersRestartProcessResult
 	{
 	}
-	[WFM.Common.Definitions.Process.ProcessAttribute("System.WFM.Docker.Containers.Restart")]
+	[ELTATIX.Common.Definitions.Process.ProcessAttribute("System.WFM.Docker.Containers.Restart")]
 	public class SystemWFMDockerContainersRestart : BaseTypedProcess<SystemWFMDockerContainersRestartInitObject, SystemWFMDockerContainersRestartContext, SystemWFMDockerContainersRestartProcessResult>, IProcessScript
 	{
 		public SystemWFMDockerContainersRestart(Newtonsoft.Json.Linq.JToken initObject, Newtonsoft.Json.Linq.JObject session)

@@ -1,9 +1,8 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using WFM.Common.Models.Scripts;
-using WFM.Script.Helpers;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using ELTATIX.Script.Helpers;
 using SAL.Abstractions;
 using CRUD.Models.Artifact;
 
@@ -47,16 +46,17 @@ namespace ELTATIX.Sources.PROCESS
         public CRUDDefinition ArtifactGet()
         {
             var crudDefinition = new CRUDDefinition("Получаем строки процесса", "Artifact", "QueryFilter");
-            crudDefinition.GetData = stage => (QB.Filter("And",
+            crudDefinition.GetData = stage => new { Filter = QB.Filter("And",
             [
                 QB.Condition("string", "Project", "Equal", "WFM"),
                 QB.Condition("string", "Category", "Equal", "PROCESS"),
                 QB.Condition("string", "type_name", "Equal", InitObject!.ProcessName.Replace(".", "")),
             ]),
-            [
+            ReturnProperties = new[]
+            {
                 "Origin",
                 "Layer"
-            ]);
+            } };
             crudDefinition.GetNextStage = () =>
             {
                 var result = Result["Models"]!.ToObject<ArtifactEntity[]>();

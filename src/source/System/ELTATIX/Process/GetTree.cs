@@ -2,11 +2,9 @@ using Newtonsoft.Json.Linq;
 
 namespace ELTATIX.Sources.PROCESS
 {
-    using CRUD.Models.ProcessType;
     using Newtonsoft.Json;
-    using WFM.Common.Definitions.Process;
-    using WFM.Common.Definitions.Stages.Definitions;
-    using WFM.Common.Extensions.Json;
+    using ELTATIX.Common.Definitions.Process;
+    using ELTATIX.Common.Definitions.Stages.Definitions;
 
     public class SystemWFMProcessGetTreeInitObject
     {

@@ -6,9 +6,9 @@ using CRUD.Core.Contract;
 using CRUD.Models.EventProcessHandler;
 using CRUD.Models.Artifact;
 using SAL.Abstractions;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using static WFM.Script.Helpers.QB;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using static ELTATIX.Script.Helpers.QB;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,8 +1,7 @@
-using WFM.Script.Helpers;
-using WFM.Script.Helpers.Attributes;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages;
-using WFM.Common.Definitions.Stages.Definitions;
+using ELTATIX.Script.Helpers;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages;
+using ELTATIX.Common.Definitions.Stages.Definitions;
 using Newtonsoft.Json.Linq;
 using CRUD_Models_Artifact_ArtifactEntity = CRUD.Models.Artifact.ArtifactEntity;
 using System.ComponentModel;

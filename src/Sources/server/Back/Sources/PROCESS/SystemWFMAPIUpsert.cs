@@ -4,9 +4,9 @@ using CRUD.Core.Contract;
 using CRUD.Models.FrontProcessHandler;
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
-using WFM.Common.Definitions.Process;
-using WFM.Common.Definitions.Stages.Definitions;
-using static WFM.Script.Helpers.QB;
+using ELTATIX.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Stages.Definitions;
+using static ELTATIX.Script.Helpers.QB;
 
 namespace ELTATIX.Sources.PROCESS
 {

@@ -1,12 +1,12 @@
 #nullable enable
 
 using Newtonsoft.Json.Linq;
-using WFM.Common.Definitions.Process;
+using ELTATIX.Common.Definitions.Process;
 
 namespace ELTATIX.Sources.PROCESS
 {
-    using WFM.Common.Definitions.Stages.Definitions;
-    using WFM.Common.Models;
+    using ELTATIX.Common.Definitions.Stages.Definitions;
+    using ELTATIX.Common.Models;
 
     public class SystemWFMStartKeysCleanupInitObject
     {

@@ -2,7 +2,6 @@
 
 using Autofac;
 using SAL.Abstractions;
-using ProcessHandler.Core.Definitions;
 using ProcessHandler.Core.Implementations.Front;
 
 namespace GenericHandlers.SystemWFMEventSubscriptionUpsert

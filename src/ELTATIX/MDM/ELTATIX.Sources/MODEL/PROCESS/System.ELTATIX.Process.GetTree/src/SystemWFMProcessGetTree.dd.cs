@@ -1,7 +1,7 @@
 #nullable enable
 
 using System.Collections.Generic;
-using WFM.Common.Models;
+using ELTATIX.Common.Models;
 
 namespace ELTATIX.Sources.MODEL
 {

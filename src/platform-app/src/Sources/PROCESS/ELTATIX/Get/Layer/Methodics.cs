@@ -1,20 +1,17 @@
-using PRM.Core.Layers.Process;
 
 using CRUD.Models.Artifact;
-using CRUD.Core.Models;
 
-using PRM.Core;
 
 namespace ELTATIX.Sources.PROCESS { 
-	public class SystemELTATIXProcessGetLayerInitObject { 
+	public class SystemWFMProcessGetLayerInitObject { 
         public string ProcessName { get; set; }
     }
 
-	public class SystemELTATIXProcessGetLayerContext { 
+	public class SystemWFMProcessGetLayerContext { 
         public ArtifactEntity Artifact { get; set; }
 	}
 
-	public class SystemELTATIXProcessGetLayerProcessResult { 
+	public class SystemWFMProcessGetLayerProcessResult { 
         public string Layer { get; set; }
         public string Origin { get; set; }
     }
