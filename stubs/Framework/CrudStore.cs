@@ -279,6 +279,8 @@ namespace CRUD.Core.Implementations
                 return string.Join(node.Operator == ConditionOperator.Or ? " OR " : " AND ", parts);
             }
             if (string.IsNullOrEmpty(node.Name)) return "TRUE";
+            if (node.Name.Contains('.') && Table.Find(node.Name) == null && Table.Find(node.Name[..node.Name.IndexOf('.')]) is { IsJson: true } json)
+                return InJson(json, node, parameters);
             var column = ColumnOf(node.Name);
             var compare = node.Compare ?? CompareOperator.Equal;
             string P(object value, NpgsqlDbType? type = null, bool untyped = false)
@@ -330,6 +332,25 @@ namespace CRUD.Core.Implementations
                 CompareOperator.JsonArrayIn => $"{c}::jsonb ?| {P((value is JArray a ? a : new JArray(value)).Select(Text).ToArray(), NpgsqlDbType.Array | NpgsqlDbType.Text)}",
                 CompareOperator.JsonArrayNotIn => $"NOT ({c}::jsonb ?| {P((value is JArray a ? a : new JArray(value)).Select(Text).ToArray(), NpgsqlDbType.Array | NpgsqlDbType.Text)})",
                 _ => throw new SALCommandException("ValidationFailed", $"Неизвестное сравнение '{compare}'")
+            };
+        }
+
+        /// <summary>A condition on a value inside a JSON column, named "Column.Key.Key": that value as text.</summary>
+        private static string InJson(EntityColumn json, FilterNode node, List<NpgsqlParameter> parameters)
+        {
+            var path = new NpgsqlParameter("f" + parameters.Count, NpgsqlDbType.Array | NpgsqlDbType.Text) { Value = node.Name.Split('.')[1..] };
+            parameters.Add(path);
+            var at = $"({json.Quoted} #>> @{path.ParameterName})";
+            var value = node.Value == null || node.Value.Type == JTokenType.Null ? null : node.Value.Type == JTokenType.String ? (string)node.Value : node.Value.ToString(Newtonsoft.Json.Formatting.None);
+            var p = new NpgsqlParameter("f" + parameters.Count, NpgsqlDbType.Text) { Value = (object)value ?? DBNull.Value };
+            parameters.Add(p);
+            return (node.Compare ?? CompareOperator.Equal) switch
+            {
+                CompareOperator.Equal when value == null => $"{at} IS NULL",
+                CompareOperator.NotEqual when value == null => $"{at} IS NOT NULL",
+                CompareOperator.Equal => $"{at} = @{p.ParameterName}",
+                CompareOperator.NotEqual => $"{at} IS DISTINCT FROM @{p.ParameterName}",
+                var compare => throw new SALCommandException("ValidationFailed", $"Сравнение '{compare}' не применяется к значению внутри JSON ('{node.Name}')")
             };
         }
     }
