@@ -81,6 +81,7 @@ namespace Hub.Host
             var space = line.IndexOfAny([' ', '\t']);
             var name = space < 0 ? line : line[..space];
             var json = space < 0 ? "" : line[(space + 1)..].Trim();
+            var typed = _typed = new TypedLine();
             JToken result;
             try
             {
@@ -93,8 +94,18 @@ namespace Hub.Host
             }
             var text = (result ?? new JObject()).ToString(Formatting.None);
             Print(text);
+            typed.Printed.TrySetResult();
             return text;
         }
+
+        /// <summary>A typed line in progress: when it began, and whether its answer is printed.</summary>
+        private sealed class TypedLine
+        {
+            public long Began { get; } = System.Diagnostics.Stopwatch.GetTimestamp();
+            public TaskCompletionSource Printed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
+        private TypedLine _typed;
 
         /// <summary>Prints the end of a run that an Async front handler started.</summary>
         private void Announce(ProcessRun run, ELTATIX.Common.Definitions.Process.ProcessOutcome outcome)
@@ -103,6 +114,9 @@ namespace Hub.Host
             var end = new JObject { ["ProcessId"] = run.Id };
             if (outcome.Success) end["Result"] = outcome.Result;
             else end["Error"] = new JObject { ["Code"] = outcome.Error?.Code, ["Message"] = outcome.Error?.Message };
+            // a run started by the line being answered ends after that answer (its process id) is printed
+            var typed = _typed;
+            if (typed != null && run.Started >= typed.Began) typed.Printed.Task.Wait();
             Print(end.ToString(Formatting.None));
         }
 

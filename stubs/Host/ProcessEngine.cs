@@ -24,6 +24,8 @@ namespace Hub.Host
         public ProcessRun Parent { get; init; }
         public bool Announce { get; init; }
         public Task<ProcessOutcome> Completion { get; set; }
+        /// <summary>When the run was started (Stopwatch ticks).</summary>
+        public long Started { get; } = System.Diagnostics.Stopwatch.GetTimestamp();
         public List<string> Stages { get; } = new();
         /// <summary>The key of the event the run is parked on, while it waits.</summary>
         public string WaitingFor { get; set; }
@@ -93,8 +95,8 @@ namespace Hub.Host
                 {
                     outcome = new ProcessOutcome { Error = ErrorOf(e) };
                 }
-                _running.TryRemove(run.Id, out _);
                 Ended?.Invoke(run, outcome);
+                _running.TryRemove(run.Id, out _);
                 return outcome;
             });
             return run;
