@@ -61,7 +61,7 @@ namespace Hub.Tests
         [Fact]
         public async Task AsyncFrontHandlerAnswersTheProcessIdAndTheHostPrintsTheEnd()
         {
-            _hub.Run("AdapterRepositories.DeleteAll").Wait();
+            await _hub.Run("AdapterRepositories.DeleteAll");
             var printed = new StringWriter();
             using var host = new HubHost(HubSettings.Load(), printed);
 

@@ -87,7 +87,7 @@ namespace Hub.Tests
             Assert.Equal(1, (int)servers["Servers"].Single()["Projects"]);
         }
 
-        private async Task<long> ProjectAdd(string name) => (long)(await _hub.Run("Projects.Add", new { Name = name })).Ok()["Result"]["Id"];
+        private async Task<long> ProjectAdd(string name) => (long)(await _hub.Run("Hub.Projects.Add", new { Name = name })).Ok()["ProjectId"];
 
         private async Task<long> LayerAdd(string name, string type) =>
             (long)(await _hub.Run("Hub.Layers.Add", new { Name = name, Type = type, Repo = $"/srv/git/{name}.git" })).Ok()["LayerId"];
@@ -97,6 +97,17 @@ namespace Hub.Tests
 
         private async Task<JToken[]> History(long issue) =>
             (await _hub.RunToEnd("Hub.Tasks.History.Get", new { IssueId = issue })).Ok()["Result"]["Rows"].ToArray();
+
+        [Fact]
+        public async Task AddedProjectIsListedAndItsNameTakenOnce()
+        {
+            await ProjectAdd("hub");
+            (await _hub.Run("Hub.Projects.Add {\"Name\":\"hub\",\"Description\":\"again\"}")).IsError("NameAlreadyExists");
+
+            var listed = (await _hub.Run("Hub.Projects.GetAll {}")).Ok()["Projects"].Single();
+            Assert.Equal("hub", (string)listed["Name"]);
+            Assert.Empty(listed["Layers"]);
+        }
 
         [Fact]
         public async Task AddedLayerIsListedWithTheProjectsUsingIt()
