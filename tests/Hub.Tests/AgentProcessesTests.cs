@@ -94,7 +94,7 @@ namespace Hub.Tests
             (await _hub.Run("ProjectLayers.Add", new { ProjectId = project, LayerId = layer })).Ok();
             var tasks = new List<long>();
             foreach (var branch in taskBranches)
-                tasks.Add(Id(await _hub.Run("Issues.Add", new { ProjectId = project, Title = branch, Kind = "feature", Status = "in_progress", Branch = branch })));
+                tasks.Add(Id(await _hub.Run("Issues.Add", new { ProjectId = project, Title = branch, Kind = "feature", Status = "done", Branch = branch })));
             return (project, name + "-layer", tasks.ToArray());
         }
 
@@ -157,6 +157,57 @@ namespace Hub.Tests
             Assert.Contains($"DnsRecords: bash {Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, name + "-srv")}/scripts/", (string)log["Chunk"]);
             Assert.Contains($" {name} dev {name}.test 127.0.0.1\n", (string)log["Chunk"]);
             Assert.Contains("/deploy/scripts/lib.sh", (string)log["Chunk"]);
+        }
+
+        [Fact]
+        public async Task ImageBuildClonesOnTheBuilderAndIsMarkedFailedWhereDockerIsMissing()
+        {
+            var name = "img" + Guid.NewGuid().ToString("N")[..8];
+            (await _hub.Run("AdapterRepositories.Add", new { Name = name + "-src", Repo = _repo, MainBranch = "dev" })).Ok();
+            (await _hub.Run("AdapterImages.Add", new { Name = name, Project = "App/App.csproj", Kind = "docker", VersionLine = "1.0", Repositories = new[] { name + "-src" } })).Ok();
+
+            var end = await Finish(await _hub.Run("Hub.Adapters.Images.Build", new { Image = name, Branch = "task/3" }));
+
+            end.IsError("ImageBuildFailed");
+            var build = Record(await _hub.Run("AdapterImageBuilds.QueryFilterFirst", new { Filter = new { Name = "Image", Type = "string", Compare = "Equal", Value = name } }));
+            Assert.Equal("failed", (string)build["Status"]);
+            // The builder ran the posted script with the build's arguments: git cloned the asked branch for real, docker is missing
+            var log = await File.ReadAllTextAsync(Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, "builder_main", "var/lib/sal-agent/operations", (string)build["LogName"] + ".log"));
+            Assert.Contains($"REF={name}-src|task/3|{Git(_dir, "--git-dir", _repo, "rev-parse", "task/3")}", log);
+            Assert.Contains("docker: command not found", log);
+        }
+
+        [Fact]
+        public async Task ResolvedConflictLetsTheWaitingReleaseBuildGoOn()
+        {
+            var (project, layer, tasks) = await Project("task/1", "task/2");
+
+            (await _hub.Run("Hub.Releases.Build", new { ProjectId = project, Version = "1.0.0", Tasks = tasks })).Ok();
+            JObject release = null;
+            for (var waited = 0; release == null || (string)release["Status"] != "conflict"; waited += 50)
+            {
+                Assert.True(waited < 60000 && (string)release?["Status"] != "rejected", $"the build did not stop on the conflict: {release}");
+                await Task.Delay(50);
+                release = Record(await _hub.Run("Releases.QueryFilterFirst", new { Filter = new { Name = "ProjectId", Type = "long", Compare = "Equal", Value = project }, Default = true }));
+            }
+            Assert.Equal(new[] { "a.txt" }, release["Conflict"]["Targets"].Single()["Files"].Select(f => (string)f));
+
+            var resolved = await Finish(await _hub.Run("Hub.Releases.Conflicts.Resolve", new { ReleaseId = (long)release["Id"], Decision = "continue", Files = new[] { new { Target = layer, Path = "a.txt", Content = "one and two\nline 2\n" } } }));
+
+            resolved.Ok();
+            var branch = (string)release["Conflict"]["ReleaseBranch"];
+            Assert.Equal("one and two\nline 2", Git(_dir, "--git-dir", _repo, "show", $"{branch}:a.txt"));
+            // The build wakes on the event, takes the resolved branch and goes on to the steps that need docker
+            var build = (long)release["ProcessId"];
+            for (var waited = 0; !_ended.ContainsKey(build); waited += 50)
+            {
+                Assert.True(waited < 60000, "the build did not go on");
+                await Task.Delay(50);
+            }
+            var after = Record(await _hub.Run("Releases.Get", new { Id = (long)release["Id"] }));
+            Assert.Equal("building", (string)after["Status"]);
+            Assert.Equal(JTokenType.Null, after["Conflict"].Type);
+            Assert.Equal("ScriptFailed", _ended[build].Error.Code);
         }
     }
 }

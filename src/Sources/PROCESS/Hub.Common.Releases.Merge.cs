@@ -335,7 +335,7 @@ namespace ELTATIX.Sources.PROCESS
                             Context.ConflictTargets.Add(JObject.FromObject(new
                             {
                                 Kind = Context.Layers.Any(l => l.Name == targetName) ? "layer" : "code",
-                                Name = targetName, To = parts[3].Trim(), From = parts[4].Trim(), Base = parts[5].Trim(),
+                                Name = targetName, Ours = parts[3].Trim(), Theirs = parts[4].Trim(), Base = parts[5].Trim(),
                                 Files = files,
                             }));
                         }

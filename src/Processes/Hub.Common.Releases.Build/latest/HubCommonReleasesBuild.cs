@@ -236,7 +236,7 @@ namespace ELTATIX.Sources.PROCESS
                         ["Branch"] = Context.CurrentTask["Branch"],
                         ["ReleaseBranch"] = Context.BuildBranch,
                         ["At"] = System.DateTime.UtcNow,
-                        ["Targets"] = Error.Properties["Targets"],
+                        ["Targets"] = Error.Properties["ConflictTargets"],
                     };
                     return ConflictRecord;
                 }

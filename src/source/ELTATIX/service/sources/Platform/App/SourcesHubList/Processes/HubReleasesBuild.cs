@@ -124,7 +124,7 @@ public class HubReleasesBuild : BaseTypedProcess<HubReleasesBuildInitObject, Hub
             GetData = (CommandData stage) => new {
                 command = "Hub.Common.Releases.Build",
                 initObject = new {
-                    Id = this.Context.ReleaseId
+                    ReleaseId = this.Context.ReleaseId
                 },
                 run = true,
                 iAmSure = true
