@@ -111,6 +111,18 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task LayerFilesQueryListsTheFilesOfTheLayerRepository()
+        {
+            var layer = Id(await _hub.Run("Layers.Add", new { Name = "files-" + Guid.NewGuid().ToString("N")[..8], Type = "unique", Repo = _repo }));
+
+            var files = (await _hub.Run("Hub.Layers.Files.Query", new { LayerId = layer })).Ok();
+
+            Assert.Equal("dev", (string)files["Branch"]);
+            Assert.Equal(new[] { "a.txt" }, files["Files"].Select(f => (string)f["Path"]));
+            (await _hub.Run("Hub.Layers.Files.Query", new { LayerId = layer + 1000 })).IsError("LayerNotFound");
+        }
+
+        [Fact]
         public async Task MergeCheckFindsTheTaskThatConflicts()
         {
             var (project, _, tasks) = await Project("task/1", "task/3", "task/2");

@@ -5,17 +5,8 @@ using ELTATIX.Common.Definitions.Stages.Definitions;
 using ELTATIX.Common.Definitions.Process;
 using SAL.Schema;
 using SAL.Schema.Filters;
-using SAL.Schema.Schema;
 using SAL.Abstractions;
-using SAL.Execution.DataInteraction;
-using SAL.Execution.DataInteraction.Contract;
-using SAL.Execution.DataInteraction.Models;
-using Logs.Action;
-using Logs.Process;
-using Vr.Script.DI;
-using ELTATIX.Common.Definitions.Process.Models;
 using Newtonsoft.Json.Linq;
-using ELTATIX.Common.Definitions.Script.Models;
 
 namespace ELTATIX.Sources.HELPER
 {

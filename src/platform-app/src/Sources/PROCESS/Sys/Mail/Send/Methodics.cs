@@ -2,16 +2,9 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using PRM.Core.Layers.Process;
 
-using CRUD.Core.Models;
-using CRUD.Models.Mail;
 using CRUD.Models.MailLog;
-using CRUD.Models.MailRule;
-using CRUD.Models.MailProvider;
 using CRUD.Models.MailTemplate;
-using CRUD.Models.MailMessageProvider;
-using SAL.Flow;
 using System.Security.Policy;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices.JavaScript;
