@@ -1,6 +1,5 @@
 using ELTATIX.Common;
 using CRUD.Models.Contour;
-using CRUD.Resolvers;
 using Autofac;
 using CRUD.Models.Project;
 using CRUD.Models.Server;
