@@ -115,9 +115,19 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
         {
             var data = new CommandData { Name = Name, CommandHandlerType = CommandHandlerType, CommandHandlerName = CommandHandlerName };
             var payload = GetData?.Invoke(data);
+            data.CommandHandlerType ??= CommandHandlerType;
+            data.CommandHandlerName ??= CommandHandlerName;
             engine.Process.Result = await engine.Command(data, Command, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
             return GetNextStage?.Invoke();
         }
+    }
+
+    /// <summary>A command's payload that names one artifact: {"Key": key}.</summary>
+    public class KeyData<T>
+    {
+        public KeyData(T key) => Key = key;
+
+        public T Key { get; set; }
     }
 
     /// <summary>A bash script for a server's agent.</summary>
@@ -135,6 +145,8 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
         {
             var data = new CommandData { Name = Name, CommandHandlerType = CommandHandlerType, CommandHandlerName = CommandHandlerName };
             var payload = GetData?.Invoke(data);
+            data.CommandHandlerType ??= CommandHandlerType;
+            data.CommandHandlerName ??= CommandHandlerName;
             engine.Process.Result = await engine.Script(data, Script, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
             return GetNextStage?.Invoke();
         }

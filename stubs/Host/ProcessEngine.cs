@@ -24,6 +24,8 @@ namespace Hub.Host
         public ProcessRun Parent { get; init; }
         public bool Announce { get; init; }
         public Task<ProcessOutcome> Completion { get; set; }
+        /// <summary>When the run was started (Stopwatch ticks).</summary>
+        public long Started { get; } = System.Diagnostics.Stopwatch.GetTimestamp();
         public List<string> Stages { get; } = new();
         /// <summary>The key of the event the run is parked on, while it waits.</summary>
         public string WaitingFor { get; set; }
@@ -93,8 +95,8 @@ namespace Hub.Host
                 {
                     outcome = new ProcessOutcome { Error = ErrorOf(e) };
                 }
-                _running.TryRemove(run.Id, out _);
                 Ended?.Invoke(run, outcome);
+                _running.TryRemove(run.Id, out _);
                 return outcome;
             });
             return run;
@@ -121,7 +123,8 @@ namespace Hub.Host
 
         private async Task<ProcessOutcome> Run(ProcessRun run, Type type, JToken initObject, long? authId)
         {
-            var session = new JObject { ["ProcessId"] = run.Id, ["AuthId"] = authId };
+            var session = new JObject { ["ProcessId"] = run.Id };
+            if (authId != null) session["AuthId"] = authId; // no caller: no AuthId (processes read a missing one as "system")
             if (run.Parent != null) session["ParentProcessId"] = run.Parent.Id;
             ProcessBase process;
             try
@@ -280,8 +283,10 @@ namespace Hub.Host
                 var reply = await Crud(model, action, command);
                 if (key != "Id")
                 {
-                    RenameKey(reply["Model"], key, "Id");
-                    foreach (var item in (reply["Models"] as JArray ?? new JArray()).OfType<JObject>()) RenameKey(item, key, "Id");
+                    // the entity's own JSON name of its key: "Id", or the name its JsonProperty gives (ArtifactEntity: type_name)
+                    var entityKey = entityType.GetProperty("Id")?.GetCustomAttribute<JsonPropertyAttribute>()?.PropertyName ?? "Id";
+                    RenameKey(reply["Model"], key, entityKey);
+                    foreach (var item in (reply["Models"] as JArray ?? new JArray()).OfType<JObject>()) RenameKey(item, key, entityKey);
                 }
                 return reply;
             }
