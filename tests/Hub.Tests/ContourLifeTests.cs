@@ -30,6 +30,23 @@ namespace Hub.Tests
             CONTOUR_ENV_TEMPLATE="$HOME/deploy/templates/contour.env"
             """;
 
+        // A public key the contour's admin password is encrypted with
+        private const string AdminPubKey = """
+            -----BEGIN PGP PUBLIC KEY BLOCK-----
+
+            mDMEaxr0GhYJKwYBBAHaRw8BAQdA7ADTXLfuMUEyLsctTTEVLl9mp7RZTEiXoiMG
+            GwJc2Em0IkNvbnRvdXIgYWRtaW4gPGFkbWluQGRlbW8uZXhhbXBsZT6IkAQTFggA
+            OBYhBPXuswfYuv+e9WZ/+SDXOXwnnAGLBQJrGvQaAhsBBQsJCAcCBhUKCQgLAgQW
+            AgMBAh4BAheAAAoJECDXOXwnnAGLRJcA/3ep1tByE82PRr7QEEJRMTJfc7BIPNf6
+            FPVdwgwC8WYwAQDzBxhM4/4lLb9MJ6oyNKOjD4tNHGwbMFNPDVX5B09DALg4BGsa
+            9BoSCisGAQQBl1UBBQEBB0A9AvkSC92XTXhU58At4/2lHzfb5B9vo4JQ8symgca+
+            RQMBCAeIeAQYFggAIBYhBPXuswfYuv+e9WZ/+SDXOXwnnAGLBQJrGvQaAhsMAAoJ
+            ECDXOXwnnAGL7q4BAMEO/mmg3WIMQLR5Fl3GH0ZheS9DLunyaCb++N42pU+mAQCJ
+            lvak4x7BZ41DlLuikRI33DniaC4sB1rAzzBGhzrABg==
+            =rsp6
+            -----END PGP PUBLIC KEY BLOCK-----
+            """;
+
         private readonly HubFixture _hub;
         private long _project;
 
@@ -44,14 +61,14 @@ namespace Hub.Tests
         private LocalAgents Agents => (LocalAgents)_hub.Host.Engine.Agents;
 
         /// <summary>A contour of project "demo" on a server of the name given, registered as a user does.</summary>
-        private async Task<long> Contour(string server, string name, string mode = "dynamic")
+        private async Task<long> Contour(string server, string name, string mode = "dynamic", string domain = null)
         {
             _project = (long)(await _hub.Run("Projects.Add {\"Name\":\"demo\"}")).Ok()["Result"]["Id"];
             var serverId = (long)(await _hub.Run("Servers.Add", new { Name = server, Address = "127.0.0.1" })).Ok()["Found"]["Id"];
             (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = serverId, ProjectId = _project })).Ok();
             return (long)(await _hub.Run("Hub.Servers.Projects.Contours.Add", new
             {
-                ServerId = serverId, ProjectId = _project, Name = name, Domain = $"{name}.demo.example", Mode = mode,
+                ServerId = serverId, ProjectId = _project, Name = name, Domain = domain ?? $"{name}.demo.example", Mode = mode,
                 Branch = mode == "dynamic" ? "main" : null, AppVersion = mode == "sealed" ? "1.4.0" : null
             })).Ok()["ContourId"];
         }
@@ -206,6 +223,39 @@ namespace Hub.Tests
             var log = File.ReadAllText(Agents.Local("node", $"/var/lib/sal-agent/operations/{(string)enabled["Result"]["LogName"]}.log"));
             Assert.Contains("update-service demo web files 2.1.0", log);
             Assert.Contains("EXTRA_PROFILES=hub,files", File.ReadAllLines(Path.Combine(home, "opt/contours/demo-web/.env")));
+        }
+
+        [Fact]
+        public async Task CloneOfAContourIsBornOnItsServerWithItsEnvironmentCertificatesAndSnapshotData()
+        {
+            var home = Template("node");
+            // Five levels: the clone's own certificate is not issued (DNS-01 takes four), the source's serves it
+            var id = await Contour("node", "web", domain: "web.demo.hub.example");
+            var source = Path.Combine(home, "opt/contours/demo-web");
+            Directory.CreateDirectory(Path.Combine(source, "certs"));
+            Directory.CreateDirectory(Path.Combine(source, "snapshots/s1"));
+            File.WriteAllText(Path.Combine(source, ".env"), "POSTGRES_USER=platform\nEXTRA_PROFILES=hub\n");
+            File.WriteAllText(Path.Combine(source, "certs/fullchain.pem"), "chain");
+            File.WriteAllText(Path.Combine(source, "certs/privkey.pem"), "key");
+            File.WriteAllText(Path.Combine(source, "snapshots/s1/app.dump"), "dump");
+            var serverId = (long)(await _hub.Run("Contours.Get", new { Id = id })).Ok()["Model"]["ServerId"];
+            (await _hub.Run("Snapshots.Add", new { ServerId = serverId, ProjectId = _project, ContourId = id, Name = "s1", Databases = new[] { "app" }, Status = "ready" })).Ok();
+
+            var cloned = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = id, Name = "c1", Data = "snapshot", AdminPubKey })).Ok()["Result"];
+
+            Assert.Equal("s1", (string)cloned["SnapshotName"]);
+            Assert.False(string.IsNullOrEmpty((string)cloned["AdminPasswordBlob"]));
+            var clone = (JObject)(await _hub.Run("Contours.Get", new { Id = (long)cloned["ContourId"] })).Ok()["Model"];
+            Assert.Equal("c1.web.demo.hub.example", (string)clone["Domain"]);
+            Assert.Equal("running", (string)clone["Status"]);
+            Assert.Equal("succeeded", (string)(await Operation(id, "Contour.Clone"))["Status"]);
+            Assert.Equal("chain", File.ReadAllText(Path.Combine(home, "opt/contours/demo-c1/certs/fullchain.pem")));
+            Assert.Contains("POSTGRES_USER=platform", File.ReadAllLines(Path.Combine(home, "opt/contours/demo-c1/.env")));
+            var log = File.ReadAllText(Agents.Local("node", $"/var/lib/sal-agent/operations/clone_demo-c1_{(long)cloned["OperationId"]}.log"));
+            Assert.Contains("docker exec -i demo-c1-postgres pg_restore --clean --if-exists -U platform -d app", log);
+
+            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = id, Name = "c1", Data = "none", AdminPubKey })).IsError("ContourAlreadyExists");
+            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = 987654, Name = "c2", Data = "none", AdminPubKey })).IsError("ContourNotFound");
         }
     }
 }

@@ -1,5 +1,4 @@
 using Autofac;
-using ProcessHandler.Core.Definitions;
 using ProcessHandler.Core.Implementations.Front;
 using SAL.Abstractions;
 
