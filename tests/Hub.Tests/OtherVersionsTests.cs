@@ -90,17 +90,24 @@ namespace Hub.Tests
         public async Task ApiMethodIsPublishedWithItsPermissionInTheCatalogAndRoles()
         {
             await ProcessArtifacts();
-            (await _hub.Run("System.Artifact.Upsert", new { Key = new { Project = "AUTH", Category = "CATALOG", TypeName = "W7" }, Payload = new { Layer = "system", Permissions = new object[0] } })).Ok();
-            (await _hub.Run("System.Artifact.Upsert", new { Key = new { Project = "AUTH", Category = "ROLE", TypeName = "w7ops" }, Payload = new { Layer = "system", Allow = new object[0] } })).Ok();
-            (await Start("System.WFM.API.Common.AddPermissionToRoles", new { Roles = new[] { new { RoleId = "w7ops" } }, Permission = new { PermissionId = "Hub.W7" } })).Ok();
+            var catalog = new { Project = "AUTH", Category = "CATALOG", TypeName = "W7" };
+            var ops = new { Project = "AUTH", Category = "ROLE", TypeName = "w7ops" };
+            var grant = new { Roles = new[] { new { RoleId = "w7ops" } }, Permission = new { PermissionId = "Hub.W7" } };
+            (await _hub.Run("System.Artifact.Upsert", new { Key = catalog, Payload = new { Layer = "system", Permissions = new object[0] } })).Ok();
+            (await _hub.Run("System.Artifact.Upsert", new { Key = ops, Payload = new { Layer = "system", Allow = new object[0] } })).Ok();
+            (await Start("System.WFM.API.Common.AddPermissionToRoles", grant)).Ok();
 
             var published = (await _hub.Run("System.WFM.API.Upsert", new { MethodName = "System.WFM.StartKeys.Cleanup", HandlerType = "Execute", Catalog = "W7", Roles = new[] { "w7ops" } })).Ok();
             Assert.Equal("OlderThanHours", (string)published["FrontHandler"]["CommandDto"][0]["Name"]);
             Assert.Equal(new[] { "AUTH/CATALOG/W7", "AUTH/ROLE/w7ops" }, published["Drafts"].Select(d => (string)d));
-            var role = (await _hub.Run("Dynamic.Artifact.Get", new { Key = new { Project = "AUTH", Category = "ROLE", TypeName = "w7ops" } })).Ok();
+            var role = (await _hub.Run("Dynamic.Artifact.Get", new { Key = ops })).Ok();
             Assert.Contains("System.WFM.StartKeys.Cleanup", role["SourceData"]["Allow"].Select(a => (string)a));
 
             (await _hub.Run("System.WFM.API.Upsert", new { MethodName = "System.W7.Nowhere" })).IsError("ProcessNotFound");
+            // The contour's permissions as they were: other jobs audit them
+            (await _hub.Run("System.Artifact.DeleteDraft", new { Key = catalog })).Ok();
+            (await _hub.Run("System.Artifact.DeleteDraft", new { Key = ops })).Ok();
+            (await Start("System.WFM.API.Common.RemovePermissionToRoles", grant)).Ok();
         }
 
         [Fact]
@@ -167,10 +174,11 @@ namespace Hub.Tests
                 (await _hub.Run("Auth.Role.GetAll {}")).Ok()["Roles"].Single(r => (string)r["Name"] == role)["Permissions"].Select(p => (string)p).ToArray();
 
             (await Start("System.WFM.API.Common.AddPermissionToRoles", Request("w7a", "w7b"))).Ok();
-            Assert.Contains("Hub.W7.Read", await Held("w7b"));
-            (await Start("System.WFM.API.Common.RemovePermissionToRoles", Request("w7b"))).Ok();
-            Assert.DoesNotContain("Hub.W7.Read", await Held("w7b"));
             Assert.Contains("Hub.W7.Read", await Held("w7a"));
+            Assert.Contains("Hub.W7.Read", await Held("w7b"));
+            (await Start("System.WFM.API.Common.RemovePermissionToRoles", Request("w7a", "w7b"))).Ok();
+            Assert.DoesNotContain("Hub.W7.Read", await Held("w7a"));
+            Assert.DoesNotContain("Hub.W7.Read", await Held("w7b"));
 
             (await Start("System.WFM.API.Common.RemovePermissionToRoles", Request("w7nobody"))).IsError("RoleNotFound");
         }
