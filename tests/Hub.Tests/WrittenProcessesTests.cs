@@ -19,11 +19,13 @@ namespace Hub.Tests
 
         public Task InitializeAsync() => Task.CompletedTask;
 
-        /// <summary>Drops the drafts the API method and seed tests leave in the contour, which would hold up a branch load.</summary>
+        /// <summary>Drops the drafts the API method and seed tests leave in the contour (they would hold up a branch load), and the right their roles hold.</summary>
         public async Task DisposeAsync()
         {
             foreach (var (module, type, name) in new[] { ("AUTH", "CATALOG", "api-hub"), ("AUTH", "ROLE", "api-dev"), ("AUTH", "ROLE", "api-ops"), ("AUTH", "ROLE", "api-admin"), ("FPH", "FRONT", "Seed.Method"), ("BPH", "BACK", "Seed.Command") })
                 await _hub.Run("Dynamic.DeleteDraft", new { Artifact = new { Module = module, Type = type, Name = name } });
+            foreach (var role in new[] { "api-dev", "api-ops", "api-admin" })
+                await _hub.Run("Auth.Permission.RemoveFromRole", new { RoleId = role, Permissions = new[] { "Api.Other" } });
         }
 
         /// <summary>Writes to a table that the platform's other services fill (artifacts, scheduler jobs).</summary>
