@@ -93,6 +93,65 @@ namespace Hub.Tests
         /// <summary>The log an operation names, as its server's agent keeps it.</summary>
         private string OperationLog(string server, JObject operation) => File.ReadAllText(Agents.Local(server, (string)operation["LogFile"]));
 
+        /// <summary>
+        /// The server as Hub.Servers.Deploy.Sync leaves it (that sync needs docker): the deploy template's lib.sh,
+        /// which finds a contour's folder and reads its .env, and the contour's folder with the version it runs.
+        /// </summary>
+        private void Deployed(string server, string tag, string appVersion)
+        {
+            var home = Agents.Home(server);
+            Directory.CreateDirectory(Path.Combine(home, "deploy", "scripts"));
+            File.WriteAllText(Path.Combine(home, "deploy", "scripts", "lib.sh"),
+                $"resolve_contour() {{ PROJECT=\"$1\"; CONTOUR=\"$2\"; TAG=\"$1-$2\"; DIR=\"{home}/opt/contours/$TAG\"; }}\n" +
+                "require_contour() { [ -d \"$DIR\" ] || { echo \"контура $TAG нет\" >&2; exit 1; }; }\n" +
+                "load_env() { set -a; . \"$DIR/.env\"; set +a; }\n" +
+                "say() { echo \"$*\"; }\n" +
+                "dc() { docker compose --project-directory \"$DIR\" \"$@\"; }\n");
+            Directory.CreateDirectory(Path.Combine(home, "opt", "contours", tag));
+            File.WriteAllText(Path.Combine(home, "opt", "contours", tag, ".env"), $"APP_VERSION={appVersion}\n");
+        }
+
+        private async Task<string> ProjectName(long project) => (string)(await Get("Projects.Get", project))["Name"];
+
+        [Fact]
+        public async Task InstallChecksTheVersionOnTheServerAgentThenRecordsTheInstallAndItsSnapshotAndFailsWithoutDocker()
+        {
+            var (project, _, release) = await Release("testing");
+            var (contour, server) = await Contour(project, "1.0");
+            Deployed(server, await ProjectName(project) + "-prod", "1.0");
+
+            var end = await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour });
+
+            end.IsError("ScriptFailed");
+            var install = Record(await _hub.Run("ReleaseInstalls.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            Assert.Equal("failed", (string)install["Status"]);
+            Assert.Equal("1.0", (string)install["PrevAppVersion"]);
+            var snapshot = Record(await _hub.Run("Snapshots.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            Assert.Equal("pre_install", (string)snapshot["Kind"]);
+            Assert.Equal((string)snapshot["Name"], (string)install["SnapshotName"]);
+            var operation = await Get("ServerOperations.Get", (long)install["OperationId"]);
+            Assert.Equal(("Release.Install", "failed"), ((string)operation["Type"], (string)operation["Status"]));
+            var log = OperationLog(server, operation);
+            Assert.Contains($"InstallRun: bash {Agents.Home(server)}/scripts/", log);
+            Assert.Contains(" prod 1.1\n", log);
+            Assert.Contains("docker", log);
+            Assert.Equal("1.0", (string)(await Get("Contours.Get", contour))["AppVersion"]);
+        }
+
+        [Fact]
+        public async Task InstallRefusesAMissingReleaseAnInstallAlreadyRunningAndAVersionAlreadyThere()
+        {
+            var (project, _, release) = await Release("approved");
+            var (contour, server) = await Contour(project, "1.0");
+            var (busy, _) = await Contour(project, "1.0");
+            await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = busy, PrevAppVersion = "1.0", Status = "installing" });
+            Deployed(server, await ProjectName(project) + "-prod", "1.1");
+
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = 987654321, ContourId = contour })).IsError("ReleaseNotFound");
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = busy })).IsError("InstallInFlight");
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour })).IsError("AlreadyInstalled");
+        }
+
         [Fact]
         public async Task GetDiffAnswersTheFileAtTheReleaseBoundsComputedByGit()
         {

@@ -1,4 +1,3 @@
-using CRUD.Core.Resource;
 using CRUD.Models.AdapterImage;
 using CRUD.Models.Contour;
 using CRUD.Models.Project;
