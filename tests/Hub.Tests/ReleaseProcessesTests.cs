@@ -153,6 +153,57 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task ChangeStateMergesTheReleaseIntoMasterByGitAndFlagsTheLiveBranches()
+        {
+            var (project, _, release) = await Release("released");
+            var task = await Add("Issues.Add", new { ProjectId = project, Title = "live", Kind = "feature", Status = "in_progress", Branch = "task/live" });
+
+            var merged = (await _hub.Run("Hub.Releases.ChangeState", new { Id = release, Status = "merged" })).Ok();
+
+            Assert.Equal("merged", (string)merged["Status"]);
+            Assert.Equal(new[] { "task/live" }, merged["NeedsBackMerge"].Select(b => (string)b));
+            Assert.Equal(Sha("rel/1.1"), Sha("master"));
+            Assert.Equal(Sha("rel/1.1"), Sha("1.1^{commit}"));
+            Assert.Equal("merged", (string)(await Get("Releases.Get", release))["Status"]);
+            Assert.True((bool)(await Get("Issues.Get", task))["NeedsBackMerge"]);
+        }
+
+        [Fact]
+        public async Task ChangeStateReleasesTheTasksAndMakesTheBuiltImagesCurrent()
+        {
+            var (project, _, release) = await Release("approved");
+            var task = await Add("Issues.Add", new { ProjectId = project, Title = "shipped", Kind = "feature", Status = "in_release", ReleaseId = release, Branch = "task/shipped" });
+            var image = "i" + Guid.NewGuid().ToString("N")[..8];
+            var imageId = await Add("System.CRUD.Models.Action", new { Model = "AdapterImage", Action = "Add", Data = new { Name = image, Project = "hub", Repositories = new[] { "core" }, CurrentVersion = "2.0.0" } });
+            (await _hub.Run("Releases.Update", new { Model = new { Id = release, Adapters = new[] { new { Image = image, Version = "2.1.0", Built = true } } } })).Ok();
+
+            var released = (await _hub.Run("Hub.Releases.ChangeState", new { Id = release, Status = "released" })).Ok();
+
+            Assert.Equal(new[] { image + ":2.1.0" }, released["ImagesMarked"].Select(i => (string)i));
+            Assert.Equal("released", (string)(await Get("Issues.Get", task))["Status"]);
+            Assert.Equal("2.1.0", (string)Record(await _hub.Run("System.CRUD.Models.Action", new { Model = "AdapterImage", Action = "Get", Data = new { Id = imageId } }))["CurrentVersion"]);
+            Assert.NotNull((DateTime?)(await Get("Releases.Get", release))["ReleasedAt"]);
+        }
+
+        [Fact]
+        public async Task ChangeStateRefusesAMissingReleaseADeniedTransitionAndAMergeThroughTheGate()
+        {
+            var (_, _, built) = await Release("built");
+            var (_, _, released) = await Release("released");
+            // master moves on after the release branch was cut: the release branch no longer holds it
+            Git(_work, "checkout", "--quiet", "master");
+            Commit("b.txt", "hotfix\n", "hotfix");
+            Git(_work, "push", "--quiet", "origin", "HEAD:refs/heads/master");
+            var master = Sha("master");
+
+            (await _hub.Run("Hub.Releases.ChangeState", new { Id = 987654321, Status = "testing" })).IsError("ReleaseNotFound");
+            (await _hub.Run("Hub.Releases.ChangeState", new { Id = built, Status = "merged" })).IsError("ReleaseTransitionDenied");
+            (await _hub.Run("Hub.Releases.ChangeState", new { Id = released, Status = "merged" })).IsError("MergeGate");
+            Assert.Equal(master, Sha("master"));
+            Assert.Equal("released", (string)(await Get("Releases.Get", released))["Status"]);
+        }
+
+        [Fact]
         public async Task GetDiffAnswersTheFileAtTheReleaseBoundsComputedByGit()
         {
             var (_, layer, release) = await Release("built");
