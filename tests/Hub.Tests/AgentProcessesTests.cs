@@ -123,6 +123,20 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task ContoursQueryBuildsTheViewOnTheBuilder()
+        {
+            var (project, _, _) = await Project();
+            var server = Id(await _hub.Run("Servers.Add", new { Name = "view-" + project, Address = "127.0.0.1" }));
+            (await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = server, Name = "dev", Domain = "dev.view.test", Mode = "dynamic", Branch = "dev", Status = "running", UpdatedAt = "2026-12-10T10:00:00Z" })).Ok();
+
+            var view = (await _hub.Run("Hub.Projects.Contours.Query", new { ProjectId = project })).Ok();
+
+            var contour = view["Contours"].Single();
+            Assert.Equal("dev", (string)contour["ContourName"]);
+            Assert.Equal("2026-12-10T10:00:00Z", contour["UpdatedAt"].ToString(Newtonsoft.Json.Formatting.None).Trim('"'));
+        }
+
+        [Fact]
         public async Task MergeCheckFindsTheTaskThatConflicts()
         {
             var (project, _, tasks) = await Project("task/1", "task/3", "task/2");

@@ -114,7 +114,7 @@ jq -nc --argjson contours ""$CONTOURS"" --argjson servers ""$SERVERS"" \
             AllowImmutableRepos: (.AllowImmutableRepos // false),
             Status:             .Status,
             Message:            .Message,
-            UpdatedAt:          (if .UpdatedAt == null then null else (.UpdatedAt | todateiso8601) end)
+            UpdatedAt:          .UpdatedAt
           }
       )}) | from_entries) as $serversMap
   | {
@@ -122,7 +122,7 @@ jq -nc --argjson contours ""$CONTOURS"" --argjson servers ""$SERVERS"" \
       ""SourceBranch"": .SourceBranch,
       ""Stand"": .Stand,
       ""AllowImmutableRepos"": (.AllowImmutableRepos // false),
-      ""UpdatedAt"": (.UpdatedAt | todateiso8601),
+      ""UpdatedAt"": .UpdatedAt,
       ""Set"": $hosts,
       ""platform"": $platform,
       ""Servers"": $serversMap
