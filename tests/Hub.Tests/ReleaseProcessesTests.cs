@@ -93,6 +93,116 @@ namespace Hub.Tests
         /// <summary>The log an operation names, as its server's agent keeps it.</summary>
         private string OperationLog(string server, JObject operation) => File.ReadAllText(Agents.Local(server, (string)operation["LogFile"]));
 
+        /// <summary>
+        /// The server as Hub.Servers.Deploy.Sync leaves it (that sync needs docker): the deploy template's lib.sh,
+        /// which finds a contour's folder and reads its .env, and the contour's folder with the version it runs.
+        /// </summary>
+        private void Deployed(string server, string tag, string appVersion)
+        {
+            var home = Agents.Home(server);
+            Directory.CreateDirectory(Path.Combine(home, "deploy", "scripts"));
+            File.WriteAllText(Path.Combine(home, "deploy", "scripts", "lib.sh"),
+                $"resolve_contour() {{ PROJECT=\"$1\"; CONTOUR=\"$2\"; TAG=\"$1-$2\"; DIR=\"{home}/opt/contours/$TAG\"; }}\n" +
+                "require_contour() { [ -d \"$DIR\" ] || { echo \"контура $TAG нет\" >&2; exit 1; }; }\n" +
+                "load_env() { set -a; . \"$DIR/.env\"; set +a; }\n" +
+                "say() { echo \"$*\"; }\n" +
+                "dc() { docker compose --project-directory \"$DIR\" \"$@\"; }\n");
+            Directory.CreateDirectory(Path.Combine(home, "opt", "contours", tag));
+            File.WriteAllText(Path.Combine(home, "opt", "contours", tag, ".env"), $"APP_VERSION={appVersion}\n");
+        }
+
+        private async Task<string> ProjectName(long project) => (string)(await Get("Projects.Get", project))["Name"];
+
+        [Fact]
+        public async Task InstallChecksTheVersionOnTheServerAgentThenRecordsTheInstallAndItsSnapshotAndFailsWithoutDocker()
+        {
+            var (project, _, release) = await Release("testing");
+            var (contour, server) = await Contour(project, "1.0");
+            Deployed(server, await ProjectName(project) + "-prod", "1.0");
+
+            var end = await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour });
+
+            end.IsError("ScriptFailed");
+            var install = Record(await _hub.Run("ReleaseInstalls.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            Assert.Equal("failed", (string)install["Status"]);
+            Assert.Equal("1.0", (string)install["PrevAppVersion"]);
+            var snapshot = Record(await _hub.Run("Snapshots.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            Assert.Equal("pre_install", (string)snapshot["Kind"]);
+            Assert.Equal((string)snapshot["Name"], (string)install["SnapshotName"]);
+            var operation = await Get("ServerOperations.Get", (long)install["OperationId"]);
+            Assert.Equal(("Release.Install", "failed"), ((string)operation["Type"], (string)operation["Status"]));
+            var log = OperationLog(server, operation);
+            Assert.Contains($"InstallRun: bash {Agents.Home(server)}/scripts/", log);
+            Assert.Contains(" prod 1.1\n", log);
+            Assert.Contains("docker", log);
+            Assert.Equal("1.0", (string)(await Get("Contours.Get", contour))["AppVersion"]);
+        }
+
+        [Fact]
+        public async Task InstallRefusesAMissingReleaseAnInstallAlreadyRunningAndAVersionAlreadyThere()
+        {
+            var (project, _, release) = await Release("approved");
+            var (contour, server) = await Contour(project, "1.0");
+            var (busy, _) = await Contour(project, "1.0");
+            await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = busy, PrevAppVersion = "1.0", Status = "installing" });
+            Deployed(server, await ProjectName(project) + "-prod", "1.1");
+
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = 987654321, ContourId = contour })).IsError("ReleaseNotFound");
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = busy })).IsError("InstallInFlight");
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour })).IsError("AlreadyInstalled");
+        }
+
+        [Fact]
+        public async Task ChangeStateMergesTheReleaseIntoMasterByGitAndFlagsTheLiveBranches()
+        {
+            var (project, _, release) = await Release("released");
+            var task = await Add("Issues.Add", new { ProjectId = project, Title = "live", Kind = "feature", Status = "in_progress", Branch = "task/live" });
+
+            var merged = (await _hub.Run("Hub.Releases.ChangeState", new { Id = release, Status = "merged" })).Ok();
+
+            Assert.Equal("merged", (string)merged["Status"]);
+            Assert.Equal(new[] { "task/live" }, merged["NeedsBackMerge"].Select(b => (string)b));
+            Assert.Equal(Sha("rel/1.1"), Sha("master"));
+            Assert.Equal(Sha("rel/1.1"), Sha("1.1^{commit}"));
+            Assert.Equal("merged", (string)(await Get("Releases.Get", release))["Status"]);
+            Assert.True((bool)(await Get("Issues.Get", task))["NeedsBackMerge"]);
+        }
+
+        [Fact]
+        public async Task ChangeStateReleasesTheTasksAndMakesTheBuiltImagesCurrent()
+        {
+            var (project, _, release) = await Release("approved");
+            var task = await Add("Issues.Add", new { ProjectId = project, Title = "shipped", Kind = "feature", Status = "in_release", ReleaseId = release, Branch = "task/shipped" });
+            var image = "i" + Guid.NewGuid().ToString("N")[..8];
+            var imageId = await Add("System.CRUD.Models.Action", new { Model = "AdapterImage", Action = "Add", Data = new { Name = image, Project = "hub", Repositories = new[] { "core" }, CurrentVersion = "2.0.0" } });
+            (await _hub.Run("Releases.Update", new { Model = new { Id = release, Adapters = new[] { new { Image = image, Version = "2.1.0", Built = true } } } })).Ok();
+
+            var released = (await _hub.Run("Hub.Releases.ChangeState", new { Id = release, Status = "released" })).Ok();
+
+            Assert.Equal(new[] { image + ":2.1.0" }, released["ImagesMarked"].Select(i => (string)i));
+            Assert.Equal("released", (string)(await Get("Issues.Get", task))["Status"]);
+            Assert.Equal("2.1.0", (string)Record(await _hub.Run("System.CRUD.Models.Action", new { Model = "AdapterImage", Action = "Get", Data = new { Id = imageId } }))["CurrentVersion"]);
+            Assert.NotNull((DateTime?)(await Get("Releases.Get", release))["ReleasedAt"]);
+        }
+
+        [Fact]
+        public async Task ChangeStateRefusesAMissingReleaseADeniedTransitionAndAMergeThroughTheGate()
+        {
+            var (_, _, built) = await Release("built");
+            var (_, _, released) = await Release("released");
+            // master moves on after the release branch was cut: the release branch no longer holds it
+            Git(_work, "checkout", "--quiet", "master");
+            Commit("b.txt", "hotfix\n", "hotfix");
+            Git(_work, "push", "--quiet", "origin", "HEAD:refs/heads/master");
+            var master = Sha("master");
+
+            (await _hub.Run("Hub.Releases.ChangeState", new { Id = 987654321, Status = "testing" })).IsError("ReleaseNotFound");
+            (await _hub.Run("Hub.Releases.ChangeState", new { Id = built, Status = "merged" })).IsError("ReleaseTransitionDenied");
+            (await _hub.Run("Hub.Releases.ChangeState", new { Id = released, Status = "merged" })).IsError("MergeGate");
+            Assert.Equal(master, Sha("master"));
+            Assert.Equal("released", (string)(await Get("Releases.Get", released))["Status"]);
+        }
+
         [Fact]
         public async Task GetDiffAnswersTheFileAtTheReleaseBoundsComputedByGit()
         {
