@@ -44,7 +44,7 @@ namespace Hub.Services
         {
             var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.eml";
             var envelope = $"X-Envelope-From: <{from}>\r\nX-Envelope-To: {string.Join(", ", to.Select(t => "<" + t + ">"))}\r\n";
-            File.WriteAllText(Path.Combine(Folder, name), envelope + message, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(Folder, name), envelope + message, new UTF8Encoding(false));
             return name;
         }
 
