@@ -1,16 +1,27 @@
-// Stand-in for the platform's dynamic configurator of a contour (Dynamic.*): the contour's runtime of artifacts,
-// kept in memory. An artifact is addressed by project, category and type name (callers write them as
-// Key/Path/path/Handler/Artifact, with Project|Layer|Module, Category|Related|Type, TypeName|Name|See, or as tuples);
-// Validate checks a declaration, Upsert keeps it as a draft, Commit makes drafts "git", DeleteDraft and ArtifactDelete
-// drop them, GetDependents finds the artifacts whose content names it. The contour's branch (settings Dynamic:Branch,
-// Dynamic:Mode at start), its protection and the branch loads are kept too; RepoSnapshot lists a local git repository.
+// Stand-in for the platform's dynamic configurator of a contour (Dynamic.*): the contour's runtime of artifacts.
+// The artifacts live where the platform's runtime keeps them and the processes read them: the artifacts table of the
+// Artifact model (one row per origin: a name's "draft" row beside its "git" row; type_name the artifact's name, with its
+// Project, Category, Branch, Layer; Source_Data the declaration, Source_Code its text, Content_Sha256 that text's hash,
+// Compile_Errors the last compile's), reached through the model's repository. An artifact is addressed by project,
+// category and type name (callers write them as Key/Path/path/Handler/Artifact, with Project|Layer|Module,
+// Category|Related|Type, TypeName|Name|See, or as tuples); Validate checks a declaration, Upsert keeps it as a draft row,
+// Commit makes draft rows the git rows, DeleteDraft drops the draft row, ArtifactDelete every row of the artifact,
+// Recompile keeps its errors on the row, GetDependents finds the artifacts whose content names it; an artifact's version
+// is its row's. The contour's branch (settings Dynamic:Branch, Dynamic:Mode at start), its protection and the branch
+// loads are kept in memory; RepoSnapshot lists a local git repository.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using CRUD.Core.Implementations;
+using CRUD.Models.Artifact;
+using ELTATIX.Script.Helpers;
 using Hub.Host;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using SAL.Abstractions;
+using SAL.Schema.Filters;
 
 namespace Hub.Services
 {
@@ -19,8 +30,7 @@ namespace Hub.Services
         public string Project { get; set; }
         public string Category { get; set; }
         public string TypeName { get; set; }
-        public JToken Payload { get; set; }
-        public JToken Base { get; set; }
+        public JObject Payload { get; set; }
         public string Origin { get; set; }
         public string Layer { get; set; }
         public long Version { get; set; }
@@ -29,17 +39,38 @@ namespace Hub.Services
         public string Path => $"{Project}/{Category}/{TypeName}";
 
         public JObject Key => new() { ["Project"] = Project, ["Category"] = Category, ["TypeName"] = TypeName };
+
+        /// <summary>An artifact row as the artifacts table holds it; the declaration is Source_Data, else Source_Code's JSON.</summary>
+        public static DynamicArtifact Of(ArtifactEntity row, long version) => new()
+        {
+            Project = row.Project,
+            Category = row.Category,
+            TypeName = row.Id,
+            Payload = row.Source_Data ?? Parsed(row.Source_Code) ?? new JObject(),
+            Origin = row.Origin,
+            Layer = row.Layer,
+            Version = version,
+            UpdatedAt = row.Modify_Timestamp
+        };
+
+        private static JObject Parsed(string text)
+        {
+            try { return text?.TrimStart().StartsWith('{') == true ? JObject.Parse(text) : null; }
+            catch (JsonReaderException) { return null; }
+        }
     }
 
-    /// <summary>The contour's artifacts, branch and protection.</summary>
+    /// <summary>The contour's artifacts (in the artifacts table), branch and protection.</summary>
     public sealed class DynamicContour : IHostService
     {
         private static readonly Regex ValidName = new(@"^[\p{L}\w.\-]+$");
-        private readonly Dictionary<string, DynamicArtifact> _artifacts = new(StringComparer.OrdinalIgnoreCase);
+        private readonly HubHost _host;
+        private readonly SemaphoreSlim _writing = new(1, 1);
         private readonly object _lock = new();
 
-        public DynamicContour(HubSettings settings)
+        public DynamicContour(HubSettings settings, HubHost host)
         {
+            _host = host;
             Branch = settings.Get("Dynamic.Branch", "main");
             Mode = settings.Get("Dynamic.Mode", "dynamic");
         }
@@ -49,9 +80,63 @@ namespace Hub.Services
         public DateTime? LoadedAt { get; private set; }
         public List<string> ProtectedBranches { get; } = new();
 
-        public IReadOnlyList<DynamicArtifact> Artifacts
+        /// <summary>The artifacts table, through the Artifact model's repository.</summary>
+        private CrudStore<ArtifactEntity, string> Table => ((CrudRepositoryBase<ArtifactEntity, string>)_host.Models.Repositories["Artifact"]).Store;
+
+        /// <summary>The rows of one artifact (of one origin).</summary>
+        private static FilterNode RowsOf(DynamicArtifact key, string origin = null) => QB.Filter("And",
+            QB.Condition("string", "Project", "Equal", key.Project),
+            QB.Condition("string", "Category", "Equal", key.Category),
+            QB.Condition("string", "type_name", "Equal", key.TypeName),
+            origin == null ? null : QB.Condition("string", "Origin", "Equal", origin));
+
+        private static FilterNode OfOrigin(string origin) => QB.Filter("And", QB.Condition("string", "Origin", "Equal", origin));
+
+        private static Task<List<(ArtifactEntity Entity, long Version)>> Read(CrudStore<ArtifactEntity, string> table, NpgsqlConnection c, NpgsqlTransaction t, FilterNode filter)
         {
-            get { lock (_lock) return _artifacts.Values.ToList(); }
+            var parameters = new List<NpgsqlParameter>();
+            return table.Read(c, t, table.Where(filter, parameters), parameters, table.Order(null));
+        }
+
+        private static Task<int> Delete(CrudStore<ArtifactEntity, string> table, NpgsqlConnection c, NpgsqlTransaction t, FilterNode filter)
+        {
+            var parameters = new List<NpgsqlParameter>();
+            return table.Delete(c, t, table.Where(filter, parameters), parameters);
+        }
+
+        /// <summary>The rows a filter finds, as artifacts.</summary>
+        private async Task<List<DynamicArtifact>> Rows(FilterNode filter = null)
+        {
+            var table = Table;
+            return (await table.Run((c, t) => Read(table, c, t, filter))).Select(r => DynamicArtifact.Of(r.Entity, r.Version)).ToList();
+        }
+
+        /// <summary>Each artifact as the contour runs it: its draft row, else its git row.</summary>
+        private static List<DynamicArtifact> Current(IEnumerable<DynamicArtifact> rows) =>
+            rows.GroupBy(r => r.Path).Select(g => g.FirstOrDefault(r => r.Origin == "draft") ?? g.FirstOrDefault(r => r.Origin == "git") ?? g.First()).ToList();
+
+        public async Task<List<DynamicArtifact>> ArtifactsAsync() => Current(await Rows());
+
+        /// <summary>The same, for synchronous callers (the Auth stand-in).</summary>
+        public IReadOnlyList<DynamicArtifact> Artifacts => ArtifactsAsync().GetAwaiter().GetResult();
+
+        /// <summary>The row of an artifact's declaration, as the runtime writes it.</summary>
+        private ArtifactEntity RowOf(DynamicArtifact key, JObject payload, string origin, string layer)
+        {
+            var text = payload.ToString(Formatting.Indented);
+            return new ArtifactEntity
+            {
+                Id = key.TypeName,
+                Project = key.Project,
+                Category = key.Category,
+                Branch = Branch,
+                Origin = origin,
+                Source_Code = text,
+                Content_Sha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant(),
+                Modify_Timestamp = DateTime.UtcNow,
+                Source_Data = (JObject)payload.DeepClone(),
+                Layer = layer
+            };
         }
 
         /// <summary>The artifact key a request names, in any of the callers' shapes.</summary>
@@ -100,17 +185,16 @@ namespace Hub.Services
             return errors;
         }
 
-        public DynamicArtifact Find(DynamicArtifact key, string name = null)
-        {
-            lock (_lock) return _artifacts.GetValueOrDefault($"{key.Project}/{key.Category}/{name ?? key.TypeName}");
-        }
+        /// <summary>An artifact as the contour runs it, or null.</summary>
+        public async Task<DynamicArtifact> Find(DynamicArtifact key, string name = null) =>
+            Current(await Rows(RowsOf(new DynamicArtifact { Project = key.Project, Category = key.Category, TypeName = name ?? key.TypeName }))).FirstOrDefault();
 
-        public JObject Validate(JObject request)
+        public async Task<JObject> Validate(JObject request)
         {
             var key = KeyOf(request);
             var payload = PayloadOf(request);
             var errors = Check(key, payload, out var name);
-            var current = Find(key, name);
+            var current = await Find(key, name);
             return Outcome(errors, new JObject
             {
                 ["Handler"] = name,
@@ -121,58 +205,66 @@ namespace Hub.Services
             });
         }
 
-        public JObject Upsert(JObject request)
+        /// <summary>Runs a change of the artifacts table, one at a time, in one transaction.</summary>
+        private async Task<T> Change<T>(Func<CrudStore<ArtifactEntity, string>, NpgsqlConnection, NpgsqlTransaction, Task<T>> work)
+        {
+            await _writing.WaitAsync();
+            try
+            {
+                var table = Table;
+                return await table.Run((c, t) => work(table, c, t));
+            }
+            finally
+            {
+                _writing.Release();
+            }
+        }
+
+        public async Task<JObject> Upsert(JObject request)
         {
             var key = KeyOf(request);
             var payload = PayloadOf(request);
             var errors = Check(key, payload, out var name);
             if (errors.Count > 0) return Outcome(errors, new JObject { ["Handler"] = name });
-            DynamicArtifact artifact;
-            lock (_lock)
+            var artifact = new DynamicArtifact { Project = key.Project, Category = key.Category, TypeName = name };
+            var (_, version) = await Change(async (table, c, t) =>
             {
-                var path = $"{key.Project}/{key.Category}/{name}";
-                if (!_artifacts.TryGetValue(path, out artifact))
-                    _artifacts[path] = artifact = new DynamicArtifact { Project = key.Project, Category = key.Category, TypeName = name };
-                if (artifact.Origin == "git") artifact.Base = artifact.Payload;
-                artifact.Payload = payload.DeepClone();
-                artifact.Origin = "draft";
-                artifact.Layer = ((JObject)payload).Text("Layer") ?? artifact.Layer;
-                artifact.Version++;
-                artifact.UpdatedAt = DateTime.UtcNow;
-            }
-            return Outcome(errors, new JObject { ["Handler"] = name, ["Key"] = artifact.Key, ["Origin"] = artifact.Origin, ["Version"] = artifact.Version });
+                var rows = await Read(table, c, t, RowsOf(artifact));
+                var draft = rows.FirstOrDefault(r => r.Entity.Origin == "draft");
+                var layer = ((JObject)payload).Text("Layer") ?? (draft.Entity ?? rows.FirstOrDefault().Entity)?.Layer;
+                var row = RowOf(artifact, (JObject)payload, "draft", layer);
+                return draft.Entity == null
+                    ? await table.Insert(c, t, row)
+                    : (await table.Write(c, t, row, null, null, RowsOf(artifact, "draft"))).Value;
+            });
+            return Outcome(errors, new JObject { ["Handler"] = name, ["Key"] = artifact.Key, ["Origin"] = "draft", ["Version"] = version });
         }
 
-        public JObject DeleteDraft(JObject request)
+        public async Task<JObject> DeleteDraft(JObject request)
         {
             var key = KeyOf(request);
-            lock (_lock)
+            var deleted = await Change((table, c, t) => Delete(table, c, t, RowsOf(key, "draft"))) > 0;
+            return new JObject { ["Success"] = true, ["Deleted"] = deleted, ["Key"] = key.Key };
+        }
+
+        public async Task<JObject> Delete(JObject request)
+        {
+            var key = KeyOf(request);
+            var origin = await Change(async (table, c, t) =>
             {
-                var deleted = _artifacts.TryGetValue(key.Path, out var artifact) && artifact.Origin == "draft";
-                if (deleted && artifact.Base != null)
-                {
-                    artifact.Payload = artifact.Base;
-                    artifact.Base = null;
-                    artifact.Origin = "git";
-                }
-                else if (deleted) _artifacts.Remove(key.Path);
-                return new JObject { ["Success"] = true, ["Deleted"] = deleted, ["Key"] = key.Key };
-            }
+                var current = Current((await Read(table, c, t, RowsOf(key))).Select(r => DynamicArtifact.Of(r.Entity, r.Version))).FirstOrDefault();
+                if (current != null) await Delete(table, c, t, RowsOf(key));
+                return current?.Origin;
+            });
+            return origin != null
+                ? new JObject { ["Success"] = true, ["Deleted"] = true, ["Key"] = key.Key, ["Origin"] = origin }
+                : throw new SALCommandException("ArtifactNotFound", $"Артефакта {key.Path} нет");
         }
 
-        public JObject Delete(JObject request)
+        public async Task<JObject> Get(JObject request)
         {
             var key = KeyOf(request);
-            lock (_lock)
-                return _artifacts.Remove(key.Path, out var artifact)
-                    ? new JObject { ["Success"] = true, ["Deleted"] = true, ["Key"] = key.Key, ["Origin"] = artifact.Origin }
-                    : throw new SALCommandException("ArtifactNotFound", $"Артефакта {key.Path} нет");
-        }
-
-        public JObject Get(JObject request)
-        {
-            var key = KeyOf(request);
-            var artifact = Find(key);
+            var artifact = await Find(key);
             if (artifact == null) return new JObject { ["Found"] = false, ["Key"] = key.Key };
             return new JObject
             {
@@ -186,14 +278,14 @@ namespace Hub.Services
         }
 
         /// <summary>The artifacts whose content names this one: by a property ending in "Type" (typed), or elsewhere (logical).</summary>
-        public JObject Dependents(JObject request)
+        public async Task<JObject> Dependents(JObject request)
         {
             var key = KeyOf(request);
             var list = request.Text("listName", "Current", "DependencyType") ?? (request.Pick("Item2") as JValue)?.ToString() ?? "All";
             var names = new[] { key.TypeName, $"{key.Project}/{key.TypeName}", key.Path };
             var typed = new JArray();
             var logical = new JArray();
-            foreach (var artifact in Artifacts.Where(a => !a.Path.Equals(key.Path, StringComparison.OrdinalIgnoreCase)))
+            foreach (var artifact in (await ArtifactsAsync()).Where(a => !a.Path.Equals(key.Path, StringComparison.OrdinalIgnoreCase)))
             {
                 var references = artifact.Payload.SelectTokens("$..*").OfType<JValue>()
                     .Where(v => v.Type == JTokenType.String && names.Contains((string)v, StringComparer.OrdinalIgnoreCase))
@@ -214,19 +306,29 @@ namespace Hub.Services
             };
         }
 
-        public JObject Recompile(JObject request)
+        /// <summary>Compiles the artifact as it runs again; its errors (or none) are kept on its row.</summary>
+        public async Task<JObject> Recompile(JObject request)
         {
             var key = KeyOf(request);
-            var artifact = Find(key) ?? throw new SALCommandException("ArtifactNotFound", $"Артефакта {key.Path} нет");
+            var artifact = await Find(key) ?? throw new SALCommandException("ArtifactNotFound", $"Артефакта {key.Path} нет");
             var errors = Check(artifact, artifact.Payload, out _);
-            errors.AddRange(Missing(artifact));
+            errors.AddRange(Missing(artifact, await ArtifactsAsync()));
+            await Change(async (table, c, t) =>
+            {
+                foreach (var (row, _) in await Read(table, c, t, RowsOf(artifact, artifact.Origin)))
+                {
+                    row.Compile_Errors = errors.Count == 0 ? null : new JArray(errors);
+                    await table.Write(c, t, row, null, null, RowsOf(artifact, artifact.Origin));
+                }
+                return 0;
+            });
             return Outcome(errors, new JObject { ["Key"] = artifact.Key, ["Version"] = artifact.Version });
         }
 
         /// <summary>Typed references of an artifact to artifacts that the contour does not hold.</summary>
-        private IEnumerable<string> Missing(DynamicArtifact artifact)
+        private static IEnumerable<string> Missing(DynamicArtifact artifact, IEnumerable<DynamicArtifact> artifacts)
         {
-            var known = Artifacts.Select(a => a.TypeName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var known = artifacts.Select(a => a.TypeName).ToHashSet(StringComparer.OrdinalIgnoreCase);
             return artifact.Payload.SelectTokens("$..*").OfType<JValue>()
                 .Where(v => v.Type == JTokenType.String && v.Parent is JProperty p && p.Name.EndsWith("Type", StringComparison.OrdinalIgnoreCase) && p.Name != "Type")
                 .Select(v => (string)v)
@@ -235,64 +337,77 @@ namespace Hub.Services
         }
 
         /// <summary>A dependent against a changed artifact: the change must be valid and keep the name the dependent uses.</summary>
-        public JObject ValidateAgainst(JObject request)
+        public async Task<JObject> ValidateAgainst(JObject request)
         {
             var dependent = KeyOf(request.Pick("Item1") ?? request.Pick("Dependent"));
             var changed = KeyOf(request.Pick("Item2") ?? request.Pick("Key"));
             var payload = request.Pick("Item3", "Payload");
             var errors = Check(changed, payload, out var name);
-            if (Find(dependent) == null) errors.Add($"Зависимого {dependent.Path} нет");
+            if (await Find(dependent) == null) errors.Add($"Зависимого {dependent.Path} нет");
             if (payload is JObject p && p.Text("Name") is { Length: > 0 } renamed && !renamed.Equals(changed.TypeName, StringComparison.OrdinalIgnoreCase))
                 errors.Add($"{dependent.Path} ссылается на «{changed.TypeName}», а изменение называет его «{renamed}»");
             return Outcome(errors.Distinct().ToList(), new JObject { ["Key"] = dependent.Key });
         }
 
-        public JObject Commit(JObject request)
+        /// <summary>The draft rows (those named, else all) become their artifacts' git rows, on the contour's branch.</summary>
+        public async Task<JObject> Commit(JObject request)
         {
             var message = request.Text("Message");
             if (string.IsNullOrWhiteSpace(message)) throw new SALCommandException("ValidationFailed", "Нет сообщения коммита");
             var wanted = (request.Pick("Keys") as JArray)?.Select(k => k is JObject o ? KeyOf(o).Path : (string)k).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var committed = new JArray();
-            lock (_lock)
-                foreach (var artifact in _artifacts.Values.Where(a => a.Origin == "draft" && (wanted == null || wanted.Contains(a.Path))))
+            var committed = await Change(async (table, c, t) =>
+            {
+                var paths = new JArray();
+                foreach (var (row, _) in await Read(table, c, t, OfOrigin("draft")))
                 {
-                    artifact.Origin = "git";
-                    artifact.Base = null;
-                    committed.Add(artifact.Path);
+                    var artifact = DynamicArtifact.Of(row, 0);
+                    if (wanted != null && !wanted.Contains(artifact.Path)) continue;
+                    await Delete(table, c, t, RowsOf(artifact, "git"));
+                    row.Origin = "git";
+                    row.Branch = Branch;
+                    row.Modify_Timestamp = DateTime.UtcNow;
+                    await table.Write(c, t, row, null, null, RowsOf(artifact, "draft"));
+                    paths.Add(artifact.Path);
                 }
+                return paths;
+            });
             if (committed.Count == 0) throw new SALCommandException("NothingToCommit", "Нет черновиков для коммита");
             var id = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Branch + message + committed + DateTime.UtcNow.Ticks))).ToLowerInvariant();
             return new JObject { ["Commit"] = id[..12], ["Branch"] = Branch, ["Message"] = message, ["Committed"] = committed };
         }
 
-        public JObject LoadBranch(JObject request)
+        public async Task<JObject> LoadBranch(JObject request)
         {
             var branch = request.Text("Branch");
             if (string.IsNullOrWhiteSpace(branch)) throw new SALCommandException("ValidationFailed", "Не задана ветка");
             var force = (bool?)request.Pick("Force") ?? false;
+            var (dropped, left) = await Change(async (table, c, t) =>
+            {
+                var drafts = (await Read(table, c, t, OfOrigin("draft"))).Count;
+                if (drafts > 0 && !force)
+                    throw new SALCommandException("DraftsPending", $"В контуре {drafts} черновиков: закоммитьте их или загрузите ветку с Force");
+                await Delete(table, c, t, OfOrigin("draft"));
+                return (drafts, Current((await Read(table, c, t, null)).Select(r => DynamicArtifact.Of(r.Entity, r.Version))).Count);
+            });
             lock (_lock)
             {
-                var drafts = _artifacts.Values.Where(a => a.Origin == "draft").ToList();
-                if (drafts.Count > 0 && !force)
-                    throw new SALCommandException("DraftsPending", $"В контуре {drafts.Count} черновиков: закоммитьте их или загрузите ветку с Force");
-                foreach (var draft in drafts) _artifacts.Remove(draft.Path);
                 var previous = Branch;
                 Branch = branch;
                 LoadedAt = DateTime.UtcNow;
-                return new JObject { ["Branch"] = branch, ["Previous"] = previous, ["DraftsDropped"] = drafts.Count, ["Artifacts"] = _artifacts.Count };
+                return new JObject { ["Branch"] = branch, ["Previous"] = previous, ["DraftsDropped"] = dropped, ["Artifacts"] = left };
             }
         }
 
-        public JObject BranchInfo()
+        public async Task<JObject> BranchInfo()
         {
-            var artifacts = Artifacts;
+            var rows = await Rows();
             return new JObject
             {
                 ["Branch"] = Branch,
                 ["Mode"] = Mode,
                 ["LoadedAt"] = LoadedAt,
-                ["Artifacts"] = artifacts.Count,
-                ["Drafts"] = artifacts.Count(a => a.Origin == "draft"),
+                ["Artifacts"] = Current(rows).Count,
+                ["Drafts"] = rows.Count(a => a.Origin == "draft"),
                 ["Protected"] = ProtectedBranches.Contains(Branch)
             };
         }
@@ -337,10 +452,10 @@ namespace Hub.Services
         }
 
         /// <summary>Permissions that roles of the bundle's layers allow and no catalog of those layers declares.</summary>
-        public JObject PermissionsValidate(JObject request)
+        public async Task<JObject> PermissionsValidate(JObject request)
         {
             var layers = (request.Pick("Layers") as JArray)?.Select(l => (string)l).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var inBundle = Artifacts.Where(a => layers == null || a.Layer == null || layers.Contains(a.Layer)).ToList();
+            var inBundle = (await ArtifactsAsync()).Where(a => layers == null || a.Layer == null || layers.Contains(a.Layer)).ToList();
             var declared = Declared(inBundle);
             var errors = new List<string>();
             foreach (var role in inBundle.Where(a => a.Project == "AUTH" && a.Category == "ROLE"))
@@ -357,12 +472,12 @@ namespace Hub.Services
                 .Where(p => p != null)
                 .ToHashSet();
 
-        /// <summary>The model migrations of a release: the committed model artifacts.</summary>
-        public JObject MigrationsPlan(JObject request)
+        /// <summary>The model migrations of a release: the committed model artifacts (their git rows).</summary>
+        public async Task<JObject> MigrationsPlan(JObject request)
         {
             var version = request.Text("Version");
             if (string.IsNullOrWhiteSpace(version)) throw new SALCommandException("ValidationFailed", "Не задана версия релиза");
-            var models = Artifacts.Where(a => a.Origin == "git" && (a.Category is "MODEL" or "CRUD" || a.Project == "CRUD"))
+            var models = (await Rows(OfOrigin("git"))).Where(a => a.Category is "MODEL" or "CRUD" || a.Project == "CRUD")
                 .Select(a => new JObject { ["Model"] = a.TypeName, ["Version"] = a.Version, ["Definition"] = a.Payload.DeepClone() });
             return new JObject
             {
@@ -399,25 +514,25 @@ namespace Hub.Services
 
         public DynamicCommands(DynamicContour contour) => _contour = contour;
 
-        public Task<JObject> Handle(string commandName, JObject command, SALContext context) => Task.FromResult(commandName switch
+        public async Task<JObject> Handle(string commandName, JObject command, SALContext context) => commandName switch
         {
-            "Dynamic.Validate" => _contour.Validate(command),
-            "Dynamic.Upsert" => _contour.Upsert(command),
-            "Dynamic.DeleteDraft" => _contour.DeleteDraft(command),
-            "Dynamic.ArtifactDelete" => _contour.Delete(command),
-            "Dynamic.Artifact.Get" => _contour.Get(command),
-            "Dynamic.GetDependents" => _contour.Dependents(command),
-            "Dynamic.Recompile" => _contour.Recompile(command),
-            "Dynamic.ValidateAgainst" => _contour.ValidateAgainst(command),
-            "Dynamic.Commit" => _contour.Commit(command),
-            "Dynamic.LoadBranch" => _contour.LoadBranch(command),
-            "Dynamic.BranchInfo" => _contour.BranchInfo(),
+            "Dynamic.Validate" => await _contour.Validate(command),
+            "Dynamic.Upsert" => await _contour.Upsert(command),
+            "Dynamic.DeleteDraft" => await _contour.DeleteDraft(command),
+            "Dynamic.ArtifactDelete" => await _contour.Delete(command),
+            "Dynamic.Artifact.Get" => await _contour.Get(command),
+            "Dynamic.GetDependents" => await _contour.Dependents(command),
+            "Dynamic.Recompile" => await _contour.Recompile(command),
+            "Dynamic.ValidateAgainst" => await _contour.ValidateAgainst(command),
+            "Dynamic.Commit" => await _contour.Commit(command),
+            "Dynamic.LoadBranch" => await _contour.LoadBranch(command),
+            "Dynamic.BranchInfo" => await _contour.BranchInfo(),
             "Dynamic.Protection.Get" => _contour.Protection(),
             "Dynamic.Contour.Protection" => _contour.Protect(command),
             "Dynamic.RepoSnapshot" => DynamicContour.RepoSnapshot(command),
-            "Dynamic.Permissions.Validate" => _contour.PermissionsValidate(command),
-            "Dynamic.Release.MigrationsPlan" => _contour.MigrationsPlan(command),
+            "Dynamic.Permissions.Validate" => await _contour.PermissionsValidate(command),
+            "Dynamic.Release.MigrationsPlan" => await _contour.MigrationsPlan(command),
             _ => throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не обслуживается")
-        });
+        };
     }
 }

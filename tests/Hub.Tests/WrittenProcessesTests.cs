@@ -139,8 +139,6 @@ namespace Hub.Tests
         public async Task ApiMethodRelatedDataNamesItsCatalogTheRolesThatGrantItAndTheCatalogs()
         {
             await ApiMethodAdd("Api.Related");
-            await Sql("DELETE FROM artifacts WHERE project = 'AUTH'; INSERT INTO artifacts (type_name, project, category, branch, origin, source_code, layer, modify_timestamp) VALUES " +
-                "('api-hub', 'AUTH', 'CATALOG', 'main', 'git', '', 'hub', now())");
 
             var related = (await _hub.Run("System.WFM.API.GetRelatedData {\"MethodName\":\"Api.Related\"}")).Ok();
 
