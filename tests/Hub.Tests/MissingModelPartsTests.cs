@@ -135,9 +135,9 @@ namespace Hub.Tests
         [Fact]
         public async Task SchedulerJobIsFoundByName()
         {
-            await Add("SchedulerJob", new { Name = "system/Отправка письма", Process = "System.Mail.Execute", Enabled = true, Retry = new { Attempts = 3 } });
+            await Add("SchedulerJob", new { Name = "system/Проверка", Process = "System.Mail.Execute", Enabled = true, Retry = new { Attempts = 3 } });
 
-            var job = (await _hub.Run("SchedulerJobs.QueryFilterSingle", new { Filter = Is("Name", "system/Отправка письма") })).Ok()["Model"];
+            var job = (await _hub.Run("SchedulerJobs.QueryFilterSingle", new { Filter = Is("Name", "system/Проверка") })).Ok()["Model"];
             Assert.Equal("System.Mail.Execute", (string)job["Process"]);
             Assert.Equal(3, (int)job["Retry"]["Attempts"]);
             Assert.Equal("crud_job", (string)(await _hub.Run("SchedulerJobs.Config {}")).Ok()["Table"]);

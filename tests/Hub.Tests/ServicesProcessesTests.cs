@@ -28,6 +28,7 @@ namespace Hub.Tests
         /// <summary>The contour's mail settings (env group Mail) pointing at the mail stand-in, and the invitation's template.</summary>
         private async Task MailReady()
         {
+            (await _hub.Run("System.Scheduler.Jobs.Seed {}")).Ok();
             (await _hub.Run("EnvironmentValues.DeleteAll {}")).Ok();
             var mail = new Dictionary<string, string>
             {
@@ -68,6 +69,9 @@ namespace Hub.Tests
             Assert.StartsWith("http://localhost/register?token=", (string)invite["Url"]);
             var mail = Assert.Single(MailsTo(email));
             Assert.Contains("Здравствуйте, Ann: " + (string)invite["Url"], mail);
+            var log = (await _hub.Run("MailLogs.QueryFilterSingle", new { Filter = new { Name = "To", Type = "string", Compare = "Equal", Value = email } })).Ok()["Model"];
+            var attempt = (await _hub.Run("SchedulerAttempts.QueryFilterSingle", new { Filter = new { Name = "Run_Id", Type = "long", Compare = "Equal", Value = (long)log["RunId"] } })).Ok()["Model"];
+            Assert.Equal(("succeeded", 1), ((string)attempt["Status"], (int)attempt["Number"]));
         }
 
         [Fact]
