@@ -8,7 +8,8 @@
 // Commit makes draft rows the git rows, DeleteDraft drops the draft row, ArtifactDelete every row of the artifact,
 // Recompile keeps its errors on the row, GetDependents finds the artifacts whose content names it; an artifact's version
 // is its row's. The contour's branch (settings Dynamic:Branch, Dynamic:Mode at start), its protection and the branch
-// loads are kept in memory; RepoSnapshot lists a local git repository.
+// loads are kept in memory; RepoSnapshot lists a local git repository. The contour's own commands that reach it through
+// Server.Contour.Execute: System.Contour.Sync (move to a branch) and System.Contour.Pending.Mark (keep a pending mark).
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -398,6 +399,29 @@ namespace Hub.Services
             }
         }
 
+        /// <summary>System.Contour.Sync (the contour's own command, sent through Server.Contour.Execute): the contour moves to
+        /// the branch given as its entry, as LoadBranch does, and answers what it loaded and how many of its artifacts failed to compile.</summary>
+        public async Task<JObject> Sync(JObject request)
+        {
+            var loaded = await LoadBranch(new JObject { ["Branch"] = request.Text("entry", "Branch"), ["Force"] = request.Pick("Force") });
+            var table = Table;
+            var rows = await table.Run((c, t) => Read(table, c, t, null));
+            var failed = rows.Where(r => r.Entity.Origin != "draft" && r.Entity.Compile_Errors is { Count: > 0 })
+                .Select(r => $"{r.Entity.Project}/{r.Entity.Category}/{r.Entity.Id}").Distinct().Count();
+            loaded["Load"] = new JObject { ["Loaded"] = loaded["Artifacts"], ["Failed"] = failed };
+            return loaded;
+        }
+
+        private readonly HashSet<string> _marks = new();
+
+        /// <summary>System.Contour.Pending.Mark (the contour's own command): the contour keeps a mark of something pending (a kind,
+        /// an event, a branch); Applied when the mark is new; answers the contour's branch.</summary>
+        public JObject Mark(JObject request)
+        {
+            var mark = $"{request.Text("Kind")}|{request.Text("Event")}|{request.Text("Branch")}";
+            lock (_lock) return new JObject { ["Applied"] = _marks.Add(mark), ["Branch"] = Branch };
+        }
+
         public async Task<JObject> BranchInfo()
         {
             var rows = await Rows();
@@ -508,6 +532,8 @@ namespace Hub.Services
     [Command("Dynamic.RepoSnapshot", Exposure.Internal)]
     [Command("Dynamic.Permissions.Validate", Exposure.Internal)]
     [Command("Dynamic.Release.MigrationsPlan", Exposure.Internal)]
+    [Command("System.Contour.Sync", Exposure.Internal)]
+    [Command("System.Contour.Pending.Mark", Exposure.Internal)]
     public class DynamicCommands : IRawCommandHandler
     {
         private readonly DynamicContour _contour;
@@ -532,6 +558,8 @@ namespace Hub.Services
             "Dynamic.RepoSnapshot" => DynamicContour.RepoSnapshot(command),
             "Dynamic.Permissions.Validate" => await _contour.PermissionsValidate(command),
             "Dynamic.Release.MigrationsPlan" => await _contour.MigrationsPlan(command),
+            "System.Contour.Sync" => await _contour.Sync(command),
+            "System.Contour.Pending.Mark" => _contour.Mark(command),
             _ => throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не обслуживается")
         };
     }
