@@ -220,7 +220,7 @@ namespace ELTATIX.Sources.PROCESS
             CRUDDefinition cRUDDefinition = new CRUDDefinition("Освежаем ветку контура в реестре", "Contour", "Update");
             cRUDDefinition.GetData = (CRUDData stage) => new
             {
-                Models = new
+                Model = new
                 {
                     Id = (long)Context.Current["Id"],
                     Branch = Context.CurrentBranch
