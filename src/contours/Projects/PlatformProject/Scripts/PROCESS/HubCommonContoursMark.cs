@@ -51,7 +51,7 @@ namespace ELTATIX.Sources.PROCESS
             CRUDDefinition cRUDDefinition = new CRUDDefinition("Работающие dynamic-контуры", "Contour", "QueryFilter");
             cRUDDefinition.GetData = (CRUDData stage) => new
             {
-                Filters = QB.Filter(
+                Filter = QB.Filter(
                     "And",
                     QB.Condition("string", "Mode", "Equal", "dynamic"),
                     QB.Condition("string", "Status", "Equal", "running")
@@ -70,7 +70,7 @@ namespace ELTATIX.Sources.PROCESS
             CRUDDefinition cRUDDefinition = new CRUDDefinition("Проекты контуров", "Project", "QueryFilter");
             cRUDDefinition.GetData = (CRUDData stage) => new
             {
-                Filters = QB.Filter(
+                Filter = QB.Filter(
                     "And",
                     QB.Condition("long[]", "Id", "In", Context.Contours.Select(c => c.ProjectId).Distinct().ToArray())
                 )
@@ -88,7 +88,7 @@ namespace ELTATIX.Sources.PROCESS
             CRUDDefinition cRUDDefinition = new CRUDDefinition("Серверы контуров", "Server", "QueryFilter");
             cRUDDefinition.GetData = (CRUDData stage) => new
             {
-                Filters = QB.Filter(
+                Filter = QB.Filter(
                     "And",
                     QB.Condition("long[]", "Id", "In", Context.Contours.Select(c => c.ServerId).Distinct().ToArray())
                 )
@@ -106,7 +106,7 @@ namespace ELTATIX.Sources.PROCESS
             CRUDDefinition cRUDDefinition = new CRUDDefinition("Изменившиеся слои", "Layer", "QueryFilter");
             cRUDDefinition.GetData = (CRUDData stage) => new
             {
-                Filters = QB.Filter(
+                Filter = QB.Filter(
                     "And",
                     QB.Condition("string[]", "Name", "In", InitObject.Layers)
                 )
@@ -124,7 +124,7 @@ namespace ELTATIX.Sources.PROCESS
             CRUDDefinition cRUDDefinition = new CRUDDefinition("Слои проектов контуров", "ProjectLayer", "QueryFilter");
             cRUDDefinition.GetData = (CRUDData stage) => new
             {
-                Filters = QB.Filter(
+                Filter = QB.Filter(
                     "And",
                     QB.Condition("long[]", "ProjectId", "In", Context.Contours.Select(c => c.ProjectId).Distinct().ToArray())
                 )
