@@ -18,6 +18,7 @@ namespace Hub.Tests
         private readonly ConcurrentDictionary<long, ProcessOutcome> _ended = new();
         private readonly string _dir = Directory.CreateTempSubdirectory("hub-git-").FullName;
         private readonly string _repo;
+        private readonly string _work;
 
         public AgentProcessesTests(HubFixture hub)
         {
@@ -26,7 +27,7 @@ namespace Hub.Tests
             // dev: a.txt; task/1 and task/2 change its first line each their own way; task/3 adds b.txt
             _repo = Path.Combine(_dir, "layer.git");
             Git(_dir, "init", "--quiet", "--bare", "--initial-branch=dev", _repo);
-            var work = Path.Combine(_dir, "work");
+            var work = _work = Path.Combine(_dir, "work");
             Git(_dir, "clone", "--quiet", _repo, work);
             Commit(work, "a.txt", "base\nline 2\n", "base");
             Git(work, "push", "--quiet", "origin", "HEAD:refs/heads/dev");
@@ -96,6 +97,43 @@ namespace Hub.Tests
             foreach (var branch in taskBranches)
                 tasks.Add(Id(await _hub.Run("Issues.Add", new { ProjectId = project, Title = branch, Kind = "feature", Status = "done", Branch = branch })));
             return (project, name + "-layer", tasks.ToArray());
+        }
+
+        /// <summary>A server named anew with a dynamic contour "dev" of the project; with the deploy template in its agent's folder
+        /// (ContourLifeTests.LibSh) and the contour's folder, its contour scripts run their success path.</summary>
+        private async Task<(string Server, long Contour, string Folder)> Contour(long project, string status = "running", bool template = false)
+        {
+            var server = "srv-" + Guid.NewGuid().ToString("N")[..8];
+            var serverId = Id(await _hub.Run("Servers.Add", new { Name = server, Address = "127.0.0.1" }));
+            var contour = Id(await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = serverId, Name = "dev", Domain = server + ".test", Mode = "dynamic", Branch = "dev", Status = status }));
+            var home = ((LocalAgents)_hub.Host.Engine.Agents).Home(server);
+            var folder = Path.Combine(home, "opt/contours", (string)Record(await _hub.Run("Projects.Get", new { Id = project }))["Name"] + "-dev");
+            if (template)
+            {
+                Directory.CreateDirectory(Path.Combine(home, "deploy/scripts"));
+                File.WriteAllText(Path.Combine(home, "deploy/scripts/lib.sh"), ContourLifeTests.LibSh + "\n");
+                File.WriteAllText(Path.Combine(home, "deploy/scripts/update-service.sh"), "echo \"update-service $*\"\n");
+                File.SetUnixFileMode(Path.Combine(home, "deploy/scripts/update-service.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, ".env"), "POSTGRES_USER=platform\n");
+            }
+            return (server, contour, folder);
+        }
+
+        /// <summary>A commit of the files given pushed onto a branch of the test's repository (made from another where named); its sha.</summary>
+        private string Push(string branch, string from, params (string File, string Text)[] files)
+        {
+            Git(_work, "fetch", "--quiet", "origin");
+            Git(_work, "checkout", "--quiet", "-B", branch, "origin/" + (from ?? branch));
+            foreach (var (file, text) in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_work, file))!);
+                File.WriteAllText(Path.Combine(_work, file), text);
+                Git(_work, "add", file);
+            }
+            Git(_work, "commit", "--quiet", "-m", branch);
+            Git(_work, "push", "--quiet", "origin", $"HEAD:refs/heads/{branch}");
+            return Git(_work, "rev-parse", "HEAD");
         }
 
         [Fact]
@@ -217,6 +255,8 @@ namespace Hub.Tests
                 release = Record(await _hub.Run("Releases.QueryFilterFirst", new { Filter = new { Name = "ProjectId", Type = "long", Compare = "Equal", Value = project }, Default = true }));
             }
             Assert.Equal(new[] { "a.txt" }, release["Conflict"]["Targets"].Single()["Files"].Select(f => (string)f));
+            var sides = (await _hub.Run("Hub.Releases.Conflicts.File", new { ReleaseId = (long)release["Id"], Target = layer, Path = "a.txt" })).Ok();
+            Assert.Equal(("base\nline 2\n", "one\nline 2\n", "two\nline 2\n"), ((string)sides["Base"], (string)sides["Ours"], (string)sides["Theirs"]));
 
             var resolved = await Finish(await _hub.Run("Hub.Releases.Conflicts.Resolve", new { ReleaseId = (long)release["Id"], Decision = "continue", Files = new[] { new { Target = layer, Path = "a.txt", Content = "one and two\nline 2\n" } } }));
 
@@ -234,6 +274,164 @@ namespace Hub.Tests
             Assert.Equal("building", (string)after["Status"]);
             Assert.Equal(JTokenType.Null, after["Conflict"].Type);
             Assert.Equal("ScriptFailed", _ended[build].Error.Code);
+        }
+
+        [Fact]
+        public async Task LayerArtifactsAreListedAndReadAtTheTasksBranchOfTheLayerRepository()
+        {
+            var head = Push("task/models", "dev",
+                ("MODELS/ELTATIX/PROCESS/Demo.json", "{\n  \"Name\": \"Demo.Run\",\n  \"Steps\": 2\n}\n"),
+                ("MODELS/FPH/FRONT/DemoStart.json", "{\n  \"Method\": \"Demo.Start\",\n  \"ProcessName\": \"Demo.Run\"\n}\n"),
+                ("SOURCES/ELTATIX/PROCESS/Demo.cs", "class Demo { }\n"));
+            var (project, _, tasks) = await Project("task/models");
+
+            var listed = (await _hub.Run("Hub.Layers.Artifacts.Query", new { ProjectId = project, IssueId = tasks[0] })).Ok();
+            var point = listed["Refs"].Single();
+            Assert.Equal(("task/models", head, true), ((string)point["Ref"], (string)point["Commit"], (bool)point["Task"]));
+            var process = listed["Items"].Single(i => (string)i["Category"] == "PROCESS");
+            Assert.Equal(("Demo", "Demo.Run", "Demo.Start"), ((string)process["Name"], (string)process["ProcessName"], (string)process["Fph"].Single()));
+
+            var read = (await _hub.Run("Hub.Layers.Artifacts.Get", new { ProjectId = project, IssueId = tasks[0], Project = "ELTATIX", Category = "PROCESS", TypeName = "Demo" })).Ok();
+            Assert.Equal("{\n  \"Name\": \"Demo.Run\",\n  \"Steps\": 2\n}\n", (string)read["Model"]);
+            Assert.Equal("class Demo { }\n", (string)read["Code"]);
+            // Outside the task the layer is read at dev, which has no such artifact
+            (await _hub.Run("Hub.Layers.Artifacts.Get", new { ProjectId = project, Project = "ELTATIX", Category = "PROCESS", TypeName = "Demo" })).IsError("ArtifactNotFound");
+        }
+
+        [Fact]
+        public async Task BranchProtectionIsSetInEachRunningContourOfTheProject()
+        {
+            var (project, _, _) = await Project();
+            await Contour(project);
+            await Contour(project, "stopped");
+
+            var on = (await Finish(await _hub.Run("Hub.Projects.ProtectBranches", new { ProjectId = project, Enabled = true }))).Ok()["Result"];
+
+            Assert.Equal("dev", (string)on["Contours"].Single()["ContourName"]);
+            Assert.Equal(new[] { "master", "dev" }, (await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branches"].Select(b => (string)b));
+            Assert.True((bool)Record(await _hub.Run("Projects.Get", new { Id = project }))["ProtectBranches"]);
+            (await Finish(await _hub.Run("Hub.Projects.ProtectBranches", new { ProjectId = project, Enabled = false }))).Ok();
+            Assert.Empty((await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branches"]);
+        }
+
+        [Fact]
+        public async Task ReleaseBranchIsCutATaskMergedIntoItAndTheProjectsContourMarked()
+        {
+            var (project, layer, _) = await Project();
+            var (_, contour, _) = await Contour(project);
+
+            var cut = (await Finish(await _hub.Run("Hub.Releases.Branches.Create", new { ProjectId = project, Name = "rel/1.0", From = "dev" }))).Ok()["Result"]["Layers"].Single();
+            Assert.Equal(("created", Git(_dir, "--git-dir", _repo, "rev-parse", "dev")), ((string)cut["Status"], (string)cut["Sha"]));
+
+            var merged = (await Finish(await _hub.Run("Hub.Releases.Merge", new { ProjectId = project, From = "task/3", To = "rel/1.0", Tag = "v1.0" }))).Ok()["Result"];
+            var head = Git(_dir, "--git-dir", _repo, "rev-parse", "rel/1.0");
+            Assert.Equal(Git(_dir, "--git-dir", _repo, "rev-parse", "task/3"), head);
+            Assert.Equal((head, head), ((string)merged["Layers"].Single()["Commit"], Git(_dir, "--git-dir", _repo, "rev-parse", "v1.0^{commit}")));
+            // The contour took the mark, answered its branch, and the registry holds that branch
+            Assert.Equal(new[] { layer[..^"-layer".Length] + "/dev" }, merged["Marked"].Select(m => (string)m));
+            Assert.Empty(merged["MarkFailed"]);
+            Assert.Equal((string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"], (string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"]);
+        }
+
+        [Fact]
+        public async Task ReleaseUpdatesTheContourThroughItsServersAgentWhoseLogIsRead()
+        {
+            var (project, layer, _) = await Project();
+            var (server, contour, _) = await Contour(project);
+            var release = Id(await _hub.Run("Releases.Add", new
+            {
+                ProjectId = project, Version = "1.0.0", Branch = "rel/1.0", Status = "built",
+                Adapters = new[] { new { Image = "hub", Version = "2.0.0" }, new { Image = "auth", Version = "1.2.0" } }
+            }));
+
+            var started = (await Finish(await _hub.Run("Hub.Releases.UpdateContours", new { ReleaseId = release, ContourIds = new[] { contour } }))).Ok()["Result"]["Contours"].Single();
+
+            Assert.Equal(contour, (long)started["ContourId"]);
+            (await Finish(new JObject { ["ProcessId"] = started["ProcessId"] })).IsError("ScriptFailed");
+            var operation = Record(await _hub.Run("ServerOperations.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
+            // The server's agent ran the script with the release's adapters in their order; the deploy template is missing here
+            var log = (await _hub.Run("Hub.Servers.Agents.GetLog", new { Agent = server, LogName = $"adapters_{layer[..^"-layer".Length]}-dev_{(long)operation["Id"]}" })).Ok();
+            Assert.Contains(" dev auth 1.2.0 hub 2.0.0\n", (string)log["Chunk"]);
+            Assert.Contains("lib.sh: No such file or directory", (string)log["Chunk"]);
+            (await _hub.Run("Hub.Servers.Agents.GetLog", new { Agent = "nobody", LogName = "x" })).IsError("AgentNotFound");
+        }
+
+        [Fact]
+        public async Task ContourIsSnapshottedTheSnapshotDeletedAndTheContourRemovedOnItsServer()
+        {
+            var (project, layer, _) = await Project();
+            var (_, contour, folder) = await Contour(project, template: true);
+
+            var taken = (await Finish(await _hub.Run("Hub.Servers.Projects.Contours.Snapshots.Create", new { ContourId = contour, Databases = new[] { "app" } }))).Ok()["Result"];
+            var dump = Path.Combine(folder, "snapshots", (string)taken["SnapshotName"], "app.dump");
+            Assert.Equal($"docker exec {Path.GetFileName(folder)}-postgres pg_dump -Fc -U platform -d app\n", File.ReadAllText(dump));
+            Assert.Equal(new FileInfo(dump).Length, (long)taken["SizeBytes"]);
+            Assert.Equal("ready", (string)Record(await _hub.Run("Snapshots.Get", new { Id = (long)taken["SnapshotId"] }))["Status"]);
+
+            (await _hub.Run("Hub.Servers.Projects.Contours.Snapshots.Delete", new { SnapshotId = (long)taken["SnapshotId"] })).Ok();
+            Assert.False(Directory.Exists(Path.GetDirectoryName(dump)));
+            (await _hub.Run("Snapshots.Get", new { Id = (long)taken["SnapshotId"] })).IsError("EntityNotFound");
+
+            var removed = (await Finish(await _hub.Run("Hub.Servers.Projects.Contours.Remove", new { ContourId = contour }))).Ok()["Result"];
+            Assert.False(Directory.Exists(folder));
+            (await _hub.Run("Contours.Get", new { Id = contour })).IsError("EntityNotFound");
+            Assert.Equal("succeeded", (string)Record(await _hub.Run("ServerOperations.Get", new { Id = (long)removed["OperationId"] }))["Status"]);
+        }
+
+        [Fact]
+        public async Task TaskStartsOnItsContourIsReadWithItsChangesAndDraftsAndIsDoneOnlyWithoutDrafts()
+        {
+            var (project, layer, _) = await Project();
+            var (_, contour, _) = await Contour(project);
+            var issue = (long)(await Finish(await _hub.Run("Hub.Tasks.Add", new { ProjectId = project, Title = "Demo", Kind = "feature", Slug = "demo" }))).Ok()["Result"]["IssueId"];
+
+            var branch = (string)(await Finish(await _hub.Run("Hub.Tasks.Start", new { IssueId = issue, ContourId = contour }))).Ok()["Result"]["Branch"];
+
+            Assert.Equal(Git(_dir, "--git-dir", _repo, "rev-parse", "dev"), Git(_dir, "--git-dir", _repo, "rev-parse", branch));
+            Assert.Equal((branch, branch), ((string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"], (string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"]));
+            // A commit on the task's branch and a draft in its contour
+            var head = Push(branch, null, ("c.txt", "new\n"));
+            var name = "Paid" + Guid.NewGuid().ToString("N")[..8];
+            (await _hub.Run("System.Event.Upsert", new { Name = name, Description = "paid", Exposure = "Both", Properties = new[] { new { Name = "OrderId", Type = "long" } }, Layer = layer })).Ok();
+
+            var card = (await Finish(await _hub.Run("Hub.Tasks.Get", new { Id = issue }))).Ok()["Result"];
+            Assert.Equal(head, (string)card["Commits"].Single()["Sha"]);
+            Assert.Equal(("c.txt", "added"), ((string)card["Changes"].Single()["Files"].Single()["FilePath"], (string)card["Changes"].Single()["Files"].Single()["Status"]));
+            Assert.Equal(layer, (string)card["Drafts"].Single(d => (string)d["Name"] == name)["Layer"]);
+            var items = (await _hub.Run("Hub.Tasks.Artifacts.Get", new { IssueId = issue })).Ok();
+            Assert.Equal("EVENT", (string)items["Items"].Single(i => (string)i["Name"] == name)["Project"]);
+            var draft = (await _hub.Run("Hub.Tasks.Drafts.Get", new { IssueId = issue, Project = "EVENT", Category = "CATALOG", TypeName = name })).Ok();
+            Assert.Equal((JTokenType.Null, "paid"), (draft["Git"].Type, (string)JObject.Parse((string)draft["Draft"])["Description"]));
+
+            (await Finish(await _hub.Run("Hub.Tasks.ChangeState", new { Id = issue, Status = "done" }))).IsError("TaskHasDrafts");
+            (await _hub.Run("System.Event.Remove", new { Name = name })).Ok();
+            (await Finish(await _hub.Run("Hub.Tasks.ChangeState", new { Id = issue, Status = "done" }))).Ok();
+            var done = Record(await _hub.Run("Issues.Get", new { Id = issue }));
+            Assert.Equal(("done", head), ((string)done["Status"], (string)done["ArtifactChanges"].Single()["HeadSha"]));
+        }
+
+        [Fact]
+        public async Task TaskTakesACodeRepositoryOnItsBranchAndDeploysAnImageToItsContour()
+        {
+            var (project, layer, _) = await Project();
+            var (server, contour, _) = await Contour(project, template: true);
+            var code = Path.Combine(_dir, "code.git");
+            Git(_dir, "init", "--quiet", "--bare", "--initial-branch=dev", code);
+            Git(_dir, "--git-dir", code, "fetch", "--quiet", _repo, "dev:dev");
+            var repository = Id(await _hub.Run("AdapterRepositories.Add", new { Name = layer + "-code", Repo = code, MainBranch = "dev" }));
+            (await _hub.Run("ProjectRepositories.Add", new { ProjectId = project, RepositoryId = repository })).Ok();
+            var issue = Id(await _hub.Run("Issues.Add", new { ProjectId = project, Title = "code", Kind = "feature", Status = "in_progress", Branch = "task/code", ContourId = contour }));
+
+            var added = (await Finish(await _hub.Run("Hub.Tasks.Repositories.Add", new { IssueId = issue, Repositories = new[] { layer + "-code" } }))).Ok()["Result"];
+
+            Assert.Equal(new[] { layer + "-code" }, added["Repositories"].Select(r => (string)r));
+            Assert.Equal(Git(_dir, "--git-dir", code, "rev-parse", "dev"), Git(_dir, "--git-dir", code, "rev-parse", "task/code"));
+            (await Finish(await _hub.Run("Hub.Tasks.Repositories.Add", new { IssueId = issue, Repositories = new[] { layer + "-code" } }))).IsError("RepositoriesAlreadyAdded");
+
+            var deployed = (await Finish(await _hub.Run("Hub.Tasks.Images.Deploy", new { IssueId = issue, ContourId = contour, Image = "auth", Version = "1.2.3" }))).Ok()["Result"];
+            var operation = Record(await _hub.Run("ServerOperations.Get", new { Id = (long)deployed["OperationId"] }));
+            Assert.Equal(("succeeded", "Contour.UpdateService"), ((string)operation["Status"], (string)operation["Type"]));
+            Assert.Contains($"update-service {layer[..^"-layer".Length]} dev auth 1.2.3", File.ReadAllText(((LocalAgents)_hub.Host.Engine.Agents).Local(server, (string)operation["LogFile"])));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Hub.Tests
     public class ContourLifeTests
     {
         // The deploy template's helpers, as the processes' scripts call them; compose and docker only echo
-        private const string LibSh = """
+        internal const string LibSh = """
             resolve_contour() { PROJECT="$1"; CONTOUR="$2"; TAG="$1-$2"; DIR="$HOME/opt/contours/$TAG"; }
             require_contour() { [ -d "$DIR" ] || die "контура $TAG нет"; }
             load_env() { set -a; . "$DIR/.env"; set +a; }
