@@ -144,5 +144,22 @@ namespace Hub.Tests
             (await _hub.Run("System.Auth.Invite", new { Email = email, RegisterUrl = "http://localhost/r" })).IsError("InvitationPending");
             Assert.Single(MailsTo(email));
         }
+
+        [Fact]
+        public async Task ContourInfoTellsItsBranchProtectionEnvironmentAndArtifacts()
+        {
+            var name = "Info" + Guid.NewGuid().ToString("N")[..8];
+            (await _hub.Run("EnvironmentValues.Add", new { Group = "Contour", Name = name, Value = "on" })).Ok();
+            (await _hub.Run("System.Event.Upsert", new { Name = name, Description = "info", Exposure = "Both", Properties = new[] { new { Name = "Id", Type = "long" } }, Layer = "app" })).Ok();
+
+            var info = (await _hub.Run("System.Contour.GetInfo {}")).Ok();
+            (await _hub.Run("System.Event.Remove", new { Name = name })).Ok();
+
+            Assert.Equal(("dynamic", (string)info["Protection"]["Branch"]), ((string)info["Identity"]["Mode"], (string)info["Identity"]["Branch"]));
+            Assert.Equal("on", (string)info["Env"].Single(e => (string)e["Name"] == name)["Value"]);
+            // The artifacts counted by project from the table agree with the runtime's own count of its drafts
+            Assert.True((int)info["Projects"].Single(p => (string)p["project"] == "EVENT")["draft"] >= 1);
+            Assert.Equal((int)info["Identity"]["Drafts"], info["Projects"].Sum(p => (int)p["draft"]));
+        }
     }
 }
