@@ -96,6 +96,21 @@ namespace Hub.Tests
         private async Task<string> ContourStatus(long id) => (string)(await _hub.Run("Contours.Get", new { Id = id })).Ok()["Model"]["Status"];
 
         [Fact]
+        public async Task DeploySyncJournalsItsRunAndFailsOnTheServerWithoutDocker()
+        {
+            var server = (long)(await _hub.Run("Servers.Add", new { Name = "sync", Address = "127.0.0.1" })).Ok()["Found"]["Id"];
+            (await _hub.Run("AdapterRepositories.DeleteAll")).Ok();
+            (await _hub.Run("AdapterRepositories.Add", new { Name = "deploy", Repo = "https://git.example/deploy.git", MainBranch = "main" })).Ok();
+
+            (await _hub.RunToEnd("Hub.Servers.Deploy.Sync", new { ServerId = server })).IsError("ScriptFailed");
+
+            var operation = (JObject)(await _hub.Run("ServerOperations.QueryFilterSingle", new { Filter = new { Name = "ServerId", Type = "long", Compare = "Equal", Value = server } })).Ok()["Model"];
+            Assert.Equal("Server.Deploy.Sync", (string)operation["Type"]);
+            Assert.Contains("https://git.example/deploy.git main", File.ReadAllText(Agents.Local("sync", (string)operation["LogFile"])));
+            (await _hub.RunToEnd("Hub.Servers.Deploy.Sync", new { ServerId = server + 1000 })).IsError("ServerNotFound");
+        }
+
+        [Fact]
         public async Task WithoutTheDeployTemplateEachCommandReachesTheAgentWithItsArgumentsAndEndsOnItsFailure()
         {
             var id = await Contour("bare", "web");
@@ -125,6 +140,12 @@ namespace Hub.Tests
             Assert.Equal("creating", await ContourStatus(id));
 
             (await _hub.Run("Hub.Servers.Projects.Contours.Start {\"ContourId\":987654}")).IsError("ContourNotFound");
+
+            // The gateway seed journals its step and closes it failed; its log is kept under the name it gives
+            (await _hub.Run("Hub.Servers.Projects.Contours.SeedGateway", new { ContourId = id })).IsError("ScriptFailed");
+            var seed = await Operation(id, "Gateway.Seed");
+            Assert.Equal("failed", (string)seed["Status"]);
+            Assert.Contains("lib.sh: No such file or directory", File.ReadAllText(Agents.Local("bare", $"/var/lib/sal-agent/operations/gateway_demo-web_{seed["Id"]}.log")));
         }
 
         [Fact]

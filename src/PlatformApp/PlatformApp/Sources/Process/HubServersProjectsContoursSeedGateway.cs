@@ -115,10 +115,10 @@ namespace ELTATIX.Sources.PROCESS
                     {
                         ServerId = Context.Server.Id,
                         ContourId = Context.Contour.Id,
-                        Operation = "Gateway.Seed",
+                        Type = "Gateway.Seed",
                         Status = "running",
                         ProcessId = (long)Session["ProcessId"],
-                        Detail = $"{Context.Project.Name}/{Context.Contour.Name}: учётка шлюза platform-gateway"
+                        Summary = $"{Context.Project.Name}/{Context.Contour.Name}: учётка шлюза platform-gateway"
                     };
                 },
                 GetNextStage = () =>
@@ -214,9 +214,9 @@ namespace ELTATIX.Sources.PROCESS
                             Id = Context.OperationId,
                             ServerId = Context.Server.Id,
                             ContourId = Context.Contour.Id,
-                            Operation = "Gateway.Seed",
+                            Type = "Gateway.Seed",
                             Status = "succeeded",
-                            Detail = $"{Context.Project.Name}/{Context.Contour.Name}: шлюз готов, ключ {Context.KeyId}",
+                            Summary = $"{Context.Project.Name}/{Context.Contour.Name}: шлюз готов, ключ {Context.KeyId}",
                             FinishedAt = DateTime.UtcNow
                         }
                     };
@@ -238,9 +238,9 @@ namespace ELTATIX.Sources.PROCESS
                             Id = Context.OperationId,
                             ServerId = Context.Server.Id,
                             ContourId = Context.Contour.Id,
-                            Operation = "Gateway.Seed",
+                            Type = "Gateway.Seed",
                             Status = "failed",
-                            Detail = $"{Context.Project.Name}/{Context.Contour.Name}: {Error?.Message}",
+                            Summary = $"{Context.Project.Name}/{Context.Contour.Name}: {Error?.Message}",
                             FinishedAt = DateTime.UtcNow
                         }
                     };
