@@ -101,15 +101,18 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
             GetNextStageAsync != null ? await GetNextStageAsync() : GetNextStage?.Invoke();
     }
 
-    public class CommandDefinition : StageDefinition
+    /// <summary>What a Command and a Script stage share: the handler they go to, and the payload GetData builds for it.</summary>
+    public abstract class HandledStageDefinition : StageDefinition
     {
-        public CommandDefinition(string name, string command) : base(name) => Command = command;
+        protected HandledStageDefinition(string name) : base(name) { }
 
-        public string Command { get; set; }
         public string CommandHandlerType { get; set; }
         public string CommandHandlerName { get; set; }
         public Func<CommandData, object> GetData { get; set; }
         public Func<Func<object>> GetNextStage { get; set; }
+
+        /// <summary>Sends the payload to the stage's handler and answers its reply.</summary>
+        protected abstract Task<JToken> Send(IStageEngine engine, CommandData data, JToken payload);
 
         public override async Task<object> Execute(IStageEngine engine)
         {
@@ -117,9 +120,18 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
             var payload = GetData?.Invoke(data);
             data.CommandHandlerType ??= CommandHandlerType;
             data.CommandHandlerName ??= CommandHandlerName;
-            engine.Process.Result = await engine.Command(data, Command, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
+            engine.Process.Result = await Send(engine, data, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
             return GetNextStage?.Invoke();
         }
+    }
+
+    public class CommandDefinition : HandledStageDefinition
+    {
+        public CommandDefinition(string name, string command) : base(name) => Command = command;
+
+        public string Command { get; set; }
+
+        protected override Task<JToken> Send(IStageEngine engine, CommandData data, JToken payload) => engine.Command(data, Command, payload);
     }
 
     /// <summary>A command's payload that names one artifact: {"Key": key}.</summary>
@@ -131,25 +143,13 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
     }
 
     /// <summary>A bash script for a server's agent.</summary>
-    public class ScriptDefinition : StageDefinition
+    public class ScriptDefinition : HandledStageDefinition
     {
         public ScriptDefinition(string name) : base(name) { }
 
         public string Script { get; set; }
-        public string CommandHandlerType { get; set; }
-        public string CommandHandlerName { get; set; }
-        public Func<CommandData, object> GetData { get; set; }
-        public Func<Func<object>> GetNextStage { get; set; }
 
-        public override async Task<object> Execute(IStageEngine engine)
-        {
-            var data = new CommandData { Name = Name, CommandHandlerType = CommandHandlerType, CommandHandlerName = CommandHandlerName };
-            var payload = GetData?.Invoke(data);
-            data.CommandHandlerType ??= CommandHandlerType;
-            data.CommandHandlerName ??= CommandHandlerName;
-            engine.Process.Result = await engine.Script(data, Script, payload == null ? new JObject() : payload as JToken ?? JToken.FromObject(payload));
-            return GetNextStage?.Invoke();
-        }
+        protected override Task<JToken> Send(IStageEngine engine, CommandData data, JToken payload) => engine.Script(data, Script, payload);
     }
 
     /// <summary>A child process, given by its type.</summary>
