@@ -133,12 +133,15 @@ namespace CRUD.Core.Implementations.Validation
             _config = config;
         }
 
-        public void ValidateCommand(string commandName, JObject command)
+        public void ValidateCommand(string commandName, JObject command) => Validate(_config, commandName, command);
+
+        /// <summary>The check of a command against a model's config, which both command generations make.</summary>
+        public static void Validate(ModelConfig config, string commandName, JObject command)
         {
             var op = commandName.Contains('.') ? commandName[(commandName.LastIndexOf('.') + 1)..] : commandName;
-            if (_config.Handlers != null && !_config.Handlers.Contains(op))
-                throw new SALCommandException("HandlerNotConfigured", $"Действие '{op}' не входит в Handlers модели '{_config.Name}'");
-            SchemaValidation.Validate(CommandSchemas.Of(_config, op), command);
+            if (config.Handlers != null && !config.Handlers.Contains(op))
+                throw new SALCommandException("HandlerNotConfigured", $"Действие '{op}' не входит в Handlers модели '{config.Name}'");
+            SchemaValidation.Validate(CommandSchemas.Of(config, op), command);
         }
     }
 }

@@ -149,10 +149,7 @@ namespace SAL.CRUD.Core.Implementations.Validation
         {
             try
             {
-                var op = commandName.Contains('.') ? commandName[(commandName.LastIndexOf('.') + 1)..] : commandName;
-                if (_config.Handlers != null && !_config.Handlers.Contains(op))
-                    throw SalError.CreateException("HandlerNotConfigured", $"Действие '{op}' не входит в Handlers модели '{_config.Name}'");
-                global::SAL.Schema.SchemaValidation.Validate(global::CRUD.Core.Syntax.Common.CommandSchemas.Of(_config, op), command);
+                global::CRUD.Core.Implementations.Validation.BaseModelValidation.Validate(_config, commandName, command);
                 return true;
             }
             catch (Exception e)
