@@ -14,6 +14,7 @@ using System.Text.RegularExpressions;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Hub.Services;
 using SAL.Abstractions;
 
 namespace Hub.Host
@@ -73,10 +74,10 @@ namespace Hub.Host
         public async Task<JToken> Script(string agent, string script, JToken payload)
         {
             var request = Payload(payload);
-            var step = Text(Find(request, StepKeys));
-            var logName = Text(Find(request, LogKeys)) ?? $"{step ?? "script"}_{DateTime.UtcNow:yyyyMMddHHmmss}_{Interlocked.Increment(ref _runs)}";
-            var run = await Run(agent, script, Strings(Find(request, ArgsKeys)), Strings(Find(request, SecretKeys)),
-                Text(Find(request, InputKeys)), logName, step, TimeoutOf(Find(request, TimeoutKeys)) ?? DefaultTimeout);
+            var step = Text(request.Pick(StepKeys));
+            var logName = Text(request.Pick(LogKeys)) ?? $"{step ?? "script"}_{DateTime.UtcNow:yyyyMMddHHmmss}_{Interlocked.Increment(ref _runs)}";
+            var run = await Run(agent, script, Strings(request.Pick(ArgsKeys)), Strings(request.Pick(SecretKeys)),
+                Text(request.Pick(InputKeys)), logName, step, TimeoutOf(request.Pick(TimeoutKeys)) ?? DefaultTimeout);
             if (run.TimedOut || run.ExitCode != 0)
             {
                 var why = run.TimedOut ? $"не завершился за {run.Timeout}" : $"завершился с кодом {run.ExitCode}";
@@ -93,17 +94,17 @@ namespace Hub.Host
             switch (command)
             {
                 case "Server.Operation.GetLog":
-                    return GetLog(agent, Text(Find(request, PathKeys)), (long?)Find(request, OffsetKeys) ?? 0);
+                    return GetLog(agent, Text(request.Pick(PathKeys)), (long?)request.Pick(OffsetKeys) ?? 0);
                 case "Server.Contour.Execute":
                     return await Execute(agent, request);
                 case "Server.Contour.UpdateService":
                     {
-                        var project = Text(Find(request, ["Project"]));
-                        var contour = Text(Find(request, ["Contour"]));
-                        var service = Text(Find(request, ["Service"]));
+                        var project = Text(request.Pick(["Project"]));
+                        var contour = Text(request.Pick(["Contour"]));
+                        var service = Text(request.Pick(["Service"]));
                         var run = await Run(agent, "set -euo pipefail\n/deploy/scripts/update-service.sh \"$@\"",
-                            [project, contour, service, Text(Find(request, ["Version"]))], [], null,
-                            $"update_service_{project}-{contour}_{service}", command, TimeoutOf(Find(request, TimeoutKeys)) ?? DefaultTimeout);
+                            [project, contour, service, Text(request.Pick(["Version"]))], [], null,
+                            $"update_service_{project}-{contour}_{service}", command, TimeoutOf(request.Pick(TimeoutKeys)) ?? DefaultTimeout);
                         return Answer(run);
                     }
                 default:
@@ -140,19 +141,19 @@ namespace Hub.Host
         private async Task<JObject> Execute(string agent, JObject request)
         {
             Home(agent);
-            var inner = Text(Find(request, InnerCommandKeys))
+            var inner = Text(request.Pick(InnerCommandKeys))
                 ?? throw new SALCommandException("ValidationFailed", $"Агенту '{agent}' не указана команда контура");
-            var body = Find(request, InnerBodyKeys);
+            var body = request.Pick(InnerBodyKeys);
             var command = body as JObject ?? (body == null || body.Type == JTokenType.Null ? new JObject() : new JObject { ["Value"] = body });
-            var timeout = TimeoutOf(Find(request, TimeoutKeys)) ?? DefaultTimeout;
+            var timeout = TimeoutOf(request.Pick(TimeoutKeys)) ?? DefaultTimeout;
             try
             {
                 var response = await _host.Send(inner, command).WaitAsync(timeout);
-                return new JObject { ["Success"] = true, ["Contour"] = Text(Find(request, ContourKeys)), ["Response"] = response };
+                return new JObject { ["Success"] = true, ["Contour"] = Text(request.Pick(ContourKeys)), ["Response"] = response };
             }
             catch (TimeoutException)
             {
-                throw new SALCommandException("ContourTimeout", $"Контур '{Text(Find(request, ContourKeys))}' не ответил на '{inner}' за {timeout}");
+                throw new SALCommandException("ContourTimeout", $"Контур '{Text(request.Pick(ContourKeys))}' не ответил на '{inner}' за {timeout}");
             }
         }
 
@@ -267,14 +268,6 @@ namespace Hub.Host
 
         /// <summary>A payload as an object: anonymous objects and tuples arrive serialised (a tuple as Item1..ItemN).</summary>
         private static JObject Payload(JToken payload) => payload as JObject ?? new JObject { ["Item1"] = payload };
-
-        private static JToken Find(JObject request, string[] keys)
-        {
-            foreach (var key in keys)
-                if (request.GetValue(key, StringComparison.OrdinalIgnoreCase) is { } value && value.Type != JTokenType.Null)
-                    return value;
-            return null;
-        }
 
         private static string Text(JToken token) => token switch
         {

@@ -159,23 +159,8 @@ namespace Hub.Services
 
         private async Task Serve()
         {
-            while (_http.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _http.GetContextAsync();
-                }
-                catch (Exception) when (!_http.IsListening)
-                {
-                    return;
-                }
-                catch (HttpListenerException)
-                {
-                    continue;
-                }
+            await foreach (var context in _http.Requests())
                 _ = Task.Run(() => Answer(context));
-            }
         }
 
         private async Task Answer(HttpListenerContext context)

@@ -41,21 +41,8 @@ namespace Hub.Services
 
         private async Task Serve()
         {
-            while (_http.IsListening)
+            await foreach (var context in _http.Requests())
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _http.GetContextAsync();
-                }
-                catch (Exception) when (!_http.IsListening)
-                {
-                    return;
-                }
-                catch (HttpListenerException)
-                {
-                    continue;
-                }
                 var (status, body) = Answer(context.Request);
                 var bytes = Encoding.UTF8.GetBytes(body?.ToString(Formatting.None) ?? "");
                 context.Response.StatusCode = status;

@@ -1,5 +1,5 @@
 // Stand-in helpers shared by the platform service stand-ins: the folder and the listening address each one takes from
-// the host's settings, and reading request keys whatever their case.
+// the host's settings, the requests their HTTP listeners receive, and reading request keys whatever their case.
 using System.Net;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
@@ -41,6 +41,28 @@ namespace Hub.Services
                 free.Stop();
             }
             return (address, port);
+        }
+
+        /// <summary>The requests an HTTP listener of a stand-in receives, until it stops.</summary>
+        public static async IAsyncEnumerable<HttpListenerContext> Requests(this HttpListener http)
+        {
+            while (http.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await http.GetContextAsync();
+                }
+                catch (Exception) when (!http.IsListening)
+                {
+                    break;
+                }
+                catch (HttpListenerException)
+                {
+                    continue;
+                }
+                yield return context;
+            }
         }
 
         /// <summary>The first of these keys present in the request, whatever its case.</summary>
