@@ -111,9 +111,9 @@ namespace Hub.Services
         }
 
         /// <summary>Every permission known: declared by a catalog or held by a role, with the roles that hold it.</summary>
-        public JObject PermissionTree()
+        public async Task<JObject> PermissionTree()
         {
-            var declared = DynamicContour.Declared(_contour.Artifacts);
+            var declared = DynamicContour.Declared(await _contour.ArtifactsAsync());
             lock (_lock)
             {
                 var all = declared.Concat(_roles.Values.SelectMany(p => p)).Distinct().OrderBy(p => p);
@@ -130,9 +130,9 @@ namespace Hub.Services
         }
 
         /// <summary>Unbound: held by a role, declared by no catalog. Unrolled: declared by a catalog, held by no role.</summary>
-        public JObject Audit()
+        public async Task<JObject> Audit()
         {
-            var declared = DynamicContour.Declared(_contour.Artifacts);
+            var declared = DynamicContour.Declared(await _contour.ArtifactsAsync());
             lock (_lock)
             {
                 var held = _roles.Values.SelectMany(p => p).ToHashSet();
@@ -159,7 +159,7 @@ namespace Hub.Services
 
         public AuthCommands(AuthDirectory auth) => _auth = auth;
 
-        public Task<JObject> Handle(string commandName, JObject command, SALContext context) => Task.FromResult(commandName switch
+        public async Task<JObject> Handle(string commandName, JObject command, SALContext context) => commandName switch
         {
             "Auth.Invite.Create" => _auth.InviteCreate(command),
             "Auth.Invite.Purge" => _auth.InvitePurge(command),
@@ -167,9 +167,9 @@ namespace Hub.Services
             "Auth.User.Get" => _auth.UserGet(command),
             "Auth.Permission.AssignToRole" => _auth.Permissions(command, true),
             "Auth.Permission.RemoveFromRole" => _auth.Permissions(command, false),
-            "Auth.Permission.GetTree" => _auth.PermissionTree(),
-            "Auth.Permission.Audit" => _auth.Audit(),
+            "Auth.Permission.GetTree" => await _auth.PermissionTree(),
+            "Auth.Permission.Audit" => await _auth.Audit(),
             _ => throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не обслуживается")
-        });
+        };
     }
 }

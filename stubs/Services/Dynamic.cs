@@ -118,9 +118,6 @@ namespace Hub.Services
 
         public async Task<List<DynamicArtifact>> ArtifactsAsync() => Current(await Rows());
 
-        /// <summary>The same, for synchronous callers (the Auth stand-in).</summary>
-        public IReadOnlyList<DynamicArtifact> Artifacts => ArtifactsAsync().GetAwaiter().GetResult();
-
         /// <summary>The row of an artifact's declaration, as the runtime writes it.</summary>
         private ArtifactEntity RowOf(DynamicArtifact key, JObject payload, string origin, string layer)
         {
