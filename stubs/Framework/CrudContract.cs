@@ -139,9 +139,12 @@ namespace CRUD.Core.Contract
             return command;
         }
 
-        public static JObject Model(object entity, Type type)
+        /// <summary>An entity as a model command's body: its properties that have a value.</summary>
+        public static JObject Model(object entity) => WithoutNulls(entity == null ? new JObject() : JObject.FromObject(entity));
+
+        /// <summary>The object without its null properties.</summary>
+        public static JObject WithoutNulls(JObject model)
         {
-            var model = entity == null ? new JObject() : JObject.FromObject(entity);
             foreach (var property in model.Properties().Where(p => p.Value.Type == JTokenType.Null).ToList())
                 property.Remove();
             return model;

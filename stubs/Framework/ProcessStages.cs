@@ -205,16 +205,9 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
             var data = new CRUDData { Name = Name, Model = Model, Action = Action };
             var payload = GetData?.Invoke(data);
             var command = payload == null ? new JObject() : payload as JObject ?? JObject.FromObject(payload);
-            if (!data.NullHandling) RemoveNulls(command);
+            if (!data.NullHandling && command["Model"] is JObject model) CRUDReply.WithoutNulls(model);
             engine.Process.Result = await engine.Crud(data.Model, data.Action, command);
             return GetNextStage?.Invoke();
-        }
-
-        internal static void RemoveNulls(JObject command)
-        {
-            if (command["Model"] is JObject model)
-                foreach (var property in model.Properties().Where(p => p.Value.Type == JTokenType.Null).ToList())
-                    property.Remove();
         }
     }
 
@@ -340,14 +333,14 @@ namespace ELTATIX.Common.Definitions.Stages.Definitions
     {
         public CRUDAdd(string name) : base(name) { }
         protected override string Action => "Add";
-        protected override JObject CommandOf(T entity, CRUDData d) => CRUDReply.Model(entity, typeof(T));
+        protected override JObject CommandOf(T entity, CRUDData d) => CRUDReply.Model(entity);
     }
 
     public class CRUDAddList<T> : CRUDStage<T, T[], CRUDPageResult<T>>
     {
         public CRUDAddList(string name) : base(name) { }
         protected override string Action => "AddList";
-        protected override JObject CommandOf(T[] entities, CRUDData d) => new() { ["Models"] = new JArray((entities ?? []).Select(e => CRUDReply.Model(e, typeof(T)))) };
+        protected override JObject CommandOf(T[] entities, CRUDData d) => new() { ["Models"] = new JArray((entities ?? []).Select(e => CRUDReply.Model(e))) };
     }
 
     public class CRUDUpdate<T> : CRUDStage<T, CRUDUpdateRequest<T>, CRUDModelResult<T>>
