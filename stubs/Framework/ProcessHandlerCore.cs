@@ -41,7 +41,7 @@ namespace ProcessHandler.Core.Implementations.Front
         }
 
         protected ILifetimeScope Scope { get; }
-        protected FrontProcessConfig Config { get; }
+        public FrontProcessConfig Config { get; }
 
         public abstract Task<JObject> Handle(string commandName, JObject command, SALContext context);
 

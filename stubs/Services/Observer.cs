@@ -1,12 +1,10 @@
 // Stand-in for the platform's observer of live adapters (Observer.*): Observer.Adapters.CommandValidate checks a
 // command's data against the schema of the handler this program has registered for it (a front handler's CommandDto,
 // or a CRUD handler's command schema), and says which kind of adapter serves it.
-using System.Reflection;
 using Autofac;
 using Hub.Host;
 using Newtonsoft.Json.Linq;
 using ProcessHandler.Core.Implementations.Front;
-using ProcessHandler.Core.Settings;
 using SAL.Abstractions;
 using SAL.Schema;
 
@@ -32,7 +30,7 @@ namespace Hub.Services
             var handler = _scope.Resolve(type);
             var (adapter, schema) = handler switch
             {
-                BaseFrontHandler front => ("front", (typeof(BaseFrontHandler).GetProperty("Config", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(front) as FrontProcessConfig)?.CommandDto),
+                BaseFrontHandler front => ("front", front.Config?.CommandDto),
                 ICommandSchemaProvider crud => ("crud", crud.GetCommandSchema(name)),
                 _ => ("raw", null)
             };
