@@ -47,7 +47,7 @@ namespace Hub.Tests
 
         private void OnEnded(ProcessRun run, ProcessOutcome outcome) => _ended[run.Id] = outcome;
 
-        private static string Git(string dir, params string[] args)
+        internal static string Git(string dir, params string[] args)
         {
             var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in new[] { "-c", "user.name=test", "-c", "user.email=test@hub" }.Concat(args)) start.ArgumentList.Add(arg);
@@ -82,7 +82,7 @@ namespace Hub.Tests
         }
 
         /// <summary>The one record a model command answered (each model's own answer names it Result, result or Model).</summary>
-        private static JObject Record(JObject answer) => (JObject)answer.Ok().Properties().First(p => p.Value is JObject).Value;
+        internal static JObject Record(JObject answer) => (JObject)answer.Ok().Properties().First(p => p.Value is JObject).Value;
 
         private static long Id(JObject added) => (long)Record(added)["Id"];
 

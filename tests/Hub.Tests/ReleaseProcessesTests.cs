@@ -35,17 +35,7 @@ namespace Hub.Tests
 
         public void Dispose() => Directory.Delete(_dir, true);
 
-        private static string Git(string dir, params string[] args)
-        {
-            var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { "-c", "user.name=test", "-c", "user.email=test@hub" }.Concat(args)) start.ArgumentList.Add(arg);
-            using var git = Process.Start(start)!;
-            var output = git.StandardOutput.ReadToEnd();
-            var error = git.StandardError.ReadToEnd();
-            git.WaitForExit();
-            Assert.True(git.ExitCode == 0, $"git {string.Join(' ', args)}: {error}");
-            return output.Trim();
-        }
+        private static string Git(string dir, params string[] args) => AgentProcessesTests.Git(dir, args);
 
         private void Commit(string file, string text, string message)
         {
@@ -56,8 +46,7 @@ namespace Hub.Tests
 
         private string Sha(string branch) => Git(_dir, "--git-dir", _repo, "rev-parse", branch);
 
-        /// <summary>The one record a model command answered (each model's own answer names it Result, Found or Model).</summary>
-        private static JObject Record(JObject answer) => (JObject)answer.Ok().Properties().First(p => p.Value is JObject).Value;
+        private static JObject Record(JObject answer) => AgentProcessesTests.Record(answer);
 
         private async Task<long> Add(string command, object model) => (long)Record(await _hub.Run(command, model))["Id"];
 
