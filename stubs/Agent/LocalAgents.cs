@@ -30,7 +30,7 @@ namespace Hub.Host
         private static readonly string[] TimeoutKeys = ["Timeout", "MaxTime", "ScriptTimeout", "StartTimeOut", "CommandTimeout", "Expiration", "Retention", "Ttl", "Expire", "Item4"];
         private static readonly string[] LogKeys = ["LogName", "LogFile", "AppName", "Token", "Operation", "RequestId", "CorrelationId", "LogStreamName", "ExecutionId", "IdempotentKey", "ClientName", "EntityId", "RetryKey", "GroupKey", "Workdir", "WorkingDir", "JobName", "ProcessInstanceName", "Item2"];
         private static readonly string[] StepKeys = ["Step", "Task", "Command", "CommandName", "Action", "Pipeline", "Title", "ScriptFunction", "ProcessStateName", "From", "TaskName", "ReportStage", "CommandStatus", "DefaultCommand", "Term", "HandlerName", "LogStreamKey", "Item3"];
-        private static readonly string[] InputKeys = ["JSONInput", "Input", "Stdin"];
+        private static readonly string[] InputKeys = ["JSONInput", "Input"];
         private static readonly string[] ContourKeys = ["Contour", "ContourName", "Tag"];
         private static readonly string[] InnerCommandKeys = ["Command", "HandlerName", "Handler", "Name", "Event"];
         private static readonly string[] InnerBodyKeys = ["Args", "Inputs", "Request", "Body", "Data"];

@@ -1,4 +1,4 @@
-// Platform host stand-in: the process engine's own commands, and the agents of servers while none is reachable.
+// Platform host stand-in: the process engine's own commands.
 using Newtonsoft.Json.Linq;
 using SAL.Abstractions;
 
@@ -20,15 +20,5 @@ namespace Hub.Host
             var run = _engine.Start(name, init, context?.AuthId, context?.ProcessId == null);
             return Task.FromResult(new JObject { ["ProcessId"] = run.Id });
         }
-    }
-
-    /// <summary>No server agent is reachable: every agent command and script fails.</summary>
-    public class UnavailableAgents : IServerAgents
-    {
-        public Task<JToken> Command(string agent, string command, JToken payload) =>
-            throw new SALCommandException("AgentUnavailable", $"Агент '{agent}' недоступен");
-
-        public Task<JToken> Script(string agent, string script, JToken payload) =>
-            throw new SALCommandException("AgentUnavailable", $"Агент '{agent}' недоступен");
     }
 }

@@ -15,8 +15,6 @@ namespace Hub.Host
         private readonly Dictionary<string, ICRUDCommandExecutor> _executors = new();
         private readonly Dictionary<string, SAL.CRUD.Core.Definitions.ICRUDCommandExecutor> _older = new();
 
-        public IReadOnlyDictionary<string, ICRUDCommandExecutor> Executors => _executors;
-
         public Dictionary<string, ICrudTableOwner> Repositories { get; } = new();
 
         /// <summary>The model an entity type belongs to: its repository's, else that of a repository of an entity of the same name (another version's class).</summary>

@@ -26,7 +26,6 @@ namespace Hub.Host
         public Task<ProcessOutcome> Completion { get; set; }
         /// <summary>When the run was started (Stopwatch ticks).</summary>
         public long Started { get; } = System.Diagnostics.Stopwatch.GetTimestamp();
-        public List<string> Stages { get; } = new();
         /// <summary>The key of the event the run is parked on, while it waits.</summary>
         public string WaitingFor { get; set; }
     }
@@ -62,7 +61,6 @@ namespace Hub.Host
 
         public IServerAgents Agents { get; }
         public IReadOnlyDictionary<string, Type> Processes => _processes;
-        public IEnumerable<ProcessRun> Running => _running.Values;
 
         /// <summary>Raised when a run ends, with how it ended.</summary>
         public event Action<ProcessRun, ProcessOutcome> Ended;
@@ -145,7 +143,6 @@ namespace Hub.Host
                     return new ProcessOutcome { Error = process.Error ?? SALError.Create("NoNextStage", $"Процессу '{run.Name}' не указана следующая стадия") };
                 if (count > MaxStages)
                     return new ProcessOutcome { Error = SALError.Create("StageLimitReached", $"Процесс '{run.Name}' прошёл больше {MaxStages} стадий") };
-                run.Stages.Add(stage.Name);
                 object next;
                 try
                 {

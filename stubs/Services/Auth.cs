@@ -23,15 +23,10 @@ namespace Hub.Services
         public JObject InviteCreate(JObject request)
         {
             var email = request.Text("Email")?.Trim();
-            if (string.IsNullOrEmpty(email) || !email.Contains('@') || email.StartsWith('@') || email.EndsWith('@'))
-                throw new SALCommandException("ValidationFailed", $"Адрес «{email}» неверен");
             var ttl = (long?)request.Pick("TtlHours") ?? 24;
-            if (ttl <= 0) throw new SALCommandException("ValidationFailed", "Срок приглашения должен быть больше нуля");
             var roles = (request.Pick("Roles") as JArray ?? new JArray()).Select(r => (string)r).Where(r => !string.IsNullOrEmpty(r)).ToArray();
             lock (_lock)
             {
-                if (_users.Values.Any(u => string.Equals((string)u["Email"], email, StringComparison.OrdinalIgnoreCase)))
-                    throw new SALCommandException("UserAlreadyExists", $"Учётка {email} уже есть");
                 if (_invites.FirstOrDefault(i => string.Equals((string)i["Email"], email, StringComparison.OrdinalIgnoreCase) && Pending(i)) is { } pending)
                     throw new SALCommandException("InvitationPending", $"Приглашение для {email} уже выдано и действует до {(DateTime)pending["ExpiresAt"]:u}");
                 foreach (var role in roles) _roles.TryAdd(role, new HashSet<string>());
@@ -80,7 +75,7 @@ namespace Hub.Services
 
         public JObject UserGet(JObject request)
         {
-            var id = (long?)request.Pick("UserId", "Id") ?? throw new SALCommandException("ValidationFailed", "Не задан UserId");
+            var id = (long?)request.Pick("UserId") ?? throw new SALCommandException("ValidationFailed", "Не задан UserId");
             lock (_lock)
             {
                 if (!_users.TryGetValue(id, out var user)) throw new SALCommandException("UserNotFound", $"Учётки {id} нет");
@@ -92,10 +87,9 @@ namespace Hub.Services
 
         public JObject Permissions(JObject request, bool assign)
         {
-            var role = request.Text("RoleId", "Role");
+            var role = request.Text("RoleId");
             if (string.IsNullOrEmpty(role)) throw new SALCommandException("ValidationFailed", "Не задана роль");
             var permissions = (request.Pick("Permissions") as JArray ?? new JArray()).Select(p => (string)p).Where(p => !string.IsNullOrEmpty(p)).ToList();
-            if (permissions.Count == 0) throw new SALCommandException("ValidationFailed", "Не заданы права");
             lock (_lock)
             {
                 if (!_roles.TryGetValue(role, out var held))

@@ -337,9 +337,9 @@ namespace Hub.Services
         /// <summary>A dependent against a changed artifact: the change must be valid and keep the name the dependent uses.</summary>
         public async Task<JObject> ValidateAgainst(JObject request)
         {
-            var dependent = KeyOf(request.Pick("Item1") ?? request.Pick("Dependent"));
-            var changed = KeyOf(request.Pick("Item2") ?? request.Pick("Key"));
-            var payload = request.Pick("Item3", "Payload");
+            var dependent = KeyOf(request.Pick("Item1"));
+            var changed = KeyOf(request.Pick("Item2"));
+            var payload = request.Pick("Item3");
             var errors = Check(changed, payload, out var name);
             if (await Find(dependent) == null) errors.Add($"Зависимого {dependent.Path} нет");
             if (payload is JObject p && p.Text("Name") is { Length: > 0 } renamed && !renamed.Equals(changed.TypeName, StringComparison.OrdinalIgnoreCase))

@@ -15,7 +15,6 @@ namespace Hub.Services
     /// <summary>The storage: each file's description (id.json) and bytes (id.bin) in the folder, and the HTTP endpoint for uploads and downloads.</summary>
     public sealed class FileStorage : IHostService, IDisposable
     {
-        private static readonly string[] Known = ["image", "video", "audio", "document", "archive"];
         private readonly object _lock = new();
         private readonly HttpListener _http = new();
         private readonly byte[] _secret;
@@ -60,15 +59,11 @@ namespace Hub.Services
             var visibility = request.Text("Visibility") ?? "private";
             if (visibility is not ("public" or "private"))
                 throw new SALCommandException("ValidationFailed", $"Видимость «{visibility}» — public или private");
-            var kinds = (request.Pick("Kinds") as JArray)?.Select(k => (string)k).ToArray() is { Length: > 0 } given ? given : ["image"];
-            if (kinds.FirstOrDefault(k => !Known.Contains(k)) is { } unknown)
-                throw new SALCommandException("ValidationFailed", $"Вид файла «{unknown}» неизвестен: {string.Join(", ", Known)}");
+            var kinds = (request.Pick("Kinds") as JArray)?.Select(k => (string)k).ToArray() ?? [];
             var sizeMb = (int?)request.Pick("MaxSizeMb") ?? 10;
             if (sizeMb < 1 || sizeMb > MaxSizeMb)
                 throw new SALCommandException("ValidationFailed", $"Потолок {sizeMb} МБ вне 1..{MaxSizeMb}");
             var ttl = (int?)request.Pick("TtlMinutes") ?? 60;
-            if (ttl < 1 || ttl > 24 * 60)
-                throw new SALCommandException("ValidationFailed", $"Срок загрузки {ttl} мин вне 1..1440");
             var id = Guid.NewGuid().ToString("N");
             var token = Guid.NewGuid().ToString("N");
             var meta = new JObject
@@ -133,7 +128,7 @@ namespace Hub.Services
 
         public JObject SetVisibility(JObject request)
         {
-            var id = request.Text("FileId", "Value");
+            var id = request.Text("FileId");
             var visibility = request.Text("Visibility", "State");
             if (visibility is not ("public" or "private"))
                 throw new SALCommandException("ValidationFailed", $"Видимость «{visibility}» — public или private");
@@ -173,13 +168,13 @@ namespace Hub.Services
                 var (status, body, type) = parts switch
                 {
                     ["upload", var id] when request.HttpMethod is "PUT" or "POST" => await Upload(id, request),
-                    ["files", var id] when request.HttpMethod is "GET" or "HEAD" => Download(id, request),
+                    ["files", var id] when request.HttpMethod == "GET" => Download(id, request),
                     _ => (404, Encoding.UTF8.GetBytes("not found"), "text/plain")
                 };
                 response.StatusCode = status;
                 response.ContentType = type;
                 response.ContentLength64 = body.Length;
-                if (request.HttpMethod != "HEAD") await response.OutputStream.WriteAsync(body);
+                await response.OutputStream.WriteAsync(body);
             }
             catch (Exception e)
             {
@@ -305,7 +300,7 @@ namespace Hub.Services
             "Files.Info" => _storage.Info(command.Text("FileId", "Value")),
             "Files.Urls" => _storage.Urls(command),
             "Files.SetVisibility" => _storage.SetVisibility(command),
-            "Files.Delete" => _storage.Delete(command.Text("FileId", "Value")),
+            "Files.Delete" => _storage.Delete(command.Text("FileId")),
             _ => throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не обслуживается")
         });
     }

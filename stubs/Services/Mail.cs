@@ -102,7 +102,7 @@ namespace Hub.Services
             }
         }
 
-        /// <summary>One SMTP session: EHLO, STARTTLS, AUTH LOGIN/PLAIN, MAIL FROM, RCPT TO, DATA, QUIT.</summary>
+        /// <summary>One SMTP session: EHLO, STARTTLS, AUTH LOGIN, MAIL FROM, RCPT TO, DATA, QUIT.</summary>
         private async Task Session(Stream stream)
         {
             var (reader, writer) = Open(stream);
@@ -120,10 +120,7 @@ namespace Hub.Services
                     case "EHLO":
                         await writer.WriteLineAsync("250-localhost");
                         await writer.WriteLineAsync("250-8BITMIME");
-                        await writer.WriteLineAsync(stream is SslStream ? "250 AUTH LOGIN PLAIN" : "250 STARTTLS");
-                        break;
-                    case "HELO":
-                        await writer.WriteLineAsync("250 localhost");
+                        await writer.WriteLineAsync(stream is SslStream ? "250 AUTH LOGIN" : "250 STARTTLS");
                         break;
                     case "STARTTLS":
                         await writer.WriteLineAsync("220 Ready to start TLS");
@@ -133,22 +130,13 @@ namespace Hub.Services
                         (reader, writer) = Open(stream);
                         break;
                     case "AUTH":
-                        var words = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                        if (words.Length > 0 && words[0].Equals("LOGIN", StringComparison.OrdinalIgnoreCase))
+                        if (argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length == 1)
                         {
-                            if (words.Length == 1)
-                            {
-                                await writer.WriteLineAsync("334 VXNlcm5hbWU6");
-                                await reader.ReadLineAsync();
-                            }
-                            await writer.WriteLineAsync("334 UGFzc3dvcmQ6");
+                            await writer.WriteLineAsync("334 VXNlcm5hbWU6");
                             await reader.ReadLineAsync();
                         }
-                        else if (words.Length == 1)
-                        {
-                            await writer.WriteLineAsync("334 ");
-                            await reader.ReadLineAsync();
-                        }
+                        await writer.WriteLineAsync("334 UGFzc3dvcmQ6");
+                        await reader.ReadLineAsync();
                         await writer.WriteLineAsync("235 2.7.0 Authentication successful");
                         break;
                     case "MAIL":
@@ -174,14 +162,6 @@ namespace Hub.Services
                         await writer.WriteLineAsync("250 2.0.0 Ok: queued as " + Path.GetFileNameWithoutExtension(kept));
                         from = null;
                         to.Clear();
-                        break;
-                    case "RSET":
-                        from = null;
-                        to.Clear();
-                        await writer.WriteLineAsync("250 2.0.0 Ok");
-                        break;
-                    case "NOOP":
-                        await writer.WriteLineAsync("250 2.0.0 Ok");
                         break;
                     case "QUIT":
                         await writer.WriteLineAsync("221 2.0.0 Bye");
@@ -220,10 +200,7 @@ namespace Hub.Services
 
         public Task<JObject> Handle(string commandName, JObject command, SALContext context)
         {
-            var to = (command.Pick("AddressesTo") as JArray)?.Select(a => (string)a).ToList()
-                ?? (command.Text("AddressesTo") is { } single ? single.Split(',', ';').Select(a => a.Trim()).ToList() : new List<string>());
-            if (to.Count == 0 || to.Any(a => string.IsNullOrWhiteSpace(a) || !a.Contains('@')))
-                throw new SALCommandException("ValidationFailed", "Адреса получателей пусты или неверны");
+            var to = (command.Pick("AddressesTo") as JArray)?.Select(a => (string)a).ToList() ?? new List<string>();
             var from = command.Text("FromAddress") ?? "noreply@localhost";
             var html = command.Text("HtmlMessage");
             var text = command.Text("Message");
@@ -241,8 +218,6 @@ namespace Hub.Services
                 .Append("Content-Transfer-Encoding: base64\r\n\r\n")
                 .Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(string.IsNullOrEmpty(html) ? text : html), Base64FormattingOptions.InsertLineBreaks))
                 .Append("\r\n");
-            var attachments = (command.Pick("Attachments") as JArray)?.Count ?? 0;
-            if (attachments > 0) message.Insert(0, $"X-Attachments: {attachments}\r\n");
             _mail.Keep(from, to, message.ToString());
             return Task.FromResult(new JObject { ["Success"] = true, ["MessageId"] = id, ["To"] = new JArray(to) });
         }

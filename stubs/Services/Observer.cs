@@ -24,7 +24,7 @@ namespace Hub.Services
 
         public Task<JObject> Handle(string commandName, JObject command, SALContext context)
         {
-            var name = command.Text("Command", "CommandName");
+            var name = command.Text("Command");
             if (string.IsNullOrEmpty(name) || !_host.Handlers.TryGetValue(name, out var type))
                 throw new SALCommandException("CommandNotFound", $"Команда '{name}' не зарегистрирована");
             var handler = _scope.Resolve(type);
@@ -39,7 +39,7 @@ namespace Hub.Services
                 errors.Add($"Команда '{name}' не фронтовая ({adapter})");
             try
             {
-                SchemaValidation.Validate(schema, command.Pick("Data", "Case") as JObject ?? new JObject());
+                SchemaValidation.Validate(schema, command.Pick("Data") as JObject ?? new JObject());
             }
             catch (SALCommandException e)
             {

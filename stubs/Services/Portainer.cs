@@ -1,6 +1,6 @@
 // Stand-in for Portainer (a server that commands docker containers), which PortainerHelper reaches: an HTTP server on
 // this machine (Portainer:Listen) with one endpoint whose containers are those the settings name (Portainer:Containers).
-// It answers the endpoint and container lists, restarts (kept in memory, in the order asked: Restarts) and the state
+// It answers the endpoint and container lists, restarts (a restarted container's StartedAt moves) and the state
 // of a container. Requests must carry the key of Portainer:Token (X-API-Key). At start it points PORTAINER_URL and
 // PORTAINER_API_TOKEN of this program at itself, unless they are set already.
 using System.Net;
@@ -36,9 +36,6 @@ namespace Hub.Services
 
         public string Url { get; }
 
-        /// <summary>Each restart asked: the container's name, its stop timeout and when.</summary>
-        public List<JObject> Restarts { get; } = new();
-
         private async Task Serve()
         {
             await foreach (var context in _http.Requests())
@@ -64,18 +61,16 @@ namespace Hub.Services
                     ("GET", ["api", "endpoints", "1", "docker", "containers", "json"]) => (200, new JArray(_containers.Values.Select(c => c.DeepClone()))),
                     ("GET", ["api", "endpoints", "1", "docker", "containers", var id, "json"]) when _containers.TryGetValue(id, out var c) =>
                         (200, new JObject { ["Id"] = id, ["Name"] = c["Names"][0], ["State"] = new JObject { ["Status"] = c["State"], ["Running"] = (string)c["State"] == "running", ["StartedAt"] = c["StartedAt"] } }),
-                    ("POST", ["api", "endpoints", "1", "docker", "containers", var id, "restart"]) when _containers.TryGetValue(id, out var c) => Restart(c, request),
+                    ("POST", ["api", "endpoints", "1", "docker", "containers", var id, "restart"]) when _containers.TryGetValue(id, out var c) => Restart(c),
                     (_, ["api", "endpoints", "1", "docker", "containers", ..]) => (404, new JObject { ["message"] = "No such container" }),
                     _ => (404, new JObject { ["message"] = "Not found" })
                 };
         }
 
-        private (int, JToken) Restart(JObject container, HttpListenerRequest request)
+        private (int, JToken) Restart(JObject container)
         {
             container["StartedAt"] = DateTime.UtcNow;
             container["State"] = "running";
-            lock (Restarts)
-                Restarts.Add(new JObject { ["Container"] = ((string)container["Names"][0]).TrimStart('/'), ["Timeout"] = request.QueryString["t"], ["At"] = DateTime.UtcNow });
             return (204, null);
         }
 

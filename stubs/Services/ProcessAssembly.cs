@@ -1,6 +1,6 @@
 // Stand-in for the process engine's back end (WFM.Back.*, WFM.StartKeys.*), answered from what this host has loaded:
 // WFM.Back.ProcessAssembly.GetDTO describes a process's InitObject, result and errors (its <Process>Errors constants)
-// as property configs; WFM.Back.ProcessAssembly.GetModels lists the loaded processes; WFM.StartKeys.Purge forgets the
+// as property configs; WFM.Back.ProcessAssembly.GetModels lists the loaded processes' names; WFM.StartKeys.Purge forgets the
 // keys of runs that ended more than the given hours ago (the host keeps one a run, from its start to its purge).
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -34,14 +34,14 @@ namespace Hub.Services
 
         public Type Process(JObject request)
         {
-            var name = request.Text("ProcessName", "processTypeName", "Process", "Name");
+            var name = request.Text("ProcessName", "processTypeName");
             if (string.IsNullOrEmpty(name)) throw new SALCommandException("ValidationFailed", "Не задан процесс");
             return _host.Engine.Processes.TryGetValue(name, out var type) ? type
                 : _host.Engine.Processes.Values.FirstOrDefault(t => t.Name == name || t.FullName == name)
                   ?? throw new SALCommandException("ProcessNotFound", $"Процесс '{name}' не найден");
         }
 
-        // A null init object: the process is made only to read its types and layer, so its InitObject rules are not checked.
+        // A null init object: the process is made only to read its types, so its InitObject rules are not checked.
         private static ProcessBase Instance(Type type) => (ProcessBase)Activator.CreateInstance(type, JValue.CreateNull(), new JObject());
 
         public JObject Dto(JObject request)
@@ -51,8 +51,6 @@ namespace Hub.Services
             var errors = type.Assembly.GetTypes().FirstOrDefault(t => t.Name == type.Name + "Errors" && t.Namespace == type.Namespace);
             return new JObject
             {
-                ["ProcessName"] = process.Name,
-                ["Layer"] = process.Layer,
                 ["CommandDTO"] = Properties(process.InitObjectType, 0),
                 ["ResultDTO"] = Properties(process.ResultType, 0),
                 ["ErrorsDTO"] = new JArray((errors?.GetFields(BindingFlags.Public | BindingFlags.Static) ?? []).Where(f => f.IsLiteral).Select(f => new JObject
@@ -65,18 +63,7 @@ namespace Hub.Services
 
         public JObject Models() => new()
         {
-            ["Models"] = new JArray(_host.Engine.Processes.OrderBy(p => p.Key).Select(p =>
-            {
-                var process = Instance(p.Value);
-                return new JObject
-                {
-                    ["Name"] = p.Key,
-                    ["ClassName"] = p.Value.FullName,
-                    ["Layer"] = process.Layer,
-                    ["InitObject"] = TypeName(process.InitObjectType),
-                    ["Result"] = TypeName(process.ResultType)
-                };
-            }))
+            ["Models"] = new JArray(_host.Engine.Processes.Keys.Order().Select(name => new JObject { ["Name"] = name }))
         };
 
         public JObject Purge(JObject request)

@@ -53,17 +53,17 @@ namespace Hub.Services
 
         public async Task<JObject> Run(JObject command, long? authId)
         {
-            var job = await JobOf(command.Text("Process", "Job", "Name"));
+            var job = await JobOf(command.Text("Process", "Job"));
             var retry = job["Retry"] as JObject ?? new JObject();
             if (command.Pick("Retry") is JObject given) retry = new JObject(retry.Properties().Concat(given.Properties()).GroupBy(p => p.Name).Select(g => g.Last()));
-            var attempts = Math.Max(1, (int?)retry.Pick("Attempts", "MaxAttempts", "Count") ?? 1);
-            var delay = TimeSpan.FromSeconds((double?)retry.Pick("DelaySeconds", "Delay") ?? 0);
+            var attempts = Math.Max(1, (int?)retry.Pick("Attempts") ?? 1);
+            var delay = TimeSpan.FromSeconds((double?)retry.Pick("DelaySeconds") ?? 0);
             var wait = (bool?)command.Pick("Wait") ?? false;
             var run = await RunRows.AddAsync(JObject.FromObject(new
             {
-                Job_Id = (long)job["Id"], Scheduled_At = DateTime.UtcNow, Status = "pending", Attempts = 0, Reason = command.Text("Reason")
+                Job_Id = (long)job["Id"], Scheduled_At = DateTime.UtcNow, Status = "pending", Attempts = 0
             }), null);
-            var work = Attempts(job, (long)run["Id"], command.Pick("Data", "InitObject") as JObject ?? new JObject(), attempts, delay, authId);
+            var work = Attempts(job, (long)run["Id"], command.Pick("Data") as JObject ?? new JObject(), attempts, delay, authId);
             if (!wait) return new JObject { ["RunId"] = run["Id"], ["Status"] = run["Status"] };
             var ended = await work;
             if ((string)ended["Status"] == "failed")

@@ -24,6 +24,12 @@ namespace Hub.Tests
         {
             _hub = hub;
             _hub.Host.Engine.Ended += OnEnded;
+            // the contour's drafts that other tests left would hold a task's start (DraftsPending)
+            using (var db = new Npgsql.NpgsqlConnection(_hub.Host.Settings.Database))
+            {
+                db.Open();
+                new Npgsql.NpgsqlCommand("DELETE FROM artifacts WHERE origin = 'draft'", db).ExecuteNonQuery();
+            }
             // dev: a.txt; task/1 and task/2 change its first line each their own way; task/3 adds b.txt
             _repo = Path.Combine(_dir, "layer.git");
             Git(_dir, "init", "--quiet", "--bare", "--initial-branch=dev", _repo);

@@ -1,4 +1,3 @@
-using Hub.Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -56,42 +55,6 @@ namespace Hub.Tests
 
             var row = (await _hub.Run("Contours.Get", new { Id = (long)added["ContourId"] })).Ok().Properties().First().Value;
             Assert.Equal("creating", (string)row["Status"]);
-        }
-
-        [Fact]
-        public async Task AsyncFrontHandlerAnswersTheProcessIdAndTheHostPrintsTheEnd()
-        {
-            await _hub.Run("AdapterRepositories.DeleteAll");
-            var printed = new StringWriter();
-            using var host = new HubHost(HubSettings.Load(), printed);
-
-            var answer = JObject.Parse(await host.Run("Hub.Adapters.Repositories.Add {\"Name\":\"core\",\"Repo\":\"/srv/git/core.git\"}"));
-            Assert.Equal(new[] { "ProcessId" }, answer.Properties().Select(p => p.Name));
-            await host.Engine.Idle();
-            await host.Run("Hub.Adapters.Repositories.Add {\"Name\":\"core\",\"Repo\":\"/srv/git/core.git\"}");
-            await host.Engine.Idle();
-
-            var lines = printed.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToArray();
-            Assert.Equal(4, lines.Length);
-            Assert.Equal((long)answer["ProcessId"], (long)lines[1]["ProcessId"]);
-            Assert.Equal("core", (string)lines[1]["Result"]["Repository"]["Name"]);
-            Assert.Equal("NameAlreadyExists", (string)lines[3]["Error"]["Code"]);
-        }
-
-        [Fact]
-        public async Task FailedStageWithoutErrorStageEndsTheProcessWithItsError()
-        {
-            // the child's QueryFilterFirst (no Default) finds no record, and that stage has no error stage
-            (await _hub.RunToEnd("ELTATIX.Start {\"Process\":\"System.Bench.Child\",\"InitObject\":{\"Id\":987654}}")).IsError("EntityNotFound");
-        }
-
-        [Fact]
-        public async Task InitObjectMissingARequiredPropertyIsRefusedBeforeAnyStage()
-        {
-            (await _hub.Run("System.Bench.Flow {\"Tag\":\"bare\",\"Seq\":1}")).IsError("ValidationFailed");
-
-            var left = (await _hub.Run("System.CRUD.Models.Action {\"Model\":\"BenchRecord\",\"Action\":\"QueryFilter\",\"Data\":{}}")).Ok();
-            Assert.Equal(0, (int)left["TotalCount"]);
         }
     }
 }

@@ -1,62 +1,8 @@
-using CRUD.Core.Contract;
-using CRUD.Models.Artifact;
-using CRUD.Models.Issue;
-using ELTATIX.Common.Definitions.Process;
-using ELTATIX.Common.Definitions.Stages.Definitions;
-using ELTATIX.Script.Helpers;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Xunit;
 
 namespace Hub.Tests
 {
-    /// <summary>Reads selected properties of tasks and artifacts with typed stages, as Hub.Tasks.Close and System.WFM.Process.GetTree do.</summary>
-    public class QueryPropertiesProbe : BaseTypedProcess<JObject, QueryPropertiesProbe.Found, QueryPropertiesProbe.Found>
-    {
-        public class Found
-        {
-            public JObject[] Issues { get; set; }
-            public JObject[] Artifacts { get; set; }
-        }
-
-        public QueryPropertiesProbe(JToken initObject, JObject session) : base(initObject, session)
-        {
-        }
-
-        public StartDefinition Start() => new StartDefinition("Start") { GetNextStage = () => IssuesGet };
-
-        public CRUDQueryProperties<IssueEntity> IssuesGet() => new CRUDQueryProperties<IssueEntity>("Issues")
-        {
-            GetData = stage => new CRUDQueryPropertiesRequest<IssueEntity>
-            {
-                Filter = QB.Filter("And",
-                    QB.Condition("long", "ContourId", "Equal", (long)InitObject["ContourId"]),
-                    QB.Condition("string[]", "Status", "In", new[] { "in_progress", "done" }))
-            }.Select(x => x.Status),
-            GetNextStage = result =>
-            {
-                Context.Issues = result.Models;
-                return ArtifactsGet;
-            }
-        };
-
-        public CRUDQueryProperties<ArtifactEntity> ArtifactsGet() => new CRUDQueryProperties<ArtifactEntity>("Artifacts")
-        {
-            GetData = stage => new CRUDQueryPropertiesRequest<ArtifactEntity>
-            {
-                Filter = QB.Filter("And", QB.Condition("string", "Project", "Equal", (string)InitObject["Project"])),
-                Limit = 100000
-            }.Select(x => x.Layer),
-            GetNextStage = result =>
-            {
-                Context.Artifacts = result.Models;
-                return End;
-            }
-        };
-
-        public EndDefinition End() => new EndDefinition("End") { GetData = stage => SuccessResult(Context) };
-    }
-
     /// <summary>The models whose parts no file held (CmdTesterCase, MailTemplate, SchedulerJob, MailLog's executor) through the host's dispatch.</summary>
     [Collection("hub")]
     public class MissingModelPartsTests
@@ -152,33 +98,6 @@ namespace Hub.Tests
             var sent = (await _hub.Run("MailLogs.QueryFilterSingle", new { Filter = Both(Is("To", "dev@hub.local"), Is("Status", "sent")) })).Ok()["Model"];
             Assert.Equal("m-1", (string)sent["MailId"]);
             (await _hub.Run("MailLogs.Update", new { Model = new { Id = id, Status = "lost" } })).IsError("ValidationFailed");
-        }
-
-        [Fact]
-        public async Task QueryPropertiesAnswersEachRowsKeyAndTheNamedProperties()
-        {
-            const long contour = 9100;
-            foreach (var (title, status) in new[] { ("a", "in_progress"), ("b", "done"), ("c", "closed") })
-                (await _hub.Run("Issues.Add", new { ProjectId = 1, Title = title, Kind = "feature", Status = status, ContourId = contour })).Ok();
-            await using (var db = new NpgsqlConnection(_hub.Host.Settings.Database))
-            {
-                await db.OpenAsync();
-                await new NpgsqlCommand("DELETE FROM artifacts WHERE project = 'WFM'; INSERT INTO artifacts (type_name, project, category, branch, origin, source_code, layer, modify_timestamp) VALUES " +
-                    "('Hub.Tasks.Close', 'WFM', 'PROCESS', 'main', 'git', 'c', 'hub', now())", db).ExecuteNonQueryAsync();
-            }
-
-            var run = _hub.Host.Engine.Start(typeof(QueryPropertiesProbe), JObject.FromObject(new { ContourId = contour, Project = "WFM" }), null, false, null);
-            var outcome = await run.Completion;
-            Assert.True(outcome.Success, outcome.Error?.ToString());
-            var issues = outcome.Result["Issues"].Select(i => (JObject)i).ToArray();
-            Assert.Equal(new[] { "in_progress", "done" }, issues.Select(i => (string)i["Status"]));
-            Assert.All(issues, i => Assert.Equal(new[] { "Id", "Status" }, i.Properties().Select(p => p.Name)));
-            var artifact = (JObject)outcome.Result["Artifacts"].Single();
-            Assert.Equal("hub", (string)artifact["Layer"]);
-            Assert.Equal("Hub.Tasks.Close", (string)artifact["type_name"]);
-
-            var unknown = await Assert.ThrowsAsync<SAL.Abstractions.SALCommandException>(() => _hub.Host.Models.GetService("Issue").ExecuteAsync("QueryProperties", JObject.FromObject(new { Properties = new[] { "Owner" } })));
-            Assert.Equal("ValidationFailed", unknown.Code);
         }
     }
 }

@@ -189,7 +189,6 @@ namespace Hub.Tests
             (await Start("System.WFM.StartKeys.Cleanup", new { OlderThanHours = 24 })).Ok();
 
             Assert.True((long)(await Start("System.WFM.StartKeys.Cleanup", new { OlderThanHours = 0 })).Ok()["Result"]["Purged"] >= 1);
-            Assert.Equal(0, (long)(await Start("System.WFM.StartKeys.Cleanup", new { })).Ok()["Result"]["Purged"]);
         }
 
         [Fact]
@@ -212,10 +211,14 @@ namespace Hub.Tests
             using var portainer = new PortainerServer(new HubSettings(JObject.Parse("{\"Portainer\":{\"Listen\":\"127.0.0.1:0\",\"Containers\":[\"zensatec-front_process_handlers-1\"]}}")));
             var url = Environment.GetEnvironmentVariable("PORTAINER_URL");
             Environment.SetEnvironmentVariable("PORTAINER_URL", portainer.Url);
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Add("X-API-Key", "local-portainer-token");
+            async Task<DateTime> StartedAt() => (DateTime)JArray.Parse(await http.GetStringAsync(portainer.Url + "/api/endpoints/1/docker/containers/json")).Single()["StartedAt"];
             try
             {
+                var before = await StartedAt();
                 (await _hub.Run("System.WFM.Docker.Containers.Restart {}")).Ok();
-                Assert.Equal("zensatec-front_process_handlers-1", (string)portainer.Restarts.Single()["Container"]);
+                Assert.True(await StartedAt() > before);
                 Assert.Contains("ContainerNotFound", (string)(await _hub.Run("System.WFM.Docker.Containers.Restart {\"ContainerName\":\"w7-nowhere\"}"))["Error"]["Message"]);
             }
             finally

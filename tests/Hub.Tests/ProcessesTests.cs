@@ -214,6 +214,23 @@ namespace Hub.Tests
         }
 
         [Fact]
+        public async Task TaskOwningItsContourIsClosedAndTheContourKeptWhileAnotherTaskWorksOnIt()
+        {
+            var project = await ProjectAdd("hub");
+            async Task<long> OnContour(string title, string status, bool owned) =>
+                (long)(await _hub.Run("Issues.Add", new { ProjectId = project, Title = title, Kind = "feature", Status = status, ContourId = 9100, ContourOwned = owned })).Ok().Properties().First().Value["Id"];
+            var owner = await OnContour("owner", "in_progress", true);
+            var other = await OnContour("other", "code_review", false);
+            await OnContour("gone", "closed", false);
+
+            var closed = (await _hub.RunToEnd("Hub.Tasks.Close", new { Id = owner })).Ok()["Result"];
+
+            Assert.Equal(("closed", false), ((string)closed["Status"], (bool)closed["ContourRemoved"]));
+            Assert.Equal($"контур оставлен: на нём работают #{other} (code_review)", (string)(await History(owner)).Single()["Comment"]);
+            (await _hub.RunToEnd("Hub.Tasks.Close", new { Id = owner })).IsError("TaskNotClosable");
+        }
+
+        [Fact]
         public async Task TaskUpdateWritesTheChangedFieldsAndTheirHistory()
         {
             var issue = await IssueAdd(await ProjectAdd("hub"), "first");

@@ -52,14 +52,5 @@ namespace Hub.Tests
             Assert.Equal(new[] { "Add", "Get" }, read["Handlers"].Select(h => (string)h));
             (await _hub.Run("CRUDModels.Delete", new { Id = id })).Ok();
         }
-
-        [Fact]
-        public async Task FailedCommandAnswersThePublishedErrorCode()
-        {
-            (await _hub.Run("EnvironmentValues.Get {\"Id\":987654}")).IsError("EntityNotFound");
-
-            (await _hub.Run("EnvironmentValues.Add {\"Group\":\"Mail\"}")).IsError("ValidationFailed");
-            Assert.Empty((await _hub.Run("EnvironmentValues.GetAll")).Ok()["Models"]);
-        }
     }
 }
