@@ -71,12 +71,15 @@ namespace Hub.Tests
             (await _hub.Run("Releases.DeleteAll {}")).Ok();
             var core = JObject.Parse("{\"Image\":\"core:1.0\",\"Env\":{\"A\":\"1\",\"N\":null},\"Ports\":[80,443],\"Ok\":true}");
             var layers = JArray.Parse("[{\"Id\":1,\"Branch\":\"main\"},{\"Id\":2,\"Branch\":\"release/1\"}]");
-            var id = (long)(await _hub.Run("Releases.Add", new { ProjectId = 1, Version = "1.0", Branch = "r", Status = "building", Core = core, Layers = layers, Tasks = new JArray() })).Ok()["Model"]["Id"];
+            var branches = JArray.Parse("[{\"Repo\":\"r1\",\"Branch\":\"release/1.0\"}]");
+            var added = JObject.Parse("{\"Repo\":\"r1\",\"Files\":[\"b.cs\"]}");
+            var id = (long)(await _hub.Run("Releases.Add", new { ProjectId = 1, Version = "1.0", Branch = "r", Status = "building", Core = core, Layers = layers, Branches = branches, Conflict = added, Tasks = new JArray() })).Ok()["Model"]["Id"];
 
             var read = (await _hub.Run("Releases.Get", new { Id = id })).Ok()["Model"];
             Assert.True(JToken.DeepEquals(core, read["Core"]), read["Core"].ToString());
             Assert.True(JToken.DeepEquals(layers, read["Layers"]), read["Layers"].ToString());
-            Assert.Equal((JTokenType.Array, JTokenType.Null), (read["Tasks"].Type, read["Conflict"].Type));
+            Assert.True(JToken.DeepEquals(branches, read["Branches"]) && JToken.DeepEquals(added, read["Conflict"]), read.ToString());
+            Assert.Equal(JTokenType.Array, read["Tasks"].Type);
 
             var conflict = JObject.Parse("{\"Files\":[\"a.cs\"]}");
             (await _hub.Run("Releases.Update", new { Model = new { Id = id, Conflict = conflict, Status = "conflict" } })).Ok();

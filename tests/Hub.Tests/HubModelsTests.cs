@@ -116,7 +116,7 @@ namespace Hub.Tests
         {
             (await _hub.Run("Releases.DeleteAll {}")).Ok();
             var id = (long)(await _hub.Run("Releases.Add", new { ProjectId = 1, Version = "1.0.0", Branch = "release/1.0.0", Status = "building" })).Ok()["Model"]["Id"];
-            (await _hub.Run("Releases.AddList", new { Models = new[] { new { ProjectId = 2, Version = "2.0.0", Branch = "release/2.0.0", Status = "built" } } })).Ok();
+            (await _hub.Run("Releases.AddList", new { Models = new[] { new { ProjectId = 2, Version = "2.0.0", Branch = "release/2.0.0", Status = "built", Branches = new[] { new { Repo = "r1", Branch = "release/2.0.0" } }, Conflict = new { Repo = "r1" } } } })).Ok();
 
             var found = (await _hub.Run("Releases.QueryFilter", new { Filter = Is("ProjectId", 1) })).Ok();
             Assert.Equal((id, 1), ((long)found["Models"].Single()["Id"], (int)found["TotalCount"]));
@@ -124,7 +124,8 @@ namespace Hub.Tests
             Assert.Equal("build broke", (string)(await _hub.Run("Releases.QueryFilterFirst", new { Filter = Is("Status", "failed") })).Ok()["Model"]["Failure"]);
 
             (await _hub.Run("Releases.Delete", new { Id = id })).Ok();
-            Assert.Equal(new[] { "2.0.0" }, (await _hub.Run("Releases.GetAll {}")).Ok()["Models"].Select(m => (string)m["Version"]));
+            var left = (await _hub.Run("Releases.GetAll {}")).Ok()["Models"].Single();
+            Assert.Equal(("2.0.0", "release/2.0.0", "r1"), ((string)left["Version"], (string)left["Branches"].Single()["Branch"], (string)left["Conflict"]["Repo"]));
         }
 
         [Fact]
