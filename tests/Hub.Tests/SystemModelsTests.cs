@@ -88,7 +88,7 @@ namespace Hub.Tests
             {
                 Models = new object[]
                 {
-                    new { Layer = "hub", Method = "Hub.Projects.Add", ApiVersion = "V1", ProcessName = "Hub.Projects.Add", HandlerType = "Execute", SaveCompleted = true, SaveManual = false, Channels = new { Web = true } },
+                    new { Layer = "hub", Method = "Hub.Projects.Add", ApiVersion = "V1", ProcessName = "Hub.Projects.Add", HandlerType = "Execute", SaveCompleted = true, SaveManual = false, Channels = new { Web = true }, ErrorsDto = new[] { new { Code = "NameAlreadyExists" } } },
                     new { Layer = "hub", Method = "Hub.Releases.Build", ProcessName = "Hub.Releases.Build", HandlerType = "Async", SaveCompleted = true, SaveManual = false }
                 }
             })).Ok()["Property"];
@@ -100,6 +100,7 @@ namespace Hub.Tests
             var read = (await _hub.Run("FrontProcessHandlers.Get", new { Id = id })).Ok()["Property"];
             Assert.Equal(2, (int)read["Priority"]);
             Assert.True((bool)read["Channels"]["Web"]);
+            Assert.Equal("NameAlreadyExists", (string)read["ErrorsDto"].Single()["Code"]);
 
             (await _hub.Run("FrontProcessHandlers.Delete", new { Id = id })).Ok();
             Assert.Single((await _hub.Run("FrontProcessHandlers.GetAll {}")).Ok()["Property"]);

@@ -126,7 +126,7 @@ namespace Hub.Tests
         /// <summary>An API method as System.WFM.API.Upsert leaves it: its FrontHandler row, its right in a catalog and in roles (one by a mask).</summary>
         private async Task ApiMethodAdd(string method)
         {
-            (await _hub.Run("FrontProcessHandlers.Add", new { Layer = "hub", Method = method, ProcessName = method, HandlerType = "Execute", SaveCompleted = true, SaveManual = false, CommandDto = new[] { new { Name = "Id", Type = "long" } } })).Ok();
+            (await _hub.Run("FrontProcessHandlers.Add", new { Layer = "hub", Method = method, ProcessName = method, HandlerType = "Execute", SaveCompleted = true, SaveManual = false, CommandDto = new[] { new { Name = "Id", Type = "long" } }, ErrorsDto = new[] { new { Code = "NotFound" } } })).Ok();
             foreach (var (role, allow) in new[] { ("api-dev", new[] { method, "Api.Other" }), ("api-ops", new[] { method }), ("api-admin", new[] { "Api.*" }) })
             {
                 (await _hub.Run("Auth.Permission.AssignToRole", new { RoleId = role, Permissions = new[] { "Api.Other" } })).Ok();
@@ -145,7 +145,7 @@ namespace Hub.Tests
             Assert.Equal("api-hub", (string)related["Catalog"]);
             Assert.Equal(new[] { "api-hub" }, related["Catalogs"].Select(c => (string)c));
             Assert.Equal(new[] { "api-admin:Api.*", "api-dev:Api.Related", "api-ops:Api.Related" }, related["PermissionRoles"].Select(r => $"{r["Role"]}:{r["Permission"]}"));
-            Assert.Equal("Id", (string)related["CommandDTO"].Single()["Name"]);
+            Assert.Equal(("Id", "NotFound"), ((string)related["CommandDTO"].Single()["Name"], (string)related["ErrorsDTO"].Single()["Code"]));
         }
 
         [Fact]

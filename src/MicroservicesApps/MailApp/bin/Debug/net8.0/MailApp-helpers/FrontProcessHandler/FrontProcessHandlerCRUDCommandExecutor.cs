@@ -61,6 +61,7 @@ public class FrontProcessHandlerCRUDCommandExecutor : BaseModelValidation,
             SaveManual = command.Value<bool>("SaveManual"),
             CommandDto = command.Value<JArray>("CommandDto"),
             ResultDto = command.Value<JArray>("ResultDto"),
+            ErrorsDto = command.Value<JArray>("ErrorsDto"),
         }), returnProperties);
         return JObject.FromObject(new
         {
@@ -85,6 +86,7 @@ public class FrontProcessHandlerCRUDCommandExecutor : BaseModelValidation,
             SaveManual = x.Value<bool>("SaveManual"),
             CommandDto = x.Value<JArray>("CommandDto"),
             ResultDto = x.Value<JArray>("ResultDto"),
+            ErrorsDto = x.Value<JArray>("ErrorsDto"),
         })).ToArray(), returnProperties);
         return JObject.FromObject(new
         {
