@@ -146,6 +146,10 @@ namespace Hub.Tests
             Assert.Equal(new[] { "api-hub" }, related["Catalogs"].Select(c => (string)c));
             Assert.Equal(new[] { "api-admin:Api.*", "api-dev:Api.Related", "api-ops:Api.Related" }, related["PermissionRoles"].Select(r => $"{r["Role"]}:{r["Permission"]}"));
             Assert.Equal(("Id", "NotFound"), ((string)related["CommandDTO"].Single()["Name"], (string)related["ErrorsDTO"].Single()["Code"]));
+            // A method not published yet: the error codes its process declares
+            var unpublished = (await _hub.Run("System.WFM.API.GetRelatedData {\"MethodName\":\"Hub.Projects.Repositories.Add\"}")).Ok();
+            Assert.Equal(new[] { "LinkAlreadyExists", "ProjectNotFound", "RepositoryNotFound" }, unpublished["ErrorsDTO"].Select(e => (string)e["Code"]).OrderBy(c => c));
+            Assert.Equal("FileNotFound", (string)(await _hub.Run("System.WFM.API.GetRelatedData {\"MethodName\":\"System.Files.Delete\"}")).Ok()["ErrorsDTO"].Single()["Code"]);
         }
 
         [Fact]

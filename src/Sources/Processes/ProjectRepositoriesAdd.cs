@@ -2,6 +2,7 @@ using CRUD.Core.Contract;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Project;
 using CRUD.Models.ProjectRepository;
+using System.ComponentModel;
 using ELTATIX.Common.Definitions.Process;
 using ELTATIX.Common.Definitions.Stages.Definitions;
 using static ELTATIX.Script.Helpers.QB;
@@ -109,5 +110,14 @@ namespace ELTATIX.Sources.PROCESS {
 
 	public class HubProjectsRepositoriesAddProcessResult {
 		public ProjectRepositoryEntity Link { get; set; }
+	}
+
+	public class HubProjectsRepositoriesAddErrors {
+		[Description("Проекта нет — удалён или ссылка устарела")]
+		public const string ProjectNotFound = "ProjectNotFound";
+		[Description("Репозиторий уже подключён к проекту")]
+		public const string LinkAlreadyExists = "LinkAlreadyExists";
+		[Description("Репозитория нет в реестре кода")]
+		public const string RepositoryNotFound = "RepositoryNotFound";
 	}
 }

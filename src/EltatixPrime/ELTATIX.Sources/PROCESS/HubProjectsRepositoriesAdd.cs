@@ -29,14 +29,4 @@ namespace ELTATIX.Sources.PROCESS
     {
         public ProjectRepositoryEntity Link { get; set; }
     }
-
-    public class HubProjectsRepositoriesAddErrors
-    {
-        [Description("Проекта нет — удалён или ссылка устарела")]
-        public const string ProjectNotFound = "ProjectNotFound";
-        [Description("Репозиторий уже подключён к проекту")]
-        public const string LinkAlreadyExists = "LinkAlreadyExists";
-        [Description("Репозитория нет в реестре кода")]
-        public const string RepositoryNotFound = "RepositoryNotFound";
-    }
 }

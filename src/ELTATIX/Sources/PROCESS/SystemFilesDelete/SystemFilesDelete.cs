@@ -87,11 +87,5 @@ namespace ELTATIX.Sources.PROCESS
         public FileBindingEntity File { get; set; }
     }
 
-    public class SystemFilesDeleteErrors
-    {
-        [System.ComponentModel.Description("Файла нет или он уже удалён")]
-        public const string FileNotFound = "FileNotFound";
-    }
-
     
 }

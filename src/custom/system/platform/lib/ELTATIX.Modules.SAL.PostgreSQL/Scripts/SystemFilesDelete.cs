@@ -16,3 +16,9 @@ public class SystemFilesDeleteProcessResult
 {
     public FileBindingEntity File { get; set; }
 }
+
+public class SystemFilesDeleteErrors
+{
+    [System.ComponentModel.Description("Файла нет или он уже удалён")]
+    public const string FileNotFound = "FileNotFound";
+}
