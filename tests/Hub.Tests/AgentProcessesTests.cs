@@ -165,13 +165,18 @@ namespace Hub.Tests
         {
             var (project, _, _) = await Project();
             var server = Id(await _hub.Run("Servers.Add", new { Name = "view-" + project, Address = "127.0.0.1" }));
+            var other = Id(await _hub.Run("Servers.Add", new { Name = "prod-" + project, Address = "10.0.0.2" }));
             (await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = server, Name = "dev", Domain = "dev.view.test", Mode = "dynamic", Branch = "dev", Status = "running", UpdatedAt = "2026-12-10T10:00:00Z" })).Ok();
+            (await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = other, Name = "prod", Domain = "view.test", Mode = "sealed", AppVersion = "1.0.0", Status = "stopped" })).Ok();
 
             var view = (await _hub.Run("Hub.Projects.Contours.Query", new { ProjectId = project })).Ok();
 
-            var contour = view["Contours"].Single();
-            Assert.Equal("dev", (string)contour["ContourName"]);
+            var contour = view["Contours"].Single(c => (string)c["ContourName"] == "dev");
             Assert.Equal("2026-12-10T10:00:00Z", contour["UpdatedAt"].ToString(Newtonsoft.Json.Formatting.None).Trim('"'));
+            Assert.Equal(("dev", "dev.view.test", "dynamic", "running"), ((string)contour["SourceBranch"], (string)contour["Stand"], (string)contour["platform"]["Mode"], (string)contour["platform"]["Status"]));
+            Assert.Equal("127.0.0.1", (string)((JObject)contour["Servers"]).Properties().Single(p => p.Name == "view-" + project).Value["Address"]);
+            var sealedOne = view["Contours"].Single(c => (string)c["ContourName"] == "prod");
+            Assert.Equal(("view.test", "1.0.0", "prod-" + project), ((string)sealedOne["Stand"], (string)sealedOne["platform"]["AppVersion"], ((JObject)sealedOne["Servers"]).Properties().Single().Name));
         }
 
         [Fact]

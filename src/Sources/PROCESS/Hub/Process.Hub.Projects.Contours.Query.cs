@@ -98,14 +98,14 @@ SERVERS=$(echo ""$JSON_INPUT"" | jq -c '.Servers')
 
 jq -nc --argjson contours ""$CONTOURS"" --argjson servers ""$SERVERS"" \
 '$contours | map(
-  .Id as $cid
-  | (.Config // {}) as $cfg
+  .ServerId as $sid
+  | { platform: { Mode: .Mode, AppVersion: .AppVersion, Status: .Status } } as $cfg
   | ($cfg.platform // {}) as $platform
   | ($cfg.hosts // []) as $hosts
-  | ($servers | map(select(.ContourId == $cid))) as $srvs
+  | ($servers | map(select(.Id == $sid))) as $srvs
   | ($platform.infra_overrides.nodes // {}) as $nodes
-  | ($srvs | map({ key: .Host, value: (
-        ($nodes[.Host] // {}) as $n
+  | ($srvs | map({ key: .Name, value: (
+        ($nodes[.Name] // {}) as $n
         | $n + {
             FQDN:               .FQDN,
             Abilities:          .Abilities,
@@ -119,8 +119,8 @@ jq -nc --argjson contours ""$CONTOURS"" --argjson servers ""$SERVERS"" \
       )}) | from_entries) as $serversMap
   | {
       ""ContourName"": .Name,
-      ""SourceBranch"": .SourceBranch,
-      ""Stand"": .Stand,
+      ""SourceBranch"": .Branch,
+      ""Stand"": .Domain,
       ""AllowImmutableRepos"": (.AllowImmutableRepos // false),
       ""UpdatedAt"": .UpdatedAt,
       ""Set"": $hosts,
