@@ -412,7 +412,11 @@ namespace Hub.Tests
             (await _hub.Run("System.Event.Remove", new { Name = name })).Ok();
             (await Finish(await _hub.Run("Hub.Tasks.ChangeState", new { Id = issue, Status = "done" }))).Ok();
             var done = Record(await _hub.Run("Issues.Get", new { Id = issue }));
-            Assert.Equal(("done", head), ((string)done["Status"], (string)done["ArtifactChanges"].Single()["HeadSha"]));
+            Assert.Equal(("done", head), ((string)done["Status"], (string)done["ArtifactChanges"].Single()["HeadCommit"]));
+            // Released into dev and its branch deleted, the task's diff is read from the snapshot its changes hold
+            Git(_work, "push", "--quiet", "origin", $"{head}:refs/heads/dev", $":refs/heads/{branch}");
+            var diff = (await Finish(await _hub.Run("Hub.Tasks.GetDiff", new { IssueId = issue, Layer = layer, Path = "c.txt" }))).Ok()["Result"];
+            Assert.Equal(("", "new\n", head), ((string)diff["Before"], (string)diff["After"], (string)diff["HeadCommit"]));
         }
 
         [Fact]

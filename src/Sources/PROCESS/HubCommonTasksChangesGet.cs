@@ -250,8 +250,8 @@ echo ""SHAS_B64=$(base64 -w0 ""$TMP/shas.raw"")""",
                         {
                             Layer = t.Name,
                             Kind = t.Kind,
-                            BaseSha = baseShas.GetValueOrDefault(t.Name) ?? t.Base,
-                            HeadSha = headShas.GetValueOrDefault(t.Name) ?? Context.Issue.Branch,
+                            BaseCommit = baseShas.GetValueOrDefault(t.Name) ?? t.Base,
+                            HeadCommit = headShas.GetValueOrDefault(t.Name) ?? Context.Issue.Branch,
                             Files = new JArray(files.OfType<JObject>().Where(f => (string)f["Layer"] == t.Name))
                         })));
                     return Success;
