@@ -229,7 +229,7 @@ namespace Hub.Tests
         }
 
         [Fact]
-        public async Task ImageBuildClonesOnTheBuilderAndIsMarkedFailedWhereDockerIsMissing()
+        public async Task ImageBuildClonesOnTheBuilderIsMarkedFailedWhereDockerIsMissingAndIsBuiltWithEachRefOnceWhereItRuns()
         {
             var name = "img" + Guid.NewGuid().ToString("N")[..8];
             (await _hub.Run("AdapterRepositories.Add", new { Name = name + "-src", Repo = _repo, MainBranch = "dev" })).Ok();
@@ -244,6 +244,22 @@ namespace Hub.Tests
             var log = await File.ReadAllTextAsync(Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, "builder_main", "var/lib/sal-agent/operations", (string)build["LogName"] + ".log"));
             Assert.Contains($"REF={name}-src|task/3|{Git(_dir, "--git-dir", _repo, "rev-parse", "task/3")}", log);
             Assert.Contains("docker: command not found", log);
+
+            // With a docker that succeeds, the build is published and each repository's ref is recorded once
+            var bin = Directory.CreateDirectory(Path.Combine(_dir, "bin")).FullName;
+            File.WriteAllText(Path.Combine(bin, "docker"), "#!/bin/sh\nexit 0\n");
+            File.SetUnixFileMode(Path.Combine(bin, "docker"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                var built = (await Finish(await _hub.Run("Hub.Adapters.Images.Build", new { Image = name, Branch = "task/3" }))).Ok()["Result"]["Build"];
+                Assert.Equal(("built", name + "-src"), ((string)built["Status"], (string)built["Refs"].Single()["Repository"]));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]

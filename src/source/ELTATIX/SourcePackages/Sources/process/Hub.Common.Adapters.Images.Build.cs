@@ -379,7 +379,7 @@ namespace ELTATIX.Sources.PROCESS
 
                 Context.Refs = new JArray();
 
-                foreach (var line in lines.Where(line => line.StartsWith("REF=")))
+                foreach (var line in lines.Where(line => line.StartsWith("REF=")).Distinct())
                 {
                     var parts = line["REF=".Length..].Split('|');
 
