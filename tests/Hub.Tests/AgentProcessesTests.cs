@@ -171,13 +171,18 @@ namespace Hub.Tests
         {
             var (project, _, _) = await Project();
             var server = Id(await _hub.Run("Servers.Add", new { Name = "view-" + project, Address = "127.0.0.1" }));
+            var other = Id(await _hub.Run("Servers.Add", new { Name = "prod-" + project, Address = "10.0.0.2" }));
             (await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = server, Name = "dev", Domain = "dev.view.test", Mode = "dynamic", Branch = "dev", Status = "running", UpdatedAt = "2026-12-10T10:00:00Z" })).Ok();
+            (await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = other, Name = "prod", Domain = "view.test", Mode = "sealed", AppVersion = "1.0.0", Status = "stopped" })).Ok();
 
             var view = (await _hub.Run("Hub.Projects.Contours.Query", new { ProjectId = project })).Ok();
 
-            var contour = view["Contours"].Single();
-            Assert.Equal("dev", (string)contour["ContourName"]);
+            var contour = view["Contours"].Single(c => (string)c["ContourName"] == "dev");
             Assert.Equal("2026-12-10T10:00:00Z", contour["UpdatedAt"].ToString(Newtonsoft.Json.Formatting.None).Trim('"'));
+            Assert.Equal(("dev", "dev.view.test", "dynamic", "running"), ((string)contour["SourceBranch"], (string)contour["Stand"], (string)contour["platform"]["Mode"], (string)contour["platform"]["Status"]));
+            Assert.Equal("127.0.0.1", (string)((JObject)contour["Servers"]).Properties().Single(p => p.Name == "view-" + project).Value["Address"]);
+            var sealedOne = view["Contours"].Single(c => (string)c["ContourName"] == "prod");
+            Assert.Equal(("view.test", "1.0.0", "prod-" + project), ((string)sealedOne["Stand"], (string)sealedOne["platform"]["AppVersion"], ((JObject)sealedOne["Servers"]).Properties().Single().Name));
         }
 
         [Fact]
@@ -230,7 +235,7 @@ namespace Hub.Tests
         }
 
         [Fact]
-        public async Task ImageBuildClonesOnTheBuilderAndIsMarkedFailedWhereDockerIsMissing()
+        public async Task ImageBuildClonesOnTheBuilderIsMarkedFailedWhereDockerIsMissingAndIsBuiltWithEachRefOnceWhereItRuns()
         {
             var name = "img" + Guid.NewGuid().ToString("N")[..8];
             (await _hub.Run("AdapterRepositories.Add", new { Name = name + "-src", Repo = _repo, MainBranch = "dev" })).Ok();
@@ -245,6 +250,22 @@ namespace Hub.Tests
             var log = await File.ReadAllTextAsync(Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, "builder_main", "var/lib/sal-agent/operations", (string)build["LogName"] + ".log"));
             Assert.Contains($"REF={name}-src|task/3|{Git(_dir, "--git-dir", _repo, "rev-parse", "task/3")}", log);
             Assert.Contains("docker: command not found", log);
+
+            // With a docker that succeeds, the build is published and each repository's ref is recorded once
+            var bin = Directory.CreateDirectory(Path.Combine(_dir, "bin")).FullName;
+            File.WriteAllText(Path.Combine(bin, "docker"), "#!/bin/sh\nexit 0\n");
+            File.SetUnixFileMode(Path.Combine(bin, "docker"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                var built = (await Finish(await _hub.Run("Hub.Adapters.Images.Build", new { Image = name, Branch = "task/3" }))).Ok()["Result"]["Build"];
+                Assert.Equal(("built", name + "-src"), ((string)built["Status"], (string)built["Refs"].Single()["Repository"]));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]
@@ -413,7 +434,11 @@ namespace Hub.Tests
             (await _hub.Run("System.Event.Remove", new { Name = name })).Ok();
             (await Finish(await _hub.Run("Hub.Tasks.ChangeState", new { Id = issue, Status = "done" }))).Ok();
             var done = Record(await _hub.Run("Issues.Get", new { Id = issue }));
-            Assert.Equal(("done", head), ((string)done["Status"], (string)done["ArtifactChanges"].Single()["HeadSha"]));
+            Assert.Equal(("done", head), ((string)done["Status"], (string)done["ArtifactChanges"].Single()["HeadCommit"]));
+            // Released into dev and its branch deleted, the task's diff is read from the snapshot its changes hold
+            Git(_work, "push", "--quiet", "origin", $"{head}:refs/heads/dev", $":refs/heads/{branch}");
+            var diff = (await Finish(await _hub.Run("Hub.Tasks.GetDiff", new { IssueId = issue, Layer = layer, Path = "c.txt" }))).Ok()["Result"];
+            Assert.Equal(("", "new\n", head), ((string)diff["Before"], (string)diff["After"], (string)diff["HeadCommit"]));
         }
 
         [Fact]
