@@ -412,10 +412,10 @@ namespace Hub.Services
         private readonly HashSet<string> _marks = new();
 
         /// <summary>System.Contour.Pending.Mark (the contour's own command): the contour keeps a mark of something pending (a kind,
-        /// an event, a branch); Applied when the mark is new; answers the contour's branch.</summary>
+        /// an event as sent, a branch); Applied when the mark is new; answers the contour's branch.</summary>
         public JObject Mark(JObject request)
         {
-            var mark = $"{request.Text("Kind")}|{request.Text("Event")}|{request.Text("Branch")}";
+            var mark = $"{request.Text("Kind")}|{request.Pick("Event")?.ToString(Formatting.None)}|{request.Text("Branch")}";
             lock (_lock) return new JObject { ["Applied"] = _marks.Add(mark), ["Branch"] = Branch };
         }
 

@@ -331,6 +331,10 @@ namespace Hub.Tests
             Assert.Equal(new[] { layer[..^"-layer".Length] + "/dev" }, merged["Marked"].Select(m => (string)m));
             Assert.Empty(merged["MarkFailed"]);
             Assert.Equal((string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"], (string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"]);
+            // A second merge into the same branch is a mark of its own
+            Push("task/4", "rel/1.0", ("d.txt", "four\n"));
+            var again = (await Finish(await _hub.Run("Hub.Releases.Merge", new { ProjectId = project, From = "task/4", To = "rel/1.0" }))).Ok()["Result"];
+            Assert.Equal(merged["Marked"], again["Marked"]);
         }
 
         [Fact]
