@@ -6,7 +6,8 @@
 // log's tail (Agents.TailLines, 15 as the processes expect). A non-zero exit or a timeout fails the stage (ScriptFailed).
 // Commands: Server.Operation.GetLog reads a chunk of a log; Server.Contour.Execute hands the inner command to the
 // contour, which runs this same platform (this program's handlers and service stand-ins); Server.Contour.UpdateService
-// runs the deploy template's update-service.sh.
+// runs the deploy template's update-service.sh. A command handed to a contour carries which contour it reaches
+// (ContourContext).
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -19,6 +20,13 @@ using SAL.Abstractions;
 
 namespace Hub.Host
 {
+    /// <summary>The context of a command that a server's agent hands to a contour: the agent and the contour's tag.</summary>
+    public class ContourContext : SALContext
+    {
+        public string Agent { get; init; }
+        public string Contour { get; init; }
+    }
+
     public class LocalAgents : IServerAgents
     {
         private const string OperationsDir = "/var/lib/sal-agent/operations";
@@ -148,7 +156,7 @@ namespace Hub.Host
             var timeout = TimeoutOf(request.Pick(TimeoutKeys)) ?? DefaultTimeout;
             try
             {
-                var response = await _host.Send(inner, command).WaitAsync(timeout);
+                var response = await _host.Send(inner, command, new ContourContext { Agent = agent, Contour = Text(request.Pick(ContourKeys)) }).WaitAsync(timeout);
                 return new JObject { ["Success"] = true, ["Contour"] = Text(request.Pick(ContourKeys)), ["Response"] = response };
             }
             catch (TimeoutException)

@@ -10,6 +10,8 @@
 // is its row's. The contour's branch (settings Dynamic:Branch, Dynamic:Mode at start), its protection and the branch
 // loads are kept in memory; RepoSnapshot lists a local git repository. The contour's own commands that reach it through
 // Server.Contour.Execute: System.Contour.Sync (move to a branch) and System.Contour.Pending.Mark (keep a pending mark).
+// A contour that a server's agent addresses (Server.Contour.Execute) has its own branch, protection and marks, its
+// branch its registry row's until it is moved; the artifacts are the one table's.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -61,6 +63,15 @@ namespace Hub.Services
         }
     }
 
+    /// <summary>A contour's branch, the branches it protects and the marks it keeps.</summary>
+    public sealed class ContourBranch
+    {
+        public string Branch { get; set; }
+        public DateTime? LoadedAt { get; set; }
+        public List<string> ProtectedBranches { get; } = new();
+        public HashSet<string> Marks { get; } = new();
+    }
+
     /// <summary>The contour's artifacts (in the artifacts table), branch and protection.</summary>
     public sealed class DynamicContour : IHostService
     {
@@ -72,14 +83,35 @@ namespace Hub.Services
         public DynamicContour(HubSettings settings, HubHost host)
         {
             _host = host;
-            Branch = settings.Get("Dynamic.Branch", "main");
+            Own = new ContourBranch { Branch = settings.Get("Dynamic.Branch", "main") };
             Mode = settings.Get("Dynamic.Mode", "dynamic");
         }
 
-        public string Branch { get; private set; }
+        /// <summary>The hub's own contour.</summary>
+        public ContourBranch Own { get; }
+        public string Branch => Own.Branch;
         public string Mode { get; }
-        public DateTime? LoadedAt { get; private set; }
-        public List<string> ProtectedBranches { get; } = new();
+        private readonly Dictionary<long, ContourBranch> _addressed = new();
+
+        /// <summary>The contour a command reaches: the hub's own, or the one that its server's agent addresses by tag
+        /// (project-contour), kept by its registry row and starting on that row's branch.</summary>
+        public async Task<ContourBranch> Of(SALContext context)
+        {
+            if (context is not ContourContext to) return Own;
+            var servers = await Query("Server", QB.Condition("string", "Name", "Equal", to.Agent));
+            var contours = servers.Count == 0 ? [] : await Query("Contour", QB.Condition("long[]", "ServerId", "In", servers.Select(x => (long)x["Id"]).ToArray()));
+            var projects = contours.Count == 0 ? [] : await Query("Project", QB.Condition("long[]", "Id", "In", contours.Select(x => (long)x["ProjectId"]).Distinct().ToArray()));
+            var row = contours.FirstOrDefault(c => projects.Any(p => (long)p["Id"] == (long)c["ProjectId"] && $"{p["Name"]}-{c["Name"]}" == to.Contour))
+                ?? throw new SALCommandException("ContourNotFound", $"Контура {to.Contour} на сервере {to.Agent} нет");
+            lock (_lock)
+                return _addressed.TryGetValue((long)row["Id"], out var known) ? known : _addressed[(long)row["Id"]] = new ContourBranch { Branch = (string)row["Branch"] };
+        }
+
+        private async Task<List<JObject>> Query(string model, JObject condition)
+        {
+            var reply = await _host.Models.GetService(model).ExecuteAsync("QueryFilter", new JObject { ["Filter"] = QB.Filter("And", condition) });
+            return (reply["Models"] ?? reply.Properties().First(p => p.Value is JArray).Value).OfType<JObject>().ToList();
+        }
 
         /// <summary>The artifacts table, through the Artifact model's repository.</summary>
         private CrudStore<ArtifactEntity, string> Table => ((CrudRepositoryBase<ArtifactEntity, string>)_host.Models.Repositories["Artifact"]).Store;
@@ -374,7 +406,7 @@ namespace Hub.Services
             return new JObject { ["Commit"] = id[..12], ["Branch"] = Branch, ["Message"] = message, ["Committed"] = committed };
         }
 
-        public async Task<JObject> LoadBranch(JObject request)
+        public async Task<JObject> LoadBranch(JObject request, ContourBranch contour)
         {
             var branch = request.Text("Branch");
             if (string.IsNullOrWhiteSpace(branch)) throw new SALCommandException("ValidationFailed", "Не задана ветка");
@@ -389,18 +421,18 @@ namespace Hub.Services
             });
             lock (_lock)
             {
-                var previous = Branch;
-                Branch = branch;
-                LoadedAt = DateTime.UtcNow;
+                var previous = contour.Branch;
+                contour.Branch = branch;
+                contour.LoadedAt = DateTime.UtcNow;
                 return new JObject { ["Branch"] = branch, ["Previous"] = previous, ["DraftsDropped"] = dropped, ["Artifacts"] = left };
             }
         }
 
         /// <summary>System.Contour.Sync (the contour's own command, sent through Server.Contour.Execute): the contour moves to
         /// the branch given as its entry, as LoadBranch does, and answers what it loaded and how many of its artifacts failed to compile.</summary>
-        public async Task<JObject> Sync(JObject request)
+        public async Task<JObject> Sync(JObject request, ContourBranch contour)
         {
-            var loaded = await LoadBranch(new JObject { ["Branch"] = request.Text("entry", "Branch"), ["Force"] = request.Pick("Force") });
+            var loaded = await LoadBranch(new JObject { ["Branch"] = request.Text("entry", "Branch"), ["Force"] = request.Pick("Force") }, contour);
             var table = Table;
             var rows = await table.Run((c, t) => Read(table, c, t, null));
             var failed = rows.Where(r => r.Entity.Origin != "draft" && r.Entity.Compile_Errors is { Count: > 0 })
@@ -409,40 +441,38 @@ namespace Hub.Services
             return loaded;
         }
 
-        private readonly HashSet<string> _marks = new();
-
         /// <summary>System.Contour.Pending.Mark (the contour's own command): the contour keeps a mark of something pending (a kind,
         /// an event as sent, a branch); Applied when the mark is new; answers the contour's branch.</summary>
-        public JObject Mark(JObject request)
+        public JObject Mark(JObject request, ContourBranch contour)
         {
             var mark = $"{request.Text("Kind")}|{request.Pick("Event")?.ToString(Formatting.None)}|{request.Text("Branch")}";
-            lock (_lock) return new JObject { ["Applied"] = _marks.Add(mark), ["Branch"] = Branch };
+            lock (_lock) return new JObject { ["Applied"] = contour.Marks.Add(mark), ["Branch"] = contour.Branch };
         }
 
-        public async Task<JObject> BranchInfo()
+        public async Task<JObject> BranchInfo(ContourBranch contour)
         {
             var rows = await Rows();
             return new JObject
             {
-                ["Branch"] = Branch,
+                ["Branch"] = contour.Branch,
                 ["Mode"] = Mode,
-                ["LoadedAt"] = LoadedAt,
+                ["LoadedAt"] = contour.LoadedAt,
                 ["Artifacts"] = Current(rows).Count,
                 ["Drafts"] = rows.Count(a => a.Origin == "draft"),
-                ["Protected"] = ProtectedBranches.Contains(Branch)
+                ["Protected"] = contour.ProtectedBranches.Contains(contour.Branch)
             };
         }
 
-        public JObject Protection() => new() { ["Branch"] = Branch, ["Protected"] = ProtectedBranches.Contains(Branch), ["Branches"] = new JArray(ProtectedBranches) };
+        public JObject Protection(ContourBranch contour) => new() { ["Branch"] = contour.Branch, ["Protected"] = contour.ProtectedBranches.Contains(contour.Branch), ["Branches"] = new JArray(contour.ProtectedBranches) };
 
-        public JObject Protect(JObject request)
+        public JObject Protect(JObject request, ContourBranch contour)
         {
             lock (_lock)
             {
-                ProtectedBranches.Clear();
-                ProtectedBranches.AddRange((request.Pick("Branches") as JArray ?? new JArray()).Select(b => (string)b).Where(b => !string.IsNullOrEmpty(b)));
+                contour.ProtectedBranches.Clear();
+                contour.ProtectedBranches.AddRange((request.Pick("Branches") as JArray ?? new JArray()).Select(b => (string)b).Where(b => !string.IsNullOrEmpty(b)));
             }
-            return Protection();
+            return Protection(contour);
         }
 
         /// <summary>The files of a local git repository's HEAD, and its branch.</summary>
@@ -548,15 +578,15 @@ namespace Hub.Services
             "Dynamic.Recompile" => await _contour.Recompile(command),
             "Dynamic.ValidateAgainst" => await _contour.ValidateAgainst(command),
             "Dynamic.Commit" => await _contour.Commit(command),
-            "Dynamic.LoadBranch" => await _contour.LoadBranch(command),
-            "Dynamic.BranchInfo" => await _contour.BranchInfo(),
-            "Dynamic.Protection.Get" => _contour.Protection(),
-            "Dynamic.Contour.Protection" => _contour.Protect(command),
+            "Dynamic.LoadBranch" => await _contour.LoadBranch(command, await _contour.Of(context)),
+            "Dynamic.BranchInfo" => await _contour.BranchInfo(await _contour.Of(context)),
+            "Dynamic.Protection.Get" => _contour.Protection(await _contour.Of(context)),
+            "Dynamic.Contour.Protection" => _contour.Protect(command, await _contour.Of(context)),
             "Dynamic.RepoSnapshot" => DynamicContour.RepoSnapshot(command),
             "Dynamic.Permissions.Validate" => await _contour.PermissionsValidate(command),
             "Dynamic.Release.MigrationsPlan" => await _contour.MigrationsPlan(command),
-            "System.Contour.Sync" => await _contour.Sync(command),
-            "System.Contour.Pending.Mark" => _contour.Mark(command),
+            "System.Contour.Sync" => await _contour.Sync(command, await _contour.Of(context)),
+            "System.Contour.Pending.Mark" => _contour.Mark(command, await _contour.Of(context)),
             _ => throw new SALCommandException("CommandNotFound", $"Команда '{commandName}' не обслуживается")
         };
     }

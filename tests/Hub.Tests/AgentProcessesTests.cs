@@ -307,11 +307,13 @@ namespace Hub.Tests
 
             var on = (await Finish(await _hub.Run("Hub.Projects.ProtectBranches", new { ProjectId = project, Enabled = true }))).Ok()["Result"];
 
-            Assert.Equal("dev", (string)on["Contours"].Single()["ContourName"]);
-            Assert.Equal(new[] { "master", "dev" }, (await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branches"].Select(b => (string)b));
-            Assert.True((bool)Record(await _hub.Run("Projects.Get", new { Id = project }))["ProtectBranches"]);
-            (await Finish(await _hub.Run("Hub.Projects.ProtectBranches", new { ProjectId = project, Enabled = false }))).Ok();
+            // The contour answers its own branch (its registry row's) and protection; the hub's own contour is not touched
+            var contour = on["Contours"].Single();
+            Assert.Equal(("dev", "dev", true), ((string)contour["ContourName"], (string)contour["Branch"], (bool)contour["Protected"]));
             Assert.Empty((await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branches"]);
+            Assert.True((bool)Record(await _hub.Run("Projects.Get", new { Id = project }))["ProtectBranches"]);
+            var off = (await Finish(await _hub.Run("Hub.Projects.ProtectBranches", new { ProjectId = project, Enabled = false }))).Ok()["Result"];
+            Assert.False((bool)off["Contours"].Single()["Protected"]);
         }
 
         [Fact]
@@ -327,10 +329,10 @@ namespace Hub.Tests
             var head = Git(_dir, "--git-dir", _repo, "rev-parse", "rel/1.0");
             Assert.Equal(Git(_dir, "--git-dir", _repo, "rev-parse", "task/3"), head);
             Assert.Equal((head, head), ((string)merged["Layers"].Single()["Commit"], Git(_dir, "--git-dir", _repo, "rev-parse", "v1.0^{commit}")));
-            // The contour took the mark, answered its branch, and the registry holds that branch
+            // The contour took the mark and answered its own branch, which its registry row keeps
             Assert.Equal(new[] { layer[..^"-layer".Length] + "/dev" }, merged["Marked"].Select(m => (string)m));
             Assert.Empty(merged["MarkFailed"]);
-            Assert.Equal((string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"], (string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"]);
+            Assert.Equal("dev", (string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"]);
             // A second merge into the same branch is a mark of its own
             Push("task/4", "rel/1.0", ("d.txt", "four\n"));
             var again = (await Finish(await _hub.Run("Hub.Releases.Merge", new { ProjectId = project, From = "task/4", To = "rel/1.0" }))).Ok()["Result"];
@@ -389,10 +391,12 @@ namespace Hub.Tests
             var (_, contour, _) = await Contour(project);
             var issue = (long)(await Finish(await _hub.Run("Hub.Tasks.Add", new { ProjectId = project, Title = "Demo", Kind = "feature", Slug = "demo" }))).Ok()["Result"]["IssueId"];
 
+            var own = (string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"];
             var branch = (string)(await Finish(await _hub.Run("Hub.Tasks.Start", new { IssueId = issue, ContourId = contour }))).Ok()["Result"]["Branch"];
 
             Assert.Equal(Git(_dir, "--git-dir", _repo, "rev-parse", "dev"), Git(_dir, "--git-dir", _repo, "rev-parse", branch));
-            Assert.Equal((branch, branch), ((string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"], (string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"]));
+            // The contour moved to the task's branch, the hub's own contour did not
+            Assert.Equal((branch, own), ((string)Record(await _hub.Run("Contours.Get", new { Id = contour }))["Branch"], (string)(await _hub.Run("Dynamic.Protection.Get {}")).Ok()["Branch"]));
             // A commit on the task's branch and a draft in its contour
             var head = Push(branch, null, ("c.txt", "new\n"));
             var name = "Paid" + Guid.NewGuid().ToString("N")[..8];
