@@ -6,8 +6,9 @@
 // log's tail (Agents.TailLines, 15 as the processes expect). A non-zero exit or a timeout fails the stage (ScriptFailed).
 // Commands: Server.Operation.GetLog reads a chunk of a log; Server.Contour.Execute hands the inner command to the
 // contour, which runs this same platform (this program's handlers and service stand-ins); Server.Contour.UpdateService
-// runs the deploy template's update-service.sh. A command handed to a contour carries which contour it reaches
-// (ContourContext).
+// runs the deploy folder's update-service.sh. A server's agent folder (not builder_main's) holds, where it has none, the
+// stand-in of the deploy folder that Hub.Servers.Deploy.Sync leaves on a server (stubs/Agent/deploy, copied beside the
+// program). A command handed to a contour carries which contour it reaches (ContourContext).
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -48,6 +49,7 @@ namespace Hub.Host
 
         private readonly HubHost _host;
         private readonly object _logLock = new();
+        private readonly object _deployLock = new();
         private long _runs;
 
         public LocalAgents(HubHost host)
@@ -72,7 +74,24 @@ namespace Hub.Host
                 throw new SALCommandException("AgentUnavailable", $"Агент '{agent}' недоступен");
             var home = Path.Combine(Root, agent);
             Directory.CreateDirectory(home);
+            if (agent != "builder_main") Deploy(Path.Combine(home, "deploy"));
             return home;
+        }
+
+        /// <summary>The deploy folder's stand-in, placed in a server's agent folder that has none.</summary>
+        private void Deploy(string deploy)
+        {
+            var from = Path.Combine(AppContext.BaseDirectory, "stubs/Agent/deploy");
+            lock (_deployLock)
+            {
+                if (Directory.Exists(deploy)) return;
+                foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                {
+                    var to = Path.Combine(deploy, Path.GetRelativePath(from, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+                    File.Copy(file, to);
+                }
+            }
         }
 
         /// <summary>A path on the agent's machine, as it lies in its folder.</summary>

@@ -99,24 +99,17 @@ namespace Hub.Tests
             return (project, name + "-layer", tasks.ToArray());
         }
 
-        /// <summary>A server named anew with a dynamic contour "dev" of the project; with the deploy template in its agent's folder
-        /// (ContourLifeTests.LibSh) and the contour's folder, its contour scripts run their success path.</summary>
-        private async Task<(string Server, long Contour, string Folder)> Contour(long project, string status = "running", bool template = false)
+        /// <summary>A server named anew with a dynamic contour "dev" of the project; born (its folder on the server, with the
+        /// module hub), its contour scripts run their success path.</summary>
+        private async Task<(string Server, long Contour, string Folder)> Contour(long project, string status = "running", bool born = false)
         {
             var server = "srv-" + Guid.NewGuid().ToString("N")[..8];
             var serverId = Id(await _hub.Run("Servers.Add", new { Name = server, Address = "127.0.0.1" }));
             var contour = Id(await _hub.Run("Contours.Add", new { ProjectId = project, ServerId = serverId, Name = "dev", Domain = server + ".test", Mode = "dynamic", Branch = "dev", Status = status }));
             var home = ((LocalAgents)_hub.Host.Engine.Agents).Home(server);
             var folder = Path.Combine(home, "opt/contours", (string)Record(await _hub.Run("Projects.Get", new { Id = project }))["Name"] + "-dev");
-            if (template)
-            {
-                Directory.CreateDirectory(Path.Combine(home, "deploy/scripts"));
-                File.WriteAllText(Path.Combine(home, "deploy/scripts/lib.sh"), ContourLifeTests.LibSh + "\n");
-                File.WriteAllText(Path.Combine(home, "deploy/scripts/update-service.sh"), "echo \"update-service $*\"\n");
-                File.SetUnixFileMode(Path.Combine(home, "deploy/scripts/update-service.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-                Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, ".env"), "POSTGRES_USER=platform\n");
-            }
+            if (born)
+                (await Finish(await _hub.Run("Hub.Servers.Projects.Contours.Create", new { ContourId = contour, Modules = new[] { "hub" } }))).Ok();
             return (server, contour, folder);
         }
 
@@ -203,7 +196,7 @@ namespace Hub.Tests
         }
 
         [Fact]
-        public async Task CertReachesTheServerAgentAndMarksItsOperationFailedWhereTheDeployTemplateIsMissing()
+        public async Task CertReachesTheServerAgentAndMarksItsOperationFailedWhereTheDnsApiIsUnreachable()
         {
             var name = "c" + Guid.NewGuid().ToString("N")[..8];
             var project = Id(await _hub.Run("Projects.Add", new { Name = name }));
@@ -220,7 +213,7 @@ namespace Hub.Tests
             Assert.True((bool)log["Exists"]);
             Assert.Contains($"DnsRecords: bash {Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, name + "-srv")}/scripts/", (string)log["Chunk"]);
             Assert.Contains($" {name} dev {name}.test 127.0.0.1\n", (string)log["Chunk"]);
-            Assert.Contains("/deploy/scripts/lib.sh", (string)log["Chunk"]);
+            Assert.Contains("не создана", (string)log["Chunk"]);
         }
 
         [Fact]
@@ -343,7 +336,7 @@ namespace Hub.Tests
         public async Task ReleaseUpdatesTheContourThroughItsServersAgentWhoseLogIsRead()
         {
             var (project, layer, _) = await Project();
-            var (server, contour, _) = await Contour(project);
+            var (server, contour, folder) = await Contour(project, born: true);
             var release = Id(await _hub.Run("Releases.Add", new
             {
                 ProjectId = project, Version = "1.0.0", Branch = "rel/1.0", Status = "built",
@@ -353,12 +346,12 @@ namespace Hub.Tests
             var started = (await Finish(await _hub.Run("Hub.Releases.UpdateContours", new { ReleaseId = release, ContourIds = new[] { contour } }))).Ok()["Result"]["Contours"].Single();
 
             Assert.Equal(contour, (long)started["ContourId"]);
-            (await Finish(new JObject { ["ProcessId"] = started["ProcessId"] })).IsError("ScriptFailed");
-            var operation = Record(await _hub.Run("ServerOperations.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
-            // The server's agent ran the script with the release's adapters in their order; the deploy template is missing here
+            (await Finish(new JObject { ["ProcessId"] = started["ProcessId"] })).Ok();
+            var operation = Record(await _hub.Run("ServerOperations.QueryFilterFirst", new { Filter = new { Operator = "And", Conditions = new object[] { new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour }, new { Name = "Type", Type = "string", Compare = "Equal", Value = "Release.UpdateContours" } } } }));
+            // The server's agent ran the script with the release's adapters in their order, each service set by update-service.sh
             var log = (await _hub.Run("Hub.Servers.Agents.GetLog", new { Agent = server, LogName = $"adapters_{layer[..^"-layer".Length]}-dev_{(long)operation["Id"]}" })).Ok();
             Assert.Contains(" dev auth 1.2.0 hub 2.0.0\n", (string)log["Chunk"]);
-            Assert.Contains("lib.sh: No such file or directory", (string)log["Chunk"]);
+            Assert.Contains("HUB_VERSION=2.0.0", File.ReadAllLines(Path.Combine(folder, ".env")));
             (await _hub.Run("Hub.Servers.Agents.GetLog", new { Agent = "nobody", LogName = "x" })).IsError("AgentNotFound");
         }
 
@@ -366,11 +359,10 @@ namespace Hub.Tests
         public async Task ContourIsSnapshottedTheSnapshotDeletedAndTheContourRemovedOnItsServer()
         {
             var (project, layer, _) = await Project();
-            var (_, contour, folder) = await Contour(project, template: true);
+            var (_, contour, folder) = await Contour(project, born: true);
 
             var taken = (await Finish(await _hub.Run("Hub.Servers.Projects.Contours.Snapshots.Create", new { ContourId = contour, Databases = new[] { "app" } }))).Ok()["Result"];
             var dump = Path.Combine(folder, "snapshots", (string)taken["SnapshotName"], "app.dump");
-            Assert.Equal($"docker exec {Path.GetFileName(folder)}-postgres pg_dump -Fc -U platform -d app\n", File.ReadAllText(dump));
             Assert.Equal(new FileInfo(dump).Length, (long)taken["SizeBytes"]);
             Assert.Equal("ready", (string)Record(await _hub.Run("Snapshots.Get", new { Id = (long)taken["SnapshotId"] }))["Status"]);
 
@@ -422,7 +414,7 @@ namespace Hub.Tests
         public async Task TaskTakesACodeRepositoryOnItsBranchAndDeploysAnImageToItsContour()
         {
             var (project, layer, _) = await Project();
-            var (server, contour, _) = await Contour(project, template: true);
+            var (server, contour, _) = await Contour(project, born: true);
             var code = Path.Combine(_dir, "code.git");
             Git(_dir, "init", "--quiet", "--bare", "--initial-branch=dev", code);
             Git(_dir, "--git-dir", code, "fetch", "--quiet", _repo, "dev:dev");
@@ -439,7 +431,7 @@ namespace Hub.Tests
             var deployed = (await Finish(await _hub.Run("Hub.Tasks.Images.Deploy", new { IssueId = issue, ContourId = contour, Image = "auth", Version = "1.2.3" }))).Ok()["Result"];
             var operation = Record(await _hub.Run("ServerOperations.Get", new { Id = (long)deployed["OperationId"] }));
             Assert.Equal(("succeeded", "Contour.UpdateService"), ((string)operation["Status"], (string)operation["Type"]));
-            Assert.Contains($"update-service {layer[..^"-layer".Length]} dev auth 1.2.3", File.ReadAllText(((LocalAgents)_hub.Host.Engine.Agents).Local(server, (string)operation["LogFile"])));
+            Assert.Contains($"{layer[..^"-layer".Length]}-dev: auth 1.2.3", File.ReadAllText(((LocalAgents)_hub.Host.Engine.Agents).Local(server, (string)operation["LogFile"])));
         }
     }
 }

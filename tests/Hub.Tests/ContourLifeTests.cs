@@ -5,31 +5,13 @@ using Xunit;
 namespace Hub.Tests
 {
     /// <summary>
-    /// A contour's life on its server (birth, start, stop, restart, status, service and module updates, restore),
-    /// typed at the host's dispatch. The server's agent is the local stand-in: on a server without the deploy
-    /// template every script fails here, and the process takes its own error path; on a server whose agent
-    /// folder holds a small deploy template (its lib.sh, with dc and docker echoing) the success path runs.
+    /// A contour's life on its server (birth, start, stop, restart, status, service and module updates, snapshots,
+    /// restore, clone), typed at the host's dispatch. The server's agent is the local stand-in, whose folder holds the
+    /// deploy folder's stand-in: its compose and docker run no container and keep what the contour was asked.
     /// </summary>
     [Collection("hub")]
     public class ContourLifeTests
     {
-        // The deploy template's helpers, as the processes' scripts call them; compose and docker only echo
-        internal const string LibSh = """
-            resolve_contour() { PROJECT="$1"; CONTOUR="$2"; TAG="$1-$2"; DIR="$HOME/opt/contours/$TAG"; }
-            require_contour() { [ -d "$DIR" ] || die "контура $TAG нет"; }
-            load_env() { set -a; . "$DIR/.env"; set +a; }
-            say() { echo "$*"; }
-            die() { echo "$*" >&2; exit 1; }
-            dc() { echo "dc $*"; }
-            docker() {
-                case "$1" in
-                    ps) echo '{"Names":"'"$TAG"'-postgres","Image":"postgres:15","State":"running","Status":"Up 1 minute"}' ;;
-                    *) echo "docker $*" ;;
-                esac
-            }
-            CONTOUR_ENV_TEMPLATE="$HOME/deploy/templates/contour.env"
-            """;
-
         // A public key the contour's admin password is encrypted with
         private const string AdminPubKey = """
             -----BEGIN PGP PUBLIC KEY BLOCK-----
@@ -48,6 +30,7 @@ namespace Hub.Tests
             """;
 
         private readonly HubFixture _hub;
+        private readonly string _server = "node-" + Guid.NewGuid().ToString("N")[..8];
         private long _project;
 
         public ContourLifeTests(HubFixture hub)
@@ -60,11 +43,11 @@ namespace Hub.Tests
 
         private LocalAgents Agents => (LocalAgents)_hub.Host.Engine.Agents;
 
-        /// <summary>A contour of project "demo" on a server of the name given, registered as a user does.</summary>
-        private async Task<long> Contour(string server, string name, string mode = "dynamic", string domain = null)
+        /// <summary>A contour of project "demo" on the test's server, registered as a user does.</summary>
+        private async Task<long> Contour(string name, string mode = "dynamic", string domain = null)
         {
             _project = (long)(await _hub.Run("Projects.Add {\"Name\":\"demo\"}")).Ok()["Result"]["Id"];
-            var serverId = (long)(await _hub.Run("Servers.Add", new { Name = server, Address = "127.0.0.1" })).Ok()["Found"]["Id"];
+            var serverId = (long)(await _hub.Run("Servers.Add", new { Name = _server, Address = "127.0.0.1" })).Ok()["Found"]["Id"];
             (await _hub.Run("Hub.Servers.Projects.Add", new { ServerId = serverId, ProjectId = _project })).Ok();
             return (long)(await _hub.Run("Hub.Servers.Projects.Contours.Add", new
             {
@@ -73,19 +56,16 @@ namespace Hub.Tests
             })).Ok()["ContourId"];
         }
 
-        /// <summary>The deploy template in a server's agent folder, and the contour folders it resolves.</summary>
-        private string Template(string server)
+        /// <summary>A contour as Contour registers it, born on its server with the module hub.</summary>
+        private async Task<long> Born(string name, string domain = null)
         {
-            var home = Agents.Home(server);
-            Directory.CreateDirectory(Path.Combine(home, "deploy/scripts"));
-            Directory.CreateDirectory(Path.Combine(home, "deploy/templates"));
-            File.WriteAllText(Path.Combine(home, "deploy/scripts/lib.sh"), LibSh + "\n");
-            var update = Path.Combine(home, "deploy/scripts/update-service.sh");
-            File.WriteAllText(update, "echo \"update-service $*\"\n");
-            File.SetUnixFileMode(update, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            File.WriteAllText(Path.Combine(home, "deploy/templates/contour.env"), "POSTGRES_USER=platform\n");
-            return home;
+            var id = await Contour(name, domain: domain);
+            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Create", new { ContourId = id, Modules = new[] { "hub" } })).Ok();
+            return id;
         }
+
+        /// <summary>A contour's folder on the test's server.</summary>
+        private string Folder(string tag) => Path.Combine(Agents.Home(_server), "opt/contours", tag);
 
         private async Task<JObject> Operation(long contourId, string type) =>
             (JObject)(await _hub.Run("ServerOperations.QueryFilterSingle", new
@@ -98,7 +78,7 @@ namespace Hub.Tests
         [Fact]
         public async Task DeploySyncJournalsItsRunAndFailsOnTheServerWithoutDocker()
         {
-            var server = (long)(await _hub.Run("Servers.Add", new { Name = "sync", Address = "127.0.0.1" })).Ok()["Found"]["Id"];
+            var server = (long)(await _hub.Run("Servers.Add", new { Name = _server, Address = "127.0.0.1" })).Ok()["Found"]["Id"];
             (await _hub.Run("AdapterRepositories.DeleteAll")).Ok();
             (await _hub.Run("AdapterRepositories.Add", new { Name = "deploy", Repo = "https://git.example/deploy.git", MainBranch = "main" })).Ok();
 
@@ -106,37 +86,38 @@ namespace Hub.Tests
 
             var operation = (JObject)(await _hub.Run("ServerOperations.QueryFilterSingle", new { Filter = new { Name = "ServerId", Type = "long", Compare = "Equal", Value = server } })).Ok()["Model"];
             Assert.Equal("Server.Deploy.Sync", (string)operation["Type"]);
-            Assert.Contains("https://git.example/deploy.git main", File.ReadAllText(Agents.Local("sync", (string)operation["LogFile"])));
+            Assert.Contains("https://git.example/deploy.git main", File.ReadAllText(Agents.Local(_server, (string)operation["LogFile"])));
             (await _hub.RunToEnd("Hub.Servers.Deploy.Sync", new { ServerId = server + 1000 })).IsError("ServerNotFound");
         }
 
         [Fact]
-        public async Task WithoutTheDeployTemplateEachCommandReachesTheAgentWithItsArgumentsAndEndsOnItsFailure()
+        public async Task BeforeItsBirthEachCommandReachesTheAgentWithItsArgumentsAndEndsOnItsFailure()
         {
-            var id = await Contour("bare", "web");
+            var id = await Contour("web");
 
             foreach (var (command, type, body) in new (string, string, object)[]
                      {
                          ("Hub.Servers.Projects.Contours.Start", "Contour.Start", new { ContourId = id }),
                          ("Hub.Servers.Projects.Contours.Stop", "Contour.Stop", new { ContourId = id }),
                          ("Hub.Servers.Projects.Contours.Restart", "Contour.Restart", new { ContourId = id }),
-                         ("Hub.Servers.Projects.Contours.Create", "Contour.Create", new { ContourId = id }),
                          ("Hub.Servers.Projects.Contours.Modules.Enable", "Contour.Modules.Enable", new { ContourId = id, Module = "files", Version = "2.0.0" })
                      })
             {
                 (await _hub.RunToEnd(command, body)).IsError("ScriptFailed");
                 var operation = await Operation(id, type);
                 Assert.Equal("failed", (string)operation["Status"]);
-                var log = File.ReadAllText(Agents.Local("bare", (string)operation["LogFile"]));
+                var log = File.ReadAllText(Agents.Local(_server, (string)operation["LogFile"]));
                 Assert.Contains("bash ", log);
                 Assert.Contains(" demo web", log);
-                Assert.Contains("lib.sh: No such file or directory", log);
+                Assert.Contains("контура demo-web нет", log);
             }
 
             // The service update goes to the agent's own command, and ends on its failed answer with the operation open
             (await _hub.Run("Hub.Servers.Projects.Contours.UpdateService", new { ContourId = id, Service = "auth", Version = "1.2.3" })).IsError("StageFailed");
             Assert.Equal("running", (string)(await Operation(id, "Contour.UpdateService"))["Status"]);
-            (await _hub.Run("Hub.Servers.Projects.Contours.Status", new { ContourId = id })).IsError("ScriptFailed");
+            var status = (await _hub.Run("Hub.Servers.Projects.Contours.Status", new { ContourId = id })).Ok();
+            Assert.False((bool)status["Online"]);
+            Assert.Empty(status["Containers"]);
             Assert.Equal("creating", await ContourStatus(id));
 
             (await _hub.Run("Hub.Servers.Projects.Contours.Start {\"ContourId\":987654}")).IsError("ContourNotFound");
@@ -145,51 +126,56 @@ namespace Hub.Tests
             (await _hub.Run("Hub.Servers.Projects.Contours.SeedGateway", new { ContourId = id })).IsError("ScriptFailed");
             var seed = await Operation(id, "Gateway.Seed");
             Assert.Equal("failed", (string)seed["Status"]);
-            Assert.Contains("lib.sh: No such file or directory", File.ReadAllText(Agents.Local("bare", $"/var/lib/sal-agent/operations/gateway_demo-web_{seed["Id"]}.log")));
+            Assert.Contains("контура demo-web нет", File.ReadAllText(Agents.Local(_server, $"/var/lib/sal-agent/operations/gateway_demo-web_{seed["Id"]}.log")));
         }
 
         [Fact]
-        public async Task StartStopAndStatusRunComposeAndDockerOnTheContourAndKeepItsStatus()
+        public async Task StartStopAndRestartRunComposeOnTheBornContourAndStatusAnswersWhatWasDone()
         {
-            var home = Template("node");
-            var id = await Contour("node", "web");
-            Directory.CreateDirectory(Path.Combine(home, "opt/contours/demo-web"));
-            File.WriteAllText(Path.Combine(home, "opt/contours/demo-web/.env"), "EXTRA_PROFILES=hub\n");
+            var id = await Born("web");
 
             var started = (await _hub.Run("Hub.Servers.Projects.Contours.Start", new { ContourId = id })).Ok();
             Assert.Contains("dc --profile dev --profile hub up -d", (string)started["LogTail"]);
             Assert.Equal("running", await ContourStatus(id));
             Assert.Equal("succeeded", (string)(await Operation(id, "Contour.Start"))["Status"]);
+            var up = (await _hub.Run("Hub.Servers.Projects.Contours.Status", new { ContourId = id })).Ok();
+            Assert.True((bool)up["Online"]);
+            Assert.Equal("running", (string)up["Containers"].Single(c => (string)c["Name"] == "demo-web-hub")["State"]);
 
             var stopped = (await _hub.Run("Hub.Servers.Projects.Contours.Stop", new { ContourId = id })).Ok();
             Assert.Contains("dc --profile dev --profile files --profile hub stop", (string)stopped["LogTail"]);
             Assert.Equal("stopped", await ContourStatus(id));
+            Assert.Equal("succeeded", (string)(await Operation(id, "Contour.Stop"))["Status"]);
+            var down = (await _hub.Run("Hub.Servers.Projects.Contours.Status", new { ContourId = id })).Ok();
+            Assert.False((bool)down["Online"]);
+            Assert.Equal(up["Containers"].Select(c => (string)c["Name"]), down["Containers"].Select(c => (string)c["Name"]));
+            Assert.All(down["Containers"], c => Assert.Equal("exited", (string)c["State"]));
 
-            var status = (await _hub.Run("Hub.Servers.Projects.Contours.Status", new { ContourId = id })).Ok();
-            Assert.True((bool)status["Online"]);
-            Assert.Equal("demo-web-postgres", (string)status["Containers"].Single()["Name"]);
+            (await _hub.Run("Hub.Servers.Projects.Contours.Restart", new { ContourId = id })).Ok();
+            Assert.Equal("running", await ContourStatus(id));
+            Assert.True((bool)(await _hub.Run("Hub.Servers.Projects.Contours.Status", new { ContourId = id })).Ok()["Online"]);
 
             var updated = (await _hub.Run("Hub.Servers.Projects.Contours.UpdateService", new { ContourId = id, Service = "auth", Version = "1.2.3" })).Ok();
-            Assert.Contains("update-service demo web auth 1.2.3", (string)updated["LogTail"]);
+            Assert.Contains("demo-web: auth 1.2.3", (string)updated["LogTail"]);
+            Assert.Contains("AUTH_VERSION=1.2.3", File.ReadAllLines(Path.Combine(Folder("demo-web"), ".env")));
         }
 
         [Fact]
         public async Task BirthWritesTheContoursFolderBringsUpItsModulesAndRegistersIt()
         {
-            var home = Template("node");
-            var id = await Contour("node", "qa", "sealed");
+            var id = await Contour("qa", "sealed");
 
             var born = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Create", new { ContourId = id, WithHub = true })).Ok();
 
             Assert.Equal($"create_demo-qa_{(long)born["Result"]["OperationId"]}", (string)born["Result"]["LogName"]);
             Assert.Equal("running", await ContourStatus(id));
             Assert.Equal("succeeded", (string)(await Operation(id, "Contour.Create"))["Status"]);
-            var env = File.ReadAllLines(Path.Combine(home, "opt/contours/demo-qa/.env"));
+            var env = File.ReadAllLines(Path.Combine(Folder("demo-qa"), ".env"));
             Assert.Contains("POSTGRES_USER=platform", env);
             Assert.Contains("CONTOUR_MODE=prod", env);
             Assert.Contains("CORE_VERSION=1.4.0", env);
             Assert.Contains("EXTRA_PROFILES=vpn_server,admin_gate,user_gate,hub,files", env);
-            Assert.Equal(".qa.demo.example demo-qa-nginx;\n", File.ReadAllText(Path.Combine(home, "opt/server-nginx/contours.d/demo-qa.map")));
+            Assert.Equal(".qa.demo.example demo-qa-nginx;\n", File.ReadAllText(Path.Combine(Agents.Home(_server), "opt/server-nginx/contours.d/demo-qa.map")));
 
             // A birth whose operation is still open is not started twice
             (await _hub.Run("ServerOperations.Add", new { ServerId = 1, ContourId = id, Type = "Contour.Create", Status = "running" })).Ok();
@@ -198,41 +184,41 @@ namespace Hub.Tests
         }
 
         [Fact]
-        public async Task RestoreLoadsTheSnapshotsDatabasesOnlyFromAReadySnapshotThatHoldsThem()
+        public async Task SnapshotHoldsWhatTheContoursDatabaseRecordedAndRestoreLoadsItOnlyFromAReadySnapshotThatHoldsIt()
         {
-            var home = Template("node");
-            var id = await Contour("node", "web");
-            var contour = (JObject)(await _hub.Run("Contours.Get", new { Id = id })).Ok()["Model"];
-            Directory.CreateDirectory(Path.Combine(home, "opt/contours/demo-web/snapshots/s1"));
-            File.WriteAllText(Path.Combine(home, "opt/contours/demo-web/.env"), "POSTGRES_USER=platform\n");
-            File.WriteAllText(Path.Combine(home, "opt/contours/demo-web/snapshots/s1/app.dump"), "dump");
+            var id = await Born("web");
+            var db = Path.Combine(Folder("demo-web"), "db/auth.sql");
+            (await _hub.Run("Hub.Servers.Projects.Contours.SeedGateway", new { ContourId = id })).Ok();
+            var taken = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Create", new { ContourId = id, Databases = new[] { "auth" } })).Ok()["Result"];
+            var dump = File.ReadAllText(Path.Combine(Folder("demo-web"), "snapshots", (string)taken["SnapshotName"], "auth.dump"));
+            Assert.Contains("'platform-gateway'", dump);
+            Assert.Equal(File.ReadAllText(db), dump);
+            (await _hub.Run("Hub.Servers.Projects.Contours.SeedGateway", new { ContourId = id })).Ok();
+            var serverId = (long)(await _hub.Run("Contours.Get", new { Id = id })).Ok()["Model"]["ServerId"];
             async Task<long> Snapshot(string name, string status) => (long)(await _hub.Run("Snapshots.Add", new
             {
-                ServerId = (long)contour["ServerId"], ProjectId = _project, ContourId = id, Name = name, Databases = new[] { "app", "auth" }, Status = status
+                ServerId = serverId, ProjectId = _project, ContourId = id, Name = name, Databases = new[] { "app", "auth" }, Status = status
             })).Ok()["Result"]["Id"];
-            var ready = await Snapshot("s1", "ready");
             var creating = await Snapshot("s2", "creating");
+            var gone = await Snapshot("gone", "ready");
 
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = 987654 })).IsError("SnapshotNotFound");
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = creating })).IsError("SnapshotNotReady");
-            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = ready, Databases = new[] { "crm" } })).IsError("DatabaseNotInSnapshot");
-            // All the snapshot's databases: the dump of auth is missing on disk, and the hosts are not stopped for it
-            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = ready })).IsError("ScriptFailed");
+            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = (long)taken["SnapshotId"], Databases = new[] { "crm" } })).IsError("DatabaseNotInSnapshot");
+            // A registered snapshot whose folder is not on disk: the hosts are not stopped for it
+            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = gone })).IsError("ScriptFailed");
             Assert.Equal("failed", (string)(await Operation(id, "Snapshot.Restore"))["Status"]);
 
-            var restored = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = ready, Databases = new[] { "app" } })).Ok();
-            Assert.Equal(ready, (long)restored["Result"]["SnapshotId"]);
-            var log = File.ReadAllText(Agents.Local("node", $"/var/lib/sal-agent/operations/restore_demo-web_{(long)restored["Result"]["OperationId"]}.log"));
-            Assert.Contains("docker exec -i demo-web-postgres pg_restore --clean --if-exists -U platform -d app", log);
+            var restored = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Restore", new { SnapshotId = (long)taken["SnapshotId"] })).Ok();
+            Assert.Equal(dump, File.ReadAllText(db));
+            var log = File.ReadAllText(Agents.Local(_server, $"/var/lib/sal-agent/operations/restore_demo-web_{(long)restored["Result"]["OperationId"]}.log"));
+            Assert.Contains("docker exec -i demo-web-postgres pg_restore --clean --if-exists -U platform -d auth", log);
         }
 
         [Fact]
         public async Task ModuleIsEnabledAtTheVersionGivenOrTheRegistryImagesCurrentOne()
         {
-            var home = Template("node");
-            var id = await Contour("node", "web");
-            Directory.CreateDirectory(Path.Combine(home, "opt/contours/demo-web"));
-            File.WriteAllText(Path.Combine(home, "opt/contours/demo-web/.env"), "EXTRA_PROFILES=hub\n");
+            var id = await Born("web");
 
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Modules.Enable", new { ContourId = id, Module = "vpn" })).IsError("ModuleUnknown");
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Modules.Enable", new { ContourId = id, Module = "files" })).IsError("ModuleVersionMissing");
@@ -241,38 +227,30 @@ namespace Hub.Tests
             var enabled = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Modules.Enable", new { ContourId = id, Module = "files" })).Ok();
 
             Assert.Equal("2.1.0", (string)enabled["Result"]["Version"]);
-            var log = File.ReadAllText(Agents.Local("node", $"/var/lib/sal-agent/operations/{(string)enabled["Result"]["LogName"]}.log"));
-            Assert.Contains("update-service demo web files 2.1.0", log);
-            Assert.Contains("EXTRA_PROFILES=hub,files", File.ReadAllLines(Path.Combine(home, "opt/contours/demo-web/.env")));
+            var log = File.ReadAllText(Agents.Local(_server, $"/var/lib/sal-agent/operations/{(string)enabled["Result"]["LogName"]}.log"));
+            Assert.Contains("demo-web: files 2.1.0", log);
+            var env = File.ReadAllLines(Path.Combine(Folder("demo-web"), ".env"));
+            Assert.Contains("EXTRA_PROFILES=hub,files", env);
+            Assert.Contains("FILES_VERSION=2.1.0", env);
         }
 
         [Fact]
         public async Task CloneOfAContourIsBornOnItsServerWithItsEnvironmentCertificatesAndSnapshotData()
         {
-            var home = Template("node");
             // Five levels: the clone's own certificate is not issued (DNS-01 takes four), the source's serves it
-            var id = await Contour("node", "web", domain: "web.demo.hub.example");
-            var source = Path.Combine(home, "opt/contours/demo-web");
-            Directory.CreateDirectory(Path.Combine(source, "certs"));
-            Directory.CreateDirectory(Path.Combine(source, "snapshots/s1"));
-            File.WriteAllText(Path.Combine(source, ".env"), "POSTGRES_USER=platform\nEXTRA_PROFILES=hub\n");
-            File.WriteAllText(Path.Combine(source, "certs/fullchain.pem"), "chain");
-            File.WriteAllText(Path.Combine(source, "certs/privkey.pem"), "key");
-            File.WriteAllText(Path.Combine(source, "snapshots/s1/app.dump"), "dump");
-            var serverId = (long)(await _hub.Run("Contours.Get", new { Id = id })).Ok()["Model"]["ServerId"];
-            (await _hub.Run("Snapshots.Add", new { ServerId = serverId, ProjectId = _project, ContourId = id, Name = "s1", Databases = new[] { "app" }, Status = "ready" })).Ok();
+            var id = await Born("web", "web.demo.hub.example");
 
-            var cloned = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = id, Name = "c1", Data = "snapshot", AdminPubKey })).Ok()["Result"];
+            var cloned = (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = id, Name = "c1", Data = "fresh", AdminPubKey })).Ok()["Result"];
 
-            Assert.Equal("s1", (string)cloned["SnapshotName"]);
+            Assert.False(string.IsNullOrEmpty((string)cloned["SnapshotName"]));
             Assert.False(string.IsNullOrEmpty((string)cloned["AdminPasswordBlob"]));
             var clone = (JObject)(await _hub.Run("Contours.Get", new { Id = (long)cloned["ContourId"] })).Ok()["Model"];
             Assert.Equal("c1.web.demo.hub.example", (string)clone["Domain"]);
             Assert.Equal("running", (string)clone["Status"]);
             Assert.Equal("succeeded", (string)(await Operation(id, "Contour.Clone"))["Status"]);
-            Assert.Equal("chain", File.ReadAllText(Path.Combine(home, "opt/contours/demo-c1/certs/fullchain.pem")));
-            Assert.Contains("POSTGRES_USER=platform", File.ReadAllLines(Path.Combine(home, "opt/contours/demo-c1/.env")));
-            var log = File.ReadAllText(Agents.Local("node", $"/var/lib/sal-agent/operations/clone_demo-c1_{(long)cloned["OperationId"]}.log"));
+            Assert.Equal(File.ReadAllText(Path.Combine(Folder("demo-web"), "certs/fullchain.pem")), File.ReadAllText(Path.Combine(Folder("demo-c1"), "certs/fullchain.pem")));
+            Assert.Contains("POSTGRES_USER=platform", File.ReadAllLines(Path.Combine(Folder("demo-c1"), ".env")));
+            var log = File.ReadAllText(Agents.Local(_server, $"/var/lib/sal-agent/operations/clone_demo-c1_{(long)cloned["OperationId"]}.log"));
             Assert.Contains("docker exec -i demo-c1-postgres pg_restore --clean --if-exists -U platform -d app", log);
 
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = id, Name = "c1", Data = "none", AdminPubKey })).IsError("ContourAlreadyExists");

@@ -7,8 +7,7 @@ namespace Hub.Tests
 {
     /// <summary>
     /// Installing, rolling back, diffing and moving releases, typed at the host's dispatch: git work against a bare
-    /// repository the test makes, the contour work on the server's own agent, whose scripts need docker and so take
-    /// their process's error path here.
+    /// repository the test makes, the contour work on the server's own agent, in the deploy folder's stand-in there.
     /// </summary>
     [Collection("hub")]
     public class ReleaseProcessesTests : IDisposable
@@ -68,12 +67,14 @@ namespace Hub.Tests
             return (project, name + "-layer", release);
         }
 
-        /// <summary>A running sealed contour of the project on a server of its own (so on an agent of its own).</summary>
-        private async Task<(long Contour, string Server)> Contour(long project, string appVersion)
+        /// <summary>A running sealed contour of the project on a server of its own (so on an agent of its own); born, its
+        /// folder is on the server with the version it runs.</summary>
+        private async Task<(long Contour, string Server)> Contour(long project, string appVersion, bool born = true)
         {
             var server = "s" + Guid.NewGuid().ToString("N")[..8];
             var serverId = await Add("Servers.Add", new { Name = server, Address = "127.0.0.1" });
             var contour = await Add("Contours.Add", new { ProjectId = project, ServerId = serverId, Name = "prod", Domain = server + ".test", Mode = "sealed", AppVersion = appVersion, Status = "running" });
+            if (born) (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Create", new { ContourId = contour, Modules = new[] { "hub" } })).Ok();
             return (contour, server);
         }
 
@@ -82,48 +83,30 @@ namespace Hub.Tests
         /// <summary>The log an operation names, as its server's agent keeps it.</summary>
         private string OperationLog(string server, JObject operation) => File.ReadAllText(Agents.Local(server, (string)operation["LogFile"]));
 
-        /// <summary>
-        /// The server as Hub.Servers.Deploy.Sync leaves it (that sync needs docker): the deploy template's lib.sh,
-        /// which finds a contour's folder and reads its .env, and the contour's folder with the version it runs.
-        /// </summary>
-        private void Deployed(string server, string tag, string appVersion)
-        {
-            var home = Agents.Home(server);
-            Directory.CreateDirectory(Path.Combine(home, "deploy", "scripts"));
-            File.WriteAllText(Path.Combine(home, "deploy", "scripts", "lib.sh"),
-                $"resolve_contour() {{ PROJECT=\"$1\"; CONTOUR=\"$2\"; TAG=\"$1-$2\"; DIR=\"{home}/opt/contours/$TAG\"; }}\n" +
-                "require_contour() { [ -d \"$DIR\" ] || { echo \"контура $TAG нет\" >&2; exit 1; }; }\n" +
-                "load_env() { set -a; . \"$DIR/.env\"; set +a; }\n" +
-                "say() { echo \"$*\"; }\n" +
-                "dc() { docker compose --project-directory \"$DIR\" \"$@\"; }\n");
-            Directory.CreateDirectory(Path.Combine(home, "opt", "contours", tag));
-            File.WriteAllText(Path.Combine(home, "opt", "contours", tag, ".env"), $"APP_VERSION={appVersion}\n");
-        }
-
-        private async Task<string> ProjectName(long project) => (string)(await Get("Projects.Get", project))["Name"];
-
         [Fact]
-        public async Task InstallChecksTheVersionOnTheServerAgentThenRecordsTheInstallAndItsSnapshotAndFailsWithoutDocker()
+        public async Task InstallSwitchesTheContourToTheReleaseAfterItsSnapshotAndRollbackTakesItBack()
         {
             var (project, _, release) = await Release("testing");
             var (contour, server) = await Contour(project, "1.0");
-            Deployed(server, await ProjectName(project) + "-prod", "1.0");
 
-            var end = await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour });
+            var installed = (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour })).Ok()["Result"];
 
-            end.IsError("ScriptFailed");
-            var install = Record(await _hub.Run("ReleaseInstalls.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
-            Assert.Equal("failed", (string)install["Status"]);
-            Assert.Equal("1.0", (string)install["PrevAppVersion"]);
+            var install = await Get("ReleaseInstalls.Get", (long)installed["InstallId"]);
+            Assert.Equal(("phase1_done", "1.0"), ((string)install["Status"], (string)install["PrevAppVersion"]));
             var snapshot = Record(await _hub.Run("Snapshots.QueryFilterFirst", new { Filter = new { Name = "ContourId", Type = "long", Compare = "Equal", Value = contour } }));
-            Assert.Equal("pre_install", (string)snapshot["Kind"]);
-            Assert.Equal((string)snapshot["Name"], (string)install["SnapshotName"]);
+            Assert.Equal(("pre_install", "ready", (string)snapshot["Name"]), ((string)snapshot["Kind"], (string)snapshot["Status"], (string)install["SnapshotName"]));
             var operation = await Get("ServerOperations.Get", (long)install["OperationId"]);
-            Assert.Equal(("Release.Install", "failed"), ((string)operation["Type"], (string)operation["Status"]));
+            Assert.Equal(("Release.Install", "succeeded"), ((string)operation["Type"], (string)operation["Status"]));
             var log = OperationLog(server, operation);
             Assert.Contains($"InstallRun: bash {Agents.Home(server)}/scripts/", log);
             Assert.Contains(" prod 1.1\n", log);
-            Assert.Contains("docker", log);
+            Assert.Equal("1.1", (string)(await Get("Contours.Get", contour))["AppVersion"]);
+
+            var rolled = (await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = (long)installed["InstallId"] })).Ok()["Result"];
+
+            Assert.Equal("1.0", (string)rolled["RolledBackTo"]);
+            Assert.Equal("rolled_back", (string)(await Get("ReleaseInstalls.Get", (long)installed["InstallId"]))["Status"]);
+            Assert.Equal("succeeded", (string)(await Get("ServerOperations.Get", (long)rolled["OperationId"]))["Status"]);
             Assert.Equal("1.0", (string)(await Get("Contours.Get", contour))["AppVersion"]);
         }
 
@@ -131,10 +114,9 @@ namespace Hub.Tests
         public async Task InstallRefusesAMissingReleaseAnInstallAlreadyRunningAndAVersionAlreadyThere()
         {
             var (project, _, release) = await Release("approved");
-            var (contour, server) = await Contour(project, "1.0");
-            var (busy, _) = await Contour(project, "1.0");
+            var (contour, _) = await Contour(project, "1.1");
+            var (busy, _) = await Contour(project, "1.0", false);
             await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = busy, PrevAppVersion = "1.0", Status = "installing" });
-            Deployed(server, await ProjectName(project) + "-prod", "1.1");
 
             (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = 987654321, ContourId = contour })).IsError("ReleaseNotFound");
             (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = busy })).IsError("InstallInFlight");
@@ -217,8 +199,9 @@ namespace Hub.Tests
         [Fact]
         public async Task RollbackRunsOnTheServerAgentAndLeavesTheInstallRollbackableWhenItFails()
         {
+            // The contour is not on its server: the rollback's script fails there
             var (project, _, release) = await Release("testing");
-            var (contour, server) = await Contour(project, "1.1");
+            var (contour, server) = await Contour(project, "1.1", false);
             await Add("Snapshots.Add", new { ServerId = 1, ProjectId = project, ContourId = contour, Name = "20250101-000000", Databases = new[] { "app" }, Status = "ready", Kind = "pre_install" });
             var install = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", SnapshotName = "20250101-000000", Phase = 1, Status = "phase1_done" });
 
@@ -239,7 +222,7 @@ namespace Hub.Tests
         public async Task RollbackRefusesAnInstallWithoutAPointToGoBackTo()
         {
             var (project, _, release) = await Release("testing");
-            var (contour, _) = await Contour(project, "1.1");
+            var (contour, _) = await Contour(project, "1.1", false);
             var installing = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", SnapshotName = "x", Status = "installing" });
             var noSnapshot = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", Status = "failed" });
             var snapshotGone = await Add("ReleaseInstalls.Add", new { ReleaseId = release, ContourId = contour, PrevAppVersion = "1.0", SnapshotName = "gone", Status = "aborted" });
