@@ -6,7 +6,9 @@
 // log's tail (Agents.TailLines, 15 as the processes expect). A non-zero exit or a timeout fails the stage (ScriptFailed).
 // Commands: Server.Operation.GetLog reads a chunk of a log; Server.Contour.Execute hands the inner command to the
 // contour, which runs this same platform (this program's handlers and service stand-ins); Server.Contour.UpdateService
-// runs the deploy template's update-service.sh.
+// runs the deploy folder's update-service.sh. A server's agent folder (not builder_main's) holds, where it has none, the
+// stand-in of the deploy folder that Hub.Servers.Deploy.Sync leaves on a server (stubs/Agent/deploy, copied beside the
+// program). A command handed to a contour carries which contour it reaches (ContourContext).
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -19,6 +21,13 @@ using SAL.Abstractions;
 
 namespace Hub.Host
 {
+    /// <summary>The context of a command that a server's agent hands to a contour: the agent and the contour's tag.</summary>
+    public class ContourContext : SALContext
+    {
+        public string Agent { get; init; }
+        public string Contour { get; init; }
+    }
+
     public class LocalAgents : IServerAgents
     {
         private const string OperationsDir = "/var/lib/sal-agent/operations";
@@ -40,6 +49,7 @@ namespace Hub.Host
 
         private readonly HubHost _host;
         private readonly object _logLock = new();
+        private readonly object _deployLock = new();
         private long _runs;
 
         public LocalAgents(HubHost host)
@@ -64,7 +74,24 @@ namespace Hub.Host
                 throw new SALCommandException("AgentUnavailable", $"Агент '{agent}' недоступен");
             var home = Path.Combine(Root, agent);
             Directory.CreateDirectory(home);
+            if (agent != "builder_main") Deploy(Path.Combine(home, "deploy"));
             return home;
+        }
+
+        /// <summary>The deploy folder's stand-in, placed in a server's agent folder that has none.</summary>
+        private void Deploy(string deploy)
+        {
+            var from = Path.Combine(AppContext.BaseDirectory, "stubs/Agent/deploy");
+            lock (_deployLock)
+            {
+                if (Directory.Exists(deploy)) return;
+                foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                {
+                    var to = Path.Combine(deploy, Path.GetRelativePath(from, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+                    File.Copy(file, to);
+                }
+            }
         }
 
         /// <summary>A path on the agent's machine, as it lies in its folder.</summary>
@@ -148,7 +175,7 @@ namespace Hub.Host
             var timeout = TimeoutOf(request.Pick(TimeoutKeys)) ?? DefaultTimeout;
             try
             {
-                var response = await _host.Send(inner, command).WaitAsync(timeout);
+                var response = await _host.Send(inner, command, new ContourContext { Agent = agent, Contour = Text(request.Pick(ContourKeys)) }).WaitAsync(timeout);
                 return new JObject { ["Success"] = true, ["Contour"] = Text(request.Pick(ContourKeys)), ["Response"] = response };
             }
             catch (TimeoutException)
