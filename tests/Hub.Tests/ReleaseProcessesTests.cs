@@ -83,11 +83,16 @@ namespace Hub.Tests
         /// <summary>The log an operation names, as its server's agent keeps it.</summary>
         private string OperationLog(string server, JObject operation) => File.ReadAllText(Agents.Local(server, (string)operation["LogFile"]));
 
+        /// <summary>The version lines of the contour's .env, on its server.</summary>
+        private async Task<string[]> Versions(long project, string server) => File.ReadAllLines(Path.Combine(Agents.Home(server), "opt/contours",
+            (string)(await Get("Projects.Get", project))["Name"] + "-prod/.env")).Where(l => l.Contains("VERSION=")).ToArray();
+
         [Fact]
         public async Task InstallSwitchesTheContourToTheReleaseAfterItsSnapshotAndRollbackTakesItBack()
         {
             var (project, _, release) = await Release("testing");
             var (contour, server) = await Contour(project, "1.0");
+            Assert.Equal(new[] { "CORE_VERSION=1.0" }, await Versions(project, server));
 
             var installed = (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour })).Ok()["Result"];
 
@@ -101,6 +106,8 @@ namespace Hub.Tests
             Assert.Contains($"InstallRun: bash {Agents.Home(server)}/scripts/", log);
             Assert.Contains(" prod 1.1\n", log);
             Assert.Equal("1.1", (string)(await Get("Contours.Get", contour))["AppVersion"]);
+            Assert.Equal(new[] { "CORE_VERSION=1.1" }, await Versions(project, server));
+            (await _hub.RunToEnd("Hub.Releases.Install", new { ReleaseId = release, ContourId = contour })).IsError("AlreadyInstalled");
 
             var rolled = (await _hub.RunToEnd("Hub.Releases.Rollback", new { InstallId = (long)installed["InstallId"] })).Ok()["Result"];
 
@@ -108,6 +115,7 @@ namespace Hub.Tests
             Assert.Equal("rolled_back", (string)(await Get("ReleaseInstalls.Get", (long)installed["InstallId"]))["Status"]);
             Assert.Equal("succeeded", (string)(await Get("ServerOperations.Get", (long)rolled["OperationId"]))["Status"]);
             Assert.Equal("1.0", (string)(await Get("Contours.Get", contour))["AppVersion"]);
+            Assert.Equal(new[] { "CORE_VERSION=1.0" }, await Versions(project, server));
         }
 
         [Fact]

@@ -227,7 +227,7 @@ public class HubReleasesInstall : BaseTypedProcess<HubReleasesInstallInitObject,
 + "resolve_contour \"$1\" \"$2\"\n"
 + "require_contour\n"
 + "load_env\n"
-+ "echo \"APP_VERSION=${APP_VERSION:-}\"",
++ "echo \"CORE_VERSION=${CORE_VERSION:-}\"",
             GetData = stage =>
             {
                 stage.CommandHandlerType = "Server.Agent";
@@ -243,8 +243,8 @@ public class HubReleasesInstall : BaseTypedProcess<HubReleasesInstallInitObject,
             },
             GetNextStage = () =>
             {
-                var line = ((string)Result["LogTail"] ?? "").Split('\n').LastOrDefault(x => x.StartsWith("APP_VERSION="));
-                Context.PrevAppVersion = line?.Substring("APP_VERSION=".Length).Trim();
+                var line = ((string)Result["LogTail"] ?? "").Split('\n').LastOrDefault(x => x.StartsWith("CORE_VERSION="));
+                Context.PrevAppVersion = line?.Substring("CORE_VERSION=".Length).Trim();
 
                 if (string.IsNullOrEmpty(Context.PrevAppVersion))
                 {
@@ -408,10 +408,10 @@ public class HubReleasesInstall : BaseTypedProcess<HubReleasesInstallInitObject,
 + "    PROFILES=\"$PROFILES --profile $p\"\n"
 + "done\n"
 + "SERVICES=\"eltatix processhandler_back processhandler_front configurator\"\n"
-+ "APP_VERSION=\"$VERSION\" dc $PROFILES pull -q $SERVICES\n"
++ "CORE_VERSION=\"$VERSION\" dc $PROFILES pull -q $SERVICES\n"
 + "say \"образы $VERSION получены\"\n"
-+ "sed -i '/^APP_VERSION=/d' \"$DIR/.env\"\n"
-+ "echo \"APP_VERSION=$VERSION\" >> \"$DIR/.env\"\n"
++ "sed -i '/^CORE_VERSION=/d' \"$DIR/.env\"\n"
++ "echo \"CORE_VERSION=$VERSION\" >> \"$DIR/.env\"\n"
 + "dc $PROFILES up -d $SERVICES\n"
 + "say \"контур $TAG на версии $VERSION\"",
             GetData = stage =>

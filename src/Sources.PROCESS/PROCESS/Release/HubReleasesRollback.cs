@@ -273,8 +273,8 @@ if [ -f ""$DEST/files.tar.gz"" ]; then
     tar -xzf ""$DEST/files.tar.gz"" -C ""$DIR/data/files""
     say ""файлы восстановлены из снапшота $ID""
 fi
-sed -i '/^APP_VERSION=/d' ""$DIR/.env""
-echo ""APP_VERSION=$VERSION"" >> ""$DIR/.env""
+sed -i '/^CORE_VERSION=/d' ""$DIR/.env""
+echo ""CORE_VERSION=$VERSION"" >> ""$DIR/.env""
 dc $PROFILES up -d $SERVICES
 say ""контур $TAG откачен на $VERSION (снапшот $ID)""",
 				GetData = stage =>

@@ -13,8 +13,7 @@ say() { echo "$*"; }
 die() { echo "$*" >&2; exit 1; }
 resolve_contour() { PROJECT="$1"; CONTOUR="$2"; TAG="$1-$2"; DIR="$HOME/opt/contours/$TAG"; }
 require_contour() { [ -d "$DIR" ] || die "контура $TAG нет"; }
-# The contour's .env; its app version is its core version until a release is installed
-load_env() { set -a; . "$DIR/.env"; set +a; APP_VERSION="${APP_VERSION:-${CORE_VERSION:-}}"; }
+load_env() { set -a; . "$DIR/.env"; set +a; }
 asked() { echo "$*" >&2; [ ! -d "$DIR" ] || echo "$*" >> "$DIR/calls.log"; }
 
 # docker compose of the contour: [--profile P]... <command> [options] [services]; no services named: all of its profiles
