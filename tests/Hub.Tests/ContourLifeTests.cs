@@ -86,6 +86,8 @@ namespace Hub.Tests
 
             var operation = (JObject)(await _hub.Run("ServerOperations.QueryFilterSingle", new { Filter = new { Name = "ServerId", Type = "long", Compare = "Equal", Value = server } })).Ok()["Model"];
             Assert.Equal("Server.Deploy.Sync", (string)operation["Type"]);
+            Assert.Equal("failed", (string)operation["Status"]);
+            Assert.NotNull((DateTime?)operation["FinishedAt"]);
             Assert.Contains("https://git.example/deploy.git main", File.ReadAllText(Agents.Local(_server, (string)operation["LogFile"])));
             (await _hub.RunToEnd("Hub.Servers.Deploy.Sync", new { ServerId = server + 1000 })).IsError("ServerNotFound");
         }

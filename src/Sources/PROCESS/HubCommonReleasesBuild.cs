@@ -46,6 +46,7 @@ namespace ELTATIX.Sources.PROCESS
                 """,
                 GetData = stage => { stage.CommandHandlerType = "Server.Agent"; stage.CommandHandlerName = "builder_main"; return new { BaseArgs = Context.BaseArgs, AppName = Context.LogName, Task = "BuildImages", MaxTime = "00:05:00" }; },
                 GetNextStage = () => RegistryPush,
+                GetNextErrorStage = () => OperationFail,
             };
         }
 
@@ -65,6 +66,7 @@ namespace ELTATIX.Sources.PROCESS
                 """,
                 GetData = stage => { stage.CommandHandlerType = "Server.Agent"; stage.CommandHandlerName = "builder_main"; return new { BaseArgs = Context.BaseArgs, Env = new[] { "REGISTRY_USER", "REGISTRY_PASSWORD" }, AppName = Context.LogName, Task = "RegistryPush", MaxTime = "00:05:00" }; },
                 GetNextStage = () => ReleaseBuilt,
+                GetNextErrorStage = () => OperationFail,
             };
         }
 
@@ -92,6 +94,15 @@ namespace ELTATIX.Sources.PROCESS
             {
                 GetData = stage => CRUDPatch.Of<ServerOperationEntity>(Context.OperationId).Set(x => x.Status, "succeeded").Set(x => x.Summary, $"{Context.Project.Name}-app {Context.Version} — образы и пакет в реестрах").Set(x => x.FinishedAt, DateTime.UtcNow),
                 GetNextStage = result => { if (Context.Tasks?.Length > 0) { Context.TaskQueue = new JArray(Context.Tasks.Select(t => JObject.FromObject(new { t.Id, t.Status }))); return TaskReleaseNext; } return Success; },
+            };
+        }
+
+        public CRUDUpdate<ServerOperationEntity> OperationFail()
+        {
+            return new CRUDUpdate<ServerOperationEntity>("Закрываем журнал неуспехом")
+            {
+                GetData = stage => CRUDPatch.Of<ServerOperationEntity>(Context.OperationId).Set(x => x.Status, "failed").Set(x => x.FinishedAt, DateTime.UtcNow),
+                GetNextStage = result => Failed,
             };
         }
         #region Серия выпуска (DevBuilding): задачи, статусы и зависимые

@@ -191,7 +191,8 @@ public class HubCommonContoursRemove : BaseTypedProcess<HubCommonContoursRemoveI
 					Timeout		= "00:05:00"
 				};
 			},
-			GetNextStage = () => NginxUnregister
+			GetNextStage = () => NginxUnregister,
+			GetNextErrorStage = () => OperationFail
 		};
 	}
 	//endregion action	Останавливаем контейнеры
@@ -215,7 +216,8 @@ public class HubCommonContoursRemove : BaseTypedProcess<HubCommonContoursRemoveI
 					Term		= "NginxUnregister"
 				};
 			},
-			GetNextStage = () => WipeData
+			GetNextStage = () => WipeData,
+			GetNextErrorStage = () => OperationFail
 		};
 	}
 	//endregion action	Убираем из входного nginx
@@ -241,7 +243,8 @@ public class HubCommonContoursRemove : BaseTypedProcess<HubCommonContoursRemoveI
 					Timeout		= "00:03:00"
 				};
 			},
-			GetNextStage = () => ContourDelete
+			GetNextStage = () => ContourDelete,
+			GetNextErrorStage = () => OperationFail
 		};
 	}
 	//endregion action	Стираем данные
@@ -275,4 +278,18 @@ public class HubCommonContoursRemove : BaseTypedProcess<HubCommonContoursRemoveI
 		};
 	}
 	//endregion action	CRUD update Закрываем журнал успехом
+
+
+	//region action	CRUD update Закрываем журнал неуспехом
+	public ELTATIX.Common.Definitions.Stages.Definitions.CRUDUpdate<ServerOperationEntity> OperationFail()
+	{
+		return new CRUDUpdate<ServerOperationEntity>("Закрываем журнал неуспехом")
+		{
+			GetData = stage =>	CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+								.Set(x =>x.Status, "failed")
+								.Set(x => x.FinishedAt, (DateTime?)DateTime.UtcNow),
+			GetNextStage = result => Failed
+		};
+	}
+	//endregion action	CRUD update Закрываем журнал неуспехом
 }

@@ -264,6 +264,12 @@ echo ""DEPLOY_COMMIT=$(git log -1 --format=""%h %s"")""
             return () => OperationSucceed();
         };
 
+        result.GetNextErrorStage =
+        () =>
+        {
+            return () => OperationFail();
+        };
+
         return result;
     }
 
@@ -286,6 +292,29 @@ echo ""DEPLOY_COMMIT=$(git log -1 --format=""%h %s"")""
         (CRUDModelResult<ServerOperationEntity> result) =>
         {
             return () => Success();
+        };
+
+        return result;
+    }
+
+    //Закрываем журнал неуспехом
+
+    public UPDATE OperationFail()
+    {
+        UPDATE result = new UPDATE("Закрываем журнал неуспехом");
+
+        result.GetData =
+        (stage) =>
+        {
+            return CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+                .Set(x => x.Status, "failed")
+                .Set(x => x.FinishedAt, DateTime.UtcNow);
+        };
+
+        result.GetNextStage =
+        (CRUDModelResult<ServerOperationEntity> result) =>
+        {
+            return () => Failed();
         };
 
         return result;

@@ -162,7 +162,8 @@ namespace ELTATIX.Sources.PROCESS
                 Context.AdapterVersions[Context.CurrentAdapter] = result.Build.Version;
 
                 return AdapterBuildNext;
-            }
+            },
+            GetNextErrorStage = () => OperationFail
         };
 
         public TransformDefinition AdaptersApply() => new TransformDefinition("Версии ядра из собранных адаптеров")

@@ -139,7 +139,8 @@ echo ""DIFF_B64=$(base64 -w0 ""$ROOT/diff.raw"")""",
                             Files = new Newtonsoft.Json.Linq.JArray(diffFiles.OfType<Newtonsoft.Json.Linq.JObject>().Where(f => (string)f["Layer"] == l.Name))
                         })));
                     return GenerateCsproj;
-                }
+                },
+                GetNextErrorStage = () => OperationFail
             };
         }
 
@@ -192,7 +193,8 @@ echo ""bundle.csproj: $PROJECT-app $VERSION (SDK $SDKVER)""",
                         Command = "GenerateCsproj"
                     };
                 },
-                GetNextStage = () => BuildBundle
+                GetNextStage = () => BuildBundle,
+                GetNextErrorStage = () => OperationFail
 
             };
         }
@@ -229,7 +231,8 @@ echo ""бандл собран: $(ls ""$ROOT""/out/*.dll | wc -l) DLL после
                         Timeout = "00:10:00"
                     };
                 },
-                GetNextStage = () => CollectLayers
+                GetNextStage = () => CollectLayers,
+                GetNextErrorStage = () => OperationFail
 
             };
         }
@@ -273,7 +276,8 @@ echo ""каталог артефактов собран""",
                         Command = "CollectLayers"
                     };
                 },
-                GetNextStage = () => WriteManifest
+                GetNextStage = () => WriteManifest,
+                GetNextErrorStage = () => OperationFail
 
             };
         }
@@ -326,7 +330,8 @@ echo ""manifest.json: $PROJECT $VERSION ($BRANCH), ядро eltatix $COREWFM / p
                         Command = "WriteManifest"
                     };
                 },
-                GetNextStage = () => PackPush
+                GetNextStage = () => PackPush,
+                GetNextErrorStage = () => OperationFail
 
             };
         }
@@ -359,7 +364,8 @@ echo ""nupkg опубликован""",
                         Timeout = "00:05:00"
                     };
                 },
-                GetNextStage = () => MigrationsPlan
+                GetNextStage = () => MigrationsPlan,
+                GetNextErrorStage = () => OperationFail
 
             };
         }
@@ -383,7 +389,8 @@ echo ""nupkg опубликован""",
                 {
                     Context.MigrationsPlan = (Newtonsoft.Json.Linq.JObject)Result;
                     return WriteMigrations;
-                }
+                },
+                GetNextErrorStage = () => OperationFail
             };
         }
 
@@ -413,8 +420,8 @@ echo ""план миграций записан: $(wc -c < ""$ROOT/out/migration
                         Timeout = "00:02:00"
                     };
                 },
-                GetNextStage = () => BuildImages
-
+                GetNextStage = () => BuildImages,
+                GetNextErrorStage = () => OperationFail
             };
         }
     }

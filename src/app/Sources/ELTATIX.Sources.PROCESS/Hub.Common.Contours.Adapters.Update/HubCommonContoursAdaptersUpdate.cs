@@ -275,6 +275,25 @@ namespace ELTATIX.Sources.PROCESS
                     Context.LogFile = (string)Result["LogFile"];
 
                     return OperationSucceed;
+                },
+                GetNextErrorStage = () =>
+                {
+                    return OperationFail;
+                }
+            };
+        }
+
+        // Журнал системных операций: «работает» -> «неуспех».
+        public CRUDUpdate<ServerOperationEntity> OperationFail()
+        {
+            return new CRUDUpdate<ServerOperationEntity>("Закрываем контур неуспехом")
+            {
+                GetData = stage => (CRUDUpdateRequest<ServerOperationEntity>)CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+                    .Set(x => x.Status, "failed")
+                    .Set(x => x.FinishedAt, DateTime.UtcNow),
+                GetNextStage = result =>
+                {
+                    return Failed;
                 }
             };
         }
