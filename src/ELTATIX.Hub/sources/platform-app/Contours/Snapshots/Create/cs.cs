@@ -238,8 +238,49 @@ echo ""SNAPSHOT_SIZE=$TOTAL""";
                 return SnapshotReady;
             };
 
+            stage.GetNextErrorStage = () =>
+            {
+                return SnapshotFail;
+            };
+
             return stage;
 
+        }
+
+        public CRUDUpdate<SnapshotEntity> SnapshotFail()
+        {
+            var stage = new CRUDUpdate<SnapshotEntity>("Снапшот не создан");
+            stage.GetData = (stage) =>
+            {
+                return CRUDPatch.Of<SnapshotEntity>(Context.SnapshotId)
+                    .Set(x => x.Status, "failed")
+                    .Set(x => x.OperationId, Context.OperationId);
+            };
+
+            stage.GetNextStage = (result) =>
+            {
+                return OperationFail;
+            };
+
+            return stage;
+        }
+
+        public CRUDUpdate<ServerOperationEntity> OperationFail()
+        {
+            var stage = new CRUDUpdate<ServerOperationEntity>("Закрываем шаг ошибкой");
+            stage.GetData = (stage) =>
+            {
+                return CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+                    .Set(x => x.Status, "failed")
+                    .Set(x => x.FinishedAt, System.DateTime.UtcNow);
+            };
+
+            stage.GetNextStage = (result) =>
+            {
+                return Failed;
+            };
+
+            return stage;
         }
 
         public CRUDUpdate<SnapshotEntity> SnapshotReady()
