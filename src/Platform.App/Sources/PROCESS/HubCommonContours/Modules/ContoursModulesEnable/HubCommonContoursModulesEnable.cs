@@ -165,6 +165,7 @@ public class HubCommonContoursModulesEnable : BaseTypedProcess<HubCommonContours
             + "case \",${EXTRA_PROFILES:-},\" in\n"
             + "    *\",$MODULE,\"*) say \"профиль $MODULE уже в .env\" ;;\n"
             + "    *)\n"
+            + "        ( umask 077; : > \"$DIR/.env.new\" )\n"
             + "        grep -v '^EXTRA_PROFILES=' \"$DIR/.env\" > \"$DIR/.env.new\" || true\n"
             + "        echo \"EXTRA_PROFILES=${EXTRA_PROFILES:+$EXTRA_PROFILES,}$MODULE\" >> \"$DIR/.env.new\"\n"
             + "        mv \"$DIR/.env.new\" \"$DIR/.env\"\n"

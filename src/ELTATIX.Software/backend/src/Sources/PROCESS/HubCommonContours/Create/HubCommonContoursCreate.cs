@@ -275,6 +275,7 @@ DOMAIN=""$3""; MODE=""$4""; REF=""$5""; CERTS_FROM=""$6""; ENV_FROM=""$7""; shif
 # каталог — конвенцией, как у наливки клона
 from_dir() { ( resolve_contour ""$PROJECT"" ""${1#""$PROJECT""-}""; echo ""$DIR"" ) }
 set_env() {
+    ( umask 077; : > ""$DIR/.env.new"" )
     grep -v ""^$1="" ""$DIR/.env"" > ""$DIR/.env.new"" || true
     echo ""$1=$2"" >> ""$DIR/.env.new""
     mv ""$DIR/.env.new"" ""$DIR/.env""
@@ -401,6 +402,7 @@ case "",${EXTRA_PROFILES:-},"" in
     *"",$MODULE,""*) ;;
     *)
         EXTRA_PROFILES=""${EXTRA_PROFILES:+$EXTRA_PROFILES,}$MODULE""
+        ( umask 077; : > ""$DIR/.env.new"" )
         grep -v '^EXTRA_PROFILES=' ""$DIR/.env"" > ""$DIR/.env.new"" || true
         echo ""EXTRA_PROFILES=$EXTRA_PROFILES"" >> ""$DIR/.env.new""
         mv ""$DIR/.env.new"" ""$DIR/.env""
