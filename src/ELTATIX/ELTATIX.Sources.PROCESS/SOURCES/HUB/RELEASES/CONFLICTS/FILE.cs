@@ -203,14 +203,15 @@ namespace ELTATIX.Sources.PROCESS
             {
                 Script = @"set -euo pipefail
 NAME=""$1""; REPO=""$2""; BASE=""$3""; OURS=""$4""; THEIRS=""$5""; FILE=""$6""
-AUTH=$(printf %s ""$REPO"" | sed ""s|https://|https://oauth2:${GIT_TOKEN}@|"")
+export GIT_TOKEN
+AUTH=(-c credential.helper= -c 'credential.helper=!f() { echo username=oauth2; echo ""password=$GIT_TOKEN""; }; f')
 # Тот же кэш-клон, что у диффа задач и релизов
 CACHE=""/var/lib/builder/diffcache/$NAME.git""
 if [ ! -d ""$CACHE"" ]; then
     mkdir -p /var/lib/builder/diffcache
-    git clone --bare --quiet ""$AUTH"" ""$CACHE""
+    git ""${AUTH[@]}"" clone --bare --quiet ""$REPO"" ""$CACHE""
 fi
-git -C ""$CACHE"" fetch --quiet --prune ""$AUTH"" '+refs/heads/*:refs/heads/*'
+git ""${AUTH[@]}"" -C ""$CACHE"" fetch --quiet --prune ""$REPO"" '+refs/heads/*:refs/heads/*'
 for SIDE in BASE OURS THEIRS; do
     SHA=""${!SIDE}""
     # Коммита нет в кэше — аномалия (запись конфликта ссылается на него): падение, Manual
