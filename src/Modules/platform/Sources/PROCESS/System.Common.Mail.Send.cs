@@ -111,7 +111,7 @@ namespace ELTATIX.Sources.PROCESS
 					}
 
 					//строка с датой — тоже поддерживаем формат даты
-					if (DateTime.TryParse(token.ToString(), null, System.Globalization.DateTimeStyles.RoundtripKind, out var date))
+					if (token.Type == JTokenType.String && DateTime.TryParse(token.ToString(), null, System.Globalization.DateTimeStyles.RoundtripKind, out var date))
 					{
 						return date.ToString(format);
 					}
