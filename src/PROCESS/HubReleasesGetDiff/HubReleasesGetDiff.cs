@@ -130,6 +130,7 @@ public class HubReleasesGetDiff : BaseTypedProcess<HubReleasesGetDiffInitObject,
             "    mkdir -p /var/lib/builder/diffcache\n" +
             "    git clone --bare --quiet \"$AUTH\" \"$CACHE\"\n" +
             "fi\n" +
+            "git -C \"$CACHE\" remote set-url origin \"$REPO\"\n" +
             "git -C \"$CACHE\" fetch --quiet --prune \"$AUTH\" '+refs/heads/*:refs/heads/*'\n" +
             "# Границы — коммиты из состава релиза; коммита нет в кэше — аномалия: падение, Manual\n" +
             "git -C \"$CACHE\" cat-file -e \"$BASE^{commit}\"\n" +

@@ -232,6 +232,7 @@ while [ $# -ge 4 ]; do
         if [ ! -d "$CACHE" ]; then
             git clone --bare --quiet "$AUTH" "$CACHE"
         fi
+        git -C "$CACHE" remote set-url origin "$REPO"
         git -C "$CACHE" fetch --quiet --prune "$AUTH" '+refs/heads/*:refs/heads/*'
     ) 9>"$CACHE.lock"
     REF="$BASE"; KIND="base"

@@ -182,6 +182,7 @@ namespace ELTATIX.Sources.PROCESS
                 "    mkdir -p /var/lib/builder/diffcache\n" +
                 "    git clone --bare --quiet \"$AUTH\" \"$CACHE\"\n" +
                 "fi\n" +
+                "git -C \"$CACHE\" remote set-url origin \"$REPO\"\n" +
                 "git -C \"$CACHE\" fetch --quiet --prune \"$AUTH\" '+refs/heads/*:refs/heads/*'\n" +
                 "if [ \"$MODE\" = \"sha\" ]; then\n" +
                 "    # Границы снимка «Готово» — как есть\n" +
