@@ -114,9 +114,9 @@ namespace Hub.Tests
                 Assert.Contains("контура demo-web нет", log);
             }
 
-            // The service update goes to the agent's own command, and ends on its failed answer with the operation open
+            // The service update goes to the agent's own command, and ends on its failed answer with the operation closed failed
             (await _hub.Run("Hub.Servers.Projects.Contours.UpdateService", new { ContourId = id, Service = "auth", Version = "1.2.3" })).IsError("StageFailed");
-            Assert.Equal("running", (string)(await Operation(id, "Contour.UpdateService"))["Status"]);
+            Assert.Equal("failed", (string)(await Operation(id, "Contour.UpdateService"))["Status"]);
             // A snapshot's dump fails too: its operation is closed failed and the snapshot marked failed
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Snapshots.Create", new { ContourId = id, Databases = new[] { "auth" } })).IsError("ScriptFailed");
             Assert.Equal("failed", (string)(await Operation(id, "Snapshot.Create"))["Status"]);

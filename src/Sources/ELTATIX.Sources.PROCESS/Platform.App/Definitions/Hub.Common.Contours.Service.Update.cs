@@ -159,7 +159,17 @@ namespace ELTATIX.Sources.PROCESS
 					throw new InvalidOperationException($"Скрипт агента вернул неуспех — лог {Context.LogFile}: {Context.LogTail}");
 
 				return OperationSucceed;
-			}
+			},
+			GetNextErrorStage = () => OperationFail
+		};
+
+		public CRUDUpdate<ServerOperationEntity> OperationFail() => new CRUDUpdate<ServerOperationEntity>("Закрываем шаг неуспехом")
+		{
+			GetData = stage => CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+				.Set(x => x.Status, "failed")
+				.Set(x => x.LogFile, Context.LogFile)
+				.Set(x => x.FinishedAt, DateTime.UtcNow),
+			GetNextStage = result => Failed
 		};
 
 		public CRUDUpdate<ServerOperationEntity> OperationSucceed() => new CRUDUpdate<ServerOperationEntity>("Закрываем шаг успехом")
