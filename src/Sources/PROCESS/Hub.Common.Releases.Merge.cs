@@ -315,6 +315,7 @@ namespace ELTATIX.Sources.PROCESS
                     var gateFailed = new List<string>();
                     var upToDate = new List<string>();
                     var done = false;
+                    var resultConflict = false;
 
                     foreach (var line in ((string) Result["LogTail"] ?? "").Split('\n'))
                     {
@@ -346,7 +347,10 @@ namespace ELTATIX.Sources.PROCESS
                         if (parts[0] == "UPTODATE" && parts.Length >= 2)
                             upToDate.Add(parts[1].Trim());
                         if (parts[0] == "RESULT")
+                        {
                             done = true;
+                            resultConflict = parts.Length >= 2 && parts[1].Trim() == "conflict";
+                        }
                     }
 
                     Context.GateFailed = gateFailed.ToArray();
@@ -358,7 +362,7 @@ namespace ELTATIX.Sources.PROCESS
                             $"Ветка {InitObject.From} не содержит {Context.Base} в слоях: {string.Join(", ", Context.GateFailed)} — сначала подлив {Context.Base} -> {InitObject.From}");
                         return Failed;
                     }
-                    if (Context.Conflicts.Count > 0)
+                    if (Context.Conflicts.Count > 0 || resultConflict)
                     {
                         var conflicts = Context.Conflicts.OfType<JObject>()
                             .GroupBy(c => (string) c["Layer"])
