@@ -178,10 +178,10 @@ namespace ELTATIX.Sources.PROCESS
                         var changeType = status.StartsWith("A") ? "added" : status.StartsWith("D") ? "deleted" : status.StartsWith("R") ? "renamed" : "modified";
 
                         var segments = path.Split('/');
-                        var isGit = segments.Length >= 3 && (segments[0] == "ELTATIX" || segments[0] == "CRUD" || segments[0] == "FPH" || segments[0] == "BPH");
+                        var isGit = segments.Length >= 3 && (segments[1] == "ELTATIX" || segments[1] == "CRUD" || segments[1] == "FPH" || segments[1] == "BPH");
                         var file = segments[segments.Length - 1];
                         var dot = file.LastIndexOf('.');
-                        diffFiles.Add(JObject.FromObject(new { Layer = layer, path, changeType, artifactType = isGit ? segments[0] : "", artifactKey = isGit && dot > 0 ? file.Substring(0, dot) : "" }));
+                        diffFiles.Add(JObject.FromObject(new { Layer = layer, path, changeType, artifactType = isGit ? segments[1] : "", artifactKey = isGit && dot > 0 ? file.Substring(0, dot) : "" }));
                     }
                 }
             }

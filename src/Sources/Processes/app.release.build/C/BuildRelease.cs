@@ -115,7 +115,7 @@ echo ""DIFF_B64=$(base64 -w0 ""$ROOT/diff.raw"")""",
                                     : status.StartsWith("R") ? "renamed"
                                     : "modified";
                                 var parts = path.Split('/');
-                                var isArtifact = parts.Length >= 3 && (parts[0] == "ELTATIX" || parts[0] == "CRUD" || parts[0] == "FPH" || parts[0] == "BPH");
+                                var isArtifact = parts.Length >= 3 && (parts[1] == "ELTATIX" || parts[1] == "CRUD" || parts[1] == "FPH" || parts[1] == "BPH");
                                 var fileName = parts[parts.Length - 1];
                                 var dot = fileName.LastIndexOf('.');
                                 diffFiles.Add(Newtonsoft.Json.Linq.JObject.FromObject(new
@@ -123,7 +123,7 @@ echo ""DIFF_B64=$(base64 -w0 ""$ROOT/diff.raw"")""",
                                     Layer = layer,
                                     Path = path,
                                     Change = change,
-                                    Kind = isArtifact ? parts[0] : "",
+                                    Kind = isArtifact ? parts[1] : "",
                                     Artifact = isArtifact && dot > 0 ? fileName.Substring(0, dot) : ""
                                 }));
                             }
