@@ -68,6 +68,8 @@ namespace ELTATIX.Sources.PROCESS
 			stage.GetNextStageAsync = async () =>
 			{
 				var ok = await PortainerHelper.RestartContainer(InitObject.ContainerName, "https://portainer.example", "<PORTAINER_API_TOKEN>", 10, true);
+				if (!ok)
+					return Failed;
 				return Success;
 			};
 			return stage;
