@@ -139,10 +139,7 @@ namespace ELTATIX.Sources.PROCESS
 				CRUDQueryRequest request = new CRUDQueryRequest();
 				(request).Filter = QB.Filter("And",
 				QB.Condition("long[]", "Id", "In", Context.LayerIds),
-				QB.Condition("string[]", "Name", "In", InitObject.Layers),
-				//Слои без репозитория — у них нечего удалять
-				QB.Condition("string", "Repo", "IsNotNull", null),
-				QB.Condition("string", "Repo", "NotEqual", ""));
+				QB.Condition("string[]", "Name", "In", InitObject.Layers));
 				return request;
 			};
 			stage.GetNextStage = (result) =>
@@ -225,7 +222,8 @@ cat ""$TMP/summary"""
 			{
 				stage.CommandHandlerType = "Server.Agent";
 				stage.CommandHandlerName = "builder_main";
-				IEnumerable<string> pairs = Context.Layers.SelectMany(l => (IEnumerable<string>)["layer", l.Name, l.Repo])
+				//Слои без репозитория — у них нечего удалять
+				IEnumerable<string> pairs = Context.Layers.Where(l => !string.IsNullOrEmpty(l.Repo)).SelectMany(l => (IEnumerable<string>)["layer", l.Name, l.Repo])
 					.Concat(Context.Repositories.SelectMany(r => (IEnumerable<string>)["code", r.Name, r.Repo]));
 				return new
 				{
