@@ -369,7 +369,7 @@ namespace ELTATIX.Sources.PROCESS
             var images = new[] { "eltatix", "processhandler-front", "processhandler-back", "configurator" }.Select(s => Context.Project.Name + "-" + s + ":" + Context.Version);
             return CRUD.Core.Contract.CRUDPatch.Of<CRUD.Models.Release.ReleaseEntity>(Context.ReleaseId)
                 .Set(x => x.Status, "built")
-                .Set(x => x.BuiltAt, (DateTime?)DateTime.UtcNow)
+                .Set(x => x.BuiltAt, DateTime.UtcNow)
                 .Set(x => x.Layers, layerArray)
                 .Set(x => x.Images, new JArray(images))
                 .Set(x => x.Core, Context.Core)

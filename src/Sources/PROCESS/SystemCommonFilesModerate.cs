@@ -105,7 +105,7 @@ namespace ELTATIX.Sources.PROCESS
             stage.GetData = stage =>
             {
                 stage.NullHandling = true;
-                return (CRUDUpdateRequest<FileBindingEntity>)CRUDPatch.Of<FileBindingEntity>(Context.Binding.Id)
+                return CRUDPatch.Of<FileBindingEntity>(Context.Binding.Id)
                     .Set(x => x.Moderation, Context.Moderation)
                     .Set(x => x.ModerationReason, InitObject.Reason);
             };

@@ -273,7 +273,7 @@ public class HubCommonContoursRemove : BaseTypedProcess<HubCommonContoursRemoveI
 			GetData = stage =>	CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
 								.Set(x =>x.Status, "succeeded")
 								.Set(x => x.Summary, $"{Context.Project.Name}/{Context.Contour.Name} — контур удалён")
-								.Set(x => x.FinishedAt, (DateTime?)DateTime.UtcNow),
+								.Set(x => x.FinishedAt, DateTime.UtcNow),
 			GetNextStage = result => Success
 		};
 	}
@@ -287,7 +287,7 @@ public class HubCommonContoursRemove : BaseTypedProcess<HubCommonContoursRemoveI
 		{
 			GetData = stage =>	CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
 								.Set(x =>x.Status, "failed")
-								.Set(x => x.FinishedAt, (DateTime?)DateTime.UtcNow),
+								.Set(x => x.FinishedAt, DateTime.UtcNow),
 			GetNextStage = result => Failed
 		};
 	}

@@ -112,7 +112,7 @@ namespace ELTATIX.Sources.PROCESS
         public CRUDUpdate<ProjectEntity> ProjectUpdate()
         {
             var definition = new CRUDUpdate<ProjectEntity>("Флаг защиты в реестре");
-            definition.GetData = (stage) => (CRUDUpdateRequest<ProjectEntity>)CRUDPatch.Of<ProjectEntity>(this.InitObject.ProjectId)
+            definition.GetData = (stage) => CRUDPatch.Of<ProjectEntity>(this.InitObject.ProjectId)
                 .Set(x => x.ProtectBranches, this.InitObject.Enabled);
             definition.GetNextStage = (result) => () => ContoursGet();
             return definition;

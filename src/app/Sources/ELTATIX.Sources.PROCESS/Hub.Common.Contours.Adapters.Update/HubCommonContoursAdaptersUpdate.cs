@@ -288,7 +288,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new CRUDUpdate<ServerOperationEntity>("Закрываем контур неуспехом")
             {
-                GetData = stage => (CRUDUpdateRequest<ServerOperationEntity>)CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+                GetData = stage => CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
                     .Set(x => x.Status, "failed")
                     .Set(x => x.FinishedAt, DateTime.UtcNow),
                 GetNextStage = result =>
@@ -303,9 +303,9 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new CRUDUpdate<ServerOperationEntity>("Закрываем контур успехом")
             {
-                GetData = stage => (CRUDUpdateRequest<ServerOperationEntity>)CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
+                GetData = stage => CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
                     .Set(x => x.Status, "succeeded")
-                    .Set(x => x.LogFile, (string)Context.LogFile)
+                    .Set(x => x.LogFile, Context.LogFile)
                     .Set(x => x.FinishedAt, DateTime.UtcNow),
                 GetNextStage = result =>
                 {
@@ -319,7 +319,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new CRUDUpdate<ReleaseInstallEntity>("Установка релиза завершена")
             {
-                GetData = stage => (CRUDUpdateRequest<ReleaseInstallEntity>)CRUDPatch.Of<ReleaseInstallEntity>(Context.InstallId)
+                GetData = stage => CRUDPatch.Of<ReleaseInstallEntity>(Context.InstallId)
                     .Set(x => x.Status, "installed")
                     .Set(x => x.FinishedAt, DateTime.UtcNow),
                 GetNextStage = result =>

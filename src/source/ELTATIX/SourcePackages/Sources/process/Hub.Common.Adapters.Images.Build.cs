@@ -429,7 +429,7 @@ namespace ELTATIX.Sources.PROCESS
 
             stage.GetData = stage =>
             {
-                return (CRUDUpdateRequest<AdapterImageBuildEntity>)CRUDPatch.Of<AdapterImageBuildEntity>(Context.Build.Id)
+                return CRUDPatch.Of<AdapterImageBuildEntity>(Context.Build.Id)
                     .Set(x => x.Status, "built")
                     .Set(x => x.Version, Context.Version)
                     .Set(x => x.Refs, Context.Refs)
@@ -494,7 +494,7 @@ namespace ELTATIX.Sources.PROCESS
 
             stage.GetData = stage =>
             {
-                return (CRUDUpdateRequest<AdapterImageBuildEntity>)CRUDPatch.Of<AdapterImageBuildEntity>(Context.Build.Id)
+                return CRUDPatch.Of<AdapterImageBuildEntity>(Context.Build.Id)
                     .Set(x => x.Status, "failed")
                     .Set(x => x.Version, Context.Version)
                     .Set(x => x.Refs, Context.Refs)

@@ -124,7 +124,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new Definitions.Stages.Definitions.CRUDUpdate<FileBindingEntity>("Привязываем файл")
             {
-                GetData = (stage) => (CRUDUpdateRequest<FileBindingEntity>)CRUDPatch.Of<FileBindingEntity>(Context.Binding.Id)
+                GetData = (stage) => CRUDPatch.Of<FileBindingEntity>(Context.Binding.Id)
                     .Set(x => x.Status, "attached")
                     .Set(x => x.Ref, InitObject.Ref)
                     .Set(x => x.Kind, (string)Context.Info["Kind"])
