@@ -436,7 +436,7 @@ for DB in ""$@""; do
         -U ""$POSTGRES_USER"" -d ""$DB"" < ""$SRC_DEST/$DB.dump""
     say ""база $DB налита из снапшота $ID""
 done
-# Файлы модуля files (FILES-DESIGN Ф-28): архив тома в снапшоте — описания (FileBinding)
+# Файлы модуля files: архив тома в снапшоте — описания (FileBinding)
 # пришли с базой, без байтов ссылки были бы битыми. У клона без модуля том просто лежит
 if [ -f ""$SRC_DEST/files.tar.gz"" ]; then
     mkdir -p ""$DIR/data/files""

@@ -236,7 +236,7 @@ for DB in ""$@""; do
         -U ""$POSTGRES_USER"" -d ""$DB"" < ""$DEST/$DB.dump""
     say ""база $DB восстановлена из снапшота $ID""
 done
-# Файлы модуля files (FILES-DESIGN Ф-28): описания (FileBinding) вернулись с базой —
+# Файлы модуля files: описания (FileBinding) вернулись с базой —
 # байты из архива снапшота, иначе ссылки битые
 if [ -f ""$DEST/files.tar.gz"" ]; then
     mkdir -p ""$DIR/data/files""

@@ -198,7 +198,7 @@ for DB in ""$@""; do
     DBS=""$DBS\""$DB\""""
     say ""база $DB: $SIZE байт""
 done
-# Том модуля files (FILES-DESIGN Ф-28): описания файлов (FileBinding) — в базе, байты — здесь;
+# Том модуля files: описания файлов (FileBinding) — в базе, байты — здесь;
 # без архива клон и восстановление получили бы битые ссылки. Пустой или нет тома — без архива
 FILES=false
 if [ -d ""$DIR/data/files"" ] && [ -n ""$(ls -A ""$DIR/data/files"" 2>/dev/null)"" ]; then

@@ -172,7 +172,7 @@ public class HubCommonContoursModulesEnable : BaseTypedProcess<HubCommonContours
             + "        say \"профиль $MODULE добавлен в .env\"\n"
             + "        ;;\n"
             + "esac\n"
-            + "# Том модуля files (FILES-DESIGN Ф-28): байты файлов — здесь, их архивируют снапшоты\n"
+            + "# Том модуля files: байты файлов — здесь, их архивируют снапшоты\n"
             + "[ \"$MODULE\" != \"files\" ] || mkdir -p \"$DIR/data/files\"\n"
             + "# Версия и подъём сервиса — тем же путём, что у кнопки сервиса (реестр, .env, --no-deps)\n"
             + "/deploy/scripts/update-service.sh \"$PROJECT\" \"$CONTOUR\" \"$MODULE\" \"$VERSION\"\n"

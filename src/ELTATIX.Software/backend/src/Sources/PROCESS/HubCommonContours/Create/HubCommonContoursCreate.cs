@@ -408,7 +408,7 @@ case "",${EXTRA_PROFILES:-},"" in
         mv ""$DIR/.env.new"" ""$DIR/.env""
         ;;
 esac
-# Том модуля files (FILES-DESIGN Ф-28): байты файлов — здесь, их архивируют снапшоты
+# Том модуля files: байты файлов — здесь, их архивируют снапшоты
 [ ""$MODULE"" != ""files"" ] || mkdir -p ""$DIR/data/files""
 PROFILES=""""
 [ ""${CONTOUR_MODE:-dev}"" = ""prod"" ] || PROFILES=""--profile dev""
