@@ -103,7 +103,7 @@ namespace ELTATIX.Sources.PROCESS
         {
             return new Definitions.Stages.Definitions.CommandDefinition("Описание файла в хранилище", "Files.Info")
             {
-                GetData = (stage) => new cm<string>(InitObject.FileId),
+                GetData = (stage) => new ValueCommand<string>(InitObject.FileId),
                 GetNextStage = () =>
                 {
                     Context.Info = Result.ToObject<JObject>();

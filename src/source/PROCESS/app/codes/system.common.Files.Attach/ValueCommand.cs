@@ -1,9 +1,9 @@
 namespace ELTATIX.Sources.PROCESS
 {
     /// <summary>Команда с одним значением: { "Value": ... }.</summary>
-    public class cm<T>
+    public class ValueCommand<T>
     {
-        public cm(T value)
+        public ValueCommand(T value)
         {
             Value = value;
         }
