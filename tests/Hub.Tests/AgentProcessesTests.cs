@@ -294,6 +294,8 @@ namespace Hub.Tests
             Assert.Equal("building", (string)after["Status"]);
             Assert.Equal(JTokenType.Null, after["Conflict"].Type);
             Assert.Equal("ScriptFailed", _ended[build].Error.Code);
+            // and its journal entry is closed failed
+            Assert.Equal("failed", (string)Record(await _hub.Run("ServerOperations.Get", new { Id = (long)after["OperationId"] }))["Status"]);
         }
 
         [Fact]
