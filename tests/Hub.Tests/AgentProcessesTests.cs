@@ -228,30 +228,31 @@ namespace Hub.Tests
         }
 
         [Fact]
-        public async Task ImageBuildClonesOnTheBuilderIsMarkedFailedWhereDockerIsMissingAndIsBuiltWithEachRefOnceWhereItRuns()
+        public async Task ImageBuildClonesOnTheBuilderIsMarkedFailedWhereDockerFailsAndIsBuiltWithEachRefOnceWhereItRuns()
         {
             var name = "img" + Guid.NewGuid().ToString("N")[..8];
             (await _hub.Run("AdapterRepositories.Add", new { Name = name + "-src", Repo = _repo, MainBranch = "dev" })).Ok();
             (await _hub.Run("AdapterImages.Add", new { Name = name, Project = "App/App.csproj", Kind = "docker", VersionLine = "1.0", Repositories = new[] { name + "-src" } })).Ok();
-
-            var end = await Finish(await _hub.Run("Hub.Adapters.Images.Build", new { Image = name, Branch = "task/3" }));
-
-            end.IsError("ImageBuildFailed");
-            var build = Record(await _hub.Run("AdapterImageBuilds.QueryFilterFirst", new { Filter = new { Name = "Image", Type = "string", Compare = "Equal", Value = name } }));
-            Assert.Equal("failed", (string)build["Status"]);
-            // The builder ran the posted script with the build's arguments: git cloned the asked branch for real, docker is missing
-            var log = await File.ReadAllTextAsync(Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, "builder_main", "var/lib/sal-agent/operations", (string)build["LogName"] + ".log"));
-            Assert.Contains($"REF={name}-src|task/3|{Git(_dir, "--git-dir", _repo, "rev-parse", "task/3")}", log);
-            Assert.Contains("docker: command not found", log);
-
-            // With a docker that succeeds, the build is published and each repository's ref is recorded once
+            // The builder's docker: one that fails (this machine may hold a docker client without an engine), then one that succeeds
             var bin = Directory.CreateDirectory(Path.Combine(_dir, "bin")).FullName;
-            File.WriteAllText(Path.Combine(bin, "docker"), "#!/bin/sh\nexit 0\n");
+            File.WriteAllText(Path.Combine(bin, "docker"), "#!/bin/sh\necho 'docker: no engine' >&2\nexit 1\n");
             File.SetUnixFileMode(Path.Combine(bin, "docker"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             var path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             try
             {
+                var end = await Finish(await _hub.Run("Hub.Adapters.Images.Build", new { Image = name, Branch = "task/3" }));
+
+                end.IsError("ImageBuildFailed");
+                var build = Record(await _hub.Run("AdapterImageBuilds.QueryFilterFirst", new { Filter = new { Name = "Image", Type = "string", Compare = "Equal", Value = name } }));
+                Assert.Equal("failed", (string)build["Status"]);
+                // The builder ran the posted script with the build's arguments: git cloned the asked branch for real, docker failed
+                var log = await File.ReadAllTextAsync(Path.Combine(((LocalAgents)_hub.Host.Engine.Agents).Root, "builder_main", "var/lib/sal-agent/operations", (string)build["LogName"] + ".log"));
+                Assert.Contains($"REF={name}-src|task/3|{Git(_dir, "--git-dir", _repo, "rev-parse", "task/3")}", log);
+                Assert.Contains("docker: no engine", log);
+
+                // With a docker that succeeds, the build is published and each repository's ref is recorded once
+                File.WriteAllText(Path.Combine(bin, "docker"), "#!/bin/sh\nexit 0\n");
                 var built = (await Finish(await _hub.Run("Hub.Adapters.Images.Build", new { Image = name, Branch = "task/3" }))).Ok()["Result"]["Build"];
                 Assert.Equal(("built", name + "-src"), ((string)built["Status"], (string)built["Refs"].Single()["Repository"]));
             }
