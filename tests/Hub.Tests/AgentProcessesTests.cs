@@ -306,7 +306,7 @@ namespace Hub.Tests
                 ("MODELS/ELTATIX/PROCESS/Demo.json", "{\n  \"Name\": \"Demo.Run\",\n  \"Steps\": 2\n}\n"),
                 ("MODELS/FPH/FRONT/DemoStart.json", "{\n  \"Method\": \"Demo.Start\",\n  \"ProcessName\": \"Demo.Run\"\n}\n"),
                 ("SOURCES/ELTATIX/PROCESS/Demo.cs", "class Demo { }\n"));
-            var (project, _, tasks) = await Project("task/models");
+            var (project, layer, tasks) = await Project("task/models");
 
             var listed = (await _hub.Run("Hub.Layers.Artifacts.Query", new { ProjectId = project, IssueId = tasks[0] })).Ok();
             var point = listed["Refs"].Single();
@@ -319,6 +319,9 @@ namespace Hub.Tests
             Assert.Equal("class Demo { }\n", (string)read["Code"]);
             // Outside the task the layer is read at dev, which has no such artifact
             (await _hub.Run("Hub.Layers.Artifacts.Get", new { ProjectId = project, Project = "ELTATIX", Category = "PROCESS", TypeName = "Demo" })).IsError("ArtifactNotFound");
+            // A layer named outside the project is not read
+            var (other, _, _) = await Project();
+            (await _hub.Run("Hub.Layers.Artifacts.Get", new { ProjectId = other, Layer = layer, Project = "ELTATIX", Category = "PROCESS", TypeName = "Demo" })).IsError("LayerNotFound");
         }
 
         [Fact]

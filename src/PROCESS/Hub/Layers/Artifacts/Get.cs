@@ -93,11 +93,6 @@ public class HubLayersArtifactsGet : BaseTypedProcess<HubLayersArtifactsGetInitO
                 return IssueGet;
             }
 
-            if (!string.IsNullOrEmpty(InitObject.Layer))
-            {
-                return LayersGet;
-            }
-
             return ProjectLayersGet;
         };
         return stage;
@@ -113,11 +108,6 @@ public class HubLayersArtifactsGet : BaseTypedProcess<HubLayersArtifactsGetInitO
         stage.GetNextStage = result =>
         {
             Context.Issue = result.Model;
-
-            if (!string.IsNullOrEmpty(InitObject.Layer))
-            {
-                return LayersGet;
-            }
 
             return ProjectLayersGet;
         };
@@ -139,11 +129,9 @@ public class HubLayersArtifactsGet : BaseTypedProcess<HubLayersArtifactsGetInitO
         var stage = new CRUDQuery<LayerEntity>("Получаем слои проекта");
         stage.GetData = stage =>
         {
-            object condition;
-            if (string.IsNullOrEmpty(InitObject.Layer))
-                condition = QB.Condition("long[]", nameof(LayerEntity.Id), "In", Context.LayerIds);
-            else
-                condition = QB.Condition("string", nameof(LayerEntity.Name), "Equal", InitObject.Layer);
+            object condition = QB.Condition("long[]", nameof(LayerEntity.Id), "In", Context.LayerIds);
+            if (!string.IsNullOrEmpty(InitObject.Layer))
+                condition = QB.Filter("And", condition, QB.Condition("string", nameof(LayerEntity.Name), "Equal", InitObject.Layer));
 
             return new CRUDQueryRequest
             {
@@ -168,7 +156,7 @@ public class HubLayersArtifactsGet : BaseTypedProcess<HubLayersArtifactsGetInitO
                 }
                 else
                 {
-                    Error = SALError.Create("LayerNotFound", $"Слоя {InitObject.Layer} нет в реестре или у него нет репозитория");
+                    Error = SALError.Create("LayerNotFound", $"Слоя {InitObject.Layer} нет в проекте {InitObject.ProjectId} или у него нет репозитория");
                 }
 
                 return Failed;
