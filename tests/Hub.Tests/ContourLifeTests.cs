@@ -261,6 +261,10 @@ namespace Hub.Tests
 
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = id, Name = "c1", Data = "none", AdminPubKey })).IsError("ContourAlreadyExists");
             (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = 987654, Name = "c2", Data = "none", AdminPubKey })).IsError("ContourNotFound");
+            // A clone of a contour not yet born fails at the source's snapshot and closes its journal entry failed
+            var unborn = (long)(await _hub.Run("Hub.Servers.Projects.Contours.Add", new { ServerId = (long)clone["ServerId"], ProjectId = _project, Name = "raw", Domain = "raw.demo.example", Mode = "dynamic", Branch = "main" })).Ok()["ContourId"];
+            (await _hub.RunToEnd("Hub.Servers.Projects.Contours.Clone", new { SourceContourId = unborn, Name = "c3", Data = "fresh", AdminPubKey })).IsError("ScriptFailed");
+            Assert.Equal("failed", (string)(await Operation(unborn, "Contour.Clone"))["Status"]);
         }
     }
 }

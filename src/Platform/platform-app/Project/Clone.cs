@@ -233,8 +233,8 @@ namespace ELTATIX.Sources.PROCESS
         }
 
         /// <summary>
-        /// Запись клона через «Контуры.Добавить»; занятый домен — операция
-        /// закрывается failed, причина в Summary.
+        /// Запись клона через «Контуры.Добавить»; ошибка (занятый домен и любая
+        /// другая) — операция закрывается failed, причина в Summary.
         /// </summary>
         public SubDefinition<HubCommonContoursAddInitObject, HubCommonContoursAddProcessResult> AddContour()
         {
@@ -260,11 +260,6 @@ namespace ELTATIX.Sources.PROCESS
 
                 GetNextErrorStage = () =>
                 {
-                    if (Error.Code != "ContourAlreadyExists")
-                    {
-                        return null;
-                    }
-
                     Context.FailMessage = Error.Message;
 
                     return OperationFail;
@@ -324,7 +319,13 @@ namespace ELTATIX.Sources.PROCESS
                     Context.AdminPasswordBlob = result.AdminPasswordBlob;
 
                     return InitObject.Data == "none" ? CertRoute : CopyData;
-                }
+                },
+                GetNextErrorStage = () =>
+                {
+                    Context.FailMessage = Error.Message;
+
+                    return OperationFail;
+                },
             };
 
             return stage;
@@ -393,7 +394,9 @@ namespace ELTATIX.Sources.PROCESS
                 {
                     if (Error.Code != "CertIssueFailed")
                     {
-                        return null;
+                        Context.FailMessage = Error.Message;
+
+                        return OperationFail;
                     }
 
                     Context.CertNote = $"свой сертификат не выпущен ({Error.Message}) — работает унаследованный от источника, перевыпуск кнопкой Certificate";
@@ -485,7 +488,13 @@ case "" $* "" in *"" auth ""*)
                     Context.LogTail = (string)Result["LogTail"];
 
                     return CertRoute;
-                }
+                },
+                GetNextErrorStage = () =>
+                {
+                    Context.FailMessage = Error.Message;
+
+                    return OperationFail;
+                },
             };
 
             return stage;
@@ -511,7 +520,13 @@ case "" $* "" in *"" auth ""*)
                         : (string[])["app", "auth"];
 
                     return Birth;
-                }
+                },
+                GetNextErrorStage = () =>
+                {
+                    Context.FailMessage = Error.Message;
+
+                    return OperationFail;
+                },
             };
 
             return stage;
@@ -550,6 +565,12 @@ case "" $* "" in *"" auth ""*)
 
                     return Birth;
                 },
+                GetNextErrorStage = () =>
+                {
+                    Context.FailMessage = Error.Message;
+
+                    return OperationFail;
+                },
             };
 
             return stage;
@@ -564,12 +585,7 @@ case "" $* "" in *"" auth ""*)
                     .Set(x => x.Summary, $"{Context.Project.Name}/{Context.Source.Name} -> {InitObject.Name}: {Context.FailMessage}")
                     .Set(x => x.FinishedAt, DateTime.UtcNow),
 
-                GetNextStage = result =>
-                {
-                    Error = SALError.Create("ContourAlreadyExists", Context.FailMessage);
-
-                    return Failed;
-                },
+                GetNextStage = result => Failed,
             };
 
             return stage;
