@@ -192,6 +192,10 @@ namespace Hub.Tests
             var row = conflicting["Rows"].Single(r => (string)r["Status"] == "conflict");
             Assert.Equal(tasks[2], (long)row["IssueId"]);
             Assert.Equal(new[] { "a.txt" }, row["Files"].Select(f => (string)f));
+            // A task that dev already holds, though dev has gone on since, is up to date
+            Push("dev", "task/3", ("e.txt", "more\n"));
+            var held = (await _hub.Run("Hub.Releases.MergeCheck", new { ProjectId = project, Tasks = new[] { tasks[1] } })).Ok();
+            Assert.Equal((true, "uptodate"), ((bool)held["Ok"], (string)held["Rows"].Single()["Status"]));
         }
 
         [Fact]

@@ -171,10 +171,10 @@ public ScriptDefinition CheckRun() => new ScriptDefinition("Сухой прог�
                         "        FILES=\"\"\n" +
                         "        if ! git -C \"$D\" rev-parse --verify --quiet \"origin/$BRANCH\" >/dev/null; then\n" +
                         "            STATUS=absent\n" +
-                        "        elif ! git -C \"$D\" merge-base --is-ancestor \"origin/$BASE\" \"origin/$BRANCH\"; then\n" +
-                        "            STATUS=gate\n" +
                         "        elif git -C \"$D\" merge-base --is-ancestor \"origin/$BRANCH\" HEAD; then\n" +
                         "            STATUS=uptodate\n" +
+                        "        elif ! git -C \"$D\" merge-base --is-ancestor \"origin/$BASE\" \"origin/$BRANCH\"; then\n" +
+                        "            STATUS=gate\n" +
                         "        elif git -C \"$D\" $GIT_ID merge --no-edit -m \"check $BRANCH\" \"origin/$BRANCH\" >/dev/null 2>&1; then\n" +
                         "            STATUS=merged\n" +
                         "        else\n" +

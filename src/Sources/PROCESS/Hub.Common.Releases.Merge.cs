@@ -231,16 +231,16 @@ namespace ELTATIX.Sources.PROCESS
                              fi
                              printf '%s\t%s\t%s\n' "$NAME" "$TO" "$TAG" >> "$TMP/targets"
                              D="$TMP/$NAME"
-                             if [ "$GATE" = "1" ] && ! git -C "$D" merge-base --is-ancestor "origin/$BASE" "origin/$FROM"; then
-                                 echo "$NAME: ветка $FROM не содержит $BASE — сначала подлив $BASE -> $FROM"
-                                 printf 'GATE\t%s\n' "$NAME" >> "$TMP/markers"
-                                 BAD=1
-                                 continue
-                             fi
                              if git -C "$D" merge-base --is-ancestor "origin/$FROM" HEAD; then
                                  echo "$NAME: $TO уже содержит $FROM"
                                  printf 'UPTODATE\t%s\n' "$NAME" >> "$TMP/markers"
                                  PUSH="$PUSH $NAME"
+                                 continue
+                             fi
+                             if [ "$GATE" = "1" ] && ! git -C "$D" merge-base --is-ancestor "origin/$BASE" "origin/$FROM"; then
+                                 echo "$NAME: ветка $FROM не содержит $BASE — сначала подлив $BASE -> $FROM"
+                                 printf 'GATE\t%s\n' "$NAME" >> "$TMP/markers"
+                                 BAD=1
                                  continue
                              fi
                              if ! git -C "$D" $GIT_ID merge --no-edit -m "Merge $FROM -> $TO" "origin/$FROM" >/dev/null 2>&1; then
