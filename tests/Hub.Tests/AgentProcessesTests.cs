@@ -367,6 +367,15 @@ namespace Hub.Tests
             Push("task/4", "rel/1.0", ("d.txt", "four\n"));
             var again = (await Finish(await _hub.Run("Hub.Releases.Merge", new { ProjectId = project, From = "task/4", To = "rel/1.0" }))).Ok()["Result"];
             Assert.Equal(merged["Marked"], again["Marked"]);
+            // A branch that the release already holds merges as it is, though the release has gone on since
+            var held = (await Finish(await _hub.Run("Hub.Releases.Merge", new { ProjectId = project, From = "task/3", To = "rel/1.0" }))).Ok()["Result"];
+            Assert.Equal(Git(_dir, "--git-dir", _repo, "rev-parse", "rel/1.0"), (string)held["Layers"].Single()["Commit"]);
+            // Each of sixteen layers answers its branch and its merge
+            for (var i = 0; i < 15; i++)
+                (await _hub.Run("ProjectLayers.Add", new { ProjectId = project, LayerId = Id(await _hub.Run("Layers.Add", new { Name = $"{layer}-{i}", Type = "unique", Kind = "all", Repo = _repo })) })).Ok();
+            Assert.Equal(16, (await Finish(await _hub.Run("Hub.Releases.Branches.Create", new { ProjectId = project, Name = "rel/2.0", From = "dev" }))).Ok()["Result"]["Layers"].Count());
+            Assert.Equal(16, (await Finish(await _hub.Run("Hub.Releases.Merge", new { ProjectId = project, From = "task/3", To = "rel/2.0" }))).Ok()["Result"]["Layers"].Count());
+            Assert.Equal(16, (await _hub.RunToEnd("ELTATIX.Start", new { Process = "Hub.Common.Releases.Branches.Delete", InitObject = new { ProjectId = project, Name = "rel/2.0", Layers = Enumerable.Range(0, 15).Select(i => $"{layer}-{i}").Append(layer) } })).Ok()["Result"]["Branches"].Count());
         }
 
         [Fact]

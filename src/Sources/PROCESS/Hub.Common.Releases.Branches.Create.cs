@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using CRUD.Models.Layer;
 using CRUD.Models.Project;
@@ -189,7 +190,7 @@ public class HubCommonReleasesBranchesCreate : BaseTypedProcess<HubCommonRelease
                      trap 'rm -rf "$TMP"' EXIT
                      # Повтор безопасен: существующую ветку не трогаем (довложение — Merge в неё).
                      # Слои — пары «имя репо» от BASE; после «--code» — тройки «имя репо основа» (код, #106)
-                     # Итоговые строки BRANCH — в конце: ответ агента несёт только хвост лога (15 строк), а push в GitLab
+                     # Итоговые строки BRANCH — в конце одной строкой (base64): ответ агента несёт только хвост лога (15 строк), а push в GitLab
                      # печатает по 4 строки «remote: …» — их прячем (выводим только при ошибке)
                      : > "$TMP/summary"
                      KIND=layer
@@ -208,7 +209,7 @@ public class HubCommonReleasesBranchesCreate : BaseTypedProcess<HubCommonRelease
                          echo "$KIND $NAME: ветка $BRANCH от $FROM ($(git -C "$TMP/$KIND-$NAME" rev-parse --short HEAD))"
                          printf 'BRANCH\t%s\t%s\tcreated\t%s\n' "$KIND" "$NAME" "$(git -C "$TMP/$KIND-$NAME" rev-parse HEAD)" >> "$TMP/summary"
                      done
-                     cat "$TMP/summary"
+                     echo "SUMMARY $(base64 -w0 "$TMP/summary")"
                      """
         };
         stage.GetData = ( CommandData stage ) => {
@@ -233,7 +234,8 @@ public class HubCommonReleasesBranchesCreate : BaseTypedProcess<HubCommonRelease
 
         stage.GetNextStage = () => {
             this.Context.Created = new JArray();
-            foreach( string line in ( (string)this.Result[ "LogTail" ] ).Split( '\n' ) )
+            foreach( string line in ( (string)this.Result[ "LogTail" ] ).Split( '\n' )
+                .SelectMany( l => l.StartsWith( "SUMMARY " ) ? Encoding.UTF8.GetString( Convert.FromBase64String( l.Substring( "SUMMARY ".Length ).Trim() ) ).Split( '\n' ) : new[] { l } ) )
             {
                 if( line.StartsWith( "BRANCH\t" ) )
                 {

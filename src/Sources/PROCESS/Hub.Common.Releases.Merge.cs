@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using CRUD.Core.Contract;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Layer;
@@ -186,7 +187,7 @@ namespace ELTATIX.Sources.PROCESS
         #region Script
         /// <summary>
         /// Слияние по слоям — один скрипт агента на все слои и репозитории кода подряд с маркерами.
-        /// Маркеры копятся и печатаются последними строками — агент отдаёт хвост в 15 строк.
+        /// Маркеры копятся и печатаются в конце одной строкой (base64) — агент отдаёт хвост в 15 строк.
         /// Все цели сливаются локально; пуш — только когда всё чисто (конфликт или гейт в одном слое
         /// не пушит ни одного).
         /// </summary>
@@ -206,7 +207,7 @@ namespace ELTATIX.Sources.PROCESS
                          : > "$TMP/markers"
                          # Сначала все слои сливаются локально, пушится только когда чисто везде:
                          # конфликт или гейт в одном слое — ничего не меняется ни в одном.
-                         # Маркеры копятся и печатаются последними строками: агент отдаёт хвост в 15 строк;
+                         # Маркеры копятся и печатаются в конце одной строкой (base64): агент отдаёт хвост в 15 строк;
                          # конфликт — штатный исход (exit 0), процесс читает маркеры
                          : > "$TMP/targets"
                          # Цели: слои и репозитории кода — семёрки «имя репозиторий откуда куда основа тег создать»
@@ -259,7 +260,7 @@ namespace ELTATIX.Sources.PROCESS
                              PUSH="$PUSH $NAME"
                          done
                          if [ "$BAD" = "1" ]; then
-                             cat "$TMP/markers"
+                             echo "MARKERS $(base64 -w0 "$TMP/markers")"
                              echo "RESULT	conflict"
                              exit 0
                          fi
@@ -274,7 +275,7 @@ namespace ELTATIX.Sources.PROCESS
                              fi
                              printf 'MERGED\t%s\t%s\n' "$NAME" "$(git -C "$D" rev-parse HEAD)" >> "$TMP/markers"
                          done
-                         cat "$TMP/markers"
+                         echo "MARKERS $(base64 -w0 "$TMP/markers")"
                          echo "RESULT	ok"
                          """
                 ,
@@ -317,7 +318,8 @@ namespace ELTATIX.Sources.PROCESS
                     var done = false;
                     var resultConflict = false;
 
-                    foreach (var line in ((string) Result["LogTail"] ?? "").Split('\n'))
+                    foreach (var line in ((string) Result["LogTail"] ?? "").Split('\n')
+                                 .SelectMany(l => l.StartsWith("MARKERS ") ? Encoding.UTF8.GetString(Convert.FromBase64String(l.Substring("MARKERS ".Length).Trim())).Split('\n') : new[] {l}))
                     {
                         var parts = line.TrimEnd('\r').Split('\t');
 

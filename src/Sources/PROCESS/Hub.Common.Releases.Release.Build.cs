@@ -140,7 +140,7 @@ namespace ELTATIX.Sources.PROCESS
             const string changesMarker = "CHANGES_B64=";
             const string diffMarker = "DIFF_B64=";
             var diffFiles = new JArray();
-            foreach (var line in ((string)Result["LogTail"]).Split('\n'))
+            foreach (var line in ((string)Result["LogTail"]).Split('\n').SelectMany(l => l.StartsWith("COMMITS ") ? l.Split(' ') : new[] { l }))
             {
                 if (line.StartsWith("COMMIT:"))
                 {

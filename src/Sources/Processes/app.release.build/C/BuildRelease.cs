@@ -52,8 +52,8 @@ while [ $# -ge 3 ]; do
     echo ""    файлов: $(find ""$ROOT/src/$NAME"" -name '*.cs' 2>/dev/null | wc -l), коммит $(echo ""$HEAD_SHA"" | cut -c1-8), новых коммитов: $CNT""
     SUMMARY=""$SUMMARY COMMIT:$NAME:$HEAD_SHA:$CNT""
 done
-# Маркеры — последними строками: LogTail отдаёт хвост
-for C in $SUMMARY; do echo ""$C""; done
+# Маркеры — последними строками, коммиты слоёв одной: LogTail отдаёт хвост
+echo ""COMMITS$SUMMARY""
 echo ""CHANGES_B64=$(base64 -w0 ""$ROOT/changes.raw"")""
 echo ""DIFF_B64=$(base64 -w0 ""$ROOT/diff.raw"")""",
                 GetData = (stage) =>
@@ -78,7 +78,7 @@ echo ""DIFF_B64=$(base64 -w0 ""$ROOT/diff.raw"")""",
                     const string marker = "CHANGES_B64=";
                     const string diffMarker = "DIFF_B64=";
                     var diffFiles = new Newtonsoft.Json.Linq.JArray();
-                    foreach (var line in ((string)Result["LogTail"]).Split('\n'))
+                    foreach (var line in ((string)Result["LogTail"]).Split('\n').SelectMany(l => l.StartsWith("COMMITS ") ? l.Split(' ') : new[] { l }))
                     {
                         if (line.StartsWith("COMMIT:"))
                         {

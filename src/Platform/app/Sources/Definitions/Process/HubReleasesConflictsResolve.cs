@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using CRUD.Core.Contract;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Layer;
@@ -247,7 +248,7 @@ namespace ELTATIX.Sources.PROCESS
                     ": > \"$TMP/targets\"\n" +
                     "BAD=0; PUSH=\"\"\n" +
                     "# Все цели сливаются локально, пушится только когда решено везде — иначе ничего не меняется.\n" +
-                    "# Маркеры печатаются последними строками: агент отдаёт хвост в 15 строк\n" +
+                    "# Маркеры печатаются в конце одной строкой (base64): агент отдаёт хвост в 15 строк\n" +
                     "while [ $# -ge 6 ]; do\n" +
                     "    NAME=\"$1\"; REPO=\"$2\"; TO=\"$3\"; OURS=\"$4\"; THEIRS=\"$5\"; COUNT=\"$6\"; shift 6\n" +
                     "    AUTH=$(printf %s \"$REPO\" | sed \"s|https://|https://oauth2:${GIT_TOKEN}@|\")\n" +
@@ -293,7 +294,7 @@ namespace ELTATIX.Sources.PROCESS
                     "    PUSH=\"$PUSH $NAME\"\n" +
                     "done\n" +
                     "if [ \"$BAD\" = \"1\" ]; then\n" +
-                    "    cat \"$TMP/markers\"\n" +
+                    "    echo \"MARKERS $(base64 -w0 \"$TMP/markers\")\"\n" +
                     "    echo \"RESULT\tbad\"\n" +
                     "    exit 0\n" +
                     "fi\n" +
@@ -302,7 +303,7 @@ namespace ELTATIX.Sources.PROCESS
                     "    git -C \"$TMP/$NAME\" push --quiet origin \"HEAD:refs/heads/$TO\"\n" +
                     "    printf 'PUSHED\\t%s\\t%s\\n' \"$NAME\" \"$(git -C \"$TMP/$NAME\" rev-parse HEAD)\" >> \"$TMP/markers\"\n" +
                     "done\n" +
-                    "cat \"$TMP/markers\"\n" +
+                    "echo \"MARKERS $(base64 -w0 \"$TMP/markers\")\"\n" +
                     "echo \"RESULT\tok\"",
                 GetData = stage =>
                 {
@@ -330,7 +331,8 @@ namespace ELTATIX.Sources.PROCESS
                     var pushed = new List<string>();
                     var ok = false;
 
-                    foreach (var line in ((string)Result["LogTail"]).Split('\n'))
+                    foreach (var line in ((string)Result["LogTail"]).Split('\n')
+                        .SelectMany(l => l.StartsWith("MARKERS ") ? Encoding.UTF8.GetString(Convert.FromBase64String(l.Substring("MARKERS ".Length).Trim())).Split('\n') : new[] { l }))
                     {
                         var parts = line.TrimEnd('\r').Split('\t');
 

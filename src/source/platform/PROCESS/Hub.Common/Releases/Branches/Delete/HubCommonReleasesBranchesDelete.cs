@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using CRUD.Core.Contract;
 using CRUD.Models.AdapterRepository;
 using CRUD.Models.Layer;
@@ -200,7 +201,7 @@ BRANCH=""$1""; shift 1
 TMP=$(mktemp -d)
 trap 'rm -rf ""$TMP""' EXIT
 # Повтор безопасен: ветки нет — отмечаем missing и идём дальше. Тройки «вид имя репо».
-# Итоговые строки BRANCH — в конце (ответ агента — хвост лога в 15 строк), шум push GitLab — только при ошибке
+# Итоговые строки BRANCH — в конце одной строкой, base64 (ответ агента — хвост лога в 15 строк), шум push GitLab — только при ошибке
 : > ""$TMP/summary""
 # push по URL работает только изнутри репозитория — пустой временный
 git init --quiet ""$TMP/repo""
@@ -216,7 +217,7 @@ while [ $# -ge 3 ]; do
     echo ""$KIND $NAME: ветка $BRANCH удалена""
     printf 'BRANCH\t%s\t%s\tdeleted\n' ""$KIND"" ""$NAME"" >> ""$TMP/summary""
 done
-cat ""$TMP/summary"""
+echo ""SUMMARY $(base64 -w0 ""$TMP/summary"")"""
 			};
 			stage.GetData = (stage) =>
 			{
@@ -238,7 +239,8 @@ cat ""$TMP/summary"""
 			{
 				Context.Deleted = [];
 				//Строки-отметки агента из хвоста лога: поля разделены табами
-				foreach (string line in ((string)Result["LogTail"]).Split('\n'))
+				foreach (string line in ((string)Result["LogTail"]).Split('\n')
+					.SelectMany(l => l.StartsWith("SUMMARY ") ? Encoding.UTF8.GetString(Convert.FromBase64String(l.Substring("SUMMARY ".Length).Trim())).Split('\n') : new[] { l }))
 				{
 					if (!line.StartsWith("BRANCH\t"))
 						continue;
