@@ -258,12 +258,7 @@ namespace ELTATIX.Sources.PROCESS
                     return RouteData;
                 },
 
-                GetNextErrorStage = () =>
-                {
-                    Context.FailMessage = Error.Message;
-
-                    return OperationFail;
-                },
+                GetNextErrorStage = () => OperationFail,
             };
 
             return stage;
@@ -320,12 +315,7 @@ namespace ELTATIX.Sources.PROCESS
 
                     return InitObject.Data == "none" ? CertRoute : CopyData;
                 },
-                GetNextErrorStage = () =>
-                {
-                    Context.FailMessage = Error.Message;
-
-                    return OperationFail;
-                },
+                GetNextErrorStage = () => OperationFail,
             };
 
             return stage;
@@ -394,8 +384,6 @@ namespace ELTATIX.Sources.PROCESS
                 {
                     if (Error.Code != "CertIssueFailed")
                     {
-                        Context.FailMessage = Error.Message;
-
                         return OperationFail;
                     }
 
@@ -489,12 +477,7 @@ case "" $* "" in *"" auth ""*)
 
                     return CertRoute;
                 },
-                GetNextErrorStage = () =>
-                {
-                    Context.FailMessage = Error.Message;
-
-                    return OperationFail;
-                },
+                GetNextErrorStage = () => OperationFail,
             };
 
             return stage;
@@ -521,12 +504,7 @@ case "" $* "" in *"" auth ""*)
 
                     return Birth;
                 },
-                GetNextErrorStage = () =>
-                {
-                    Context.FailMessage = Error.Message;
-
-                    return OperationFail;
-                },
+                GetNextErrorStage = () => OperationFail,
             };
 
             return stage;
@@ -565,12 +543,7 @@ case "" $* "" in *"" auth ""*)
 
                     return Birth;
                 },
-                GetNextErrorStage = () =>
-                {
-                    Context.FailMessage = Error.Message;
-
-                    return OperationFail;
-                },
+                GetNextErrorStage = () => OperationFail,
             };
 
             return stage;
@@ -582,7 +555,7 @@ case "" $* "" in *"" auth ""*)
             {
                 GetData = stage => CRUDPatch.Of<ServerOperationEntity>(Context.OperationId)
                     .Set(x => x.Status, "failed")
-                    .Set(x => x.Summary, $"{Context.Project.Name}/{Context.Source.Name} -> {InitObject.Name}: {Context.FailMessage}")
+                    .Set(x => x.Summary, $"{Context.Project.Name}/{Context.Source.Name} -> {InitObject.Name}: {Error.Message}")
                     .Set(x => x.FinishedAt, DateTime.UtcNow),
 
                 GetNextStage = result => Failed,

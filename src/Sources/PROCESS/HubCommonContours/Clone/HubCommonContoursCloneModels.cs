@@ -90,9 +90,6 @@ namespace ELTATIX.Sources.PROCESS
         /// <summary>Путь лога удалённого исполнителя.</summary>
         public string LogFile { get; set; }
 
-        /// <summary>Причина неуспеха удалённого исполнителя.</summary>
-        public string FailMessage { get; set; }
-
         /// <summary>Примечание о перевыпуске сертификата.</summary>
         public string CertNote { get; set; }
     }
